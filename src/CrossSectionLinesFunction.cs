@@ -144,12 +144,12 @@ namespace DDDAnalystSampleTools
                 // the workspace case.
                 if (outputFCName.FeatureDatasetName == null)
                 {
-                    dbutils.CreateFeatureClassWS(outwksp, outputName, esriGeometryType.esriGeometryPolyline, false, false, sRef);
+                    dbutils.CreateFeatureClassWS(outwksp, outputName, esriGeometryType.esriGeometryPolyline, false, false, sRef, -1);
                 }
                 else
                 {
                     IFeatureDataset outFDS = (outputFCName.FeatureDatasetName as IName).Open() as IFeatureDataset;
-                    dbutils.CreateFeatureClassDS(outFDS, outputName, esriGeometryType.esriGeometryPolyline, false, false);
+                    dbutils.CreateFeatureClassDS(outFDS, outputName, esriGeometryType.esriGeometryPolyline, false, false, -1);
                 }
                 // The feature class is reopened by name so the fields below can be added to it.
                 IFeatureClass outCrossLines = outwksp.OpenFeatureClass(outputName);

@@ -59,7 +59,7 @@ namespace DDDAnalystSampleTools
         /// variance. The geometric mean is NaN for a negative product of an even count, and a zero
         /// value makes the harmonic mean 0.
         /// </summary>
-        public void Analyze(bool doSkew, bool doKurtosis)
+        public void Analyze(bool bSkewness = false, bool bKurtosis = false)
         {
             //ensure these initial values
             Result.Count = 0;
@@ -138,7 +138,7 @@ namespace DDDAnalystSampleTools
             Result.StdDev = System.Math.Sqrt(Result.Variance);
 
             //skew
-            if (doSkew)
+            if (bSkewness)
             {
                 double skewSum = 0;
                 skewSum = 0;
@@ -151,7 +151,7 @@ namespace DDDAnalystSampleTools
                 Result.Skewness = skewSum / ((data.Count - 1) * ((System.Math.Pow(Result.StdDev, 3))));
             }
 
-            if (doKurtosis)
+            if (bKurtosis)
             {
                 //kurt
                 double kurtSum = 0;

@@ -1,0 +1,46 @@
+// Stand-in for the host's object library: ESRI.ArcGIS.Geodatabase, raster area.
+using ESRI.ArcGIS.Geometry;
+
+namespace ESRI.ArcGIS.Geodatabase
+{
+    public interface IRaster
+    {
+        IPixelBlock CreatePixelBlock(IPnt blockSize);
+        void Read(IPnt topLeft, IPixelBlock pixelBlock);
+    }
+
+    public interface IRasterDataset
+    {
+        IRaster CreateDefaultRaster();
+    }
+
+    public interface IRasterDataset2 : IRasterDataset
+    {
+        IRaster CreateFullRaster();
+        void PrecalculateStats(object index);
+    }
+
+    public interface IRasterEdit
+    {
+        void Write(IPnt topLeft, IPixelBlock pixelBlock);
+    }
+
+    public interface IRasterCursor
+    {
+        IPixelBlock PixelBlock { get; }
+        IPnt TopLeft { get; }
+        bool Next();
+    }
+
+    public interface IPixelBlock
+    {
+        object GetVal(int plane, int x, int y);
+    }
+
+    public interface IRasterBand { }
+
+    public enum rstPixelType
+    {
+        PT_FLOAT
+    }
+}
