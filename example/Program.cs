@@ -56,6 +56,7 @@ namespace DDDAnalystSampleTools.Example
                 string text = texts[i + 1] == "#" ? "" : texts[i + 1];
                 IGPParameter parameter = (IGPParameter)parameters.get_Element(i);
                 ((IGPParameterEdit3)parameter).Value = parameter.DataType.CreateValue(text);
+                ((IGPParameterEdit3)parameter).Altered = true;
             }
 
             IGPMessages messages = tool.Validate(parameters, false, envMgr);
