@@ -15,6 +15,19 @@ namespace DDDAnalystSampleTools.Example
     {
         public static int Main(string[] args)
         {
+            try
+            {
+                return Run(args);
+            }
+            catch (FormatException e)
+            {
+                Console.WriteLine(e.Message);
+                return 1;
+            }
+        }
+
+        private static int Run(string[] args)
+        {
             IGPFunctionFactory factory = new DDDAnalystSampleToolsFunctionFactory();
             IGPEnvironmentManager envMgr = new GPEnvironmentManagerClass();
             var texts = new List<string>();
@@ -24,7 +37,7 @@ namespace DDDAnalystSampleTools.Example
                 {
                     string[] pair = args[++i].Split('=', 2);
                     IGPEnvironment environment = envMgr.FindEnvironment(pair[0]);
-                    environment.Value = environment.DataType.CreateValue(pair.Length > 1 ? pair[1] : "");
+                    environment.Value = CreateValue(environment.DataType, pair[0], pair.Length > 1 ? pair[1] : "");
                 }
                 else
                 {
@@ -55,7 +68,7 @@ namespace DDDAnalystSampleTools.Example
             {
                 string text = texts[i + 1] == "#" ? "" : texts[i + 1];
                 IGPParameter parameter = (IGPParameter)parameters.get_Element(i);
-                ((IGPParameterEdit3)parameter).Value = parameter.DataType.CreateValue(text);
+                ((IGPParameterEdit3)parameter).Value = CreateValue(parameter.DataType, parameter.DisplayName, text);
                 ((IGPParameterEdit3)parameter).Altered = true;
             }
 
@@ -76,13 +89,27 @@ namespace DDDAnalystSampleTools.Example
             {
                 tool.Execute(parameters, new TrackCancel(), envMgr, messages);
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 Print(messages);
+                Console.WriteLine(e.Message);
                 return 1;
             }
             Print(messages);
             return messages.MaxSeverity == esriGPMessageType.esriGPMessageTypeError ? 1 : 0;
+        }
+
+        /// <summary>The value the text means for the data type; a text it cannot mean stops the program.</summary>
+        private static IGPValue CreateValue(IGPDataType dataType, string label, string text)
+        {
+            try
+            {
+                return dataType.CreateValue(text);
+            }
+            catch (FormatException e)
+            {
+                throw new FormatException(label + ": " + e.Message, e);
+            }
         }
 
         private static void Print(IGPMessages messages)

@@ -62,8 +62,161 @@ namespace DDDAnalystSampleTools
 			IGPParameter outputpara = (IGPParameter)paramvalues.get_Element(5);
 			IGPValue outputval = m_GPUtilities.UnpackGPValue(outputpara);
 
-			// The conversion itself comes with this tool's issue (ASCII Text To LAS).
-			throw new NotImplementedException();
+			ILasDataset outlasds = null; //output las dataset
+			ILasDatasetEdit outdse = null;
+			ILasWriter lasWriter = null;
+			IXyzArray pointLocations = new XyzArrayClass();
+			ILongArray intensityArray = new LongArrayClass();
+			ILongArray codeArray = new LongArrayClass();
+			ILongArray srcFileId = null;
+			byte[] ipdbyte = new byte[0];
+			bool suppressMessageFlag = false;
+
+			try
+			{
+				IGPMultiValue inputfiles = (IGPMultiValue)inputval;
+				String outdirname = outdirval.GetAsText();
+				// 0 reads X Y Z, 1 adds the intensity and 2 the class code after it.
+				int fieldorder = Convert.ToInt32(fieldorderval.GetAsText());
+				int fieldcount = 3 + fieldorder;
+				int skiplines = skipval.IsEmpty() ? 0 : ((IGPLong)skipval).Value;
+				ISpatialReference sr = null;
+				if (!coordsysval.IsEmpty())
+				{
+					sr = ((IGPCoordinateSystem)coordsysval).SpatialReference;
+				}
+
+				String lasdsName = "";
+				String lasdsPath = "";
+				if (!outputval.IsEmpty())
+				{
+					IDataElement dataelement = outputval as IDataElement;
+					lasdsName = dataelement.Name;
+					if (!Path.HasExtension(lasdsName))
+					{
+						lasdsName = Path.ChangeExtension(lasdsName, ".lasd");
+					}
+					lasdsPath = dataelement.GetPath();
+					outlasds = new LasDatasetClass();
+					outdse = (ILasDatasetEdit)outlasds;
+				}
+
+				char[] separators = new char[] { ',', ' ', '\t', ';' };
+				System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+
+				for (int f = 0; f < inputfiles.Count; f++)
+				{
+					String inputfile = inputfiles.get_Value(f).GetAsText();
+					String[] lines = File.ReadAllLines(inputfile);
+
+					// Every line after the skipped ones holds one point; blank lines are passed
+					// over. The points are read whole first, because the offsets are the file's
+					// minimum X, Y and Z.
+					System.Collections.Generic.List<WKSPointZ> points = new System.Collections.Generic.List<WKSPointZ>();
+					System.Collections.Generic.List<int> intensities = new System.Collections.Generic.List<int>();
+					System.Collections.Generic.List<int> codes = new System.Collections.Generic.List<int>();
+					for (int l = skiplines; l < lines.Length; l++)
+					{
+						String[] fields = lines[l].Split(separators, StringSplitOptions.RemoveEmptyEntries);
+						if (fields.Length == 0)
+						{
+							continue;
+						}
+						double x = 0, y = 0, z = 0;
+						int intensity = 0, code = 0;
+						bool parsed = fields.Length >= fieldcount
+							&& double.TryParse(fields[0], System.Globalization.NumberStyles.Float, inv, out x)
+							&& double.TryParse(fields[1], System.Globalization.NumberStyles.Float, inv, out y)
+							&& double.TryParse(fields[2], System.Globalization.NumberStyles.Float, inv, out z)
+							&& (fieldorder < 1 || int.TryParse(fields[3], System.Globalization.NumberStyles.Integer, inv, out intensity))
+							&& (fieldorder < 2 || int.TryParse(fields[4], System.Globalization.NumberStyles.Integer, inv, out code));
+						if (!parsed)
+						{
+							suppressMessageFlag = true;
+							Messages.AddError(100, "File " + inputfile + ", line " + (l + 1) + " cannot be read: \"" + lines[l] + "\"");
+							throw new Exception();
+						}
+						WKSPointZ pnt = new WKSPointZ();
+						pnt.X = x;
+						pnt.Y = y;
+						pnt.Z = z;
+						points.Add(pnt);
+						intensities.Add(intensity);
+						codes.Add(code);
+					}
+
+					double xMin = 0, yMin = 0, zMin = 0;
+					for (int i = 0; i < points.Count; i++)
+					{
+						if (i == 0 || points[i].X < xMin) xMin = points[i].X;
+						if (i == 0 || points[i].Y < yMin) yMin = points[i].Y;
+						if (i == 0 || points[i].Z < zMin) zMin = points[i].Z;
+					}
+
+					// The writer is set up as ThinLAS's InitWriter does, for point format 0 of LAS
+					// 1.2 with centimetre scale factors.
+					String outfilename = Path.Combine(outdirname, Path.GetFileNameWithoutExtension(inputfile) + ".las");
+					lasWriter = new LasWriterClass();
+					lasWriter.Init(null, sr, outfilename, true, false, false, false, 1, 2, 0, 0, xMin, yMin, zMin, 0.01, 0.01, 0.01);
+					UID uid = new UIDClass();
+					uid.Value = "{8C2FA539-61F9-4844-868C-D124B01CF16F}";
+					lasWriter.SetGUID(uid);
+					lasWriter.SetGeneratingSoftware("ArcGIS");
+					lasWriter.SetFileSourceID(380);
+					lasWriter.SetSystemID("Esri LasWriter");
+
+					// Points are handed to the writer in batches just over 10000, as ThinLAS does.
+					for (int i = 0; i < points.Count; i++)
+					{
+						WKSPointZ pnt = points[i];
+						pointLocations.Add(ref pnt);
+						intensityArray.Add(intensities[i]);
+						codeArray.Add(codes[i]);
+						if (pointLocations.Count > 10000 || i == points.Count - 1)
+						{
+							lasWriter.AddPoints(pointLocations, intensityArray, codeArray, null, null, null, null, ref ipdbyte);
+							pointLocations.RemoveAll();
+							intensityArray.RemoveAll();
+							codeArray.RemoveAll();
+						}
+					}
+					lasWriter.Finalize(true, false);
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(lasWriter);
+					lasWriter = null;
+
+					if (outlasds != null)
+					{
+						outdse.AddFile(outfilename);
+					}
+				}
+
+				if (outlasds != null)
+				{
+					outdse.CalculateStatistics(null, false, out srcFileId);
+					outlasds.SaveAs(Path.Combine(lasdsPath, lasdsName), false);
+				}
+			}
+			catch (Exception e)
+			{
+				if (!suppressMessageFlag)
+				{
+					Messages.AddError(100, e.Message);
+				}
+				// The error message is added before rethrowing, because the new exception carries
+				// no text of its own.
+				throw new Exception();
+			}
+			finally
+			{
+				if (lasWriter != null)
+				{
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(lasWriter);
+				}
+				if (outlasds != null)
+				{
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(outlasds);
+				}
+			}
 		}
 
 		//Defines the full name (including factory name) of the function.

@@ -344,16 +344,15 @@ namespace DDDAnalystSampleTools
             try
             {
                 // parameters
-                IGPParameter inparam = (IGPParameter)paramvalues.get_Element(3);
-                // Index 3 is input_multipatches, as in UpdateParameters. Its text, not
-                // input_dem_or_value, decides which script runs.
+                IGPParameter inparam = (IGPParameter)paramvalues.get_Element(4);
+                // Index 4 is input_dem_or_value: its text decides which script runs.
                 string inparamstr = m_GPUtilities.UnpackGPValue(inparam).GetAsText();
-                // These are relative paths, so they resolve against the process working directory,
-                // not the assembly folder.
+                // These are relative paths; ScriptRunner resolves them against the assembly folder,
+                // where the scripts are copied.
                 string pySrc = @"./sun_illumination/cast_shadows.py";
                 string inputDEM_Value;
-                // Text that names an existing file selects cast_shadows.py. Anything else selects
-                // cast_shadows2.py. Both branches copy the same text into inputDEM_Value.
+                // Text that names an existing file (a DEM) selects cast_shadows.py. Anything else (a
+                // constant height) selects cast_shadows2.py.
                 if (File.Exists(inparamstr))
                 {
                     inputDEM_Value = inparamstr;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 using System.Reflection;
@@ -61,8 +62,229 @@ namespace DDDAnalystSampleTools
             IGPParameter pClassifyMethod = paramvalues.get_Element(2) as IGPParameter;
             IGPValue pClassifyMethodValue = m_GPUtilities.UnpackGPValue(pClassifyMethod);
 
-            // Marking overlap points comes with this tool's issue (Classify LAS Overlap Points).
-            throw new NotImplementedException();
+            ILasDataset lasDS = null;
+            const int chunkSize = 5000;
+
+            try
+            {
+                // Open the input LAS dataset
+                if (pInLasDsParamValue is DELasDataset)
+                {
+                    lasDS = m_GPUtilities.OpenDataset(pInLasDsParamValue) as ILasDataset;
+                }
+                else
+                {
+                    ILasDatasetLayer lasDsLayer = m_GPUtilities.DecodeLayer(pInLasDsParamValue) as ILasDatasetLayer;
+                    lasDS = lasDsLayer.Dataset;
+                    Marshal.ReleaseComObject(lasDsLayer);
+                }
+
+                double sampleDistance = (pSampleDistanceValue as IGPDouble).Value;
+                // 0 gives overlap points class code 12, 1 sets their overlap flag.
+                int methodID = Convert.ToInt32(pClassifyMethodValue.GetAsText());
+
+                // The cells cover the processing extent when one is set, else the whole dataset;
+                // only points inside it are read.
+                ILasFilter lasFilter = new LasFilterClass();
+                IEnvelope outEnv = null;
+                IGPValue gpValue = envMgr.FindEnvironment("extent").Value;
+                if (gpValue is IGPExtent)
+                {
+                    IGPExtent ext = gpValue as IGPExtent;
+                    IEnvelope envelope = ext.GetExtent(out esriGPExtentEnum extentEnum);
+                    if (extentEnum == esriGPExtentEnum.esriGPExtentValue && !(ext as IGPValue).GetAsText().Equals(""))
+                    {
+                        outEnv = new EnvelopeClass();
+                        outEnv.XMin = envelope.XMin;
+                        outEnv.XMax = envelope.XMax;
+                        outEnv.YMin = envelope.YMin;
+                        outEnv.YMax = envelope.YMax;
+                    }
+                }
+                else if (gpValue is GPEnvelope)
+                {
+                    IEnvelope lgpEnv = (m_GPUtilities as IGPUtilities2).GetExtent(gpValue, out esriGPExtentEnum pExtentType);
+                    if (lgpEnv is IEnvelope)
+                    {
+                        outEnv = new EnvelopeClass();
+                        outEnv.XMin = lgpEnv.XMin;
+                        outEnv.XMax = lgpEnv.XMax;
+                        outEnv.YMin = lgpEnv.YMin;
+                        outEnv.YMax = lgpEnv.YMax;
+                    }
+                }
+                if (outEnv != null)
+                {
+                    lasFilter.AreaOfInterest = outEnv;
+                }
+                else
+                {
+                    outEnv = lasDS.Extent;
+                }
+                long numCols = (long)(outEnv.Width / sampleDistance) + 1;
+
+                ILasPointCloud2 lasPointCloud = (ILasPointCloud2)lasDS;
+                IArray ptInfos = new ESRI.ArcGIS.esriSystem.ArrayClass();
+                for (int i = 0; i < chunkSize; i++)
+                {
+                    ptInfos.Add(new LasPointInfoClass());
+                }
+                ILongArray fileIds = new LongArrayClass();
+
+                // First pass: the sum of absolute scan angles and the point count of each
+                // flightline (point source ID) in each cell.
+                Dictionary<long, Dictionary<int, double[]>> cells = new Dictionary<long, Dictionary<int, double[]>>();
+                for (int f = 0; f < lasDS.FileCount; f++)
+                {
+                    fileIds.RemoveAll();
+                    fileIds.Add(f);
+                    IEnumLasPoint infoEnum = lasPointCloud.GetLasPointsExt(null, fileIds, (ILasPointFilter)lasFilter, 1.0, 1.0);
+                    int infoCount;
+                    infoEnum.NextLasInfo(ptInfos, out infoCount);
+                    while (infoCount > 0)
+                    {
+                        for (int j = 0; j < infoCount; j++)
+                        {
+                            ILasPointInfo lpi = (ILasPointInfo)ptInfos.get_Element(j);
+                            long cell = CellOf(lpi.WksLocation, outEnv, sampleDistance, numCols);
+                            Dictionary<int, double[]> lines;
+                            if (!cells.TryGetValue(cell, out lines))
+                            {
+                                lines = new Dictionary<int, double[]>();
+                                cells[cell] = lines;
+                            }
+                            double[] sumCount;
+                            if (!lines.TryGetValue(lpi.PointSourceID, out sumCount))
+                            {
+                                sumCount = new double[2];
+                                lines[lpi.PointSourceID] = sumCount;
+                            }
+                            sumCount[0] += Math.Abs((double)lpi.ScanAngleRank);
+                            sumCount[1] += 1;
+                        }
+                        infoEnum.NextLasInfo(ptInfos, out infoCount);
+                    }
+                    if (!TrackCancel.Continue())
+                    {
+                        return;
+                    }
+                }
+
+                // In a cell of more than one flightline, the one with the smallest mean absolute
+                // scan angle keeps its points (the lower ID on a tie).
+                Dictionary<long, int> keeper = new Dictionary<long, int>();
+                foreach (KeyValuePair<long, Dictionary<int, double[]>> cell in cells)
+                {
+                    if (cell.Value.Count < 2)
+                    {
+                        continue;
+                    }
+                    int best = -1;
+                    double bestMean = double.MaxValue;
+                    foreach (KeyValuePair<int, double[]> line in cell.Value)
+                    {
+                        double mean = line.Value[0] / line.Value[1];
+                        if (mean < bestMean || (mean == bestMean && line.Key < best))
+                        {
+                            best = line.Key;
+                            bestMean = mean;
+                        }
+                    }
+                    keeper[cell.Key] = best;
+                }
+
+                // Second pass, file by file: the same query read twice in step, once for the
+                // attributes and once for the point ids the edits take.
+                ILasPointEdit lasDsEdit = (ILasPointEdit)lasDS;
+                WKSPointZ[] points = new WKSPointZ[chunkSize];
+                ILongArray pointFileIds = new LongArrayClass();
+                IDoubleArray pointIds = new DoubleArrayClass();
+                long overlapCount = 0;
+                bool success;
+                for (int f = 0; f < lasDS.FileCount && keeper.Count > 0; f++)
+                {
+                    // The overlap flag exists in point formats 6 and above only; other files get
+                    // class code 12.
+                    bool setFlag = methodID == 1 && lasDS.get_File(f).PointDataFormat >= 6;
+                    Dictionary<int, IDoubleArray> overlapByClass = new Dictionary<int, IDoubleArray>();
+
+                    fileIds.RemoveAll();
+                    fileIds.Add(f);
+                    IEnumLasPoint infoEnum = lasPointCloud.GetLasPointsExt(null, fileIds, (ILasPointFilter)lasFilter, 1.0, 1.0);
+                    IEnumLasPoint idEnum = lasPointCloud.GetLasPointsExt(null, fileIds, (ILasPointFilter)lasFilter, 1.0, 1.0);
+                    int infoCount, idCount;
+                    infoEnum.NextLasInfo(ptInfos, out infoCount);
+                    idEnum.Next(chunkSize, out idCount, out points[0], null, pointFileIds, pointIds);
+                    while (infoCount > 0)
+                    {
+                        for (int j = 0; j < infoCount && j < idCount; j++)
+                        {
+                            ILasPointInfo lpi = (ILasPointInfo)ptInfos.get_Element(j);
+                            int keep;
+                            if (keeper.TryGetValue(CellOf(lpi.WksLocation, outEnv, sampleDistance, numCols), out keep) && lpi.PointSourceID != keep)
+                            {
+                                // With the flag the points keep their class, so they are edited
+                                // one class code at a time.
+                                int code = setFlag ? lpi.ClassCode : 12;
+                                IDoubleArray ids;
+                                if (!overlapByClass.TryGetValue(code, out ids))
+                                {
+                                    ids = new DoubleArrayClass();
+                                    overlapByClass[code] = ids;
+                                }
+                                ids.Add(pointIds.get_Element(j));
+                            }
+                        }
+                        infoEnum.NextLasInfo(ptInfos, out infoCount);
+                        idEnum.Next(chunkSize, out idCount, out points[0], null, pointFileIds, pointIds);
+                    }
+
+                    if (methodID == 1 && !setFlag && overlapByClass.Count > 0)
+                    {
+                        Messages.AddWarning(lasDS.get_File(f).Name + " has no overlap flag (point format below 6); its overlap points get class code 12.");
+                    }
+                    foreach (KeyValuePair<int, IDoubleArray> overlap in overlapByClass)
+                    {
+                        if (setFlag)
+                        {
+                            lasDsEdit.EditClassCodeByClass(f, overlap.Value, overlap.Key, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, esriLasClassFlagEditType.esriLasClassFlagEditSet, out success);
+                        }
+                        else
+                        {
+                            ILongArray newClassCodes = new LongArrayClass();
+                            for (int j = 0; j < overlap.Value.Count; j++)
+                            {
+                                newClassCodes.Add(12);
+                            }
+                            lasDsEdit.EditClassCode(f, overlap.Value, newClassCodes, out success);
+                        }
+                        overlapCount += overlap.Value.Count;
+                    }
+                    if (!TrackCancel.Continue())
+                    {
+                        break;
+                    }
+                }
+
+                Messages.AddMessage(overlapCount.ToString() + " overlap points");
+            }
+            catch (Exception e)
+            {
+                Messages.AddError(100, e.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (lasDS != null) { Marshal.ReleaseComObject(lasDS); }
+            }
+        }
+
+        /// <summary>The cell of a point in a grid of square cells laid from the extent's lower-left corner.</summary>
+        private long CellOf(WKSPointZ point, IEnvelope extent, double cellSize, long numCols)
+        {
+            long col = (long)Math.Floor((point.X - extent.XMin) / cellSize);
+            long row = (long)Math.Floor((point.Y - extent.YMin) / cellSize);
+            return row * numCols + col;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.esriSystem;
@@ -44,8 +45,258 @@ namespace DDDAnalystSampleTools
             IGPParameter baseContourParam = paramvalues.get_Element(3) as IGPParameter;
             IGPValue baseContour = m_GPUtilities.UnpackGPValue(baseContourParam);
 
-            // Contouring the multipatches comes with this tool's issue (Contour Multipatch).
-            throw new NotImplementedException();
+            IFeatureClass pFC = null;
+            IQueryFilter pQF = null;
+            IProgressor pProgressor = null;
+            ISpatialReference pSpatialReference = null;
+
+            try
+            {
+                if (inputFC is DEFeatureClass)
+                    pFC = (IFeatureClass)m_GPUtilities.OpenDataset(inputFC);
+                else
+                    m_GPUtilities.DecodeFeatureLayer(inputFC, out pFC, out pQF);
+
+                double contourInterval = ((IGPDouble)interval).Value;
+                double baseLevel = 0;
+                if (!baseContour.IsEmpty())
+                    baseLevel = ((IGPDouble)baseContour).Value;
+
+                // delete the existing data if overwrite is on
+                if (m_GPUtilities.Exists(outputFC))
+                    m_GPUtilities.Delete(outputFC);
+
+                // create the polyline Z feature class, in a workspace or a feature dataset
+                IDataElement outputDE = outputFC as IDataElement;
+                string sFCName = outputDE.Name;
+                IFeatureClassName pFCName = (IFeatureClassName)((IGPUtilities)new GPUtilitiesClass()).CreateFeatureClassName(outputDE.CatalogPath);
+                IFeatureWorkspace pFWS = (IFeatureWorkspace)((IName)((IDatasetName)pFCName).WorkspaceName).Open();
+                pSpatialReference = ((IGeoDataset)pFC).SpatialReference;
+                dbUtilFunctions.dbUtil du = new dbUtilFunctions.dbUtil();
+                if (pFCName.FeatureDatasetName == null)
+                {
+                    du.CreateFeatureClassWS(pFWS, sFCName, esriGeometryType.esriGeometryPolyline, false, true, pSpatialReference, -1);
+                }
+                else
+                {
+                    IFeatureDataset pFD = (IFeatureDataset)((IName)pFCName.FeatureDatasetName).Open();
+                    du.CreateFeatureClassDS(pFD, sFCName, esriGeometryType.esriGeometryPolyline, false, true, -1);
+                }
+                IFeatureClass pNewFC = pFWS.OpenFeatureClass(sFCName);
+                du.AddField(pNewFC, "InputFID", true, esriFieldType.esriFieldTypeInteger, 8, 0, 0);
+                du.AddField(pNewFC, "Contour", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
+                int fidIndex = pNewFC.FindField("InputFID");
+                int contourIndex = pNewFC.FindField("Contour");
+
+                IFeatureCursor insertCursor = pNewFC.Insert(true);
+                IFeatureBuffer pFeatureBuffer = pNewFC.CreateFeatureBuffer();
+
+                pProgressor = TrackCancel.Progressor;
+                ((IStepProgressor)pProgressor).StepValue = 1;
+                ((IStepProgressor)pProgressor).MaxRange = pFC.FeatureCount(pQF);
+                pProgressor.Show();
+
+                object missing = Type.Missing;
+                IFeatureCursor pIFC = pFC.Search(pQF, false);
+                IFeature pIFeat = pIFC.NextFeature();
+                while (pIFeat != null)
+                {
+                    // Every part is taken as triangles: strips, fans and triangles parts as they
+                    // are, rings as fans around their first vertex.
+                    List<double[]> triangles = GetTriangles(pIFeat.Shape as IGeometryCollection);
+                    double zMin = double.MaxValue, zMax = double.MinValue;
+                    foreach (double[] t in triangles)
+                    {
+                        for (int v = 2; v < 9; v += 3)
+                        {
+                            zMin = Math.Min(zMin, t[v]);
+                            zMax = Math.Max(zMax, t[v]);
+                        }
+                    }
+
+                    // Levels run from the first one at or above the lowest Z up to below the
+                    // highest Z: a plane through the top would only touch the surface there.
+                    for (double k = Math.Ceiling((zMin - baseLevel) / contourInterval); triangles.Count > 0 && baseLevel + k * contourInterval < zMax; k++)
+                    {
+                        double level = baseLevel + k * contourInterval;
+                        foreach (List<double[]> line in JoinSegments(CutTriangles(triangles, level)))
+                        {
+                            IPointCollection path = new PathClass();
+                            ((IZAware)path).ZAware = true;
+                            foreach (double[] xy in line)
+                            {
+                                IPoint pt = new PointClass();
+                                ((IZAware)pt).ZAware = true;
+                                pt.X = xy[0];
+                                pt.Y = xy[1];
+                                pt.Z = level;
+                                path.AddPoint(pt, ref missing, ref missing);
+                            }
+                            IGeometryCollection polyline = new PolylineClass();
+                            ((IZAware)polyline).ZAware = true;
+                            polyline.AddGeometry(path as IGeometry, ref missing, ref missing);
+
+                            pFeatureBuffer.Shape = polyline as IGeometry;
+                            pFeatureBuffer.set_Value(fidIndex, pIFeat.OID);
+                            pFeatureBuffer.set_Value(contourIndex, level);
+                            insertCursor.InsertFeature(pFeatureBuffer);
+                        }
+                    }
+
+                    pProgressor.Step();
+                    if (TrackCancel.Continue() == false)
+                        break;
+                    pIFeat = pIFC.NextFeature();
+                }
+
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pIFC);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pFeatureBuffer);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(insertCursor);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pNewFC);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pFWS);
+            }
+            catch (Exception ex)
+            {
+                Messages.AddError(100, ex.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (pFC != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pFC);
+                if (pQF != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pQF);
+                if (pProgressor != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pProgressor);
+                if (pSpatialReference != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pSpatialReference);
+            }
+        }
+
+        /// <summary>The triangles of a multipatch's parts, each as x, y, z of its three vertices.</summary>
+        private List<double[]> GetTriangles(IGeometryCollection parts)
+        {
+            List<double[]> triangles = new List<double[]>();
+            for (int i = 0; i < parts.GeometryCount; i++)
+            {
+                IGeometry part = parts.get_Geometry(i);
+                IPointCollection points = part as IPointCollection;
+                int n = points.PointCount;
+                List<IPoint> v = new List<IPoint>();
+                for (int j = 0; j < n; j++)
+                    v.Add(points.get_Point(j));
+
+                if (part.GeometryType == esriGeometryType.esriGeometryTriangleStrip)
+                {
+                    for (int j = 2; j < n; j++)
+                        triangles.Add(Triangle(v[j - 2], v[j - 1], v[j]));
+                }
+                else if (part.GeometryType == esriGeometryType.esriGeometryTriangles)
+                {
+                    for (int j = 2; j < n; j += 3)
+                        triangles.Add(Triangle(v[j - 2], v[j - 1], v[j]));
+                }
+                else if (part.GeometryType == esriGeometryType.esriGeometryTriangleFan || part.GeometryType == esriGeometryType.esriGeometryRing)
+                {
+                    // A fan turns around its first vertex; a ring is taken as such a fan. A closed
+                    // ring repeats its first vertex at the end, which adds no triangle.
+                    for (int j = 2; j < n; j++)
+                        triangles.Add(Triangle(v[0], v[j - 1], v[j]));
+                }
+            }
+            return triangles;
+        }
+
+        private double[] Triangle(IPoint a, IPoint b, IPoint c)
+        {
+            return new double[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z };
+        }
+
+        /// <summary>
+        /// The segments where the plane Z = level cuts the triangles. A vertex counts as above when
+        /// its Z is at or above the level, so a plane through a vertex or an edge gives each piece
+        /// once. The point on an edge is always computed from its lower end, so triangles that
+        /// share an edge give the same point.
+        /// </summary>
+        private List<double[][]> CutTriangles(List<double[]> triangles, double level)
+        {
+            List<double[][]> segments = new List<double[][]>();
+            foreach (double[] t in triangles)
+            {
+                List<double[]> crossings = new List<double[]>();
+                for (int e = 0; e < 3; e++)
+                {
+                    int a = e * 3, b = ((e + 1) % 3) * 3;
+                    bool aAbove = t[a + 2] >= level, bAbove = t[b + 2] >= level;
+                    if (aAbove == bAbove)
+                        continue;
+                    int lo = aAbove ? b : a, hi = aAbove ? a : b;
+                    double f = (level - t[lo + 2]) / (t[hi + 2] - t[lo + 2]);
+                    crossings.Add(new double[] { t[lo] + f * (t[hi] - t[lo]), t[lo + 1] + f * (t[hi + 1] - t[lo + 1]) });
+                }
+                if (crossings.Count == 2 && Key(crossings[0]) != Key(crossings[1]))
+                    segments.Add(crossings.ToArray());
+            }
+            return segments;
+        }
+
+        /// <summary>Joins segments that share end points into lines; a closed line ends where it starts.</summary>
+        private List<List<double[]>> JoinSegments(List<double[][]> segments)
+        {
+            Dictionary<string, List<int>> byEnd = new Dictionary<string, List<int>>();
+            HashSet<string> seen = new HashSet<string>();
+            List<double[][]> unique = new List<double[][]>();
+            foreach (double[][] s in segments)
+            {
+                string k0 = Key(s[0]), k1 = Key(s[1]);
+                // The same segment can come from two triangles when the plane runs along their
+                // shared edge.
+                if (!seen.Add(string.CompareOrdinal(k0, k1) < 0 ? k0 + "|" + k1 : k1 + "|" + k0))
+                    continue;
+                foreach (string k in new string[] { k0, k1 })
+                {
+                    if (!byEnd.ContainsKey(k))
+                        byEnd[k] = new List<int>();
+                    byEnd[k].Add(unique.Count);
+                }
+                unique.Add(s);
+            }
+
+            bool[] used = new bool[unique.Count];
+            List<List<double[]>> lines = new List<List<double[]>>();
+            for (int i = 0; i < unique.Count; i++)
+            {
+                if (used[i])
+                    continue;
+                used[i] = true;
+                List<double[]> line = new List<double[]> { unique[i][0], unique[i][1] };
+                // Grow the line at its end, then at its start.
+                for (int side = 0; side < 2; side++)
+                {
+                    while (true)
+                    {
+                        double[] end = side == 0 ? line[line.Count - 1] : line[0];
+                        List<int> candidates = byEnd[Key(end)];
+                        int at = candidates.FindIndex(j => !used[j]);
+                        if (at < 0)
+                            break;
+                        int next = candidates[at];
+                        used[next] = true;
+                        double[] other = Key(unique[next][0]) == Key(end) ? unique[next][1] : unique[next][0];
+                        if (side == 0)
+                            line.Add(other);
+                        else
+                            line.Insert(0, other);
+                    }
+                }
+                lines.Add(line);
+            }
+            return lines;
+        }
+
+        private string Key(double[] xy)
+        {
+            return Math.Round(xy[0], 8).ToString("R") + " " + Math.Round(xy[1], 8).ToString("R");
         }
 
         public IName FullName

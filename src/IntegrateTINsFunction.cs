@@ -70,8 +70,116 @@ namespace DDDAnalystSampleTools
             IGPParameter outputTinParam = (IGPParameter)paramvalues.get_Element(2);
             IGPValue outputTin = m_GPUtilities.UnpackGPValue(outputTinParam);
 
-            // Building the integrated TIN comes with this tool's issue (Integrate TINs).
-            throw new NotImplementedException();
+            ITinAdvanced2 baseTinAdv = null;
+            ITinAdvanced2 replacementTinAdv = null;
+            ITinEdit newTin = null;
+            IPoint nodePoint = null;
+
+            try
+            {
+                // open the input TINs from values or layers
+                if (baseTin is DETin)
+                {
+                    baseTinAdv = (ITinAdvanced2)m_GPUtilities.OpenDataset(baseTin);
+                }
+                else
+                {
+                    baseTinAdv = (ITinAdvanced2)((ITinLayer)m_GPUtilities.DecodeLayer(baseTin)).Dataset;
+                }
+                if (replacementTin is DETin)
+                {
+                    replacementTinAdv = (ITinAdvanced2)m_GPUtilities.OpenDataset(replacementTin);
+                }
+                else
+                {
+                    replacementTinAdv = (ITinAdvanced2)((ITinLayer)m_GPUtilities.DecodeLayer(replacementTin)).Dataset;
+                }
+
+                // if output tin exists - delete it
+                if (m_GPUtilities.Exists(outputTin))
+                {
+                    m_GPUtilities.Delete(outputTin);
+                }
+                String sOutput = ((IDataElement)outputTin).CatalogPath;
+
+                // The replacement's data area, with its Z, marks the area taken from it.
+                IPolygon replacementArea = GetTinDataArea(replacementTinAdv, true);
+                IRelationalOperator areaRelOp = (IRelationalOperator)replacementArea;
+
+                // The new TIN covers both inputs and takes the base TIN's coordinate system
+                // from the extent it is started with.
+                IEnvelope extent = (IEnvelope)((IClone)baseTinAdv.Extent).Clone();
+                extent.Union(replacementTinAdv.Extent);
+                extent.SpatialReference = ((IGeoDataset)baseTinAdv).SpatialReference;
+                newTin = new TinClass();
+                newTin.InitNew(extent);
+
+                // Data nodes are numbered from 5. Base nodes count only outside the replacement's
+                // area (a node on its outline is inside), replacement nodes only inside it.
+                nodePoint = new PointClass();
+                for (int n = 5; n <= baseTinAdv.NodeCount; n++)
+                {
+                    baseTinAdv.QueryNodeAsPoint(n, nodePoint);
+                    if (areaRelOp.Disjoint(nodePoint))
+                    {
+                        newTin.AddPointZ(nodePoint, 0);
+                    }
+                }
+                for (int n = 5; n <= replacementTinAdv.NodeCount; n++)
+                {
+                    replacementTinAdv.QueryNodeAsPoint(n, nodePoint);
+                    if (!areaRelOp.Disjoint(nodePoint))
+                    {
+                        newTin.AddPointZ(nodePoint, 0);
+                    }
+                }
+
+                newTin.SaveAs(sOutput, true);
+                newTin.StopEditing(false);
+            }
+            catch (Exception e)
+            {
+                Messages.AddError(100, e.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (baseTinAdv != null)
+                    Marshal.ReleaseComObject(baseTinAdv);
+                if (replacementTinAdv != null)
+                    Marshal.ReleaseComObject(replacementTinAdv);
+                if (newTin != null)
+                    Marshal.ReleaseComObject(newTin);
+                if (nodePoint != null)
+                    Marshal.ReleaseComObject(nodePoint);
+            }
+        }
+
+        /// <summary>
+        /// The TIN's data area as one polygon, as TIN To Multipatch takes it: every region of data
+        /// triangles, grown from a seed triangle, adds its rings.
+        /// </summary>
+        private IPolygon GetTinDataArea(ITinAdvanced tin, bool IncludeZ)
+        {
+            ITinValueFilter filter = new TinValueFilterClass();
+            filter.DataElementsOnly = true;
+            filter.ActiveBound = esriTinBoundType.esriTinEraseArea;
+            filter.UniqueValue = 0;
+
+            IEnumTinTriangle triEnumerator = tin.GetTriangleSeeds((ITinDynamicFilter)filter, false);
+            ITinTriangle aTriangle = new TinTriangleClass();
+            triEnumerator.QueryNext(aTriangle);
+
+            IGeometryCollection allAreasCollection = new PolygonClass();
+            ((IZAware)allAreasCollection).ZAware = IncludeZ;
+            ((IGeometry)allAreasCollection).SpatialReference = ((IGeoDataset)tin).SpatialReference;
+            while (!aTriangle.IsEmpty)
+            {
+                IPolygon aPolygon = tin.ExtractPolygon((ITinElement)aTriangle, (ITinFilter)filter, false).AsPolygon(null, IncludeZ);
+                allAreasCollection.AddGeometryCollection(aPolygon as IGeometryCollection);
+                triEnumerator.QueryNext(aTriangle);
+            }
+            return (IPolygon)allAreasCollection;
         }
 
         public IName FullName

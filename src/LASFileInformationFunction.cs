@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -47,8 +48,141 @@ namespace DDDAnalystSampleTools
             IGPParameter outputParameter = paramvalues.get_Element(1) as IGPParameter;
             IGPValue outputgpValue = m_GPUtilities.UnpackGPValue(outputParameter);
 
-            // Writing the information files comes with this tool's issue (LAS File Information).
-            throw new NotImplementedException();
+            ILasDataset inLasDataset = null;
+            IProgressor pProgressor = null;
+            const int chunkSize = 5000;
+
+            try
+            {
+                if (inputgpValue is DELasDataset)
+                {
+                    inLasDataset = m_GPUtilities.OpenDataset(inputgpValue) as ILasDataset;
+                }
+                else
+                {
+                    ILasDatasetLayer lasDsLayer = m_GPUtilities.DecodeLayer(inputgpValue) as ILasDatasetLayer;
+                    inLasDataset = lasDsLayer.Dataset;
+                    Marshal.ReleaseComObject(lasDsLayer);
+                }
+                string outputFolder = outputgpValue.GetAsText();
+                System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+
+                pProgressor = TrackCancel.Progressor;
+                ((IStepProgressor)pProgressor).StepValue = 1;
+                ((IStepProgressor)pProgressor).MaxRange = inLasDataset.FileCount;
+                pProgressor.Show();
+
+                IArray ptInfos = new ESRI.ArcGIS.esriSystem.ArrayClass();
+                for (int i = 0; i < chunkSize; i++)
+                {
+                    ptInfos.Add(new LasPointInfoClass());
+                }
+                ILongArray fileIds = new LongArrayClass();
+
+                for (int i = 0; i < inLasDataset.FileCount; i++)
+                {
+                    ILasFile inLasFile = inLasDataset.get_File(i);
+                    ILasHeaderInfo headerInfo = inLasFile.GetHeaderInfo();
+                    int major, minor;
+                    inLasFile.GetVersion(out major, out minor);
+                    double xScale, yScale, zScale, xOffset, yOffset, zOffset;
+                    headerInfo.GetScaleFactors(out xScale, out yScale, out zScale);
+                    headerInfo.GetOffsets(out xOffset, out yOffset, out zOffset);
+                    IEnvelope pEnv = inLasFile.Extent;
+
+                    // The points of each return, and of each class code, are counted from the
+                    // file's points; the class counts are taken from the file's statistics
+                    // instead when they are there and current.
+                    SortedDictionary<int, long> byReturn = new SortedDictionary<int, long>();
+                    SortedDictionary<int, long> byClass = new SortedDictionary<int, long>();
+                    fileIds.RemoveAll();
+                    fileIds.Add(i);
+                    IEnumLasPoint lps = ((ILasPointCloud2)inLasDataset).GetLasPointsExt(null, fileIds, (ILasPointFilter)new LasFilterClass(), 1.0, 1.0);
+                    int count;
+                    lps.NextLasInfo(ptInfos, out count);
+                    while (count > 0)
+                    {
+                        for (int j = 0; j < count; j++)
+                        {
+                            ILasPointInfo lpi = (ILasPointInfo)ptInfos.get_Element(j);
+                            byReturn[lpi.ReturnNumber] = (byReturn.ContainsKey(lpi.ReturnNumber) ? byReturn[lpi.ReturnNumber] : 0) + 1;
+                            byClass[lpi.ClassCode] = (byClass.ContainsKey(lpi.ClassCode) ? byClass[lpi.ClassCode] : 0) + 1;
+                        }
+                        lps.NextLasInfo(ptInfos, out count);
+                    }
+                    if (inLasFile.HasStatistics && !inLasFile.NeedsUpdateStatistics)
+                    {
+                        byClass.Clear();
+                        ILasStatistics pLasFileStats = inLasFile.GetStatistics();
+                        ILongArray pClassCodes = pLasFileStats.GetUniqueClassCodes();
+                        for (int j = 0; j < pClassCodes.Count; j++)
+                        {
+                            byClass[pClassCodes.get_Element(j)] = pLasFileStats.GetClassCodeStatistics(pClassCodes.get_Element(j)).PointCount;
+                        }
+                        Marshal.ReleaseComObject(pLasFileStats);
+                    }
+
+                    // The coordinate system's name is the first quoted name of its text form.
+                    string csName = "None";
+                    ISpatialReference sr = inLasFile.SpatialReference;
+                    if (sr != null)
+                    {
+                        IGPValue csValue = new GPCoordinateSystemClass();
+                        ((IGPCoordinateSystem)csValue).SpatialReference = sr;
+                        string[] parts = csValue.GetAsText().Split('"', '\'');
+                        csName = parts.Length > 2 ? parts[1] : csValue.GetAsText();
+                    }
+
+                    string lasfilename = Path.GetFileName(inLasFile.Name);
+                    using (StreamWriter writer = new StreamWriter(Path.Combine(outputFolder, lasfilename + ".txt")))
+                    {
+                        writer.WriteLine("File: " + inLasFile.Name);
+                        writer.WriteLine("LAS Version: " + major + "." + minor);
+                        writer.WriteLine("Point Data Format: " + inLasFile.PointDataFormat);
+                        writer.WriteLine("Point Count: " + inLasFile.NumberOfPointRecords);
+                        foreach (KeyValuePair<int, long> r in byReturn)
+                        {
+                            writer.WriteLine("Points Of Return " + r.Key + ": " + r.Value);
+                        }
+                        writer.WriteLine(String.Format(inv, "X Min: {0:R}", pEnv.XMin));
+                        writer.WriteLine(String.Format(inv, "X Max: {0:R}", pEnv.XMax));
+                        writer.WriteLine(String.Format(inv, "Y Min: {0:R}", pEnv.YMin));
+                        writer.WriteLine(String.Format(inv, "Y Max: {0:R}", pEnv.YMax));
+                        writer.WriteLine(String.Format(inv, "Z Min: {0:R}", pEnv.ZMin));
+                        writer.WriteLine(String.Format(inv, "Z Max: {0:R}", pEnv.ZMax));
+                        writer.WriteLine(String.Format(inv, "Scale Factors: {0:R} {1:R} {2:R}", xScale, yScale, zScale));
+                        writer.WriteLine(String.Format(inv, "Offsets: {0:R} {1:R} {2:R}", xOffset, yOffset, zOffset));
+                        writer.WriteLine("Coordinate System: " + csName);
+                        foreach (KeyValuePair<int, long> c in byClass)
+                        {
+                            writer.WriteLine("Class " + c.Key + " Points: " + c.Value);
+                        }
+                    }
+
+                    Marshal.ReleaseComObject(inLasFile);
+                    pProgressor.Step();
+                    if (!TrackCancel.Continue())
+                    {
+                        break;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Messages.AddError(100, e.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (inLasDataset != null)
+                {
+                    Marshal.ReleaseComObject(inLasDataset);
+                }
+                if (pProgressor != null)
+                {
+                    Marshal.ReleaseComObject(pProgressor);
+                }
+            }
         }
 
         public IName FullName

@@ -62,8 +62,139 @@ namespace DDDAnalystSampleTools
             gpParameter = (IGPParameter)paramvalues.get_Element(2);
             IGPValue inOutCellsize = m_GPUtilities.UnpackGPValue(gpParameter);
 
-            // Counting the flightlines per cell comes with this tool's issue (LAS Overlap Areas).
-            throw new NotImplementedException();
+            ILasDataset pLasDataset = null;
+            IRasterDataset2 pRasterDataset = null;
+            IProgressor pProgressor = null;
+
+            try
+            {
+                if (input_data is DELasDataset)
+                {
+                    pLasDataset = (ILasDataset)m_GPUtilities.OpenDataset(input_data);
+                }
+                else
+                {
+                    ILasDatasetLayer pLasDatasetLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(input_data);
+                    pLasDataset = pLasDatasetLayer.Dataset;
+                    Marshal.ReleaseComObject(pLasDatasetLayer);
+                }
+
+                double cellSize = ((IGPDouble)inOutCellsize).Value;
+                IEnvelope extEnv = pLasDataset.Extent;
+
+                // The grid is laid out as LAS Height Metrics As Raster lays out its own: anchored
+                // at the extent's lower-left corner, the counts truncated and one added, so the
+                // grid always covers the whole extent.
+                int numCols = (int)((extEnv.Width / cellSize) + 1);
+                int numRows = (int)((extEnv.Height / cellSize) + 1);
+
+                // Each cell keeps the point source IDs (flightlines) of the points in it. Rows
+                // count from the top, as the raster's rows do.
+                HashSet<int>[] cellSources = new HashSet<int>[numCols * numRows];
+                IArray pPtSet = new ESRI.ArcGIS.esriSystem.ArrayClass();
+                for (int i = 0; i < 5000; i++)
+                {
+                    pPtSet.Add(new LasPointInfoClass());
+                }
+                IEnumLasPoint lps = ((ILasPointCloud)pLasDataset).GetLasPoints(null, (ILasPointFilter)new LasFilterClass(), 1.0, 1.0);
+                int numberPointsCollected = 0;
+                lps.NextLasInfo(pPtSet, out numberPointsCollected);
+                while (numberPointsCollected > 0)
+                {
+                    for (int i = 0; i < numberPointsCollected; i++)
+                    {
+                        ILasPointInfo lpi = (ILasPointInfo)pPtSet.get_Element(i);
+                        WKSPointZ pnt = lpi.WksLocation;
+                        int col = (int)((pnt.X - extEnv.XMin) / cellSize);
+                        int row = numRows - 1 - (int)((pnt.Y - extEnv.YMin) / cellSize);
+                        if (col < 0 || col >= numCols || row < 0 || row >= numRows)
+                        {
+                            continue;
+                        }
+                        int cell = row * numCols + col;
+                        if (cellSources[cell] == null)
+                        {
+                            cellSources[cell] = new HashSet<int>();
+                        }
+                        cellSources[cell].Add(lpi.PointSourceID);
+                    }
+                    if (!TrackCancel.Continue())
+                    {
+                        return;
+                    }
+                    lps.NextLasInfo(pPtSet, out numberPointsCollected);
+                }
+
+                // The output is a single-band integer TIFF; a name without an extension gets
+                // ".tif".
+                IDataElement outputElement = (IDataElement)output_raster;
+                string sOutLoc = outputElement.GetPath();
+                string outRaster = outputElement.Name;
+                if (!Path.HasExtension(outRaster))
+                {
+                    outRaster = outRaster + ".tif";
+                }
+                IPoint outPt = new Point();
+                outPt.X = extEnv.XMin;
+                outPt.Y = extEnv.YMin;
+                dbUtilFunctions.dbUtil pDBUtilFx = new dbUtilFunctions.dbUtil();
+                pRasterDataset = (IRasterDataset2)pDBUtilFx.CreateRasterSurf(sOutLoc, outRaster, "TIFF", outPt, numCols, numRows, cellSize, cellSize, rstPixelType.PT_LONG, pLasDataset.SpatialReference, true, true);
+
+                IRaster2 pRaster = pRasterDataset.CreateFullRaster() as IRaster2;
+                IRasterEdit pRasterEdit = pRaster as IRasterEdit;
+                IRasterProps rasterProps = (IRasterProps)((IRasterBandCollection)pRasterDataset).Item(0);
+                // Cells written with 0 (no flightline) are marked as NoData.
+                rasterProps.NoDataValue = 0;
+
+                IPnt pBlkSz = new PntClass();
+                pBlkSz.X = 512;
+                pBlkSz.Y = 512;
+                IRasterCursor pRasterCursor = pRaster.CreateCursorEx(pBlkSz);
+
+                pProgressor = TrackCancel.Progressor;
+                pProgressor.Show();
+                do
+                {
+                    IPixelBlock3 pixelB3 = pRasterCursor.PixelBlock as IPixelBlock3;
+                    IPnt tlc = pRasterCursor.TopLeft;
+                    Array pixels = (Array)pixelB3.get_PixelData(0);
+                    for (int jj = 0; jj < pixelB3.Height; jj++)
+                    {
+                        for (int ii = 0; ii < pixelB3.Width; ii++)
+                        {
+                            HashSet<int> sources = cellSources[((int)tlc.Y + jj) * numCols + (int)tlc.X + ii];
+                            pixels.SetValue(sources == null ? 0 : sources.Count, ii, jj);
+                        }
+                    }
+                    pixelB3.set_PixelData(0, pixels);
+                    pRasterEdit.Write(tlc, (IPixelBlock)pixelB3);
+                } while (pRasterCursor.Next());
+
+                object skip = 0;
+                pRasterDataset.PrecalculateStats(skip);
+                Marshal.ReleaseComObject(pRasterCursor);
+                Marshal.ReleaseComObject(pRaster);
+            }
+            catch (Exception ex)
+            {
+                Messages.AddError(100, ex.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (pLasDataset != null)
+                {
+                    Marshal.ReleaseComObject(pLasDataset);
+                }
+                if (pRasterDataset != null)
+                {
+                    Marshal.ReleaseComObject(pRasterDataset);
+                }
+                if (pProgressor != null)
+                {
+                    Marshal.ReleaseComObject(pProgressor);
+                }
+            }
         }
 
         public IName FullName

@@ -155,12 +155,12 @@ namespace DDDAnalystSampleTools
                 {
                     // A log left by an earlier run is appended to ezlas_batch.log and removed
                     // before the batch starts. UpdateMessages warns about this move.
-                    if (File.Exists(outFolderName + "\\ezlaslog.txt"))
+                    if (File.Exists(Path.Combine(outFolderName, "ezlaslog.txt")))
                     {
-                        byte[] logBytes = File.ReadAllBytes(outFolderName + "\\ezlaslog.txt");
-                        using (FileStream batchLog = new FileStream(outFolderName + "\\ezlas_batch.log", FileMode.Append, FileAccess.Write))
+                        byte[] logBytes = File.ReadAllBytes(Path.Combine(outFolderName, "ezlaslog.txt"));
+                        using (FileStream batchLog = new FileStream(Path.Combine(outFolderName, "ezlas_batch.log"), FileMode.Append, FileAccess.Write))
                             batchLog.Write(logBytes, 0, logBytes.Length);
-                        File.Delete(outFolderName + "\\ezlaslog.txt");
+                        File.Delete(Path.Combine(outFolderName, "ezlaslog.txt"));
                     }
                     // Only the top level of the folder is listed. Subfolders are not searched.
                     string[] input_files_list = Directory.GetFiles(inFolderName);
@@ -172,13 +172,13 @@ namespace DDDAnalystSampleTools
                         {
                             // After each converted file, the log ezlas wrote is appended to the
                             // batch log, so ezlas_batch.log collects one entry per file in order.
-                            if (File.Exists(outFolderName + "\\ezlaslog.txt"))
+                            if (File.Exists(Path.Combine(outFolderName, "ezlaslog.txt")))
                             {
-                                byte[] logBytes = File.ReadAllBytes(outFolderName + "\\ezlaslog.txt");
-                                using (FileStream batchLog = new FileStream(outFolderName + "\\ezlas_batch.log", FileMode.Append, FileAccess.Write))
+                                byte[] logBytes = File.ReadAllBytes(Path.Combine(outFolderName, "ezlaslog.txt"));
+                                using (FileStream batchLog = new FileStream(Path.Combine(outFolderName, "ezlas_batch.log"), FileMode.Append, FileAccess.Write))
                                     batchLog.Write(logBytes, 0, logBytes.Length);
                             }
-                            File.Delete(outFolderName + "\\ezlaslog.txt");
+                            File.Delete(Path.Combine(outFolderName, "ezlaslog.txt"));
                         }
                     }
                 }
@@ -506,7 +506,7 @@ namespace DDDAnalystSampleTools
                 // The warning only applies to folder runs, because only the batch path moves an
                 // existing ezlaslog.txt.
                 if (!outputFolderValue.IsEmpty())
-                    if (File.Exists(outputFolderValue.GetAsText() + "\\ezlaslog.txt"))
+                    if (File.Exists(Path.Combine(outputFolderValue.GetAsText(), "ezlaslog.txt")))
                         ((IGPMessageManager)m_GPUtilities).SetMessageText(esriGPMessageType.esriGPMessageTypeWarning, 152, "Existing EzLasLog.txt file at output location will be moved into ezlas_batch.log", 2, Messages);
             }
         }

@@ -25,8 +25,8 @@ namespace DDDAnalystSampleTools
 
         /// <summary>
         /// Runs the script at scriptPath, which is taken relative to this assembly's folder when it
-        /// is not rooted, and waits for it to end. Lines on stderr, a non-zero exit code, a script
-        /// that cannot be started or a cancel add errors and throw.
+        /// is not rooted, and waits for it to end. A non-zero exit code, a script that cannot be
+        /// started or a cancel add errors and throw.
         /// </summary>
         public void RunScript(string scriptPath, IArray paramvalues, ITrackCancel TrackCancel, IGPEnvironmentManager envMgr, IGPMessages Messages)
         {
@@ -103,16 +103,22 @@ namespace DDDAnalystSampleTools
                 throw new Exception();
             }
 
-            if (errorLines.Count > 0 || exitCode != 0)
+            // What the script wrote to stderr is a warning while it succeeds and an error when it
+            // fails.
+            foreach (string errorLine in errorLines)
             {
-                foreach (string errorLine in errorLines)
+                if (exitCode == 0)
+                {
+                    Messages.AddWarning(errorLine);
+                }
+                else
                 {
                     Messages.AddError(100, errorLine);
                 }
-                if (exitCode != 0)
-                {
-                    Messages.AddError(100, "The script " + Path.GetFileName(script) + " failed with exit code " + exitCode + ".");
-                }
+            }
+            if (exitCode != 0)
+            {
+                Messages.AddError(100, "The script " + Path.GetFileName(script) + " failed with exit code " + exitCode + ".");
                 // The messages carry the details; the bare exception tells the framework that the
                 // tool failed.
                 throw new Exception();

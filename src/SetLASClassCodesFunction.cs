@@ -1,6 +1,7 @@
 namespace DDDAnalystSampleTools
 {
     using System;
+    using System.Collections.Generic;
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.IO;
@@ -64,8 +65,88 @@ namespace DDDAnalystSampleTools
             param = (IGPParameter)paramvalues.get_Element(4);
             IGPValue newCode = m_GPUtilities.UnpackGPValue(param);
 
-            // Editing the class codes comes with this tool's issue (Set LAS Class Codes).
-            throw new NotImplementedException();
+            ILasDataset lasDataset = null;
+            IFeatureClass table = null;
+            IQueryFilter queryFilter = null;
+            IFeatureCursor cursor = null;
+
+            try
+            {
+                //open LAS dataset
+                if (inputLas is ESRI.ArcGIS.DataSourcesFile.DELasDataset)
+                {
+                    lasDataset = (ILasDataset)m_GPUtilities.OpenDataset(inputLas);
+                }
+                else
+                {
+                    ILasDatasetLayer lasDatasetLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(inputLas);
+                    lasDataset = lasDatasetLayer.Dataset;
+                    Marshal.ReleaseComObject(lasDatasetLayer);
+                }
+
+                //open the table; a table view keeps its definition query
+                if (inputTable is DEFeatureClass)
+                {
+                    table = (IFeatureClass)m_GPUtilities.OpenDataset(inputTable);
+                }
+                else
+                {
+                    m_GPUtilities.DecodeFeatureLayer(inputTable, out table, out queryFilter);
+                }
+                int fileFieldIndex = table.FindField(fileField.GetAsText());
+                int pointFieldIndex = table.FindField(pointField.GetAsText());
+                int classCode = ((IGPLong)newCode).Value;
+
+                //gather the point ids of each LAS file index
+                SortedDictionary<int, IDoubleArray> pointsByFile = new SortedDictionary<int, IDoubleArray>();
+                cursor = table.Search(queryFilter, false);
+                IFeature row = cursor.NextFeature();
+                while (row != null)
+                {
+                    int fileIndex = Convert.ToInt32(row.get_Value(fileFieldIndex));
+                    IDoubleArray pointIds;
+                    if (!pointsByFile.TryGetValue(fileIndex, out pointIds))
+                    {
+                        pointIds = new DoubleArrayClass();
+                        pointsByFile[fileIndex] = pointIds;
+                    }
+                    pointIds.Add(Convert.ToDouble(row.get_Value(pointFieldIndex)));
+                    row = cursor.NextFeature();
+                }
+
+                //give the points the new class code, file by file
+                ILasPointEdit lasPointEdit = (ILasPointEdit)lasDataset;
+                int editCount = 0;
+                bool editCancelled;
+                foreach (KeyValuePair<int, IDoubleArray> filePoints in pointsByFile)
+                {
+                    ILongArray newClassCodes = new LongArrayClass();
+                    for (int i = 0; i < filePoints.Value.Count; i++)
+                    {
+                        newClassCodes.Add(classCode);
+                    }
+                    lasPointEdit.EditClassCode(filePoints.Key, filePoints.Value, newClassCodes, out editCancelled);
+                    editCount += filePoints.Value.Count;
+                    if (!TrackCancel.Continue())
+                    {
+                        break;
+                    }
+                }
+
+                message.AddMessage(editCount.ToString() + " points edited");
+            }
+            catch (Exception e)
+            {
+                message.AddError(100, e.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (cursor != null) { Marshal.ReleaseComObject(cursor); }
+                if (queryFilter != null) { Marshal.ReleaseComObject(queryFilter); }
+                if (table != null) { Marshal.ReleaseComObject(table); }
+                if (lasDataset != null) { Marshal.ReleaseComObject(lasDataset); }
+            }
         }
 
         public IName FullName

@@ -50,8 +50,175 @@ namespace DDDAnalystSampleTools
             IGPParameter toleranceParam = paramvalues.get_Element(2) as IGPParameter;
             IGPValue tolerance = m_GPUtilities.UnpackGPValue(toleranceParam);
 
-            // The simplification itself comes with this tool's issue (Simplify 3D Line).
-            throw new NotImplementedException();
+            IFeatureClass inputFc = null;
+            IQueryFilter queryFilter = null;
+            IProgressor progressor = null;
+
+            try
+            {
+                // A feature class path is opened directly; a layer is decoded so that its
+                // definition query is kept in queryFilter.
+                if (inLines is DEFeatureClass)
+                {
+                    inputFc = m_GPUtilities.OpenDataset(inLines) as IFeatureClass;
+                }
+                else
+                {
+                    m_GPUtilities.DecodeFeatureLayer(inLines, out inputFc, out queryFilter);
+                }
+
+                double tol = ((IGPDouble)tolerance).Value;
+
+                // Any existing output is deleted first, so running the tool again replaces it.
+                if (m_GPUtilities.Exists(outFeatureClass))
+                {
+                    m_GPUtilities.Delete(outFeatureClass);
+                }
+
+                IDataElement dataElement = outFeatureClass as IDataElement;
+                string outputName = dataElement.Name;
+                IFeatureClassName outputFCName = new GPUtilitiesClass().CreateFeatureClassName(dataElement.CatalogPath) as IFeatureClassName;
+                IFeatureWorkspace outwksp = ((outputFCName as IDatasetName).WorkspaceName as IName).Open() as IFeatureWorkspace;
+
+                ISpatialReference sRef = (inputFc as IGeoDataset).SpatialReference;
+                dbUtilFunctions.dbUtil dbutils = new dbUtilFunctions.dbUtil();
+                // The output is a polyline Z class; inside a feature dataset it takes the
+                // dataset's spatial reference.
+                if (outputFCName.FeatureDatasetName == null)
+                {
+                    dbutils.CreateFeatureClassWS(outwksp, outputName, esriGeometryType.esriGeometryPolyline, false, true, sRef, -1);
+                }
+                else
+                {
+                    IFeatureDataset outFDS = (outputFCName.FeatureDatasetName as IName).Open() as IFeatureDataset;
+                    dbutils.CreateFeatureClassDS(outFDS, outputName, esriGeometryType.esriGeometryPolyline, false, true, -1);
+                }
+                IFeatureClass outLines = outwksp.OpenFeatureClass(outputName);
+
+                dbutils.AddField(outLines, "InputFID", true, esriFieldType.esriFieldTypeInteger, 8, 0, 0);
+                int outInputFID = outLines.FindField("InputFID");
+
+                IFeatureCursor insertCursor = outLines.Insert(true);
+                IFeatureBuffer buffer = outLines.CreateFeatureBuffer();
+
+                progressor = TrackCancel.Progressor;
+                ((IStepProgressor)progressor).StepValue = 1;
+                ((IStepProgressor)progressor).MaxRange = inputFc.FeatureCount(queryFilter);
+                progressor.Show();
+
+                IFeatureCursor searchCursor = inputFc.Search(queryFilter, false);
+                IFeature feature = searchCursor.NextFeature();
+                object missing = Type.Missing;
+                while (feature != null)
+                {
+                    IGeometryCollection inPaths = feature.Shape as IGeometryCollection;
+                    IGeometryCollection outPolyline = new PolylineClass();
+                    ((IZAware)outPolyline).ZAware = true;
+                    for (int p = 0; p < inPaths.GeometryCount; p++)
+                    {
+                        IPointCollection inPath = inPaths.get_Geometry(p) as IPointCollection;
+                        int count = inPath.PointCount;
+                        IPoint[] vertices = new IPoint[count];
+                        for (int i = 0; i < count; i++)
+                        {
+                            vertices[i] = inPath.get_Point(i);
+                        }
+
+                        // The ends always stay; the vertices between them are kept by the
+                        // Douglas-Peucker recursion.
+                        bool[] keep = new bool[count];
+                        if (count > 0)
+                        {
+                            keep[0] = true;
+                            keep[count - 1] = true;
+                            SimplifySpan(vertices, keep, 0, count - 1, tol);
+                        }
+
+                        IPointCollection outPath = new PathClass();
+                        ((IZAware)outPath).ZAware = true;
+                        for (int i = 0; i < count; i++)
+                        {
+                            if (keep[i])
+                            {
+                                outPath.AddPoint(vertices[i], ref missing, ref missing);
+                            }
+                        }
+                        outPolyline.AddGeometry(outPath as IGeometry, ref missing, ref missing);
+                    }
+
+                    buffer.Shape = outPolyline as IGeometry;
+                    buffer.set_Value(outInputFID, feature.OID);
+                    insertCursor.InsertFeature(buffer);
+                    progressor.Step();
+                    if (!TrackCancel.Continue())
+                    {
+                        break;
+                    }
+                    feature = searchCursor.NextFeature();
+                }
+
+                Marshal.ReleaseComObject(searchCursor);
+                Marshal.ReleaseComObject(buffer);
+                Marshal.ReleaseComObject(insertCursor);
+                Marshal.ReleaseComObject(outLines);
+                Marshal.ReleaseComObject(outwksp);
+            }
+            catch (Exception ex)
+            {
+                Messages.AddError(100, ex.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (inputFc != null) { Marshal.ReleaseComObject(inputFc); }
+                if (queryFilter != null) { Marshal.ReleaseComObject(queryFilter); }
+                if (progressor != null) { Marshal.ReleaseComObject(progressor); }
+            }
+        }
+
+        /// <summary>
+        /// Douglas-Peucker in 3-D between the kept vertices first and last: the vertex farthest
+        /// from the chord first-last is kept when its 3-D distance is above the tolerance, and
+        /// both halves are then simplified in turn.
+        /// </summary>
+        private void SimplifySpan(IPoint[] vertices, bool[] keep, int first, int last, double tolerance)
+        {
+            double maxDistance = 0;
+            int farthest = -1;
+            for (int i = first + 1; i < last; i++)
+            {
+                double d = DistanceToChord3D(vertices[i], vertices[first], vertices[last]);
+                if (d > maxDistance)
+                {
+                    maxDistance = d;
+                    farthest = i;
+                }
+            }
+            if (farthest > 0 && maxDistance > tolerance)
+            {
+                keep[farthest] = true;
+                SimplifySpan(vertices, keep, first, farthest, tolerance);
+                SimplifySpan(vertices, keep, farthest, last, tolerance);
+            }
+        }
+
+        /// <summary>
+        /// 3-D distance from p to the segment a-b (to a when a and b coincide). A vertex without Z
+        /// counts as Z 0, so lines without Z are simplified in 2-D.
+        /// </summary>
+        private double DistanceToChord3D(IPoint p, IPoint a, IPoint b)
+        {
+            double pz = double.IsNaN(p.Z) ? 0 : p.Z, az = double.IsNaN(a.Z) ? 0 : a.Z, bz = double.IsNaN(b.Z) ? 0 : b.Z;
+            double dx = b.X - a.X, dy = b.Y - a.Y, dz = bz - az;
+            double lengthSquared = dx * dx + dy * dy + dz * dz;
+            double t = 0;
+            if (lengthSquared > 0)
+            {
+                t = ((p.X - a.X) * dx + (p.Y - a.Y) * dy + (pz - az) * dz) / lengthSquared;
+                t = Math.Max(0, Math.Min(1, t));
+            }
+            double ex = a.X + t * dx - p.X, ey = a.Y + t * dy - p.Y, ez = az + t * dz - pz;
+            return Math.Sqrt(ex * ex + ey * ey + ez * ez);
         }
 
         public IName FullName

@@ -69,8 +69,109 @@ namespace DDDAnalystSampleTools
             IGPParameter surfaceNameParam = (IGPParameter)paramvalues.get_Element(2);
             IGPValue surfaceName = m_GPUtilities.UnpackGPValue(surfaceNameParam);
 
-            // Writing the LandXML document comes with this tool's issue (TIN To LandXML).
-            throw new NotImplementedException();
+            ITinAdvanced2 tin = null;
+            ITinTriangle triangle = null;
+            IPoint nodePoint = null;
+
+            try
+            {
+                // open the input TIN from value or layer
+                if (inputTin is DETin)
+                {
+                    tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(inputTin);
+                }
+                else
+                {
+                    tin = (ITinAdvanced2)((ITinLayer)m_GPUtilities.DecodeLayer(inputTin)).Dataset;
+                }
+
+                // An output name without an extension gets ".xml", as UpdateParameters gives it.
+                String outputPath = outputFile.GetAsText();
+                if (!System.IO.Path.HasExtension(outputPath))
+                {
+                    outputPath = System.IO.Path.ChangeExtension(outputPath, ".xml");
+                }
+                if (File.Exists(outputPath))
+                {
+                    File.Delete(outputPath);
+                }
+
+                // The surface takes the TIN's name when no name is given.
+                String name = surfaceName.IsEmpty() ? "" : surfaceName.GetAsText();
+                if (name == "")
+                {
+                    name = System.IO.Path.GetFileName(inputTin.GetAsText().TrimEnd('/', '\\'));
+                }
+
+                const string ns = "http://www.landxml.org/schema/LandXML-1.2";
+                System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+                XmlWriterSettings settings = new XmlWriterSettings();
+                settings.Indent = true;
+                using (XmlWriter writer = XmlWriter.Create(outputPath, settings))
+                {
+                    DateTime now = DateTime.Now;
+                    writer.WriteStartDocument();
+                    writer.WriteStartElement("LandXML", ns);
+                    writer.WriteAttributeString("date", now.ToString("yyyy-MM-dd", inv));
+                    writer.WriteAttributeString("time", now.ToString("HH:mm:ss", inv));
+                    writer.WriteAttributeString("version", "1.2");
+                    writer.WriteStartElement("Surfaces", ns);
+                    writer.WriteStartElement("Surface", ns);
+                    writer.WriteAttributeString("name", name);
+                    writer.WriteStartElement("Definition", ns);
+                    writer.WriteAttributeString("surfType", "TIN");
+
+                    // Data nodes are numbered from 5; nodes 1 to 4 lie outside the data. Each
+                    // point is written as "northing easting elevation", that is Y X Z.
+                    writer.WriteStartElement("Pnts", ns);
+                    nodePoint = new PointClass();
+                    for (int n = 5; n <= tin.NodeCount; n++)
+                    {
+                        tin.QueryNodeAsPoint(n, nodePoint);
+                        writer.WriteStartElement("P", ns);
+                        writer.WriteAttributeString("id", n.ToString(inv));
+                        writer.WriteString(String.Format(inv, "{0:R} {1:R} {2:R}", nodePoint.Y, nodePoint.X, nodePoint.Z));
+                        writer.WriteEndElement();
+                    }
+                    writer.WriteEndElement();
+
+                    // Only triangles inside the data area become faces, with their node ids.
+                    writer.WriteStartElement("Faces", ns);
+                    triangle = new TinTriangleClass();
+                    for (int t = 1; t <= tin.TriangleCount; t++)
+                    {
+                        tin.QueryTriangle(t, triangle);
+                        if (!triangle.IsInsideDataArea)
+                        {
+                            continue;
+                        }
+                        int n1, n2, n3;
+                        tin.QueryTriangleNodeIndices(t, out n1, out n2, out n3);
+                        writer.WriteElementString("F", ns, String.Format(inv, "{0} {1} {2}", n1, n2, n3));
+                    }
+                    writer.WriteEndElement();
+
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                    writer.WriteEndDocument();
+                }
+            }
+            catch (Exception e)
+            {
+                Messages.AddError(100, e.Message);
+                throw new Exception();
+            }
+            finally
+            {
+                if (tin != null)
+                    Marshal.ReleaseComObject(tin);
+                if (triangle != null)
+                    Marshal.ReleaseComObject(triangle);
+                if (nodePoint != null)
+                    Marshal.ReleaseComObject(nodePoint);
+            }
         }
 
         public IName FullName

@@ -227,7 +227,7 @@ namespace DDDAnalystSampleTools
 				// 45, rsize 10 gives ceil(3.5) = 4. The BitArray holds one bit per 3-D cell of a
 				// 100 x 100 x numBinsPerGrid block, so a small rsize over a tall Z range makes it
 				// large.
-				int numBinsPerGrid = (int)Math.Ceiling((inlasds.Extent.ZMax - inlasds.Extent.ZMin) / rsize);
+				int numBinsPerGrid = Math.Max(1, (int)Math.Ceiling((inlasds.Extent.ZMax - inlasds.Extent.ZMin) / rsize));
 				System.Collections.BitArray usedArray = new System.Collections.BitArray(numColumnsPerGrid * numBinsPerGrid * numRowsPerGrid, false);
 
 				int inx;

@@ -105,13 +105,13 @@ namespace DDDAnalystSampleTools
                 if (!string.IsNullOrEmpty(zlasFolderName))
                 {
                     // If log file exists from first, append to bottom of the logfile that will be created
-                    if (System.IO.File.Exists(outFolderName + @"\ezlaslog.txt"))
+                    if (System.IO.File.Exists(Path.Combine(outFolderName, "ezlaslog.txt")))
                     {
-                        System.IO.File.AppendAllText(outFolderName + @"\ezlas_batch.log",
-                                                     System.IO.File.ReadAllText(outFolderName + @"\ezlaslog.txt"));
+                        System.IO.File.AppendAllText(Path.Combine(outFolderName, "ezlas_batch.log"),
+                                                     System.IO.File.ReadAllText(Path.Combine(outFolderName, "ezlaslog.txt")));
 
                         // delete the previous log file
-                        System.IO.File.Delete(outFolderName + @"\ezlaslog.txt");
+                        System.IO.File.Delete(Path.Combine(outFolderName, "ezlaslog.txt"));
                     }
 
                     // now loop through other files in the input folder to compete the list
@@ -132,12 +132,12 @@ namespace DDDAnalystSampleTools
                         if (batchSuccess)
                         {
                             // Append log to the bottom of the logfile that will be created
-                            if (System.IO.File.Exists(outFolderName + @"\ezlaslog.txt"))
-                                System.IO.File.AppendAllText(outFolderName + @"\ezlas_batch.log",
-                                                             System.IO.File.ReadAllText(outFolderName + @"\ezlaslog.txt"));
+                            if (System.IO.File.Exists(Path.Combine(outFolderName, "ezlaslog.txt")))
+                                System.IO.File.AppendAllText(Path.Combine(outFolderName, "ezlas_batch.log"),
+                                                             System.IO.File.ReadAllText(Path.Combine(outFolderName, "ezlaslog.txt")));
 
                             // delete the previous log file
-                            System.IO.File.Delete(outFolderName + @"\ezlaslog.txt");
+                            System.IO.File.Delete(Path.Combine(outFolderName, "ezlaslog.txt"));
                         }
                     }
                 }
@@ -378,9 +378,9 @@ namespace DDDAnalystSampleTools
                 IGPValue pLazFolder = m_GPUtilities.UnpackGPValue(pGPPar);
                 if (!pLazFolder.IsEmpty())
                 {
-                    // The log path is built with a backslash separator, matching Execute, so the
-                    // warning fires exactly when Execute will move the file.
-                    string logfile = pLazFolder.GetAsText() + @"\ezlaslog.txt";
+                    // The log path matches Execute's, so the warning fires exactly when Execute
+                    // will move the file.
+                    string logfile = Path.Combine(pLazFolder.GetAsText(), "ezlaslog.txt");
                     if (System.IO.File.Exists(logfile))
                         ((IGPMessageManager)m_GPUtilities).SetMessageText(esriGPMessageType.esriGPMessageTypeWarning, 152, "Existing EzLasLog.txt file at output location will be moved into ezlas_batch.log", 2, Messages); // 50 = warning
                 }

@@ -8,4 +8,18 @@ namespace ESRI.ArcGIS.Carto
         ILasDataset Dataset { get; }
         ILasFilter Filter { get; }
     }
+
+    /// <summary>A LAS dataset shown with a point filter.</summary>
+    public class LasDatasetLayer : ILasDatasetLayer
+    {
+        public LasDatasetLayer(ILasDataset dataset, ILasFilter filter)
+        {
+            Dataset = dataset;
+            Filter = filter ?? new LasFilterClass();
+        }
+
+        public ILasDataset Dataset { get; }
+
+        public ILasFilter Filter { get; }
+    }
 }

@@ -7,4 +7,15 @@ namespace ESRI.ArcGIS.Carto
     {
         ITin Dataset { get; }
     }
+
+    // A layer over a TIN (what a GPTinLayer value decodes to).
+    public class TinLayer : ITinLayer
+    {
+        public TinLayer(ITin tin)
+        {
+            Dataset = tin;
+        }
+
+        public ITin Dataset { get; private set; }
+    }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the host's object library: ESRI.ArcGIS.DataSourcesGDB, features area.
-using System;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 
@@ -7,10 +6,10 @@ namespace ESRI.ArcGIS.DataSourcesGDB
 {
     public class FileGDBWorkspaceFactoryClass
     {
-        // Opens the file geodatabase named by the property set's "DATABASE" path.
+        /// <summary>Opens the file geodatabase (a ".gdb" folder) named by the property set's "DATABASE" path.</summary>
         public IWorkspace Open(IPropertySet connectionProperties, int hWnd)
         {
-            throw new NotImplementedException();
+            return (IWorkspace)new WorkspaceName((string)connectionProperties.GetProperty("DATABASE")).Open();
         }
     }
 }

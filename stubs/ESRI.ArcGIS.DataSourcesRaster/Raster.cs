@@ -48,6 +48,10 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         // Opens the folder at path as a raster workspace.
         public IWorkspace OpenFromFile(string path, int hWnd)
         {
+            if (!System.IO.Directory.Exists(path))
+            {
+                throw new System.IO.DirectoryNotFoundException("Raster workspace does not exist: " + path);
+            }
             return new RasterWorkspace(path);
         }
     }

@@ -1,12 +1,14 @@
 // Stand-in for the host's object library: ESRI.ArcGIS.DataSourcesRaster, raster objects behind the interfaces.
+// Rasters live in TIFF files (see TiffFile.cs); a dataset holds its cells in memory and every write
+// goes straight through to the file.
 using System;
-using System.Collections.Generic;
+using System.IO;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.DataSourcesRaster
 {
-    // A folder (or file geodatabase) holding raster datasets.
+    // A folder (or file geodatabase folder) holding raster datasets as TIFF files.
     public class RasterWorkspace : IRasterWorkspace2, IWorkspace
     {
         public RasterWorkspace(string path)
@@ -16,23 +18,40 @@ namespace ESRI.ArcGIS.DataSourcesRaster
 
         public string PathName { get; }
 
-        public esriWorkspaceType Type => PathName.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase) ? esriWorkspaceType.esriLocalDatabaseWorkspace : esriWorkspaceType.esriFileSystemWorkspace;
+        public esriWorkspaceType Type => PathName.TrimEnd('/', '\\').EndsWith(".gdb", StringComparison.OrdinalIgnoreCase) ? esriWorkspaceType.esriLocalDatabaseWorkspace : esriWorkspaceType.esriFileSystemWorkspace;
 
+        // The file of a raster name: the name itself, with ".tif" added when it has no extension.
+        public string PathOf(string name)
+        {
+            string path = Path.Combine(PathName, name);
+            return Path.GetExtension(name).Length == 0 ? path + ".tif" : path;
+        }
+
+        // A new raster with its lower-left corner at origin; every cell 0, no NoData. The format is
+        // always written as TIFF.
         public IRasterDataset CreateRasterDataset(string name, string format, IPoint origin, int columnCount, int rowCount, double cellSizeX, double cellSizeY, int bandCount, rstPixelType pixelType, ISpatialReference spatialReference, bool permanent)
         {
-            throw new NotImplementedException();
+            string path = PathOf(name);
+            if (File.Exists(path))
+            {
+                throw new IOException("Raster dataset already exists: " + path);
+            }
+            var ds = new RasterDataset(path, columnCount, rowCount, origin.X, origin.Y, cellSizeX, cellSizeY, bandCount, pixelType, spatialReference);
+            ds.Save();
+            return ds;
         }
 
         public IRasterDataset OpenRasterDataset(string name)
         {
-            throw new NotImplementedException();
+            return RasterDataset.Open(PathOf(name));
         }
     }
 
-    // A raster dataset: the grid description and its bands.
+    // A raster dataset: the grid, its bands' cells (row by row from the top) and its NoData value.
     public class RasterDataset : IRasterDataset2, IRasterBandCollection, IDataset, IGeoDataset
     {
-        private readonly List<RasterBand> m_bands = new List<RasterBand>();
+        private readonly RasterBand[] m_bands;
+        private double? m_noData;
 
         public RasterDataset(string path, int width, int height, double xMin, double yMin, double cellSizeX, double cellSizeY, int bandCount, rstPixelType pixelType, ISpatialReference spatialReference)
         {
@@ -45,10 +64,27 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             CellSizeY = cellSizeY;
             PixelType = pixelType;
             SpatialReference = spatialReference;
+            Values = new double[bandCount][];
+            m_bands = new RasterBand[bandCount];
             for (int i = 0; i < bandCount; i++)
             {
-                m_bands.Add(new RasterBand(this, i));
+                Values[i] = new double[(long)width * height];
+                m_bands[i] = new RasterBand(this, i);
             }
+        }
+
+        // Opens the raster at path: a .tif file, or a raster name inside a .gdb folder (a TIFF there).
+        public static RasterDataset Open(string path)
+        {
+            if (!File.Exists(path) && Path.GetExtension(path).Length == 0 && File.Exists(path + ".tif"))
+            {
+                path += ".tif";
+            }
+            if (!File.Exists(path))
+            {
+                throw new FileNotFoundException("Raster dataset does not exist: " + path, path);
+            }
+            return TiffFile.Read(path);
         }
 
         public string FilePath { get; }
@@ -62,14 +98,88 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         public double YMax => YMin + Height * CellSizeY;
         public rstPixelType PixelType { get; }
         public ISpatialReference SpatialReference { get; set; }
-        public IList<RasterBand> Bands => m_bands;
-        public IWorkspace Workspace { get; set; }
-        public IEnvelope Extent => throw new NotImplementedException();
+
+        // Cells per band, index row * Width + column, row 0 at the top.
+        public double[][] Values { get; }
+
+        // One NoData value for all bands, or null.
+        public double? NoData
+        {
+            get { return m_noData; }
+            set { m_noData = value.HasValue ? Fit(value.Value) : (double?)null; }
+        }
+
+        public IWorkspace Workspace => new RasterWorkspace(Path.GetDirectoryName(Path.GetFullPath(FilePath)));
+
+        public IEnvelope Extent
+        {
+            get
+            {
+                IEnvelope env = new EnvelopeClass();
+                env.XMin = XMin;
+                env.YMin = YMin;
+                env.XMax = XMax;
+                env.YMax = YMax;
+                env.SpatialReference = SpatialReference;
+                return env;
+            }
+        }
+
+        public Type ElementType => PixelType == rstPixelType.PT_UCHAR ? typeof(byte) : PixelType == rstPixelType.PT_LONG ? typeof(int) : typeof(float);
+
+        // A number as this raster's pixel type holds it.
+        public double Fit(double v)
+        {
+            switch (PixelType)
+            {
+                case rstPixelType.PT_UCHAR:
+                    return double.IsNaN(v) ? 0 : Math.Max(0, Math.Min(255, Math.Round(v)));
+                case rstPixelType.PT_LONG:
+                    return double.IsNaN(v) ? 0 : Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(v)));
+                default:
+                    return (float)v;
+            }
+        }
+
+        public object Box(double v)
+        {
+            return PixelType == rstPixelType.PT_UCHAR ? (byte)v : PixelType == rstPixelType.PT_LONG ? (int)v : (object)(float)v;
+        }
+
+        public bool IsNoData(double v)
+        {
+            return m_noData.HasValue && (v == m_noData.Value || (double.IsNaN(v) && double.IsNaN(m_noData.Value)));
+        }
+
+        // The value of a cell, or null where it is NoData or outside the raster.
+        public double? Cell(int band, int column, int row)
+        {
+            if (column < 0 || row < 0 || column >= Width || row >= Height)
+            {
+                return null;
+            }
+            double v = Values[band][(long)row * Width + column];
+            return IsNoData(v) ? (double?)null : v;
+        }
+
+        public void SetCell(int band, int column, int row, double value)
+        {
+            Values[band][(long)row * Width + column] = Fit(value);
+        }
+
+        public void Save()
+        {
+            TiffFile.Write(this);
+        }
 
         // Deletes the raster and its side files.
         public void Delete()
         {
-            throw new NotImplementedException();
+            foreach (string ext in new[] { ".tfw", ".prj" })
+            {
+                File.Delete(TiffFile.SideFile(FilePath, ext));
+            }
+            File.Delete(FilePath);
         }
 
         public IRaster CreateDefaultRaster()
@@ -86,7 +196,7 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         {
         }
 
-        public int Count => m_bands.Count;
+        public int Count => m_bands.Length;
 
         public IRasterBand Item(int index)
         {
@@ -106,6 +216,37 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             column = (int)Math.Floor((x - XMin) / CellSizeX);
             row = (int)Math.Floor((YMax - y) / CellSizeY);
         }
+
+        public IPnt MeanCellSize()
+        {
+            return new PntClass { X = CellSizeX, Y = CellSizeY };
+        }
+
+        // NoData as the raster reports it: one value per band in the pixel type's array, or null.
+        public object NoDataArray()
+        {
+            if (!m_noData.HasValue)
+            {
+                return null;
+            }
+            Array a = Array.CreateInstance(ElementType, Count);
+            for (int i = 0; i < Count; i++)
+            {
+                a.SetValue(Box(m_noData.Value), i);
+            }
+            return a;
+        }
+
+        // Takes NoData as a scalar or as an array of one value per band (the first is kept).
+        public void SetNoData(object value)
+        {
+            if (value is Array a)
+            {
+                value = a.Length > 0 ? a.GetValue(0) : null;
+            }
+            NoData = value == null ? (double?)null : Convert.ToDouble(value);
+            Save();
+        }
     }
 
     // One band of a raster dataset.
@@ -120,15 +261,21 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         public RasterDataset Dataset { get; }
         public int Index { get; }
 
-        public IEnvelope Extent => throw new NotImplementedException();
+        public IEnvelope Extent => Dataset.Extent;
         public int Width => Dataset.Width;
         public int Height => Dataset.Height;
-        public object NoDataValue { get; set; }
+
+        public object NoDataValue
+        {
+            get { return Dataset.NoData.HasValue ? Dataset.Box(Dataset.NoData.Value) : null; }
+            set { Dataset.SetNoData(value); }
+        }
+
         public ISpatialReference SpatialReference => Dataset.SpatialReference;
 
         public IPnt MeanCellSize()
         {
-            throw new NotImplementedException();
+            return Dataset.MeanCellSize();
         }
     }
 
@@ -146,27 +293,67 @@ namespace ESRI.ArcGIS.DataSourcesRaster
 
         public IPixelBlock CreatePixelBlock(IPnt blockSize)
         {
-            throw new NotImplementedException();
+            return new PixelBlock((int)blockSize.X, (int)blockSize.Y, Dataset.Count, Dataset.ElementType);
         }
 
+        // Fills the block from the cells at topLeft (column, row); parts outside the raster get
+        // NoData (or 0 when the raster has none).
         public void Read(IPnt topLeft, IPixelBlock pixelBlock)
         {
-            throw new NotImplementedException();
+            var pb = (PixelBlock)pixelBlock;
+            int c0 = (int)topLeft.X, r0 = (int)topLeft.Y;
+            double fill = Dataset.NoData ?? 0;
+            for (int b = 0; b < pb.PlaneCount && b < Dataset.Count; b++)
+            {
+                Array plane = (Array)pb.get_PixelData(b);
+                Type t = plane.GetType().GetElementType();
+                for (int r = 0; r < pb.Height; r++)
+                {
+                    for (int c = 0; c < pb.Width; c++)
+                    {
+                        int col = c0 + c, row = r0 + r;
+                        double v = col >= 0 && row >= 0 && col < Dataset.Width && row < Dataset.Height ? Dataset.Values[b][(long)row * Dataset.Width + col] : fill;
+                        plane.SetValue(Convert.ChangeType(Dataset.Box(v), t), c, r);
+                    }
+                }
+            }
         }
 
+        // Writes the block's cells at topLeft (column, row) into the raster and its file.
         public void Write(IPnt topLeft, IPixelBlock pixelBlock)
         {
-            throw new NotImplementedException();
+            var pb = (PixelBlock)pixelBlock;
+            int c0 = (int)topLeft.X, r0 = (int)topLeft.Y;
+            for (int b = 0; b < pb.PlaneCount && b < Dataset.Count; b++)
+            {
+                Array plane = (Array)pb.get_PixelData(b);
+                for (int r = 0; r < pb.Height; r++)
+                {
+                    for (int c = 0; c < pb.Width; c++)
+                    {
+                        int col = c0 + c, row = r0 + r;
+                        if (col >= 0 && row >= 0 && col < Dataset.Width && row < Dataset.Height)
+                        {
+                            Dataset.SetCell(b, col, row, Convert.ToDouble(plane.GetValue(c, r)));
+                        }
+                    }
+                }
+            }
+            Dataset.Save();
         }
 
         public IRasterCursor CreateCursorEx(IPnt blockSize)
         {
-            throw new NotImplementedException();
+            int w = blockSize == null || blockSize.X < 1 ? Dataset.Width : (int)blockSize.X;
+            int h = blockSize == null || blockSize.Y < 1 ? Dataset.Height : (int)blockSize.Y;
+            return new RasterCursor(this, w, h);
         }
 
+        // The cell's value in the pixel type, or null where it is NoData or outside the raster.
         public object GetPixelValue(int band, int column, int row)
         {
-            throw new NotImplementedException();
+            double? v = Dataset.Cell(band, column, row);
+            return v.HasValue ? Dataset.Box(v.Value) : null;
         }
 
         public void MapToPixel(double x, double y, out int column, out int row)
@@ -179,22 +366,22 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             Dataset.PixelToMap(column, row, out x, out y);
         }
 
-        public IEnvelope Extent => throw new NotImplementedException();
+        public IEnvelope Extent => Dataset.Extent;
         public int Width => Dataset.Width;
         public int Height => Dataset.Height;
 
-        // NoData of the raster: one value per band (null when no band has one).
+        // NoData of the raster: one value per band (null when there is none).
         public object NoDataValue
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return Dataset.NoDataArray(); }
+            set { Dataset.SetNoData(value); }
         }
 
         public ISpatialReference SpatialReference => Dataset.SpatialReference;
 
         public IPnt MeanCellSize()
         {
-            throw new NotImplementedException();
+            return Dataset.MeanCellSize();
         }
 
         public int Count => Dataset.Count;
@@ -246,9 +433,12 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         }
     }
 
-    // Walks a raster block by block, row by row; a new cursor sits on the first block.
+    // Walks a raster block by block, row by row; a new cursor sits on the first block. Blocks at the
+    // right and bottom edges are cut to the raster.
     public class RasterCursor : IRasterCursor
     {
+        private PixelBlock m_block;
+
         public RasterCursor(Raster raster, int blockWidth, int blockHeight)
         {
             Raster = raster;
@@ -262,12 +452,32 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         public int Column { get; private set; }
         public int Row { get; private set; }
 
-        public IPixelBlock PixelBlock => throw new NotImplementedException();
-        public IPnt TopLeft => throw new NotImplementedException();
+        public IPixelBlock PixelBlock
+        {
+            get
+            {
+                if (m_block == null)
+                {
+                    RasterDataset ds = Raster.Dataset;
+                    m_block = new PixelBlock(Math.Min(BlockWidth, ds.Width - Column), Math.Min(BlockHeight, ds.Height - Row), ds.Count, ds.ElementType);
+                    Raster.Read(TopLeft, m_block);
+                }
+                return m_block;
+            }
+        }
+
+        public IPnt TopLeft => new PntClass { X = Column, Y = Row };
 
         public bool Next()
         {
-            throw new NotImplementedException();
+            m_block = null;
+            Column += BlockWidth;
+            if (Column >= Raster.Width)
+            {
+                Column = 0;
+                Row += BlockHeight;
+            }
+            return Row < Raster.Height;
         }
     }
 }

@@ -1,135 +1,24 @@
-// Stand-in for the host's object library: ESRI.ArcGIS.GeoDatabaseExtensions, las area (classes).
+// Stand-in for the host's object library: ESRI.ArcGIS.GeoDatabaseExtensions, las area (filters, point
+// queries, the LAS writer and the version converter).
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
+using NetTopologySuite.Geometries.Prepared;
+using NG = NetTopologySuite.Geometries;
 
 namespace ESRI.ArcGIS.GeoDatabaseExtensions
 {
-    /// <summary>A LAS dataset: a .lasd text file listing LAS/zLAS paths, one a line, relative to its folder.</summary>
-    public class LasDataset : ILasDataset, ILasDataset2, ILasDatasetEdit, ILasPointCloud, ILasPointCloud2, ILasPointEdit, IGeoDataset
-    {
-        public string DatasetPath { get; protected set; }
-
-        public bool UsesRelativePath { get; set; }
-
-        public void Init(string path)
-        {
-            DatasetPath = path;
-            throw new NotImplementedException();
-        }
-
-        public int FileCount
-        {
-            get { throw new NotImplementedException(); }
-        }
-
-        public ILasFile get_File(int index)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IEnvelope Extent
-        {
-            get { throw new NotImplementedException(); }
-        }
-
-        public ISpatialReference SpatialReference
-        {
-            get { throw new NotImplementedException(); }
-        }
-
-        public ILasSurface CreateDynamicSurface()
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Export(ITrackCancel trackCancel, int fileIndex, ILasPointFilter filter, string outputPath, ISpatialReference spatialReference, bool project, bool dropVlrs)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void SaveAs(string path, bool overwrite)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Rearrange(ITrackCancel trackCancel, int fileIndex, string outputPath, bool overwrite)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void AddFile(string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void RemoveFile(int index)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void CalculateFileStatistics(ITrackCancel trackCancel, int fileIndex)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void CalculateStatistics(ITrackCancel trackCancel, bool onlyOutdated, out ILongArray fileIndexes)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void Save()
-        {
-            throw new NotImplementedException();
-        }
-
-        public IEnumLasPoint GetLasPoints(ITrackCancel trackCancel, ILasPointFilter filter, double xyResolution, double zResolution)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IEnumLasPoint GetLasPointsExt(ITrackCancel trackCancel, ILongArray fileIndexes, ILasPointFilter filter, double xyResolution, double zResolution)
-        {
-            throw new NotImplementedException();
-        }
-
-        public double EstimatePointCount(IGeometry areaOfInterest)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void EstimatePointSpacing(IEnvelope areaOfInterest, out double pointsPerSquareUnit, out double averageSpacing, out double medianSpacing)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void EditClassCode(int fileIndex, IDoubleArray pointIds, ILongArray classCodes, out bool result)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void EditClassCodeByClass(int fileIndex, IDoubleArray pointIds, int classCode, esriLasClassFlagEditType syntheticOrWithheld, esriLasClassFlagEditType keyPoint, esriLasClassFlagEditType overlap, out bool result)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void ChangeClassCode(ITrackCancel trackCancel, int fileIndex, ILongArray fromCodes, ILongArray toCodes, bool flag)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void SetClassCode(ITrackCancel trackCancel, int fileIndex, IGeometry geometry, double bufferDistance, object reserved, ILasPointFilter filter, int classCode, bool flag)
-        {
-            throw new NotImplementedException();
-        }
-    }
-
-    public class LasDatasetClass : LasDataset
-    {
-    }
-
-    /// <summary>Point filter: area of interest, class codes, class flags and returns, stored as given.</summary>
+    /// <summary>
+    /// Point filter: area of interest, class codes, class flags and returns, stored as given.
+    /// ClassFlags: 0 or bit 1 = use ClassCodes; 2 synthetic, 4 key-point, 8 withheld, 16 overlap
+    /// select points with that flag; the criteria set are joined (a point passes one of them).
+    /// Returns: return numbers 1-15; any other value (the code uses 256) stands for all returns.
+    /// </summary>
     public class LasFilterClass : ILasFilter
     {
         public IGeometry AreaOfInterest { get; set; }
@@ -165,6 +54,204 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
         }
     }
 
+    /// <summary>A filter as it was when a query started (the caller may change the filter afterwards).</summary>
+    internal sealed class LasQuery
+    {
+        private readonly bool none;
+        private readonly Envelope box;
+        private readonly IPreparedGeometry area;
+        private readonly HashSet<int> classes;
+        private readonly int flags;
+        private readonly HashSet<int> returns;
+
+        public LasQuery(ILasPointFilter filter)
+        {
+            ILasFilter f = filter as ILasFilter;
+            if (f == null)
+            {
+                return;
+            }
+            IGeometry aoi = f.AreaOfInterest;
+            if (aoi != null)
+            {
+                none = aoi.IsEmpty;
+                box = none ? null : (Envelope)aoi.Envelope;
+                if (!none && !(aoi is IEnvelope))
+                {
+                    area = PreparedGeometryFactory.Prepare(NtsBridge.ToNts(GeometryBase.From(aoi), true));
+                }
+            }
+            bool useCodes = f.ClassFlags == 0 || (f.ClassFlags & 1) != 0;
+            if (useCodes && f.ClassCodes != null && f.ClassCodes.Count > 0)
+            {
+                classes = new HashSet<int>(Enumerable.Range(0, f.ClassCodes.Count).Select(f.ClassCodes.get_Element));
+            }
+            flags = f.ClassFlags & ~1;
+            if (f.Returns != null && f.Returns.Count > 0)
+            {
+                var r = new HashSet<int>(Enumerable.Range(0, f.Returns.Count).Select(f.Returns.get_Element));
+                returns = r.All(v => v >= 1 && v <= 15) ? r : null;
+            }
+        }
+
+        /// <summary>False when the box (a file's bounds) holds no point of the area.</summary>
+        public bool Meets(double xMin, double yMin, double xMax, double yMax)
+        {
+            return !none && (box == null || !(xMax < box.XMin || xMin > box.XMax || yMax < box.YMin || yMin > box.YMax));
+        }
+
+        public bool Passes(LasPoint p)
+        {
+            if (none)
+            {
+                return false;
+            }
+            if (box != null)
+            {
+                if (p.X < box.XMin || p.X > box.XMax || p.Y < box.YMin || p.Y > box.YMax)
+                {
+                    return false;
+                }
+                if (area != null && !area.Covers(new NG.Point(p.X, p.Y)))
+                {
+                    return false;
+                }
+            }
+            if (returns != null && !returns.Contains(p.ReturnNumber))
+            {
+                return false;
+            }
+            if (classes == null && flags == 0)
+            {
+                return true;
+            }
+            int pointFlags = (p.Synthetic ? 2 : 0) | (p.KeyPoint ? 4 : 0) | (p.Withheld ? 8 : 0) | (p.Overlap ? 16 : 0);
+            return (classes != null && classes.Contains(p.ClassCode)) || (flags & pointFlags) != 0;
+        }
+    }
+
+    /// <summary>
+    /// The points of a query, file by file in the dataset's order (or the order of the file ids
+    /// given) and record by record. Next and NextAttrLong write into the caller's arrays from the
+    /// element passed as first; they clear and refill the id arrays.
+    /// </summary>
+    internal class LasPointEnum : IEnumLasPoint
+    {
+        internal struct Hit
+        {
+            public int File;
+            public long Record;
+            public LasPoint Point;
+        }
+
+        private readonly LasDataset dataset;
+        private readonly List<int> fileIds;
+        private readonly LasQuery query;
+        private IEnumerator<Hit> cursor;
+
+        public LasPointEnum(LasDataset dataset, List<int> fileIds, LasQuery query)
+        {
+            this.dataset = dataset;
+            this.fileIds = fileIds;
+            this.query = query;
+        }
+
+        public esriLasAttributeType Attribute { get; set; }
+
+        internal IEnumerable<Hit> Points()
+        {
+            foreach (int i in fileIds ?? Enumerable.Range(0, dataset.FileCount).ToList())
+            {
+                LasFileClass file = dataset.FileAt(i);
+                if (file.IsFileMissing)
+                {
+                    continue;
+                }
+                LasHeader h = file.Header;
+                if (!query.Meets(h.MinX, h.MinY, h.MaxX, h.MaxY))
+                {
+                    continue;
+                }
+                foreach (var r in LasIO.ReadPoints(file.Name, h))
+                {
+                    if (query.Passes(r.Value))
+                    {
+                        yield return new Hit { File = i, Record = r.Key, Point = r.Value };
+                    }
+                }
+            }
+        }
+
+        private bool Take(out Hit hit)
+        {
+            if (cursor == null)
+            {
+                cursor = Points().GetEnumerator();
+            }
+            if (cursor.MoveNext())
+            {
+                hit = cursor.Current;
+                return true;
+            }
+            hit = default(Hit);
+            return false;
+        }
+
+        public void Next(int maxPoints, out int pointCount, out WKSPointZ firstPoint, ILongArray attributes, ILongArray fileIndexes, IDoubleArray pointIds)
+        {
+            int firstAttribute;
+            NextAttrLong(maxPoints, out pointCount, out firstPoint, out firstAttribute, attributes, fileIndexes, pointIds, false);
+        }
+
+        public void NextAttrLong(int maxPoints, out int pointCount, out WKSPointZ firstPoint, out int firstAttribute, ILongArray attributes, ILongArray fileIndexes, IDoubleArray pointIds)
+        {
+            NextAttrLong(maxPoints, out pointCount, out firstPoint, out firstAttribute, attributes, fileIndexes, pointIds, true);
+        }
+
+        private void NextAttrLong(int maxPoints, out int pointCount, out WKSPointZ firstPoint, out int firstAttribute, ILongArray attributes, ILongArray fileIndexes, IDoubleArray pointIds, bool fillAttributes)
+        {
+            firstPoint = default(WKSPointZ);
+            firstAttribute = 0;
+            Span<WKSPointZ> points = MemoryMarshal.CreateSpan(ref firstPoint, maxPoints);
+            Span<int> values = fillAttributes ? MemoryMarshal.CreateSpan(ref firstAttribute, maxPoints) : Span<int>.Empty;
+            attributes?.RemoveAll();
+            fileIndexes?.RemoveAll();
+            pointIds?.RemoveAll();
+            pointCount = 0;
+            Hit hit;
+            while (pointCount < maxPoints && Take(out hit))
+            {
+                points[pointCount] = new WKSPointZ { X = hit.Point.X, Y = hit.Point.Y, Z = hit.Point.Z };
+                int value = Attribute == esriLasAttributeType.esriLasAttributeTypeClassification ? hit.Point.ClassCode : 0;
+                if (fillAttributes)
+                {
+                    values[pointCount] = value;
+                }
+                attributes?.Add(value);
+                fileIndexes?.Add(hit.File);
+                pointIds?.Add(hit.Record + 1);
+                pointCount++;
+            }
+        }
+
+        /// <summary>Fills the first elements of the caller's array (LasPointInfoClass objects) in place.</summary>
+        public void NextLasInfo(IArray pointInfos, out int pointCount)
+        {
+            pointCount = 0;
+            Hit hit;
+            while (pointCount < pointInfos.Count && Take(out hit))
+            {
+                ((LasPointInfoClass)pointInfos.get_Element(pointCount)).Fill(hit.Point);
+                pointCount++;
+            }
+        }
+
+        public void Reset()
+        {
+            cursor = null;
+        }
+    }
+
     /// <summary>One LAS point's attributes, filled in place by IEnumLasPoint.NextLasInfo.</summary>
     public class LasPointInfoClass : ILasPointInfo
     {
@@ -192,50 +279,140 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
             green = Green;
             blue = Blue;
         }
+
+        internal void Fill(LasPoint p)
+        {
+            WksLocation = new WKSPointZ { X = p.X, Y = p.Y, Z = p.Z };
+            Intensity = p.Intensity;
+            ReturnNumber = (byte)p.ReturnNumber;
+            NumberOfReturns = (byte)p.NumberOfReturns;
+            ScanDirectionFlag = (byte)(p.ScanDirection ? 1 : 0);
+            EdgeOfFlightLine = (byte)(p.EdgeOfFlightLine ? 1 : 0);
+            ClassCode = (byte)p.ClassCode;
+            ScanAngleRank = (short)Math.Round(p.ScanAngle);
+            UserData = (short)p.UserData;
+            PointSourceID = p.PointSourceId;
+            GpsTime = p.GpsTime;
+            IsSyntheticPoint = p.Synthetic;
+            IsKeyPoint = p.KeyPoint;
+            IsWithheld = p.Withheld;
+            Red = p.Red;
+            Green = p.Green;
+            Blue = p.Blue;
+        }
     }
 
-    /// <summary>Writes one LAS file: Init, AddPoints in batches, Finalize.</summary>
+    /// <summary>
+    /// Writes one LAS file: Init, AddPoints in batches, Finalize (which writes the file). With
+    /// asZlas the file goes to the .zlas name (same bytes); with rearrange its points are put in
+    /// spatial order. An existing file is replaced only with overwrite.
+    /// </summary>
     public class LasWriterClass : ILasWriter
     {
+        private LasHeader header;
+        private string path;
+        private bool rearrange;
+        private ISpatialReference spatialReference;
+        private readonly List<LasPoint> points = new List<LasPoint>();
+
         public void Init(ITrackCancel trackCancel, ISpatialReference spatialReference, string path, bool overwrite, bool asZlas, bool rearrange, bool standardGpsTime,
             int majorVersion, int minorVersion, int pointDataFormat, int numberOfPointRecords,
             double xOffset, double yOffset, double zOffset, double xScale, double yScale, double zScale)
         {
-            throw new NotImplementedException();
+            LasHeader.CheckVersionAndFormat(majorVersion, minorVersion, pointDataFormat);
+            this.path = asZlas ? Path.ChangeExtension(path, ".zlas") : path;
+            if (File.Exists(this.path) && !overwrite)
+            {
+                throw new IOException("The output LAS file already exists: " + this.path);
+            }
+            header = new LasHeader
+            {
+                VersionMajor = majorVersion, VersionMinor = minorVersion, PointFormat = pointDataFormat,
+                RecordLength = LasHeader.FormatSize(pointDataFormat),
+                XOffset = xOffset, YOffset = yOffset, ZOffset = zOffset, XScale = xScale, YScale = yScale, ZScale = zScale
+            };
+            header.StandardGpsTime = standardGpsTime;
+            this.rearrange = rearrange;
+            this.spatialReference = spatialReference;
+            points.Clear();
         }
 
-        public void AddPoints(IXyzArray points, ILongArray intensities, ILongArray classCodes, ILongArray returnNumbers, IDoubleArray gpsTimes, IRgbArray colors, ILongArray nearInfrared, ref byte[] extraBytes)
+        /// <summary>Adds points; a null array leaves that attribute 0 (return 1 of 1).</summary>
+        public void AddPoints(IXyzArray xyz, ILongArray intensities, ILongArray classCodes, ILongArray returnNumbers, IDoubleArray gpsTimes, IRgbArray colors, ILongArray nearInfrared, ref byte[] extraBytes)
         {
-            throw new NotImplementedException();
+            for (int i = 0; i < xyz.Count; i++)
+            {
+                WKSPointZ w = xyz.get_Element(i);
+                var p = new LasPoint { X = w.X, Y = w.Y, Z = w.Z, ReturnNumber = 1, NumberOfReturns = 1 };
+                p.Intensity = intensities == null ? 0 : intensities.get_Element(i);
+                p.ClassCode = classCodes == null ? 0 : classCodes.get_Element(i);
+                if (returnNumbers != null)
+                {
+                    p.ReturnNumber = returnNumbers.get_Element(i);
+                    p.NumberOfReturns = Math.Max(1, p.ReturnNumber);
+                }
+                p.GpsTime = gpsTimes == null ? 0 : gpsTimes.get_Element(i);
+                if (colors != null)
+                {
+                    RGB32 c = colors.get_Element(i);
+                    p.Red = c.Red;
+                    p.Green = c.Green;
+                    p.Blue = c.Blue;
+                }
+                p.NearInfrared = nearInfrared == null ? 0 : nearInfrared.get_Element(i);
+                points.Add(p);
+            }
         }
 
+        /// <summary>Adds one point with all its attributes.</summary>
+        public void AddPoint(LasPoint point)
+        {
+            points.Add(point);
+        }
+
+        /// <summary>Writes the file (nothing when cancelled); with computeStatistics also its statistics.</summary>
         public void Finalize(bool computeStatistics, bool cancelled)
         {
-            throw new NotImplementedException();
+            if (!cancelled)
+            {
+                LasDataset.WriteNew(path, header, points, spatialReference, rearrange);
+                if (computeStatistics)
+                {
+                    var dataset = new LasDataset();
+                    dataset.AddFile(path);
+                    dataset.CalculateFileStatistics(null, 0);
+                }
+            }
+            points.Clear();
         }
 
         public void SetGUID(UID guid)
         {
-            throw new NotImplementedException();
+            header.ProjectId = Guid.Parse(Convert.ToString(guid.Value));
         }
 
         public void SetGeneratingSoftware(string software)
         {
-            throw new NotImplementedException();
+            header.GeneratingSoftware = software;
         }
 
         public void SetSystemID(string systemId)
         {
-            throw new NotImplementedException();
+            header.SystemId = systemId;
         }
 
         public void SetFileSourceID(int fileSourceId)
         {
-            throw new NotImplementedException();
+            header.FileSourceId = fileSourceId;
         }
     }
 
-    /// <summary>Converts the LAS files of a dataset to another LAS version and point format.</summary>
+    /// <summary>
+    /// Converts the LAS files of a dataset to another LAS version and point format, one output
+    /// file of the same name a file in the output folder (.zlas with AsZlas). A coordinate system
+    /// given is assigned to files without one and the points of the others are projected into it.
+    /// Withheld points get CodeForWithheldPoints as class code when it is above 0.
+    /// </summary>
     public class LasOrganizerClass : ILasConvert
     {
         public int MajorVersion { get; private set; } = 1;
@@ -265,7 +442,63 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
 
         public void Convert(ILasDataset dataset, ILongArray fileIndexes, ISpatialReference spatialReference, string outputFolder)
         {
-            throw new NotImplementedException();
+            LasHeader.CheckVersionAndFormat(MajorVersion, MinorVersion, PointDataFormat);
+            LasDataset ds = (LasDataset)dataset;
+            Directory.CreateDirectory(outputFolder);
+            var indexes = fileIndexes == null ? Enumerable.Range(0, ds.FileCount).ToList() : Enumerable.Range(0, fileIndexes.Count).Select(fileIndexes.get_Element).ToList();
+            foreach (int i in indexes)
+            {
+                LasFileClass file = ds.FileAt(i);
+                string output = Path.Combine(outputFolder, Path.GetFileNameWithoutExtension(file.Name) + (AsZlas ? ".zlas" : ".las"));
+                if (File.Exists(output) && !OverwriteOutput)
+                {
+                    throw new IOException("The output file already exists: " + output);
+                }
+                LasHeader h = file.Header.Copy();
+                List<LasPoint> points = LasIO.ReadPoints(file.Name, h).Select(r => Withheld(r.Value)).ToList();
+                if (DropVLRs)
+                {
+                    h.Vlrs.RemoveAll(v => !(v.UserId == "LASF_Spec" && v.RecordId == 4));
+                }
+                if (DropExtraBytes || h.ExtraByteCount == 0)
+                {
+                    h.Vlrs.RemoveAll(v => v.UserId == "LASF_Spec" && v.RecordId == 4);
+                }
+                int extra = DropExtraBytes ? 0 : h.ExtraByteCount;
+                h.VersionMajor = MajorVersion;
+                h.VersionMinor = MinorVersion;
+                h.PointFormat = PointDataFormat;
+                h.RecordLength = LasHeader.FormatSize(PointDataFormat) + extra;
+                if (MinorVersion < 4)
+                {
+                    h.GlobalEncoding &= ~16;
+                }
+                ISpatialReference from = file.OwnSpatialReference;
+                if (spatialReference != null && from != null && !WktSpatialReference.SameWkt(from, spatialReference))
+                {
+                    points = LasDataset.Project(points, from, spatialReference, h);
+                }
+                LasDataset.WriteNew(output, h, points, spatialReference ?? from, Rearrange);
+                if (ComputeStatistics)
+                {
+                    var written = new LasDataset();
+                    written.AddFile(output);
+                    written.CalculateFileStatistics(null, 0);
+                }
+                if (TrackCancel != null && !TrackCancel.Continue())
+                {
+                    break;
+                }
+            }
+        }
+
+        private LasPoint Withheld(LasPoint p)
+        {
+            if (p.Withheld && CodeForWithheldPoints > 0)
+            {
+                p.ClassCode = CodeForWithheldPoints;
+            }
+            return p;
         }
     }
 

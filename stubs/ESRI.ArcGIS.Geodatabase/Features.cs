@@ -182,6 +182,11 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             fields.Add(field);
         }
+
+        internal void Clear()
+        {
+            fields.Clear();
+        }
     }
 
     public class FieldType : GPDataTypeBase

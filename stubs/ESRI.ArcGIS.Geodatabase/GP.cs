@@ -179,6 +179,12 @@ namespace ESRI.ArcGIS.Geodatabase
             return GetAsText();
         }
 
+        /// <summary>A value of its own with the same content (a coded-value domain keeps copies).</summary>
+        public virtual IGPValue Copy()
+        {
+            return (IGPValue)MemberwiseClone();
+        }
+
         /// <summary>Type name without the "Class" suffix (GPDoubleClass and GPDouble give "GPDouble").</summary>
         internal static string BaseName(System.Type type)
         {

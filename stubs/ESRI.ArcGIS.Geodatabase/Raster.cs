@@ -39,8 +39,11 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public interface IRasterBand { }
 
+    // The pixel types the stand-in's rasters hold: unsigned 8-bit, signed 32-bit and 32-bit float.
     public enum rstPixelType
     {
+        PT_UCHAR,
+        PT_LONG,
         PT_FLOAT
     }
 }

@@ -1,64 +1,93 @@
 // Stand-in for the host's object library: ESRI.ArcGIS.Geodatabase, tin area (the TIN).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-    // A TIN. Nodes are numbered from 1: nodes 1-4 lie outside the data (placed around the
-    // extent given to InitNew), data nodes start at 5. Triangles are numbered from 1.
-    // This part keeps nodes, tags, edit state and selection; the triangulation and everything
-    // that depends on it is not written yet (NotImplementedException).
+    /// <summary>
+    /// A TIN: a Delaunay triangulation (TinMesh) with node and triangle tags, soft and hard
+    /// edges, a data area and a selection. Nodes are numbered from 1: nodes 1-4 lie outside the
+    /// data (around the extent given to InitNew), data nodes start at 5. Triangles are numbered
+    /// from 1, edges from 1 (edge 3(t-1)+k+1 runs from vertex k to vertex k+1 of triangle t).
+    /// A TIN saved with SaveAs, or opened with Open, remembers its folder; StopEditing(true)
+    /// writes it back there.
+    /// </summary>
     public partial class TinClass : ITinAdvanced3, ITinEdit, ITinSurface3, ITinSelection, IGeoDataset
     {
-        private const int FirstDataNode = 5;
-
-        // Index 0 is unused, so a node's index is its position in these lists.
-        private readonly List<WKSPointZ> nodes = new List<WKSPointZ>();
-        private readonly List<int> nodeTags = new List<int>();
-        private readonly Dictionary<esriTinElementType, HashSet<int>> selection = new Dictionary<esriTinElementType, HashSet<int>>();
-        private List<WKSPointZ> editNodes;
-        private List<int> editNodeTags;
+        internal TinMesh m = new TinMesh();
+        private TinMesh saved;
         private bool editing;
-
-        public TinClass()
-        {
-            Reset(double.NaN, double.NaN, double.NaN, double.NaN);
-        }
+        private string path;
+        private readonly Dictionary<esriTinElementType, SortedSet<int>> selection = new Dictionary<esriTinElementType, SortedSet<int>>();
 
         public ISpatialReference SpatialReference { get; set; }
 
-        private void Reset(double xMin, double yMin, double xMax, double yMax)
+        private SortedSet<int> Selected(esriTinElementType type)
         {
-            nodes.Clear();
-            nodeTags.Clear();
-            selection.Clear();
-            double margin = 10.0 * Math.Max(Math.Max(xMax - xMin, yMax - yMin), 1.0);
-            nodes.Add(new WKSPointZ());
-            nodes.Add(new WKSPointZ { X = xMin - margin, Y = yMin - margin });
-            nodes.Add(new WKSPointZ { X = xMax + margin, Y = yMin - margin });
-            nodes.Add(new WKSPointZ { X = xMax + margin, Y = yMax + margin });
-            nodes.Add(new WKSPointZ { X = xMin - margin, Y = yMax + margin });
-            for (int i = 0; i < FirstDataNode; i++)
-            {
-                nodeTags.Add(0);
-            }
-        }
-
-        private HashSet<int> Selected(esriTinElementType type)
-        {
-            HashSet<int> set;
+            SortedSet<int> set;
             if (!selection.TryGetValue(type, out set))
             {
-                set = new HashSet<int>();
+                set = new SortedSet<int>();
                 selection[type] = set;
             }
             return set;
         }
 
+        internal static WKSPointZ Wks(TinNodeRec n)
+        {
+            return new WKSPointZ { X = n.X, Y = n.Y, Z = n.Z };
+        }
+
+        internal bool ValidNode(int i)
+        {
+            return i >= 1 && i <= m.NodeCount;
+        }
+
+        internal bool ValidTriangle(int t)
+        {
+            return t >= 1 && t <= m.TriCount;
+        }
+
+        internal void FillNode(int i, ITinNode node)
+        {
+            var n = (TinNodeClass)node;
+            if (!ValidNode(i))
+            {
+                n.SetEmpty();
+                return;
+            }
+            n.Set(this, i, Wks(m.Nodes[i]), m.Nodes[i].Tag, i >= TinMesh.FirstData);
+        }
+
+        internal void FillTriangle(int t, ITinTriangle triangle)
+        {
+            var tri = (TinTriangleClass)triangle;
+            if (!ValidTriangle(t))
+            {
+                tri.SetEmpty();
+                return;
+            }
+            tri.Set(this, t, Wks(m.Nodes[m.Vtx(t, 0)]), Wks(m.Nodes[m.Vtx(t, 1)]), Wks(m.Nodes[m.Vtx(t, 2)]), m.TriTag[t], m.IsData(t));
+        }
+
+        internal TinTriangleClass Triangle(int t)
+        {
+            var tri = new TinTriangleClass();
+            FillTriangle(t, tri);
+            return tri;
+        }
+
+        internal bool Passes(int t, ITinFilter filter)
+        {
+            return filter == null ? m.IsData(t) : filter.CanPass(Triangle(t));
+        }
+
         // ITin, IGeoDataset
 
+        /// <summary>The box around the data nodes (Z range included); empty with no data nodes.</summary>
         public IEnvelope Extent
         {
             get
@@ -66,18 +95,12 @@ namespace ESRI.ArcGIS.Geodatabase
                 IEnvelope env = new EnvelopeClass();
                 if (DataNodeCount == 0)
                 {
-                    env.SetEmpty();
                     return env;
                 }
-                double xMin = double.MaxValue, yMin = double.MaxValue, xMax = double.MinValue, yMax = double.MinValue;
-                for (int i = FirstDataNode; i < nodes.Count; i++)
-                {
-                    xMin = Math.Min(xMin, nodes[i].X);
-                    yMin = Math.Min(yMin, nodes[i].Y);
-                    xMax = Math.Max(xMax, nodes[i].X);
-                    yMax = Math.Max(yMax, nodes[i].Y);
-                }
-                env.PutCoords(xMin, yMin, xMax, yMax);
+                var d = m.Nodes.Skip(TinMesh.FirstData).ToList();
+                env.PutCoords(d.Min(n => n.X), d.Min(n => n.Y), d.Max(n => n.X), d.Max(n => n.Y));
+                env.ZMin = d.Min(n => n.Z);
+                env.ZMax = d.Max(n => n.Z);
                 return env;
             }
         }
@@ -86,37 +109,27 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public int NodeCount
         {
-            get { return nodes.Count - 1; }
+            get { return m.NodeCount; }
         }
 
         public int DataNodeCount
         {
-            get { return nodes.Count - FirstDataNode; }
+            get { return Math.Max(0, m.NodeCount - TinMesh.FirstData + 1); }
         }
 
         public int TriangleCount
         {
-            get { throw new NotImplementedException(); }
+            get { return m.TriCount; }
         }
 
         public int DataTriangleCount
         {
-            get { throw new NotImplementedException(); }
+            get { return Enumerable.Range(1, m.TriCount).Count(m.IsData); }
         }
 
         public bool HasNodeTagValues
         {
-            get
-            {
-                for (int i = FirstDataNode; i < nodeTags.Count; i++)
-                {
-                    if (nodeTags[i] != 0)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
+            get { return m.Nodes.Skip(TinMesh.FirstData).Any(n => n.Tag != 0); }
         }
 
         public bool IsDelaunay
@@ -126,53 +139,50 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public int GetNodeTagValue(int nodeIndex)
         {
-            return nodeTags[nodeIndex];
+            return m.Nodes[nodeIndex].Tag;
         }
 
         public double GetNodeZ(int nodeIndex)
         {
-            return nodes[nodeIndex].Z;
+            return m.Nodes[nodeIndex].Z;
         }
 
         public void QueryNodeAsPoint(int nodeIndex, IPoint point)
         {
-            point.X = nodes[nodeIndex].X;
-            point.Y = nodes[nodeIndex].Y;
-            point.Z = nodes[nodeIndex].Z;
+            TinNodeRec n = m.Nodes[nodeIndex];
+            point.X = n.X;
+            point.Y = n.Y;
+            point.Z = n.Z;
         }
 
         public void QueryElementAsGeometry(esriTinElementType type, int index, IGeometry geometry)
         {
             if (type != esriTinElementType.esriTinNode)
             {
-                throw new NotImplementedException();
+                throw new NotSupportedException("Only nodes are returned as geometry.");
             }
             QueryNodeAsPoint(index, (IPoint)geometry);
         }
 
-        // Finds the data node nearest in XY; distance gets the planar distance.
+        /// <summary>Finds the data node nearest in XY; distance gets the planar distance.</summary>
         public void QueryNearestNode(IPoint point, ITinNode node, ref double distance)
         {
             int best = 0;
             double bestD2 = double.MaxValue;
-            for (int i = FirstDataNode; i < nodes.Count; i++)
+            for (int i = TinMesh.FirstData; i <= m.NodeCount; i++)
             {
-                double dx = nodes[i].X - point.X, dy = nodes[i].Y - point.Y;
-                double d2 = dx * dx + dy * dy;
-                if (d2 < bestD2)
+                double dx = m.Nodes[i].X - point.X, dy = m.Nodes[i].Y - point.Y;
+                if (dx * dx + dy * dy < bestD2)
                 {
-                    bestD2 = d2;
+                    bestD2 = dx * dx + dy * dy;
                     best = i;
                 }
             }
-            TinNodeClass n = (TinNodeClass)node;
-            if (best == 0)
+            FillNode(best, node);
+            if (best > 0)
             {
-                n.SetEmpty();
-                return;
+                distance = Math.Sqrt(bestD2);
             }
-            n.Set(this, best, nodes[best], nodeTags[best], true);
-            distance = Math.Sqrt(bestD2);
         }
 
         public bool IsVoidZ(double z)
@@ -180,64 +190,112 @@ namespace ESRI.ArcGIS.Geodatabase
             return double.IsNaN(z);
         }
 
-        public double GetNaturalNeighborZ(double x, double y)
-        {
-            throw new NotImplementedException();
-        }
-
+        /// <summary>The triangle holding the point (a data triangle where the point lies on its edge); empty outside all triangles.</summary>
         public ITinTriangle FindTriangle(IPoint point)
         {
-            throw new NotImplementedException();
+            return Triangle(FindTriangleIndex(point));
         }
 
         public int FindTriangleIndex(IPoint point)
         {
-            throw new NotImplementedException();
+            return m.LocateData(point.X, point.Y);
         }
 
         public IEnumTinNode MakeNodeEnumerator(IEnvelope extent, int options, ITinFilter filter)
         {
-            throw new NotImplementedException();
+            return new TinNodeEnum(this, extent, filter, null);
         }
 
+        /// <summary>Enumerates the data triangles that meet the extent (all when null) and pass the filter.</summary>
         public IEnumTinTriangle MakeTriangleEnumerator(IEnvelope extent, int options, ITinFilter filter)
         {
-            throw new NotImplementedException();
+            return new TinTriangleEnum(this, extent, filter, null);
         }
 
         public void QueryTriangle(int triangleIndex, ITinTriangle triangle)
         {
-            throw new NotImplementedException();
+            FillTriangle(triangleIndex, triangle);
         }
 
         public void QueryEdge(int edgeIndex, ITinEdge edge)
         {
-            throw new NotImplementedException();
+            var e = (TinEdgeClass)edge;
+            int t = (edgeIndex - 1) / 3 + 1, k = (edgeIndex - 1) % 3;
+            if (edgeIndex < 1 || !ValidTriangle(t))
+            {
+                e.SetEmpty();
+                return;
+            }
+            int a = m.Vtx(t, k), b = m.Vtx(t, k + 1), n = m.Nbr(t, k + 2);
+            e.Set(this, edgeIndex, Wks(m.Nodes[a]), Wks(m.Nodes[b]), m.EdgeType(a, b), m.IsData(t) || m.IsData(n));
         }
 
         public void QueryTriangleNodeIndices(int triangleIndex, out int node1, out int node2, out int node3)
         {
-            throw new NotImplementedException();
+            node1 = m.Vtx(triangleIndex, 0);
+            node2 = m.Vtx(triangleIndex, 1);
+            node3 = m.Vtx(triangleIndex, 2);
         }
 
         public void QueryTriangleEdgeIndices(int triangleIndex, out int edge1, out int edge2, out int edge3)
         {
-            throw new NotImplementedException();
+            edge1 = 3 * (triangleIndex - 1) + 1;
+            edge2 = edge1 + 1;
+            edge3 = edge1 + 2;
         }
 
+        /// <summary>Fills indices with the triangles (or nodes) around vertex triangleVertex (0-2) of the triangle.</summary>
         public void QueryElementIndicesAroundNode(esriTinElementType type, int triangleVertex, int triangleIndex, ILongArray indices)
         {
-            throw new NotImplementedException();
+            indices.RemoveAll();
+            foreach (var e in m.Around(m.Vtx(triangleIndex, triangleVertex)))
+            {
+                indices.Add(type == esriTinElementType.esriTinNode ? m.Vtx(e.T, e.K + 1) : e.T);
+            }
         }
 
+        /// <summary>One seed triangle per connected region of triangles that pass the filter.</summary>
         public IEnumTinTriangle GetTriangleSeeds(ITinDynamicFilter filter, bool option)
         {
-            throw new NotImplementedException();
+            var seen = new HashSet<int>();
+            var seeds = new List<int>();
+            for (int t = 1; t <= m.TriCount; t++)
+            {
+                if (!seen.Contains(t) && Passes(t, filter as ITinFilter))
+                {
+                    seeds.Add(t);
+                    seen.UnionWith(Grow(t, filter as ITinFilter));
+                }
+            }
+            return new TinTriangleEnum(this, null, null, seeds);
         }
 
+        /// <summary>The connected region of triangles that pass the filter, grown from the seed triangle.</summary>
         public ITinPolygon ExtractPolygon(ITinElement seed, ITinFilter filter, bool option)
         {
-            throw new NotImplementedException();
+            if (seed == null || !ValidTriangle(seed.Index))
+            {
+                return null;
+            }
+            return new TinPolygonClass(this, Grow(seed.Index, filter));
+        }
+
+        internal List<int> Grow(int seed, ITinFilter filter)
+        {
+            var region = new List<int> { seed };
+            var seen = new HashSet<int> { seed };
+            for (int i = 0; i < region.Count; i++)
+            {
+                for (int k = 0; k < 3; k++)
+                {
+                    int n = m.Nbr(region[i], k);
+                    if (n != 0 && seen.Add(n) && Passes(n, filter))
+                    {
+                        region.Add(n);
+                    }
+                }
+            }
+            return region;
         }
 
         // ITinEdit
@@ -249,109 +307,137 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public void InitNew(IEnvelope extent)
         {
-            Reset(extent.XMin, extent.YMin, extent.XMax, extent.YMax);
+            m.Init(extent.XMin, extent.YMin, extent.XMax, extent.YMax);
+            selection.Clear();
         }
 
         public void AddWKSPointZ(ref WKSPointZ point, int tagValue)
         {
-            nodes.Add(point);
-            nodeTags.Add(tagValue);
+            m.AddNode(point.X, point.Y, point.Z, tagValue);
         }
 
         public void AddPointZ(IPoint point, int tagValue)
         {
-            WKSPointZ p = new WKSPointZ { X = point.X, Y = point.Y, Z = point.Z };
-            AddWKSPointZ(ref p, tagValue);
+            m.AddNode(point.X, point.Y, point.Z, tagValue);
         }
 
+        /// <summary>
+        /// Mass points add the shape's vertices as nodes. A soft value fill adds each polygon ring
+        /// as soft edges and gives the triangles inside the polygon the tag. A given Z replaces
+        /// the shape's own.
+        /// </summary>
         public void AddShape(IGeometry shape, esriTinSurfaceType type, int tagValue, object zValue)
         {
-            throw new NotImplementedException();
+            double z = zValue == null || zValue == Type.Missing ? double.NaN : Convert.ToDouble(zValue);
+            var parts = new List<List<IPoint>>();
+            if (shape is IPoint)
+            {
+                parts.Add(new List<IPoint> { (IPoint)shape });
+            }
+            else if (shape is IGeometryCollection)
+            {
+                var c = (IGeometryCollection)shape;
+                for (int i = 0; i < c.GeometryCount; i++)
+                {
+                    parts.Add(Points((IPointCollection)c.get_Geometry(i)));
+                }
+            }
+            else
+            {
+                parts.Add(Points((IPointCollection)shape));
+            }
+            foreach (List<IPoint> part in parts)
+            {
+                var ids = part.Select(p => m.AddNode(p.X, p.Y, double.IsNaN(z) ? p.Z : z, type == esriTinSurfaceType.esriTinMassPoint ? tagValue : 0)).ToList();
+                if (type == esriTinSurfaceType.esriTinSoftValueFill)
+                {
+                    for (int i = 0; i + 1 < ids.Count; i++)
+                    {
+                        m.InsertSegment(ids[i], ids[i + 1], TinMesh.SoftEdge);
+                    }
+                    if (ids.Count > 2)
+                    {
+                        m.InsertSegment(ids[ids.Count - 1], ids[0], TinMesh.SoftEdge);
+                    }
+                }
+            }
+            if (type == esriTinSurfaceType.esriTinSoftValueFill)
+            {
+                var rings = parts.Select(p => p.SelectMany(q => new[] { q.X, q.Y }).ToArray()).ToList();
+                for (int t = 1; t <= m.TriCount; t++)
+                {
+                    double x = 0, y = 0;
+                    for (int k = 0; k < 3; k++)
+                    {
+                        x += m.Nodes[m.Vtx(t, k)].X / 3;
+                        y += m.Nodes[m.Vtx(t, k)].Y / 3;
+                    }
+                    if (TinMesh.InRings(rings, x, y))
+                    {
+                        m.TriTag[t] = tagValue;
+                    }
+                }
+            }
+        }
+
+        private static List<IPoint> Points(IPointCollection c)
+        {
+            var list = new List<IPoint>();
+            for (int i = 0; i < c.PointCount; i++)
+            {
+                list.Add(c.get_Point(i));
+            }
+            return list;
         }
 
         public void SetNodeZ(int nodeIndex, double z)
         {
-            WKSPointZ p = nodes[nodeIndex];
-            p.Z = z;
-            nodes[nodeIndex] = p;
+            TinNodeRec n = m.Nodes[nodeIndex];
+            n.Z = z;
+            m.Nodes[nodeIndex] = n;
         }
 
         public void SetNodeTagValue(int nodeIndex, int tagValue)
         {
-            nodeTags[nodeIndex] = tagValue;
+            TinNodeRec n = m.Nodes[nodeIndex];
+            n.Tag = tagValue;
+            m.Nodes[nodeIndex] = n;
         }
 
         public void SetTriangleTagValue(int triangleIndex, int tagValue)
         {
-            throw new NotImplementedException();
+            m.TriTag[triangleIndex] = tagValue;
         }
 
         public void StartEditing()
         {
-            editNodes = new List<WKSPointZ>(nodes);
-            editNodeTags = new List<int>(nodeTags);
+            saved = m.Clone();
             editing = true;
         }
 
-        // Saving writes the TIN back to the path it was opened from (not written yet).
+        /// <summary>Saving writes the TIN back to its folder; otherwise the edits since StartEditing are dropped.</summary>
         public void StopEditing(bool saveEdits)
         {
-            if (!saveEdits && editing)
+            if (saveEdits && path != null)
             {
-                nodes.Clear();
-                nodes.AddRange(editNodes);
-                nodeTags.Clear();
-                nodeTags.AddRange(editNodeTags);
+                Save(path);
+            }
+            else if (!saveEdits && editing && saved != null)
+            {
+                m = saved;
             }
             editing = false;
-            editNodes = null;
-            editNodeTags = null;
-            if (saveEdits)
-            {
-                throw new NotImplementedException();
-            }
+            saved = null;
         }
 
         public void SaveAs(string path, bool overwrite)
         {
-            throw new NotImplementedException();
-        }
-
-        // ISurface, ITinSurface, ITinSurface2, ITinSurface3
-
-        public IPolygon Domain
-        {
-            get { throw new NotImplementedException(); }
-        }
-
-        public double GetElevation(IPoint point)
-        {
-            throw new NotImplementedException();
-        }
-
-        public double get_Z(double x, double y)
-        {
-            throw new NotImplementedException();
-        }
-
-        public IPoint Locate(IRay ray, int hint)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void GetProfile(IGeometry shape, out IGeometry profile, object stepSize)
-        {
-            throw new NotImplementedException();
-        }
-
-        public void DecimateNodes(IEnvelope extent, double zTolerance, bool preserveTags, ref object nodeList, out ITin decimated, ref object info)
-        {
-            throw new NotImplementedException();
-        }
-
-        public ITin Extract(IPolygon polygon, esriTinEdgeType edgeType, int tagValue, bool clip, bool dataOnly)
-        {
-            throw new NotImplementedException();
+            if (System.IO.Directory.Exists(path) && !overwrite)
+            {
+                throw new InvalidOperationException("The TIN already exists: " + path);
+            }
+            Save(path);
+            this.path = path;
         }
 
         // ITinSelection
@@ -373,12 +459,24 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public void SetSelection(IEnumTinElement elements, esriTinSelectionType selectionType)
         {
-            throw new NotImplementedException();
+            if (elements is TinTriangleEnum)
+            {
+                Selected(esriTinElementType.esriTinTriangle).UnionWith(((TinTriangleEnum)elements).Remaining());
+            }
+            else
+            {
+                Selected(esriTinElementType.esriTinNode).UnionWith(((TinNodeEnum)elements).Remaining());
+            }
         }
 
         public IEnumTinElement GetSelection(esriTinElementType type)
         {
-            throw new NotImplementedException();
+            var list = Selected(type).ToList();
+            if (type == esriTinElementType.esriTinNode)
+            {
+                return new TinNodeEnum(this, null, null, list);
+            }
+            return new TinTriangleEnum(this, null, null, list);
         }
     }
 }

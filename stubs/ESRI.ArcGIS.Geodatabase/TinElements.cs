@@ -1,5 +1,7 @@
 // Stand-in for the host's object library: ESRI.ArcGIS.Geodatabase, tin area (elements and filters).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geometry;
 
@@ -153,18 +155,251 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    // Passes elements by their tag value (UniqueValue, or LowerBound..UpperBound).
+    /// <summary>Passes elements whose tag lies in LowerBound..UpperBound (UniqueValue sets both), inside the data area when DataElementsOnly.</summary>
     public class TinValueFilterClass : ITinValueFilter, ITinFilter, ITinDynamicFilter
     {
+        private int unique;
+
         public bool DataElementsOnly { get; set; }
         public esriTinBoundType ActiveBound { get; set; }
         public int LowerBound { get; set; }
         public int UpperBound { get; set; }
-        public int UniqueValue { get; set; }
+
+        public int UniqueValue
+        {
+            get { return unique; }
+            set
+            {
+                unique = value;
+                LowerBound = value;
+                UpperBound = value;
+            }
+        }
 
         public bool CanPass(ITinElement element)
         {
-            throw new NotImplementedException();
+            return !element.IsEmpty && (!DataElementsOnly || element.IsInsideDataArea) && element.TagValue >= LowerBound && element.TagValue <= UpperBound;
+        }
+    }
+
+    /// <summary>
+    /// Data nodes in index order, inside an extent (copied when made) and passing a filter, or a
+    /// fixed list. Nodes are tested as they are reached, so nodes added meanwhile are included.
+    /// </summary>
+    internal class TinNodeEnum : IEnumTinNode
+    {
+        private readonly TinClass tin;
+        private readonly double[] box;
+        private readonly ITinFilter filter;
+        private readonly List<int> list;
+        private int next;
+
+        public TinNodeEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list)
+        {
+            this.tin = tin;
+            this.filter = filter;
+            this.list = list;
+            box = extent == null ? null : new[] { extent.XMin, extent.YMin, extent.XMax, extent.YMax };
+            next = list == null ? TinMesh.FirstData : 0;
+        }
+
+        public void QueryNext(ITinNode node)
+        {
+            tin.FillNode(Next(), node);
+        }
+
+        private int Next()
+        {
+            if (list != null)
+            {
+                return next < list.Count ? list[next++] : 0;
+            }
+            var n = new TinNodeClass();
+            while (next <= tin.NodeCount)
+            {
+                int i = next++;
+                TinNodeRec r = tin.m.Nodes[i];
+                if (box != null && !(r.X >= box[0] && r.X <= box[2] && r.Y >= box[1] && r.Y <= box[3]))
+                {
+                    continue;
+                }
+                tin.FillNode(i, n);
+                if (filter == null || filter.CanPass(n))
+                {
+                    return i;
+                }
+            }
+            return 0;
+        }
+
+        internal List<int> Remaining()
+        {
+            var rest = new List<int>();
+            for (int i = Next(); i != 0; i = Next())
+            {
+                rest.Add(i);
+            }
+            return rest;
+        }
+    }
+
+    /// <summary>
+    /// Data triangles in index order that meet an extent and pass a filter, or a fixed list.
+    /// NextTriangleStrip hands out the remaining triangles as strips, each triangle once.
+    /// </summary>
+    internal class TinTriangleEnum : IEnumTinTriangle
+    {
+        private readonly TinClass tin;
+        private readonly double[] box;
+        private readonly ITinFilter filter;
+        private readonly List<int> list;
+        private int next;
+        private List<int> order;
+        private HashSet<int> pending;
+
+        public TinTriangleEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list)
+        {
+            this.tin = tin;
+            this.filter = filter;
+            this.list = list;
+            box = extent == null ? null : new[] { extent.XMin, extent.YMin, extent.XMax, extent.YMax };
+            next = list == null ? 1 : 0;
+        }
+
+        public void QueryNext(ITinTriangle triangle)
+        {
+            tin.FillTriangle(Next(), triangle);
+        }
+
+        private int Next()
+        {
+            if (list != null)
+            {
+                return next < list.Count ? list[next++] : 0;
+            }
+            TinMesh m = tin.m;
+            while (next <= m.TriCount)
+            {
+                int t = next++;
+                if (!m.IsData(t) || (filter != null && !filter.CanPass(tin.Triangle(t))))
+                {
+                    continue;
+                }
+                if (box != null)
+                {
+                    var n = Enumerable.Range(0, 3).Select(k => m.Nodes[m.Vtx(t, k)]).ToList();
+                    if (n.Max(p => p.X) < box[0] || n.Min(p => p.X) > box[2] || n.Max(p => p.Y) < box[1] || n.Min(p => p.Y) > box[3])
+                    {
+                        continue;
+                    }
+                }
+                return t;
+            }
+            return 0;
+        }
+
+        internal List<int> Remaining()
+        {
+            var rest = new List<int>();
+            for (int t = Next(); t != 0; t = Next())
+            {
+                rest.Add(t);
+            }
+            return rest;
+        }
+
+        /// <summary>
+        /// The next strip of at most maxLength nodes (at least one triangle): every three
+        /// consecutive nodes are one triangle, each following the last across its newest edge.
+        /// Null when every triangle has been handed out.
+        /// </summary>
+        public ITinNodeArray NextTriangleStrip(int maxLength)
+        {
+            if (order == null)
+            {
+                order = Remaining();
+                pending = new HashSet<int>(order);
+                next = 0;
+            }
+            while (next < order.Count && !pending.Contains(order[next]))
+            {
+                next++;
+            }
+            if (next >= order.Count)
+            {
+                return null;
+            }
+            TinMesh m = tin.m;
+            int t = order[next], r = 0;
+            for (int k = 0; k < 3; k++)
+            {
+                if (pending.Contains(m.Nbr(t, k)))
+                {
+                    r = k;
+                    break;
+                }
+            }
+            var strip = new List<int> { m.Vtx(t, r), m.Vtx(t, r + 1), m.Vtx(t, r + 2) };
+            pending.Remove(t);
+            while (strip.Count < maxLength)
+            {
+                int p = strip[strip.Count - 2], q = strip[strip.Count - 1];
+                int k = 3 - m.PosOf(t, p) - m.PosOf(t, q);
+                int u = m.Nbr(t, k);
+                if (!pending.Contains(u))
+                {
+                    break;
+                }
+                strip.Add(m.Vtx(u, 3 - m.PosOf(u, p) - m.PosOf(u, q)));
+                pending.Remove(u);
+                t = u;
+            }
+            var nodes = new TinNodeArray();
+            foreach (int i in strip)
+            {
+                var n = new TinNodeClass();
+                tin.FillNode(i, n);
+                nodes.Items.Add(n);
+            }
+            return nodes;
+        }
+    }
+
+    internal class TinNodeArray : ITinNodeArray
+    {
+        internal readonly List<ITinNode> Items = new List<ITinNode>();
+
+        public int Count
+        {
+            get { return Items.Count; }
+        }
+
+        public ITinNode get_Element(int index)
+        {
+            return Items[index];
+        }
+    }
+
+    /// <summary>A connected set of triangles (from ExtractPolygon) and its outline.</summary>
+    internal class TinPolygonClass : ITinPolygon
+    {
+        private readonly TinClass tin;
+        private readonly List<int> triangles;
+
+        public TinPolygonClass(TinClass tin, List<int> triangles)
+        {
+            this.tin = tin;
+            this.triangles = triangles;
+        }
+
+        public IEnumTinTriangle AsTriangles()
+        {
+            return new TinTriangleEnum(tin, null, null, new List<int>(triangles));
+        }
+
+        public IPolygon AsPolygon(ISpatialReference spatialReference, bool includeZ)
+        {
+            return tin.Outline(triangles, spatialReference ?? tin.SpatialReference, includeZ);
         }
     }
 }

@@ -556,9 +556,14 @@ namespace ESRI.ArcGIS.Geometry
         }
     }
 
-    /// <summary>A ring; exterior rings run clockwise, interior ones counter-clockwise.</summary>
+    /// <summary>
+    /// A ring; exterior rings run clockwise, interior ones counter-clockwise. In a multipatch a
+    /// ring also keeps its patch type (outer or inner ring).
+    /// </summary>
     public class RingClass : PointCollectionBase, IRing, IArea
     {
+        internal esriPatchType PatchType = esriPatchType.esriPatchTypeOuterRing;
+
         public override esriGeometryType GeometryType
         {
             get { return esriGeometryType.esriGeometryRing; }
@@ -582,7 +587,7 @@ namespace ESRI.ArcGIS.Geometry
 
         internal override PointCollectionBase NewEmpty()
         {
-            return new RingClass();
+            return new RingClass { PatchType = PatchType };
         }
     }
 

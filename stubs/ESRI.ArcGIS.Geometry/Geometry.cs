@@ -19,7 +19,8 @@ namespace ESRI.ArcGIS.Geometry
         esriGeometryMultiPatch = 9,
         esriGeometryTriangleStrip = 10,
         esriGeometryTriangles = 11,
-        esriGeometryBag = 12
+        esriGeometryBag = 12,
+        esriGeometryTriangleFan = 13
     }
 
     public enum esriGeometryDimension
@@ -34,7 +35,8 @@ namespace ESRI.ArcGIS.Geometry
         esriPatchTypeTriangleStrip = 0,
         esriPatchTypeTriangles = 1,
         esriPatchTypeOuterRing = 2,
-        esriPatchTypeInnerRing = 3
+        esriPatchTypeInnerRing = 3,
+        esriPatchTypeTriangleFan = 4
     }
 
     public enum esriSegmentExtension

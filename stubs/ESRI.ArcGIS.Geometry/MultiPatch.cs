@@ -10,8 +10,8 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     /// <summary>
-    /// A multipatch: parts are triangle strips, triangles and rings, kept with their Z. As a point
-    /// collection it covers the points of all parts.
+    /// A multipatch: parts are triangle strips, triangle fans, triangles and rings (outer or
+    /// inner), kept with their Z. As a point collection it covers the points of all parts.
     /// </summary>
     public class MultiPatchClass : MultipartBase, IMultiPatch, ITransform3D
     {
@@ -28,7 +28,7 @@ namespace ESRI.ArcGIS.Geometry
         /// <summary>
         /// The stand-in's choice for the call the code makes (all arguments null): the footprint
         /// of the patches in X and Y map coordinates, as a polygon (the union of all triangles
-        /// and rings).
+        /// and outer rings, less the inner rings).
         /// </summary>
         public IGeometry ProjectToPlane(IPoint planarOrigin, IVector3D planarPositiveX, IVector3D planarNorm)
         {
@@ -39,17 +39,57 @@ namespace ESRI.ArcGIS.Geometry
             return NtsBridge.FromNts(NtsBridge.ToNts(this, true), esriGeometryType.esriGeometryPolygon, this);
         }
 
-        /// <summary>The triangles of the strip and triangles parts, as vertex triples.</summary>
+        /// <summary>The patch type of a part (rings keep theirs).</summary>
+        internal static esriPatchType PartType(GeometryBase part)
+        {
+            switch (part)
+            {
+                case TriangleFanClass _:
+                    return esriPatchType.esriPatchTypeTriangleFan;
+                case TrianglesClass _:
+                    return esriPatchType.esriPatchTypeTriangles;
+                case RingClass r:
+                    return r.PatchType;
+                default:
+                    return esriPatchType.esriPatchTypeTriangleStrip;
+            }
+        }
+
+        /// <summary>A new, empty part of the given patch type.</summary>
+        internal static PointCollectionBase NewPart(esriPatchType type)
+        {
+            switch (type)
+            {
+                case esriPatchType.esriPatchTypeTriangleFan:
+                    return new TriangleFanClass { ZAware = true };
+                case esriPatchType.esriPatchTypeTriangles:
+                    return new TrianglesClass { ZAware = true };
+                case esriPatchType.esriPatchTypeOuterRing:
+                case esriPatchType.esriPatchTypeInnerRing:
+                    return new RingClass { ZAware = true, PatchType = type };
+                default:
+                    return new TriangleStripClass { ZAware = true };
+            }
+        }
+
+        /// <summary>The triangles of the strip, fan and triangles parts, as vertex triples.</summary>
         internal IEnumerable<Vtx[]> Triangles()
         {
             foreach (GeometryBase part in Parts)
             {
-                var pts = part is PointCollectionBase pc ? pc.Pts : null;
+                List<Vtx> pts = part is PointCollectionBase pc ? pc.Pts : null;
                 if (part is TriangleStripClass)
                 {
                     for (int i = 2; i < pts.Count; i++)
                     {
                         yield return new[] { pts[i - 2], pts[i - 1], pts[i] };
+                    }
+                }
+                else if (part is TriangleFanClass)
+                {
+                    for (int i = 2; i < pts.Count; i++)
+                    {
+                        yield return new[] { pts[0], pts[i - 1], pts[i] };
                     }
                 }
                 else if (part is TrianglesClass)
@@ -84,6 +124,20 @@ namespace ESRI.ArcGIS.Geometry
         internal override PointCollectionBase NewEmpty()
         {
             return new TriangleStripClass();
+        }
+    }
+
+    /// <summary>A triangle fan: each point with the one before it and the first point makes a triangle.</summary>
+    public class TriangleFanClass : PointCollectionBase
+    {
+        public override esriGeometryType GeometryType
+        {
+            get { return esriGeometryType.esriGeometryTriangleFan; }
+        }
+
+        internal override PointCollectionBase NewEmpty()
+        {
+            return new TriangleFanClass();
         }
     }
 
@@ -148,20 +202,7 @@ namespace ESRI.ArcGIS.Geometry
             for (int h = 0; h < partStarts.Length; h++)
             {
                 int end = h + 1 < partStarts.Length ? partStarts[h + 1] : points.Length;
-                PointCollectionBase part;
-                switch (partTypes[h])
-                {
-                    case esriPatchType.esriPatchTypeTriangleStrip:
-                        part = new TriangleStripClass();
-                        break;
-                    case esriPatchType.esriPatchTypeTriangles:
-                        part = new TrianglesClass();
-                        break;
-                    default:
-                        part = new RingClass();
-                        break;
-                }
-                part.ZAware = true;
+                PointCollectionBase part = MultiPatchClass.NewPart(partTypes[h]);
                 for (int i = partStarts[h]; i < end; i++)
                 {
                     part.Pts.Add(new Vtx(points[i].X, points[i].Y, points[i].Z, double.NaN));

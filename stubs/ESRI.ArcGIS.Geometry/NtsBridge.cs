@@ -55,6 +55,7 @@ namespace ESRI.ArcGIS.Geometry
                         return lr == null ? (NG.Geometry)F.CreatePolygon() : F.CreatePolygon(lr);
                     }
                 case TriangleStripClass _:
+                case TriangleFanClass _:
                 case TrianglesClass _:
                     {
                         var mp = new MultiPatchClass();
@@ -156,10 +157,11 @@ namespace ESRI.ArcGIS.Geometry
             return polys.Length == 1 ? (NG.Geometry)polys[0] : F.CreateMultiPolygon(polys);
         }
 
-        /// <summary>The X-Y footprint of a multipatch: the union of its triangles and rings.</summary>
+        /// <summary>The X-Y footprint of a multipatch: the union of its triangles and outer rings, less its inner rings.</summary>
         private static NG.Geometry Footprint(MultiPatchClass mp)
         {
             var pieces = new List<NG.Geometry>();
+            var holes = new List<NG.Geometry>();
             foreach (Vtx[] t in mp.Triangles())
             {
                 double area = (t[1].X - t[0].X) * (t[2].Y - t[0].Y) - (t[2].X - t[0].X) * (t[1].Y - t[0].Y);
@@ -174,10 +176,11 @@ namespace ESRI.ArcGIS.Geometry
                 if (lr != null && r.SignedArea != 0)
                 {
                     NG.Geometry p = F.CreatePolygon(lr);
-                    pieces.Add(p.IsValid ? p : GeometryFixer.Fix(p));
+                    (r.PatchType == esriPatchType.esriPatchTypeInnerRing ? holes : pieces).Add(p.IsValid ? p : GeometryFixer.Fix(p));
                 }
             }
-            return pieces.Count == 0 ? F.CreatePolygon() : UnaryUnionOp.Union(pieces);
+            NG.Geometry all = pieces.Count == 0 ? F.CreatePolygon() : UnaryUnionOp.Union(pieces);
+            return holes.Count == 0 ? all : all.Difference(UnaryUnionOp.Union(holes));
         }
 
         private static IEnumerable<NG.Geometry> Components(NG.Geometry g)
@@ -300,7 +303,8 @@ namespace ESRI.ArcGIS.Geometry
 
         /// <summary>
         /// ITopologicalOperator.Intersect. Dimension 0 gives the points where the two meet (area
-        /// outlines count), with Z taken along the linear operand; 1 a polyline; 2 a polygon.
+        /// outlines count), ordered along the linear operand from its start, with Z taken from
+        /// this geometry where it has Z there, else from the other; 1 a polyline; 2 a polygon.
         /// </summary>
         public static GeometryBase Intersect(GeometryBase a, GeometryBase b, esriGeometryDimension dimension)
         {
@@ -312,8 +316,7 @@ namespace ESRI.ArcGIS.Geometry
                     {
                         NG.Geometry la = ga is NG.IPolygonal ? ga.Boundary : ga;
                         NG.Geometry lb = gb is NG.IPolygonal ? gb.Boundary : gb;
-                        var m = new MultipointClass();
-                        GeometryBase zSource = IsLinear(b) ? b : a;
+                        var found = new List<Vtx>();
                         foreach (NG.Geometry c in Components(la.Intersection(lb)))
                         {
                             IEnumerable<NG.Coordinate> coords = c is NG.LineString ls
@@ -321,9 +324,13 @@ namespace ESRI.ArcGIS.Geometry
                                 : c.Coordinates;
                             foreach (NG.Coordinate co in coords)
                             {
-                                m.Pts.Add(new Vtx(co.X, co.Y, Distance3D.ZAt(zSource, co.X, co.Y), double.NaN));
+                                double z = Distance3D.ZAt(a, co.X, co.Y);
+                                found.Add(new Vtx(co.X, co.Y, double.IsNaN(z) ? Distance3D.ZAt(b, co.X, co.Y) : z, double.NaN));
                             }
                         }
+                        GeometryBase line = IsLinear(b) || !IsLinear(a) ? b : a;
+                        var m = new MultipointClass();
+                        m.Pts.AddRange(found.OrderBy(v => Distance3D.Along(line, v.X, v.Y)));
                         SetOwner(m, a);
                         return m;
                     }
@@ -523,10 +530,38 @@ namespace ESRI.ArcGIS.Geometry
         /// <summary>The Z at x, y along the nearest segment of a geometry (NaN when it has none).</summary>
         public static double ZAt(GeometryBase g, double x, double y)
         {
+            double z, along;
+            Nearest(g, x, y, out z, out along);
+            return z;
+        }
+
+        /// <summary>A part's points; a ring's with its first point again at the end.</summary>
+        private static List<Vtx> Closed(PointCollectionBase part)
+        {
+            List<Vtx> pts = part.Pts;
+            if (part is RingClass && pts.Count > 2 && (pts[0].X != pts[pts.Count - 1].X || pts[0].Y != pts[pts.Count - 1].Y))
+            {
+                pts = new List<Vtx>(pts) { pts[0] };
+            }
+            return pts;
+        }
+
+        /// <summary>The distance along a geometry's segments (parts in order) to the point nearest x, y.</summary>
+        public static double Along(GeometryBase g, double x, double y)
+        {
+            double z, along;
+            Nearest(g, x, y, out z, out along);
+            return along;
+        }
+
+        private static void Nearest(GeometryBase g, double x, double y, out double z, out double along)
+        {
             double best = double.PositiveInfinity;
-            double z = double.NaN;
-            List<Vtx> all = g.Vertices().ToList();
-            IEnumerable<List<Vtx>> lines = g is MultipartBase m ? m.PointParts.Select(p => p.Pts) : new[] { all };
+            double walked = 0;
+            z = double.NaN;
+            along = 0;
+            IEnumerable<PointCollectionBase> parts = g is MultipartBase m ? m.PointParts : new PointCollectionBase[0];
+            IEnumerable<List<Vtx>> lines = g is MultipartBase ? parts.Select(Closed) : new[] { g is RingClass r ? Closed(r) : g.Vertices().ToList() };
             foreach (List<Vtx> pts in lines)
             {
                 for (int i = 0; i < pts.Count; i++)
@@ -542,10 +577,11 @@ namespace ESRI.ArcGIS.Geometry
                     {
                         best = d;
                         z = a.Z + (b.Z - a.Z) * t;
+                        along = walked + Math.Sqrt(len2) * t;
                     }
+                    walked += Math.Sqrt(len2);
                 }
             }
-            return z;
         }
     }
 }

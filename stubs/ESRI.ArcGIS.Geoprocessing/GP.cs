@@ -2,7 +2,9 @@
 using System.Collections.Generic;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.DataSourcesFile;
+using ESRI.ArcGIS.DataSourcesRaster;
 using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.GeoDatabaseExtensions;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 
@@ -196,7 +198,10 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public IGPDataType DataType { get; set; }
 
-        /// <summary>The value object; a parameter with a data type and no value gets an empty one.</summary>
+        /// <summary>
+        /// The value object; a parameter with a data type and no value gets an empty one. With a
+        /// coded-value domain, a value naming a code becomes (a copy of) that code's value.
+        /// </summary>
         public IGPValue Value
         {
             get
@@ -207,7 +212,7 @@ namespace ESRI.ArcGIS.Geoprocessing
                 }
                 return value;
             }
-            set { this.value = value; }
+            set { this.value = Domain is GPCodedValueDomain coded ? coded.Resolve(value) : value; }
         }
 
         public esriGPParameterDirection Direction { get; set; }
@@ -320,9 +325,10 @@ namespace ESRI.ArcGIS.Geoprocessing
         }
 
         /// <summary>
-        /// One message position per parameter (empty informative messages), with errors for
-        /// required parameters without a value and for values outside a numeric or coded-value
-        /// domain. Checks that need the data (feature class domains) come later.
+        /// One message position per parameter (empty informative messages), with an error for a
+        /// required parameter without a value, a value outside its numeric or coded-value domain,
+        /// a keyword that no domain made a boolean, and an input feature class that its feature
+        /// class domain does not accept (or that does not open).
         /// </summary>
         public IGPMessages InternalValidate(IArray paramInfo, IArray paramvalues, bool updateValues, bool validateOutputs, IGPEnvironmentManager envMgr)
         {
@@ -372,50 +378,129 @@ namespace ESRI.ArcGIS.Geoprocessing
                     return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 854, parameter.DisplayName + ": Value " + value.GetAsText() + " is out of range");
                 }
             }
-            if (domain is GPCodedValueDomain coded && coded.CodeCount > 0 && coded.FindValue(value.GetAsText()) == null)
+            if (domain is GPCodedValueDomain coded && coded.CodeCount > 0 && coded.FindValue(value.GetAsText()) == null
+                || value is GPBoolean flag && flag.Keyword != null && !(domain is GPCodedValueDomain))
             {
                 return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 800, parameter.DisplayName + ": The value " + value.GetAsText() + " is not a member of the list of valid values");
+            }
+            if (domain is GPFeatureClassDomainClass features && parameter.Direction == esriGPParameterDirection.esriGPParameterDirectionInput)
+            {
+                return CheckFeatureClass(parameter.DisplayName, PathOf(value), features);
             }
             return null;
         }
 
+        private static IGPMessage CheckFeatureClass(string displayName, string path, GPFeatureClassDomainClass domain)
+        {
+            IFeatureClass featureClass;
+            try
+            {
+                featureClass = FeatureClass.Open(path);
+            }
+            catch (System.Exception)
+            {
+                return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 732, displayName + ": Dataset " + path + " does not exist or is not supported");
+            }
+            if (domain.GeometryTypes.Count > 0 && !domain.GeometryTypes.Contains(featureClass.ShapeType))
+            {
+                return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 366, displayName + ": Invalid geometry type " + featureClass.ShapeType);
+            }
+            // The stand-in's feature classes are all simple ones.
+            if (domain.FeatureTypes.Count > 0 && !domain.FeatureTypes.Contains(esriFeatureType.esriFTSimple))
+            {
+                return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 367, displayName + ": Invalid feature type " + esriFeatureType.esriFTSimple);
+            }
+            if (domain.HasZsFilterOn && HasZ(featureClass) != domain.HasZs)
+            {
+                return new GPMessage(esriGPMessageType.esriGPMessageTypeError, 1027, displayName + (domain.HasZs ? ": Input must be Z-enabled" : ": Input must not be Z-enabled"));
+            }
+            return null;
+        }
+
+        private static bool HasZ(IFeatureClass featureClass)
+        {
+            int shape = featureClass.FindField(featureClass.ShapeFieldName);
+            IGeometryDef geometryDef = shape < 0 ? null : featureClass.Fields.get_Field(shape).GeometryDef;
+            return geometryDef != null && geometryDef.HasZ;
+        }
+
+        /// <summary>Opens the dataset the value names by its type and path: a LAS dataset, TIN, raster dataset or feature class.</summary>
         public object OpenDataset(IGPValue value)
         {
-            throw new System.NotImplementedException();
+            string path = PathOf(value);
+            switch (value)
+            {
+                case DELasDataset _:
+                case GPLasDatasetLayer _:
+                    return LasDataset.Open(path);
+                case DETin _:
+                case GPTinLayer _:
+                    return TinClass.Open(path);
+                case DERasterDataset _:
+                case GPRasterLayer _:
+                    return RasterDataset.Open(path);
+                default:
+                    return FeatureClass.Open(path);
+            }
         }
 
+        /// <summary>A layer over the dataset the value names (no filter or definition query of its own).</summary>
         public object DecodeLayer(IGPValue value)
         {
-            throw new System.NotImplementedException();
+            object dataset = OpenDataset(value);
+            switch (dataset)
+            {
+                case LasDataset las:
+                    return new LasDatasetLayer(las, new LasFilterClass());
+                case TinClass tin:
+                    return new TinLayer(tin);
+                case RasterDataset raster:
+                    return new RasterLayer { Raster = raster.CreateDefaultRaster() };
+                default:
+                    return new FeatureLayer { FeatureClass = (IFeatureClass)dataset };
+            }
         }
 
+        /// <summary>The feature class the value names, with a query filter that selects every row.</summary>
         public void DecodeFeatureLayer(IGPValue value, out IFeatureClass featureClass, out IQueryFilter queryFilter)
         {
-            throw new System.NotImplementedException();
+            featureClass = FeatureClass.Open(PathOf(value));
+            queryFilter = new QueryFilterClass();
         }
 
         public void DecodeRasterLayer(IGPValue value, out IRasterDataset rasterDataset)
         {
-            throw new System.NotImplementedException();
+            rasterDataset = RasterDataset.Open(PathOf(value));
         }
 
+        /// <summary>The field of that name in the table or feature class the value names; null when either is missing.</summary>
         public IField FindField(IGPValue value, string fieldName)
         {
-            throw new System.NotImplementedException();
+            if (!FeatureClass.Exists(PathOf(value)))
+            {
+                return null;
+            }
+            IFields fields = FeatureClass.Open(PathOf(value)).Fields;
+            int index = fields.FindField(fieldName);
+            return index < 0 ? null : fields.get_Field(index);
         }
 
+        /// <summary>The data element value naming a dataset object by its path.</summary>
         public IGPValue MakeGPValueFromObject(object dataObject)
         {
-            if (dataObject is IGPValue value)
+            switch (dataObject)
             {
-                return value;
+                case IGPValue value:
+                    return value;
+                case RasterDataset raster:
+                    return new DERasterDataset { CatalogPath = raster.FilePath };
             }
-            throw new System.NotImplementedException();
+            throw new System.ArgumentException("No catalog path is known for a " + dataObject.GetType().Name + ".");
         }
 
         public IFeatureClassName CreateFeatureClassName(string catalogPath)
         {
-            throw new System.NotImplementedException();
+            return new FeatureClassName(catalogPath);
         }
 
         /// <summary>True when a file or folder exists at the value's path.</summary>
@@ -627,9 +712,10 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public bool OverwriteOutput { get; set; }
 
+        /// <summary>Runs a host tool; the ones the code runs are the raster area's.</summary>
         public object Execute(string toolName, IVariantArray parameters, ITrackCancel trackCancel)
         {
-            throw new System.NotImplementedException();
+            return RasterHostTools.Execute(toolName, parameters);
         }
     }
 
@@ -738,14 +824,21 @@ namespace ESRI.ArcGIS.Geoprocessing
         bool Value { get; set; }
     }
 
+    /// <summary>
+    /// true, false or empty. A keyword text (such as NO_SUBFOLDERS) is kept as given until a coded
+    /// domain of the parameter turns it into its code; validation rejects one that stays a keyword.
+    /// </summary>
     public class GPBoolean : GPValueBase, IGPBoolean
     {
         private bool? value;
 
+        /// <summary>The keyword text given, while no domain has resolved it.</summary>
+        public string Keyword { get; private set; }
+
         public bool Value
         {
             get { return value ?? false; }
-            set { this.value = value; }
+            set { this.value = value; Keyword = null; }
         }
 
         public override IGPDataType DataType
@@ -755,22 +848,20 @@ namespace ESRI.ArcGIS.Geoprocessing
 
         public override bool IsEmpty()
         {
-            return !value.HasValue;
+            return !value.HasValue && Keyword == null;
         }
 
         public override string GetAsText()
         {
-            return value.HasValue ? (value.Value ? "true" : "false") : "";
+            return Keyword ?? (value.HasValue ? (value.Value ? "true" : "false") : "");
         }
 
         public override void SetAsText(string text)
         {
             string t = (text ?? "").Trim();
-            if (t.Length == 0)
-            {
-                value = null;
-            }
-            else if (t.Equals("true", System.StringComparison.OrdinalIgnoreCase))
+            value = null;
+            Keyword = null;
+            if (t.Equals("true", System.StringComparison.OrdinalIgnoreCase))
             {
                 value = true;
             }
@@ -778,9 +869,13 @@ namespace ESRI.ArcGIS.Geoprocessing
             {
                 value = false;
             }
-            else
+            else if (System.Text.RegularExpressions.Regex.IsMatch(t, "^[A-Za-z][A-Za-z0-9_]*$"))
             {
-                throw new System.FormatException("Not a boolean (true or false): " + text);
+                Keyword = t;
+            }
+            else if (t.Length > 0)
+            {
+                throw new System.FormatException("Not a boolean (true, false or a keyword): " + text);
             }
         }
     }
@@ -969,26 +1064,30 @@ namespace ESRI.ArcGIS.Geoprocessing
         ISpatialReference SpatialReference { get; set; }
     }
 
-    /// <summary>A coordinate system given as text (WKT or a .prj path) and/or as a spatial reference.</summary>
+    /// <summary>A coordinate system: a spatial reference, given as text by its WKT or a .prj path; as text, its WKT.</summary>
     public abstract class GPSpatialReferenceValue : GPValueBase
     {
-        private string text = "";
-
         public ISpatialReference SpatialReference { get; set; }
 
         public override bool IsEmpty()
         {
-            return text.Length == 0 && SpatialReference == null;
+            return SpatialReference == null;
         }
 
         public override string GetAsText()
         {
-            return text;
+            return SpatialReference == null ? "" : WktSpatialReference.ToWkt(SpatialReference) ?? SpatialReference.ToString();
         }
 
         public override void SetAsText(string text)
         {
-            this.text = (text ?? "").Trim();
+            string t = (text ?? "").Trim();
+            string wkt = t.Contains("[") || !System.IO.File.Exists(t) ? t : System.IO.File.ReadAllText(t);
+            if (t.Length > 0 && !wkt.Contains("["))
+            {
+                throw new System.FormatException("A coordinate system is given as WKT or as the path of a .prj file: " + text);
+            }
+            SpatialReference = WktSpatialReference.FromWkt(wkt);
         }
     }
 
@@ -1043,9 +1142,10 @@ namespace ESRI.ArcGIS.Geoprocessing
             get { return values.Count; }
         }
 
+        /// <summary>Keeps a copy of the value: callers may change and reuse their object afterwards.</summary>
         public void AddCode(IGPValue value, string name)
         {
-            values.Add(value);
+            values.Add(value is GPValueBase own ? own.Copy() : value);
             names.Add(name);
         }
 
@@ -1064,19 +1164,40 @@ namespace ESRI.ArcGIS.Geoprocessing
             return names[index];
         }
 
-        /// <summary>The code whose value text or name equals the text (case ignored), or null.</summary>
+        /// <summary>The code whose value text equals the text, else the one whose name does (case ignored), or null.</summary>
         public IGPValue FindValue(string text)
         {
+            int i = IndexOf(text);
+            return i < 0 ? null : values[i];
+        }
+
+        /// <summary>A value whose text names a code (and is no code itself) becomes a copy of that code's value.</summary>
+        public IGPValue Resolve(IGPValue value)
+        {
+            int i = value == null ? -1 : IndexOf(value.GetAsText());
+            if (i < 0 || string.Equals(values[i].GetAsText(), value.GetAsText().Trim(), System.StringComparison.OrdinalIgnoreCase))
+            {
+                return value;
+            }
+            return values[i] is GPValueBase own ? own.Copy() : values[i];
+        }
+
+        private int IndexOf(string text)
+        {
             string t = (text ?? "").Trim();
+            int byName = -1;
             for (int i = 0; i < values.Count; i++)
             {
-                if (string.Equals(values[i].GetAsText(), t, System.StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(names[i], t, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(values[i].GetAsText(), t, System.StringComparison.OrdinalIgnoreCase))
                 {
-                    return values[i];
+                    return i;
+                }
+                if (byName < 0 && string.Equals(names[i], t, System.StringComparison.OrdinalIgnoreCase))
+                {
+                    byName = i;
                 }
             }
-            return null;
+            return byName;
         }
     }
 
@@ -1261,6 +1382,13 @@ namespace ESRI.ArcGIS.Geoprocessing
             return values.Count == 0;
         }
 
+        public override IGPValue Copy()
+        {
+            GPMultiValue copy = new GPMultiValueClass { MemberDataType = MemberDataType };
+            copy.values.AddRange(values);
+            return copy;
+        }
+
         public override string GetAsText()
         {
             List<string> texts = new List<string>();
@@ -1357,6 +1485,14 @@ namespace ESRI.ArcGIS.Geoprocessing
         public override bool IsEmpty()
         {
             return records.Count == 0;
+        }
+
+        public override IGPValue Copy()
+        {
+            GPValueTable copy = new GPValueTable();
+            copy.columns.AddRange(columns);
+            copy.records.AddRange(records);
+            return copy;
         }
 
         public override string GetAsText()

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ESRI.ArcGIS.DataSourcesRaster;
+using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.Geometry;
+using Xunit;
+
+namespace DDDAnalystSampleTools.Tests
+{
+    /// <summary>
+    /// The surface and multipatch tools: Explode Multipatch, Cross Section Lines, Adjust Multipatch Z,
+    /// Create Fence Diagram and LAS Building Multipatch, on small features, TINs, rasters and LAS
+    /// points written here.
+    /// </summary>
+    public class SurfaceToolsTests : IDisposable
+    {
+        private static readonly ISpatialReference Utm17 = WktSpatialReference.FromWkt(LasTestData.Utm17);
+        private readonly string dir = LasTestData.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private string PathOf(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        private static IPoint P(double x, double y, double z)
+        {
+            return FeatureTestData.Point(x, y, z);
+        }
+
+        /// <summary>A part of the given kind through the points.</summary>
+        private static IGeometry Part(IPointCollection part, params IPoint[] points)
+        {
+            foreach (IPoint p in points)
+            {
+                part.AddPoint(p);
+            }
+            ((IZAware)part).ZAware = true;
+            return (IGeometry)part;
+        }
+
+        /// <summary>A multipatch of the parts.</summary>
+        private static IMultiPatch Patch(params IGeometry[] parts)
+        {
+            var mp = new MultiPatchClass();
+            foreach (IGeometry part in parts)
+            {
+                mp.AddGeometry(part);
+            }
+            return mp;
+        }
+
+        /// <summary>The corners of the rectangle, clockwise from (x0, y0), closed, at height z.</summary>
+        private static IPoint[] Outline(double x0, double y0, double x1, double y1, double z)
+        {
+            return new[] { P(x0, y0, z), P(x0, y1, z), P(x1, y1, z), P(x1, y0, z), P(x0, y0, z) };
+        }
+
+        /// <summary>
+        /// A closed box over the rectangle from z0 to z1: walls as one triangle strip, the roof as
+        /// a fan around its centre and the floor as an outer ring.
+        /// </summary>
+        private static IMultiPatch Box(double x0, double y0, double x1, double y1, double z0, double z1)
+        {
+            IPoint[] top = Outline(x0, y0, x1, y1, z1);
+            IPoint[] walls = top.SelectMany(p => new[] { p, P(p.X, p.Y, z0) }).ToArray();
+            IPoint[] roof = new[] { P((x0 + x1) / 2, (y0 + y1) / 2, z1) }.Concat(top).ToArray();
+            return Patch(Part(new TriangleStripClass(), walls), Part(new TriangleFanClass(), roof), Part(new RingClass(), Outline(x0, y0, x1, y1, z0)));
+        }
+
+        private static List<IPoint> Points(IGeometry g)
+        {
+            var pc = (IPointCollection)g;
+            return Enumerable.Range(0, pc.PointCount).Select(pc.get_Point).ToList();
+        }
+
+        private static void AssertSamePoints(IGeometry expected, IGeometry actual)
+        {
+            Assert.Equal(Points(expected).Select(p => (p.X, p.Y, p.Z)), Points(actual).Select(p => (p.X, p.Y, p.Z)));
+        }
+
+        [Fact]
+        public void ExplodeMultipatchWritesOneSinglePartFeaturePerPartAndPerTriangle()
+        {
+            string input = PathOf("in.shp");
+            IFeatureClass fc = FeatureTestData.Create(input, esriGeometryType.esriGeometryMultiPatch, true, Utm17);
+            var box = (IGeometryCollection)Box(0, 0, 10, 10, 0, 5);
+            box.AddGeometry(Part(new TrianglesClass(), P(20, 0, 0), P(20, 5, 0), P(25, 0, 3), P(30, 0, 0), P(30, 5, 0), P(35, 0, 3)));
+            FeatureTestData.Add(fc, (IGeometry)box);
+            FeatureTestData.Add(fc, (IGeometry)Patch(Part(new RingClass(), Outline(50, 50, 60, 60, 2))));
+
+            ToolRunner.Run("ExplodeMultipatch", input, PathOf("out.shp"));
+
+            var expected = new List<(esriGeometryType, IGeometry)>();
+            foreach (IFeature f in FeatureTestData.Read(input))
+            {
+                var parts = (IGeometryCollection)f.Shape;
+                for (int i = 0; i < parts.GeometryCount; i++)
+                {
+                    IGeometry part = parts.get_Geometry(i);
+                    List<IPoint> pts = Points(part);
+                    if (part.GeometryType != esriGeometryType.esriGeometryTriangles)
+                    {
+                        expected.Add((part.GeometryType, part));
+                        continue;
+                    }
+                    for (int k = 0; k < pts.Count; k += 3)
+                    {
+                        expected.Add((part.GeometryType, Part(new TrianglesClass(), pts.Skip(k).Take(3).ToArray())));
+                    }
+                }
+            }
+            List<IFeature> output = FeatureTestData.Read(PathOf("out.shp"));
+            Assert.Equal(6, expected.Count);
+            Assert.Equal(expected.Count, output.Count);
+            for (int i = 0; i < output.Count; i++)
+            {
+                var shape = (IGeometryCollection)output[i].Shape;
+                Assert.Equal(esriGeometryType.esriGeometryMultiPatch, ((IGeometry)shape).GeometryType);
+                Assert.Equal(1, shape.GeometryCount);
+                Assert.Equal(expected[i].Item1, shape.get_Geometry(0).GeometryType);
+                AssertSamePoints(expected[i].Item2, shape.get_Geometry(0));
+            }
+        }
+
+        /// <summary>The point at distance d along the 2-D polyline through pts, with the unit direction there.</summary>
+        private static (double X, double Y, double Z, double Dx, double Dy) Station(IPoint[] pts, double d)
+        {
+            for (int i = 1; ; i++)
+            {
+                IPoint a = pts[i - 1], b = pts[i];
+                double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
+                if (d <= len || i == pts.Length - 1)
+                {
+                    double t = d / len;
+                    return (a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t, (b.X - a.X) / len, (b.Y - a.Y) / len);
+                }
+                d -= len;
+            }
+        }
+
+        [Fact]
+        public void CrossSectionLinesAreCentredAtRightAnglesAtEachInterval()
+        {
+            string input = PathOf("lines.shp");
+            IFeatureClass fc = FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, true, Utm17);
+            IPoint[][] lines = { new[] { P(0, 0, 10), P(60, 0, 16), P(60, 40, 20) }, new[] { P(100, 100, 0), P(100, 110, 0) } };
+            foreach (IPoint[] line in lines)
+            {
+                FeatureTestData.Add(fc, FeatureTestData.Line(line));
+            }
+            const double interval = 25, length = 40;
+
+            ToolRunner.Run("CrossSectionLines", input, interval.ToString(), length.ToString(), PathOf("xs.shp"));
+
+            int[] oids = FeatureTestData.Read(input).Select(f => f.OID).ToArray();
+            var expected = new List<(int Fid, int Id, double Dist, double Z, double[] Ends)>();
+            for (int k = 0; k < lines.Length; k++)
+            {
+                double total = 0;
+                for (int i = 1; i < lines[k].Length; i++)
+                {
+                    total += Math.Sqrt(Math.Pow(lines[k][i].X - lines[k][i - 1].X, 2) + Math.Pow(lines[k][i].Y - lines[k][i - 1].Y, 2));
+                }
+                int id = 1;
+                for (double d = 0; d <= total; d += interval)
+                {
+                    var s = Station(lines[k], d);
+                    double nx = -s.Dy * length / 2, ny = s.Dx * length / 2;
+                    double[] ends = new[] { s.X - nx, s.Y - ny, s.X + nx, s.Y + ny };
+                    expected.Add((oids[k], id++, d, s.Z, ends));
+                }
+            }
+            string output = PathOf("xs.shp");
+            List<IFeature> xs = FeatureTestData.Read(output);
+            Assert.Equal(6, expected.Count);
+            Assert.Equal(expected.Count, xs.Count);
+            Assert.Equal(expected.Select(e => (object)e.Fid), FeatureTestData.Column(output, "InputFID"));
+            Assert.Equal(expected.Select(e => (object)e.Id), FeatureTestData.Column(output, "XSLineID"));
+            Assert.Equal(expected.Select(e => (object)e.Dist), FeatureTestData.Column(output, "DistAlong"));
+            Assert.Equal(expected.Select(e => Math.Round(e.Z, 6)), FeatureTestData.Column(output, "Z").Select(z => Math.Round((double)z, 6)));
+            for (int i = 0; i < xs.Count; i++)
+            {
+                List<IPoint> pts = Points(xs[i].Shape);
+                Assert.Equal(2, pts.Count);
+                double[] got = new[] { pts[0].X, pts[0].Y, pts[1].X, pts[1].Y }.Select(v => Math.Round(v, 6)).ToArray();
+                double[] want = expected[i].Ends.Select(v => Math.Round(v, 6)).ToArray();
+                double[] reversed = new[] { want[2], want[3], want[0], want[1] };
+                Assert.True(got.SequenceEqual(want) || got.SequenceEqual(reversed), string.Join(" ", got) + " <> " + string.Join(" ", want));
+            }
+        }
+
+        /// <summary>A one-band float raster over [0, n) x [0, n) with cell size 1; height(x, y) at the cell centres.</summary>
+        private string Dem(string name, int n, Func<double, double, double> height)
+        {
+            string path = PathOf(name);
+            var ws = (IRasterWorkspace2)new RasterWorkspaceFactoryClass().OpenFromFile(dir, 0);
+            var ds = (IRasterDataset2)ws.CreateRasterDataset(name, "TIFF", new PointClass { X = 0, Y = 0 }, n, n, 1, 1, 1, rstPixelType.PT_FLOAT, Utm17, true);
+            IRaster raster = ds.CreateFullRaster();
+            var block = (IPixelBlock3)raster.CreatePixelBlock(new PntClass { X = n, Y = n });
+            var cells = (Array)block.get_PixelData(0);
+            for (int r = 0; r < n; r++)
+            {
+                for (int c = 0; c < n; c++)
+                {
+                    cells.SetValue((float)height(c + 0.5, n - r - 0.5), c, r);
+                }
+            }
+            block.set_PixelData(0, cells);
+            ((IRasterEdit)raster).Write(new PntClass(), (IPixelBlock)block);
+            return path;
+        }
+
+        [Fact]
+        public void AdjustMultipatchZPutsTheBaseOnTheLowestGroundUnderTheFootprint()
+        {
+            Func<double, double, double> ground = (x, y) => 100 + 0.5 * x;
+            string dem = Dem("dem.tif", 100, ground);
+            var boxes = new[] { (X0: 20.0, Z0: 0.0, Lift: 0.0), (X0: 60.0, Z0: 40.0, Lift: 3.0) };
+            foreach (bool auto in new[] { false, true })
+            {
+                string input = PathOf("boxes" + auto + ".shp");
+                IFeatureClass fc = FeatureTestData.Create(input, esriGeometryType.esriGeometryMultiPatch, true, Utm17, ("Lift", esriFieldType.esriFieldTypeDouble));
+                foreach (var b in boxes)
+                {
+                    FeatureTestData.Add(fc, Box(b.X0, 20, b.X0 + 10, 30, b.Z0, b.Z0 + 8), ("Lift", b.Lift));
+                }
+
+                ToolRunner.Run("AdjustMultipatchZ", input, dem, "2", "Lift", auto ? "true" : "false");
+
+                List<IFeature> moved = FeatureTestData.Read(input);
+                Assert.Equal(boxes.Length, moved.Count);
+                for (int i = 0; i < boxes.Length; i++)
+                {
+                    // The lowest ground under the outline is at its west side; auto offset then
+                    // sinks the box until no vertex floats above the ground beneath it.
+                    double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + boxes[i].Lift);
+                    IMultiPatch before = Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8);
+                    AssertSamePoints(before, moved[i].Shape);
+                }
+            }
+        }
+
+        [Fact]
+        public void SampleIntervalsAndLengthsOfZeroOrLessAreRejected()
+        {
+            string input = PathOf("lines.shp");
+            FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17);
+
+            string zero = ToolRunner.Text(ToolRunner.Validate("CrossSectionLines", input, "0", "10", PathOf("a.shp")));
+            string negative = ToolRunner.Text(ToolRunner.Validate("CrossSectionLines", input, "5", "-1", PathOf("b.shp")));
+
+            Assert.Contains("Sample interval must be greater than 0", zero);
+            Assert.Contains("Cross section length must be greater than 0", negative);
+        }
+    }
+}
