@@ -72,7 +72,7 @@ namespace DDDAnalystSampleTools.Example
                 ((IGPParameterEdit3)parameter).Altered = true;
             }
 
-            IGPMessages messages = tool.Validate(parameters, false, envMgr);
+            IGPMessages messages = tool.Validate(parameters, true, envMgr);
             Print(messages);
             if (messages.MaxSeverity == esriGPMessageType.esriGPMessageTypeError)
             {

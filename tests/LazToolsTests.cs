@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using ESRI.ArcGIS.Geoprocessing;
 
 namespace DDDAnalystSampleTools.Tests
 {
@@ -72,7 +73,7 @@ namespace DDDAnalystSampleTools.Tests
             string missing = Path.Combine(root, "nolaszip.exe");
 
             string[] texts = tool == "LAZToZLAS" ? new[] { input, "#", root, "true", "/C=100", "#", missing } : new[] { input, "#", root, missing };
-            ToolFailedException failure = Assert.Throws<ToolFailedException>(() => ToolRunner.Run(tool, texts));
+            ToolFailedException failure = Assert.Throws<ToolFailedException>(() => ToolRunner.Run(tool, new GPEnvironmentManagerClass(), false, texts));
 
             Assert.Contains(missing, ToolRunner.Text(failure.Messages));
         }

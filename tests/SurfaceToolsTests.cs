@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ESRI.ArcGIS.DataSourcesRaster;
 using ESRI.ArcGIS.Geodatabase;
+using ESRI.ArcGIS.GeoDatabaseExtensions;
 using ESRI.ArcGIS.Geometry;
 using Xunit;
 
@@ -244,6 +245,97 @@ namespace DDDAnalystSampleTools.Tests
                     IMultiPatch before = Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8);
                     AssertSamePoints(before, moved[i].Shape);
                 }
+            }
+        }
+
+        /// <summary>A TIN of mass points every 10 over [0, 100] x [0, 100] at height(x, y).</summary>
+        private string Tin(string name, Func<double, double, double> height)
+        {
+            ITinEdit tin = new TinClass();
+            tin.InitNew(new EnvelopeClass { XMin = 0, YMin = 0, XMax = 100, YMax = 100 });
+            for (double x = 0; x <= 100; x += 10)
+            {
+                for (double y = 0; y <= 100; y += 10)
+                {
+                    tin.AddShape(P(x, y, height(x, y)), esriTinSurfaceType.esriTinMassPoint, 0, Type.Missing);
+                }
+            }
+            tin.SaveAs(PathOf(name), true);
+            return PathOf(name);
+        }
+
+        [Fact]
+        public void CreateFenceDiagramHangsAPanelFromEachSurfaceToTheNextOneBelow()
+        {
+            Func<double, double, double>[] surfaces = { (x, y) => 100 + 0.2 * x + 0.1 * y, (x, y) => 50 - 0.1 * x, (x, y) => 0 };
+            string tins = Tin("upper", surfaces[0]) + ";" + Tin("lower", surfaces[1]);
+            string input = PathOf("fence.shp");
+            FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
+                FeatureTestData.Line(FeatureTestData.Point(5, 40), FeatureTestData.Point(95, 40), FeatureTestData.Point(95, 70)));
+            const double step = 10, length = 120;
+
+            ToolRunner.Run("CreateFenceDiagram", input, tins, PathOf("panels.shp"), step.ToString(), "0");
+
+            // Samples every step along the line and once more at its end; each top point on the
+            // upper surface of the panel is followed by the point below it on the lower surface.
+            var stations = Enumerable.Range(0, (int)(length / step) + 2).Select(k => Math.Min(k * step, length))
+                .Select(d => d <= 90 ? (X: 5 + d, Y: 40.0) : (X: 95, Y: 40 + d - 90)).ToList();
+            string output = PathOf("panels.shp");
+            List<IFeature> panels = FeatureTestData.Read(output);
+            Assert.Equal(new object[] { 0, 1 }, FeatureTestData.Column(output, "Top"));
+            Assert.Equal(new object[] { 1, 2 }, FeatureTestData.Column(output, "Bottom"));
+            for (int i = 0; i < panels.Count; i++)
+            {
+                var parts = (IGeometryCollection)panels[i].Shape;
+                Assert.Equal(1, parts.GeometryCount);
+                Assert.Equal(esriGeometryType.esriGeometryTriangleStrip, parts.get_Geometry(0).GeometryType);
+                var expected = stations.SelectMany(s => new[] { (s.X, s.Y, surfaces[i](s.X, s.Y)), (s.X, s.Y, surfaces[i + 1](s.X, s.Y)) });
+                Assert.Equal(expected.Select(Round), Points(parts.get_Geometry(0)).Select(p => Round((p.X, p.Y, p.Z))));
+            }
+        }
+
+        private static (double, double, double) Round((double X, double Y, double Z) p)
+        {
+            return (Math.Round(p.X, 6), Math.Round(p.Y, 6), Math.Round(p.Z, 6));
+        }
+
+        [Fact]
+        public void LasBuildingMultipatchBuildsAShellFromTheRoofPointsDownToTheGround()
+        {
+            // Roof points every metre inside the 20 x 10 footprint, sloping from 110 up; ground
+            // points at 100 around it; the DEM is flat at 100.
+            var points = new List<LasPoint>();
+            for (double x = 0.5; x < 40; x++)
+            {
+                for (double y = 0.5; y < 30; y++)
+                {
+                    bool roof = x > 10 && x < 30 && y > 10 && y < 20;
+                    points.Add(LasTestData.Point(x, y, roof ? 110 + 0.1 * (x - 10.5) : 100, roof ? 6 : 2));
+                }
+            }
+            string lasd = LasTestData.WriteLasd(PathOf("b.lasd"), LasTestData.WriteLas(PathOf("b.las"), points));
+            string footprints = PathOf("footprints.shp");
+            FeatureTestData.Add(FeatureTestData.Create(footprints, esriGeometryType.esriGeometryPolygon, false, Utm17), FeatureTestData.Box(10, 10, 30, 20));
+            string dem = Dem("ground.tif", 40, (x, y) => 100);
+
+            ToolRunner.Run("LASBuildingMultipatch", lasd, footprints, PathOf("shells.shp"), "0", dem, "#", "#");
+
+            List<IFeature> shells = FeatureTestData.Read(PathOf("shells.shp"));
+            Assert.Single(shells);
+            IGeometry shell = shells[0].Shape;
+            var plan = (IArea)((ITransform3D)shell).ProjectToPlane(null, null, null);
+            Assert.Equal(200, plan.Area, 6);
+            var roofZ = points.Where(p => p.ClassCode == 6).ToDictionary(p => (p.X, p.Y), p => p.Z);
+            Assert.Equal(100, shell.Envelope.ZMin, 6);
+            Assert.Equal(roofZ.Values.Max(), shell.Envelope.ZMax, 6);
+            foreach (IPoint v in Points(shell))
+            {
+                // A vertex is on the ground, on a roof point at its height, or on the outline at the
+                // lowest roof height (the height the footprint is added to the roof with).
+                double z;
+                bool onOutline = Math.Abs(v.X - 10) < 1e-6 || Math.Abs(v.X - 30) < 1e-6 || Math.Abs(v.Y - 10) < 1e-6 || Math.Abs(v.Y - 20) < 1e-6;
+                double expected = Math.Abs(v.Z - 100) < 1e-6 ? 100 : roofZ.TryGetValue((Math.Round(v.X, 2), Math.Round(v.Y, 2)), out z) ? z : onOutline ? 110 : double.NaN;
+                Assert.Equal(expected, v.Z, 6);
             }
         }
 

@@ -21,9 +21,18 @@ namespace DDDAnalystSampleTools.Tests
 
         public static IGPMessages Run(string toolName, IGPEnvironmentManager envMgr, params string[] texts)
         {
+            return Run(toolName, envMgr, true, texts);
+        }
+
+        /// <summary>
+        /// As Run, with the updateValues flag that the host passes to Validate: true as a dialog
+        /// does (UpdateParameters runs), false as a script does (the values stay as given).
+        /// </summary>
+        public static IGPMessages Run(string toolName, IGPEnvironmentManager envMgr, bool updateValues, params string[] texts)
+        {
             IGPFunction2 tool = (IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction(toolName);
             IArray parameters = Fill(tool, texts);
-            IGPMessages validation = tool.Validate(parameters, false, envMgr);
+            IGPMessages validation = tool.Validate(parameters, updateValues, envMgr);
             Assert.True(validation.MaxSeverity != esriGPMessageType.esriGPMessageTypeError, Text(validation));
             Assert.False(tool.IsLicensed());
 
@@ -43,7 +52,7 @@ namespace DDDAnalystSampleTools.Tests
         public static IGPMessages Validate(string toolName, params string[] texts)
         {
             IGPFunction2 tool = (IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction(toolName);
-            return tool.Validate(Fill(tool, texts), false, new GPEnvironmentManagerClass());
+            return tool.Validate(Fill(tool, texts), true, new GPEnvironmentManagerClass());
         }
 
         public static string Text(IGPMessages messages)

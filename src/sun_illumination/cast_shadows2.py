@@ -1,6 +1,6 @@
-# Cast Shadows On Raster, ground at a constant height: the output covers the buildings and their
-# shadows at the cell size (aligned on multiples of it), each cell counting the sun positions in which
-# it lies in the buildings' shadow.
+# Cast Shadows On Raster, ground at a constant height: the output covers the buildings and, on every
+# side, the reach of their longest shadow, at the cell size (aligned on multiples of it, leaving out
+# rounding slivers); each cell counts the sun positions in which it lies in the buildings' shadow.
 import math
 
 import numpy
@@ -16,10 +16,12 @@ arcpy.AddMessage("%d sun positions, %d building faces" % (len(positions), len(fa
 if not faces:
     raise RuntimeError("The multipatches hold no faces: " + multipatches)
 
-xmin, ymin, xmax, ymax = shadows.shadow_reach(faces, height, positions)
-xmin, ymin = math.floor(xmin / cellsize) * cellsize, math.floor(ymin / cellsize) * cellsize
-cols = max(int(math.ceil((xmax - xmin) / cellsize)), 1)
-rows = max(int(math.ceil((ymax - ymin) / cellsize)), 1)
+reach = shadows.shadow_reach(faces, height, positions)
+vertices = numpy.vstack(faces)
+xmin = math.floor((vertices[:, 0].min() - reach) / cellsize + 1e-9) * cellsize
+ymin = math.floor((vertices[:, 1].min() - reach) / cellsize + 1e-9) * cellsize
+cols = max(int(math.ceil((vertices[:, 0].max() + reach - xmin) / cellsize - 1e-9)), 1)
+rows = max(int(math.ceil((vertices[:, 1].max() + reach - ymin) / cellsize - 1e-9)), 1)
 ground = numpy.full((rows, cols), height)
 
 counts = shadows.shadow_counts(xmin, ymin + rows * cellsize, cellsize, ground, faces, positions)

@@ -50,16 +50,9 @@ def sun_direction(azimuth, inclination):
 
 
 def shadow_reach(faces, ground, positions):
-    """The extent (xmin, ymin, xmax, ymax) of the faces and of their shadows on flat ground at that height."""
-    points = [f[:, :2] for f in faces]
-    for azimuth, inclination in positions:
-        if inclination > 0:
-            d = sun_direction(azimuth, inclination)
-            for f in faces:
-                up = numpy.maximum(f[:, 2] - ground, 0) / d[2]
-                points.append(f[:, :2] - up[:, None] * d[:2])
-    p = numpy.vstack(points)
-    return p[:, 0].min(), p[:, 1].min(), p[:, 0].max(), p[:, 1].max()
+    """The longest shadow on flat ground at that height: of the highest vertex under the lowest sun."""
+    top = max(f[:, 2].max() for f in faces) - ground
+    return max([max(top, 0) / math.tan(math.radians(i)) for a, i in positions if i > 0] + [0.0])
 
 
 def _hits(px, py, pz, face, d):

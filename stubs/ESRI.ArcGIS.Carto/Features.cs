@@ -8,18 +8,9 @@ namespace ESRI.ArcGIS.Carto
         IFeatureClass FeatureClass { get; set; }
     }
 
-    /// <summary>A layer over the feature class at a catalog path.</summary>
+    /// <summary>A layer over a feature class.</summary>
     public class FeatureLayer : IFeatureLayer
     {
-        public FeatureLayer()
-        {
-        }
-
-        public FeatureLayer(string catalogPath)
-        {
-            FeatureClass = ESRI.ArcGIS.Geodatabase.FeatureClass.Open(catalogPath);
-        }
-
         public IFeatureClass FeatureClass { get; set; }
     }
 

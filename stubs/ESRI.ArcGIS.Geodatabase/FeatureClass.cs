@@ -260,37 +260,28 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        /// <summary>The stored rows that pass the filter: where clause and spatial relation.</summary>
+        /// <summary>The stored rows that pass the filter's spatial relation (the code sets no where clause).</summary>
         private IEnumerable<Feature> Matches(IQueryFilter filter)
         {
             if (filter == null)
             {
                 return rows;
             }
-            var where = WhereClause.Parse(filter.WhereClause);
-            IEnumerable<Feature> result = rows.Where(r => where(name => Value(r, name)));
+            if (!string.IsNullOrWhiteSpace(filter.WhereClause))
+            {
+                throw new NotSupportedException("The stand-in's feature classes take no where clause: " + filter.WhereClause);
+            }
             ISpatialFilter spatial = filter as ISpatialFilter;
-            if (spatial != null && spatial.Geometry != null)
+            if (spatial == null || spatial.Geometry == null)
             {
-                IGeometry g = ((IClone)spatial.Geometry).Clone() as IGeometry;
-                if (g.SpatialReference != null && spatialReference != null)
-                {
-                    g.Project(spatialReference);
-                }
-                result = result.Where(r => r.Shape != null && Relates(g, r.Shape, spatial.SpatialRel));
+                return rows;
             }
-            return result;
-        }
-
-        private object Value(Feature row, string name)
-        {
-            int i = FindField(name);
-            if (i < 0)
+            IGeometry g = (IGeometry)((IClone)spatial.Geometry).Clone();
+            if (g.SpatialReference != null && spatialReference != null)
             {
-                throw new ArgumentException("Invalid where clause: no field " + name);
+                g.Project(spatialReference);
             }
-            object v = row.get_Value(i);
-            return v is DBNull ? null : v;
+            return rows.Where(r => r.Shape != null && Relates(g, r.Shape, spatial.SpatialRel));
         }
 
         /// <summary>Intersects: the query geometry and the shape share a point; Within: the query geometry lies within the shape.</summary>

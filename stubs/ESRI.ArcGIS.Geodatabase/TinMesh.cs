@@ -29,8 +29,13 @@ namespace ESRI.ArcGIS.Geodatabase
         public Dictionary<long, int> Constraints = new Dictionary<long, int>();
         public List<double[]> Clip = new List<double[]>();
         private int last = 1;
-        private readonly Random random = new Random(1);
-        private readonly Stack<int> stack = new Stack<int>();
+        private uint random = 1;
+        private Stack<int> stack = new Stack<int>();
+
+        // A coarse grid over the data box holding a recent node per cell, where walks start.
+        private int[] grid = new int[0];
+        private int gridSize;
+        private double bx0, by0, bx1, by1;
 
         public TinMesh()
         {
@@ -62,6 +67,8 @@ namespace ESRI.ArcGIS.Geodatabase
             c.NodeTri = new List<int>(NodeTri);
             c.Constraints = new Dictionary<long, int>(Constraints);
             c.Clip = Clip.Select(r => (double[])r.Clone()).ToList();
+            c.stack = new Stack<int>();
+            c.grid = (int[])grid.Clone();
             return c;
         }
 
@@ -96,6 +103,11 @@ namespace ESRI.ArcGIS.Geodatabase
 
         private void SetSquare(double xMin, double yMin, double xMax, double yMax)
         {
+            bx0 = xMin;
+            by0 = yMin;
+            bx1 = xMax;
+            by1 = yMax;
+            gridSize = 0;
             double m = 10.0 * Math.Max(Math.Max(xMax - xMin, yMax - yMin), 1.0);
             var corners = new[] { xMin - m, yMin - m, xMax + m, yMin - m, xMax + m, yMax + m, xMin - m, yMax + m };
             for (int i = 0; i < 4; i++)
@@ -143,6 +155,10 @@ namespace ESRI.ArcGIS.Geodatabase
             SetSquare(xMin, yMin, xMax, yMax);
             for (int i = FirstData; i < Nodes.Count; i++)
             {
+                NodeTri[i] = 0;
+            }
+            for (int i = FirstData; i < Nodes.Count; i++)
+            {
                 InsertNode(i);
             }
             foreach (var e in edges)
@@ -170,6 +186,10 @@ namespace ESRI.ArcGIS.Geodatabase
             {
                 Nodes.RemoveAt(v);
                 NodeTri.RemoveAt(v);
+            }
+            else if (gridSize > 0)
+            {
+                grid[Cell(x, y)] = v;
             }
             return r;
         }
@@ -328,10 +348,20 @@ namespace ESRI.ArcGIS.Geodatabase
             {
                 return 0;
             }
-            int t = last >= 1 && last <= TriCount ? last : 1;
+            if (gridSize == 0 || NodeCount > 4 * gridSize * gridSize)
+            {
+                MakeGrid();
+            }
+            int hint = grid[Cell(x, y)];
+            int ht = hint > 0 && hint <= NodeCount ? NodeTri[hint] : 0;
+            int t = ht >= 1 && ht <= TriCount && PosOf(ht, hint) >= 0 ? ht : last;
+            t = t >= 1 && t <= TriCount ? t : 1;
             for (int steps = 0; steps < 3 * TriCount + 10; steps++)
             {
-                int b = random.Next(3);
+                random ^= random << 13;
+                random ^= random >> 17;
+                random ^= random << 5;
+                int b = (int)(random % 3);
                 bool moved = false;
                 for (int i = 0; i < 3 && !moved; i++)
                 {
@@ -360,6 +390,22 @@ namespace ESRI.ArcGIS.Geodatabase
                 }
             }
             return 0;
+        }
+
+        private int Cell(double x, double y)
+        {
+            int i = (int)((x - bx0) / (bx1 - bx0 + 1e-300) * gridSize), j = (int)((y - by0) / (by1 - by0 + 1e-300) * gridSize);
+            return Math.Max(0, Math.Min(gridSize - 1, i)) * gridSize + Math.Max(0, Math.Min(gridSize - 1, j));
+        }
+
+        private void MakeGrid()
+        {
+            gridSize = Math.Max(4, (int)Math.Sqrt(NodeCount / 2.0) + 1);
+            grid = new int[gridSize * gridSize];
+            for (int v = FirstData; v <= NodeCount; v++)
+            {
+                grid[Cell(Nodes[v].X, Nodes[v].Y)] = v;
+            }
         }
 
         /// <summary>Like Locate, but a point on the edge of a triangle outside the data area is given the data triangle across it.</summary>
@@ -778,6 +824,14 @@ namespace ESRI.ArcGIS.Geodatabase
         /// <summary>Rebuilds the neighbours and node triangles from the triangles' vertices (after loading).</summary>
         public void Relink()
         {
+            if (Initialized)
+            {
+                bx0 = Nodes[1].X;
+                by0 = Nodes[1].Y;
+                bx1 = Nodes[3].X;
+                by1 = Nodes[3].Y;
+            }
+            gridSize = 0;
             var edges = new Dictionary<long, int>();
             for (int t = 1; t <= TriCount; t++)
             {

@@ -100,7 +100,7 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>A feature dataset: a subfolder of a geodatabase; its spatial reference is kept in a JSON file in it.</summary>
-    public class FeatureDataset : IFeatureDataset, IGeoDataset, IDataset
+    public class FeatureDataset : IFeatureDataset, IGeoDataset
     {
         private const string InfoFile = ".featuredataset.json";
 
@@ -149,19 +149,9 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        public IWorkspace Workspace
-        {
-            get { return new Workspace(System.IO.Path.GetDirectoryName(PathName)); }
-        }
-
         public IFeatureClass CreateFeatureClass(string name, IFields fields, UID clsid, UID extclsid, esriFeatureType featureType, string shapeFieldName, string configKeyword)
         {
             return FeatureClass.Create(System.IO.Path.Combine(PathName, name), fields);
-        }
-
-        public void Delete()
-        {
-            Directory.Delete(PathName, true);
         }
     }
 

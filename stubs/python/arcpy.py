@@ -75,9 +75,8 @@ def _class_file(path):
 
 
 def _raster_file(path):
-    if not os.path.isfile(path) and not os.path.splitext(path)[1] and os.path.isfile(path + ".tif"):
-        return path + ".tif"
-    return path
+    # As the raster workspace: a raster name without an extension is a TIFF ("x.gdb/dem" = x.gdb/dem.tif).
+    return path if os.path.splitext(path)[1] else path + ".tif"
 
 
 class _Description(object):
