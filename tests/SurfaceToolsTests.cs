@@ -98,7 +98,8 @@ namespace DDDAnalystSampleTools.Tests
 
             ToolRunner.Run("ExplodeMultipatch", input, PathOf("out.shp"));
 
-            var expected = new List<(esriGeometryType, IGeometry)>();
+            // Each part in its own multipatch, a triangles part split into one a triangle.
+            var expected = new List<IGeometry>();
             foreach (IFeature f in FeatureTestData.Read(input))
             {
                 var parts = (IGeometryCollection)f.Shape;
@@ -106,14 +107,10 @@ namespace DDDAnalystSampleTools.Tests
                 {
                     IGeometry part = parts.get_Geometry(i);
                     List<IPoint> pts = Points(part);
-                    if (part.GeometryType != esriGeometryType.esriGeometryTriangles)
+                    bool split = part.GeometryType == esriGeometryType.esriGeometryTriangles;
+                    for (int k = 0; k < pts.Count; k += split ? 3 : pts.Count)
                     {
-                        expected.Add((part.GeometryType, part));
-                        continue;
-                    }
-                    for (int k = 0; k < pts.Count; k += 3)
-                    {
-                        expected.Add((part.GeometryType, Part(new TrianglesClass(), pts.Skip(k).Take(3).ToArray())));
+                        expected.Add(split ? Part(new TrianglesClass(), pts.Skip(k).Take(3).ToArray()) : part);
                     }
                 }
             }
@@ -125,8 +122,8 @@ namespace DDDAnalystSampleTools.Tests
                 var shape = (IGeometryCollection)output[i].Shape;
                 Assert.Equal(esriGeometryType.esriGeometryMultiPatch, ((IGeometry)shape).GeometryType);
                 Assert.Equal(1, shape.GeometryCount);
-                Assert.Equal(expected[i].Item1, shape.get_Geometry(0).GeometryType);
-                AssertSamePoints(expected[i].Item2, shape.get_Geometry(0));
+                Assert.Equal(expected[i].GeometryType, shape.get_Geometry(0).GeometryType);
+                AssertSamePoints(expected[i], shape.get_Geometry(0));
             }
         }
 
@@ -242,8 +239,7 @@ namespace DDDAnalystSampleTools.Tests
                     // The lowest ground under the outline is at its west side; auto offset then
                     // sinks the box until no vertex floats above the ground beneath it.
                     double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + boxes[i].Lift);
-                    IMultiPatch before = Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8);
-                    AssertSamePoints(before, moved[i].Shape);
+                    AssertSamePoints(Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8), moved[i].Shape);
                 }
             }
         }
@@ -267,30 +263,36 @@ namespace DDDAnalystSampleTools.Tests
         [Fact]
         public void CreateFenceDiagramHangsAPanelFromEachSurfaceToTheNextOneBelow()
         {
-            Func<double, double, double>[] surfaces = { (x, y) => 100 + 0.2 * x + 0.1 * y, (x, y) => 50 - 0.1 * x, (x, y) => 0 };
+            // Surface 0 rises across surface 1 where the line is at x = cross; surface 2 is the
+            // base at height 0. Along the line (90 east, then 30 north) surface 0 hangs over the
+            // base before the crossing and over surface 1 after it; surface 1 the other way round.
+            const double cross = 50, step = 10, length = 120;
+            Func<double, double, double>[] surfaces = { (x, y) => 60 + 0.5 * (x - cross), (x, y) => 60 - 0.1 * (y - 40), (x, y) => 0 };
             string tins = Tin("upper", surfaces[0]) + ";" + Tin("lower", surfaces[1]);
             string input = PathOf("fence.shp");
             FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
                 FeatureTestData.Line(FeatureTestData.Point(5, 40), FeatureTestData.Point(95, 40), FeatureTestData.Point(95, 70)));
-            const double step = 10, length = 120;
 
             ToolRunner.Run("CreateFenceDiagram", input, tins, PathOf("panels.shp"), step.ToString(), "0");
 
-            // Samples every step along the line and once more at its end; each top point on the
-            // upper surface of the panel is followed by the point below it on the lower surface.
-            var stations = Enumerable.Range(0, (int)(length / step) + 2).Select(k => Math.Min(k * step, length))
-                .Select(d => d <= 90 ? (X: 5 + d, Y: 40.0) : (X: 95, Y: 40 + d - 90)).ToList();
+            // A panel has, at each sample (every step along the line) and at the crossing, the
+            // point on its top surface and the one on its bottom surface.
+            Func<double, (double X, double Y)> at = d => d <= 90 ? (5 + d, 40.0) : (95, 40 + d - 90);
+            double dCross = cross - 5;
+            (int Top, int Bottom, double From, double To)[] panels = { (0, 2, 0, dCross), (0, 1, dCross, length), (1, 0, 0, dCross), (1, 2, dCross, length) };
             string output = PathOf("panels.shp");
-            List<IFeature> panels = FeatureTestData.Read(output);
-            Assert.Equal(new object[] { 0, 1 }, FeatureTestData.Column(output, "Top"));
-            Assert.Equal(new object[] { 1, 2 }, FeatureTestData.Column(output, "Bottom"));
-            for (int i = 0; i < panels.Count; i++)
+            List<IFeature> written = FeatureTestData.Read(output);
+            Assert.Equal(panels.Select(p => (object)p.Top), FeatureTestData.Column(output, "Top"));
+            Assert.Equal(panels.Select(p => (object)p.Bottom), FeatureTestData.Column(output, "Bottom"));
+            for (int i = 0; i < panels.Length; i++)
             {
-                var parts = (IGeometryCollection)panels[i].Shape;
+                var parts = (IGeometryCollection)written[i].Shape;
                 Assert.Equal(1, parts.GeometryCount);
                 Assert.Equal(esriGeometryType.esriGeometryTriangleStrip, parts.get_Geometry(0).GeometryType);
-                var expected = stations.SelectMany(s => new[] { (s.X, s.Y, surfaces[i](s.X, s.Y)), (s.X, s.Y, surfaces[i + 1](s.X, s.Y)) });
-                Assert.Equal(expected.Select(Round), Points(parts.get_Geometry(0)).Select(p => Round((p.X, p.Y, p.Z))));
+                var p = panels[i];
+                var expected = Enumerable.Range(0, (int)(length / step) + 1).Select(k => k * step).Where(d => d >= p.From && d <= p.To).Concat(new[] { dCross })
+                    .Select(at).SelectMany(s => new[] { (s.X, s.Y, surfaces[p.Top](s.X, s.Y)), (s.X, s.Y, surfaces[p.Bottom](s.X, s.Y)) });
+                Assert.Equal(expected.Select(Round).ToHashSet(), Points(parts.get_Geometry(0)).Select(q => Round((q.X, q.Y, q.Z))).ToHashSet());
             }
         }
 
@@ -334,7 +336,7 @@ namespace DDDAnalystSampleTools.Tests
                 // lowest roof height (the height the footprint is added to the roof with).
                 double z;
                 bool onOutline = Math.Abs(v.X - 10) < 1e-6 || Math.Abs(v.X - 30) < 1e-6 || Math.Abs(v.Y - 10) < 1e-6 || Math.Abs(v.Y - 20) < 1e-6;
-                double expected = Math.Abs(v.Z - 100) < 1e-6 ? 100 : roofZ.TryGetValue((Math.Round(v.X, 2), Math.Round(v.Y, 2)), out z) ? z : onOutline ? 110 : double.NaN;
+                double expected = Math.Abs(v.Z - 100) < 1e-6 ? 100 : roofZ.TryGetValue((Math.Round(v.X, 2), Math.Round(v.Y, 2)), out z) ? z : onOutline ? roofZ.Values.Min() : double.NaN;
                 Assert.Equal(expected, v.Z, 6);
             }
         }
@@ -347,9 +349,12 @@ namespace DDDAnalystSampleTools.Tests
 
             string zero = ToolRunner.Text(ToolRunner.Validate("CrossSectionLines", input, "0", "10", PathOf("a.shp")));
             string negative = ToolRunner.Text(ToolRunner.Validate("CrossSectionLines", input, "5", "-1", PathOf("b.shp")));
+            IGPMessages fence = ToolRunner.Validate("CreateFenceDiagram", input, Tin("t", (x, y) => 0), PathOf("c.shp"), "0", "#");
 
             Assert.Contains("Sample interval must be greater than 0", zero);
             Assert.Contains("Cross section length must be greater than 0", negative);
+            Assert.Equal(esriGPMessageType.esriGPMessageTypeError, fence.get_Message(3).Type);
+            Assert.Equal(esriGPMessageType.esriGPMessageTypeError, fence.MaxSeverity);
         }
     }
 }

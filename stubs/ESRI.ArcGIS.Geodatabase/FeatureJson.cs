@@ -50,6 +50,9 @@ namespace ESRI.ArcGIS.Geodatabase
         public double[][] Points { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public List<GeometryDoc> Parts { get; set; }
+        /// <summary>A multipatch part's patch type (strip, fan, triangles, outer or inner ring).</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string Patch { get; set; }
     }
 
     internal static class FeatureJson
@@ -85,7 +88,7 @@ namespace ESRI.ArcGIS.Geodatabase
             }
             else if (g is IGeometryCollection parts)
             {
-                doc.Parts = Enumerable.Range(0, parts.GeometryCount).Select(i => ToDoc(parts.get_Geometry(i))).Where(d => d != null).ToList();
+                doc.Parts = Enumerable.Range(0, parts.GeometryCount).Select(i => PartDoc(g, parts.get_Geometry(i))).Where(d => d != null).ToList();
             }
             else if (g is IPointCollection pc)
             {
@@ -98,13 +101,25 @@ namespace ESRI.ArcGIS.Geodatabase
             return doc;
         }
 
+        private static GeometryDoc PartDoc(IGeometry whole, IGeometry part)
+        {
+            GeometryDoc doc = ToDoc(part);
+            if (doc != null && whole is IMultiPatch)
+            {
+                doc.Patch = MultiPatchClass.PartType((GeometryBase)part).ToString();
+            }
+            return doc;
+        }
+
         public static IGeometry FromDoc(GeometryDoc doc, bool hasZ, ISpatialReference spatialReference)
         {
             if (doc == null)
             {
                 return null;
             }
-            IGeometry g = NewGeometry(ParseType(doc.Type));
+            IGeometry g = doc.Patch != null
+                ? MultiPatchClass.NewPart((esriPatchType)Enum.Parse(typeof(esriPatchType), doc.Patch))
+                : NewGeometry(ParseType(doc.Type));
             ((IZAware)g).ZAware = hasZ;
             g.SpatialReference = spatialReference;
             if (g is IPoint p)
