@@ -133,6 +133,8 @@ namespace DDDAnalystSampleTools
                         newTin.AddPointZ(nodePoint, 0);
                     }
                 }
+                // The outline joins the two surfaces as hard edges at the replacement's heights.
+                newTin.AddShape(replacementArea, esriTinSurfaceType.esriTinHardLine, 0, Type.Missing);
 
                 newTin.SaveAs(sOutput, true);
                 newTin.StopEditing(false);

@@ -212,6 +212,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public enum esriTinSurfaceType
     {
         esriTinMassPoint = 0,
-        esriTinSoftValueFill = 1
+        esriTinSoftValueFill = 1,
+        esriTinHardLine = 2
     }
 }

@@ -309,6 +309,10 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             m.Init(extent.XMin, extent.YMin, extent.XMax, extent.YMax);
             selection.Clear();
+            if (extent.SpatialReference != null)
+            {
+                SpatialReference = extent.SpatialReference;
+            }
         }
 
         public void AddWKSPointZ(ref WKSPointZ point, int tagValue)
@@ -323,8 +327,9 @@ namespace ESRI.ArcGIS.Geodatabase
 
         /// <summary>
         /// Mass points add the shape's vertices as nodes. A soft value fill adds each polygon ring
-        /// as soft edges and gives the triangles inside the polygon the tag. A given Z replaces
-        /// the shape's own.
+        /// as soft edges and gives the triangles inside the polygon the tag. A hard line adds the
+        /// shape's segments as hard edges (a polygon's rings closed). A given Z replaces the
+        /// shape's own.
         /// </summary>
         public void AddShape(IGeometry shape, esriTinSurfaceType type, int tagValue, object zValue)
         {
@@ -349,15 +354,16 @@ namespace ESRI.ArcGIS.Geodatabase
             foreach (List<IPoint> part in parts)
             {
                 var ids = part.Select(p => m.AddNode(p.X, p.Y, double.IsNaN(z) ? p.Z : z, type == esriTinSurfaceType.esriTinMassPoint ? tagValue : 0)).ToList();
-                if (type == esriTinSurfaceType.esriTinSoftValueFill)
+                if (type != esriTinSurfaceType.esriTinMassPoint)
                 {
+                    int edge = type == esriTinSurfaceType.esriTinHardLine ? TinMesh.HardEdge : TinMesh.SoftEdge;
                     for (int i = 0; i + 1 < ids.Count; i++)
                     {
-                        m.InsertSegment(ids[i], ids[i + 1], TinMesh.SoftEdge);
+                        m.InsertSegment(ids[i], ids[i + 1], edge);
                     }
-                    if (ids.Count > 2)
+                    if (ids.Count > 2 && (shape is IPolygon || type == esriTinSurfaceType.esriTinSoftValueFill))
                     {
-                        m.InsertSegment(ids[ids.Count - 1], ids[0], TinMesh.SoftEdge);
+                        m.InsertSegment(ids[ids.Count - 1], ids[0], edge);
                     }
                 }
             }

@@ -22,7 +22,8 @@ namespace ESRI.ArcGIS.Geodatabase
     internal class TinMesh
     {
         public const int FirstData = 5;
-        public const int SoftEdge = 1, HardEdge = 2;
+        public const int SoftEdge = 1;
+        public const int HardEdge = 2;
 
         public List<TinNodeRec> Nodes = new List<TinNodeRec>();
         public List<int> V = new List<int>(), N = new List<int>(), TriTag = new List<int>(), NodeTri = new List<int>();
@@ -200,11 +201,6 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             TinNodeRec p = Nodes[a], q = Nodes[b];
             return (q.X - p.X) * (y - p.Y) - (q.Y - p.Y) * (x - p.X);
-        }
-
-        public double Orient(int a, int b, int c)
-        {
-            return Orient(a, b, Nodes[c].X, Nodes[c].Y);
         }
 
         /// <summary>The sign of Orient, with 0 for values lost in rounding.</summary>
