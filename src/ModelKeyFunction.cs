@@ -570,7 +570,7 @@ namespace DDDAnalystSampleTools
                                 // yields no key-points.
                                 if (qTinA != null && qTinA.NodeCount > 5)
                                 {
-                                    for (int i = 5; i < qTinA.NodeCount; i++)
+                                    for (int i = 5; i <= qTinA.NodeCount; i++)
                                     {
                                         double ptInfo = qTinA.GetNodeTagValue(i);
 
