@@ -260,16 +260,12 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        /// <summary>The stored rows that pass the filter's spatial relation (the code sets no where clause).</summary>
+        /// <summary>The stored rows that pass the filter's spatial relation.</summary>
         private IEnumerable<Feature> Matches(IQueryFilter filter)
         {
             if (filter == null)
             {
                 return rows;
-            }
-            if (!string.IsNullOrWhiteSpace(filter.WhereClause))
-            {
-                throw new NotSupportedException("The stand-in's feature classes take no where clause: " + filter.WhereClause);
             }
             ISpatialFilter spatial = filter as ISpatialFilter;
             if (spatial == null || spatial.Geometry == null)

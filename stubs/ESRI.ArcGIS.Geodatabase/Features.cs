@@ -219,8 +219,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public interface IQueryFilter
     {
-        string WhereClause { get; set; }
-        string SubFields { get; set; }
         void set_OutputSpatialReference(string fieldName, ISpatialReference spatialReference);
     }
 
@@ -228,9 +226,6 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         private readonly Dictionary<string, ISpatialReference> outputSpatialReferences =
             new Dictionary<string, ISpatialReference>(StringComparer.OrdinalIgnoreCase);
-
-        public string WhereClause { get; set; } = "";
-        public string SubFields { get; set; } = "*";
 
         public void set_OutputSpatialReference(string fieldName, ISpatialReference spatialReference)
         {
@@ -296,7 +291,6 @@ namespace ESRI.ArcGIS.Geodatabase
         bool HasM { get; }
         bool HasZ { get; }
         ISpatialReference SpatialReference { get; }
-        double get_GridSize(int index);
     }
 
     public interface IGeometryDefEdit : IGeometryDef
@@ -321,12 +315,6 @@ namespace ESRI.ArcGIS.Geodatabase
         public bool HasM_2 { set { HasM = value; } }
         public bool HasZ_2 { set { HasZ = value; } }
         public ISpatialReference SpatialReference_2 { set { SpatialReference = value; } }
-
-        public double get_GridSize(int index)
-        {
-            double size;
-            return gridSizes.TryGetValue(index, out size) ? size : 0.0;
-        }
 
         public void set_GridSize(int index, double size)
         {

@@ -28,7 +28,6 @@ namespace ESRI.ArcGIS.Geodatabase
         void AddCode(IGPValue value, string name);
         void AddStringCode(string value, string name);
         IGPValue get_Value(int index);
-        string get_Name(int index);
     }
 
     public enum esriGPMessageType

@@ -1159,11 +1159,6 @@ namespace ESRI.ArcGIS.Geoprocessing
             return values[index];
         }
 
-        public string get_Name(int index)
-        {
-            return names[index];
-        }
-
         /// <summary>The code whose value text equals the text, else the one whose name does (case ignored), or null.</summary>
         public IGPValue FindValue(string text)
         {
