@@ -211,7 +211,7 @@ namespace DDDAnalystSampleTools
                     else
                     {
                         IFeatureDataset pFDS = (pFCName.FeatureDatasetName as IName).Open() as IFeatureDataset;
-                        dbTable.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, false, -1);
+                        dbTable.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, true, -1);
                     }
 
                     ptFClass = newFWS.OpenFeatureClass(outFCName);

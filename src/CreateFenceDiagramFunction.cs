@@ -1523,9 +1523,10 @@ namespace DDDAnalystSampleTools
                                             insertCursor.InsertFeature(outBuffer);
                                         }
 
-                                        // Reset the patch creation variables
+                                        // Reset the patch creation variables; the floor too, so a strip after a gap finds its own
                                         holdMultiPatch = new MultiPatchClass();
                                         holdPointArray = new TriangleStripClass();
+                                        firstSurface = -1;
                                     }
 
                                     // End interval point loop

@@ -158,12 +158,15 @@ namespace DDDAnalystSampleTools.Tests
             Assert.All(Classes(lasd), p => Assert.Equal(p.K == Kind.Roof ? 6 : p.K == Kind.Ground ? 2 : 1, p.P.ClassCode));
         }
 
-        [Fact]
-        public void ClassifyNoiseByIsolationGivesTheOutliersClass7AndWritesThem()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ClassifyNoiseByIsolationGivesTheOutliersClass7AndWritesThem(bool inDataset)
         {
             string lasd = Scene(k => k == Kind.Ground ? 2 : 1);
-            string output = Path.Combine(dir, "noise.gdb", "noise");
-            Directory.CreateDirectory(Path.Combine(dir, "noise.gdb"));
+            // The noise points keep their Z in a feature dataset too.
+            string gdb = Path.Combine(dir, "noise.gdb"), output = inDataset ? Path.Combine(gdb, "fds", "noise") : Path.Combine(gdb, "noise");
+            FeatureTestData.Dataset(gdb, "fds", WktSpatialReference.FromWkt(LasTestData.Utm17));
 
             IGPMessages messages = ToolRunner.Run("ClassifyLASNoise", lasd, "ISOLATION", "3", "3", "1", "#", "#", "#", "true", "false", "true", "false", output);
 

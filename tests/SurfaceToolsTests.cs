@@ -244,12 +244,12 @@ namespace DDDAnalystSampleTools.Tests
             }
         }
 
-        /// <summary>A TIN of mass points every 10 over [0, 100] x [0, 100] at height(x, y).</summary>
-        private string Tin(string name, Func<double, double, double> height)
+        /// <summary>A TIN of mass points every 10 over [x0, x1] x [0, 100] at height(x, y).</summary>
+        private string Tin(string name, Func<double, double, double> height, double x0 = 0, double x1 = 100)
         {
             ITinEdit tin = new TinClass();
             tin.InitNew(new EnvelopeClass { XMin = 0, YMin = 0, XMax = 100, YMax = 100 });
-            for (double x = 0; x <= 100; x += 10)
+            for (double x = x0; x <= x1; x += 10)
             {
                 for (double y = 0; y <= 100; y += 10)
                 {
@@ -293,6 +293,32 @@ namespace DDDAnalystSampleTools.Tests
                 var expected = Enumerable.Range(0, (int)(length / step) + 1).Select(k => k * step).Where(d => d >= p.From && d <= p.To).Concat(new[] { dCross })
                     .Select(at).SelectMany(s => new[] { (s.X, s.Y, surfaces[p.Top](s.X, s.Y)), (s.X, s.Y, surfaces[p.Bottom](s.X, s.Y)) });
                 Assert.Equal(expected.Select(Round).ToHashSet(), Points(parts.get_Geometry(0)).Select(q => Round((q.X, q.Y, q.Z))).ToHashSet());
+            }
+        }
+
+        [Fact]
+        public void CreateFenceDiagramStartsThePanelAfterAGapOnTheFloorFoundThere()
+        {
+            // Surface 0 is flat at 100 along the whole line; surface 1 at 50 lies under its west
+            // part (x <= 40) and surface 2 at 20 under its east part (x >= 60), nothing between.
+            double[] heights = { 100, 50, 20 };
+            string tins = Tin("top", (x, y) => heights[0]) + ";" + Tin("west", (x, y) => heights[1], 0, 40) + ";" + Tin("east", (x, y) => heights[2], 60, 100);
+            string input = PathOf("fence.shp");
+            FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
+                FeatureTestData.Line(FeatureTestData.Point(5, 50), FeatureTestData.Point(95, 50)));
+
+            ToolRunner.Run("CreateFenceDiagram", input, tins, PathOf("panels.shp"), "10", "#");
+
+            // One panel from surface 0 to each floor, through the samples (every 10 from x = 5) over it.
+            string output = PathOf("panels.shp");
+            List<IFeature> written = FeatureTestData.Read(output);
+            Assert.Equal(new object[] { 0, 0 }, FeatureTestData.Column(output, "Top"));
+            Assert.Equal(new object[] { 1, 2 }, FeatureTestData.Column(output, "Bottom"));
+            for (int i = 0; i < 2; i++)
+            {
+                var expected = Enumerable.Range(0, 10).Select(k => 5.0 + 10 * k).Where(x => i == 0 ? x <= 40 : x >= 60)
+                    .SelectMany(x => new[] { (x, 50.0, heights[0]), (x, 50.0, heights[i + 1]) });
+                Assert.Equal(expected.ToHashSet(), Points(written[i].Shape).Select(q => Round((q.X, q.Y, q.Z))).ToHashSet());
             }
         }
 

@@ -338,6 +338,11 @@ namespace ESRI.ArcGIS.Geodatabase
                 }
                 row.Shape.SpatialReference = spatialReference;
                 ((IZAware)row.Shape).ZAware = hasZ;
+                if (!hasZ && !row.Shape.IsEmpty)
+                {
+                    // A class without Z stores no Z.
+                    row.StoredShape = FeatureJson.FromDoc(FeatureJson.ToDoc(row.Shape), false, spatialReference);
+                }
             }
             int area = AreaField == null ? -1 : FindField(AreaFieldName);
             if (area >= 0)

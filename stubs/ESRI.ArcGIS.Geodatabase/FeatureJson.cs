@@ -127,7 +127,7 @@ namespace ESRI.ArcGIS.Geodatabase
                 double[] c = doc.Points[0];
                 p.X = c[0];
                 p.Y = c[1];
-                p.Z = c[2];
+                p.Z = hasZ ? c[2] : double.NaN;
                 p.M = c[3];
             }
             else if (doc.Parts != null)
@@ -141,7 +141,7 @@ namespace ESRI.ArcGIS.Geodatabase
             {
                 foreach (double[] c in doc.Points)
                 {
-                    ((IPointCollection)g).AddPoint(new PointClass { X = c[0], Y = c[1], Z = c[2], M = c[3] });
+                    ((IPointCollection)g).AddPoint(new PointClass { X = c[0], Y = c[1], Z = hasZ ? c[2] : double.NaN, M = c[3] });
                 }
             }
             return g;
