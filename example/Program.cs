@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DDDAnalystSampleTools;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;

@@ -206,7 +206,7 @@ namespace DDDAnalystSampleTools
                     // The overlap flag exists in point formats 6 and above only; other files get
                     // class code 12.
                     bool setFlag = methodID == 1 && lasDS.get_File(f).PointDataFormat >= 6;
-                    Dictionary<int, IDoubleArray> overlapByClass = new Dictionary<int, IDoubleArray>();
+                    IDoubleArray overlapIds = new DoubleArrayClass();
 
                     fileIds.RemoveAll();
                     fileIds.Add(f);
@@ -223,42 +223,24 @@ namespace DDDAnalystSampleTools
                             int keep;
                             if (keeper.TryGetValue(CellOf(lpi.WksLocation, outEnv, sampleDistance, numCols), out keep) && lpi.PointSourceID != keep)
                             {
-                                // With the flag the points keep their class, so they are edited
-                                // one class code at a time.
-                                int code = setFlag ? lpi.ClassCode : 12;
-                                IDoubleArray ids;
-                                if (!overlapByClass.TryGetValue(code, out ids))
-                                {
-                                    ids = new DoubleArrayClass();
-                                    overlapByClass[code] = ids;
-                                }
-                                ids.Add(pointIds.get_Element(j));
+                                overlapIds.Add(pointIds.get_Element(j));
                             }
                         }
                         infoEnum.NextLasInfo(ptInfos, out infoCount);
                         idEnum.Next(chunkSize, out idCount, out points[0], null, pointFileIds, pointIds);
                     }
 
-                    if (methodID == 1 && !setFlag && overlapByClass.Count > 0)
+                    if (methodID == 1 && !setFlag && overlapIds.Count > 0)
                     {
                         Messages.AddWarning(lasDS.get_File(f).Name + " has no overlap flag (point format below 6); its overlap points get class code 12.");
                     }
-                    foreach (KeyValuePair<int, IDoubleArray> overlap in overlapByClass)
+                    if (overlapIds.Count > 0)
                     {
-                        if (setFlag)
-                        {
-                            lasDsEdit.EditClassCodeByClass(f, overlap.Value, overlap.Key, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, esriLasClassFlagEditType.esriLasClassFlagEditSet, out success);
-                        }
-                        else
-                        {
-                            ILongArray newClassCodes = new LongArrayClass();
-                            for (int j = 0; j < overlap.Value.Count; j++)
-                            {
-                                newClassCodes.Add(12);
-                            }
-                            lasDsEdit.EditClassCode(f, overlap.Value, newClassCodes, out success);
-                        }
-                        overlapCount += overlap.Value.Count;
+                        // With the flag the class -1 keeps each point's class, as Model Key sets
+                        // its key-point flag; else the points get class code 12.
+                        esriLasClassFlagEditType overlapFlag = setFlag ? esriLasClassFlagEditType.esriLasClassFlagEditSet : esriLasClassFlagEditType.esriLasClassFlagEditNoChange;
+                        lasDsEdit.EditClassCodeByClass(f, overlapIds, setFlag ? -1 : 12, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, esriLasClassFlagEditType.esriLasClassFlagEditNoChange, overlapFlag, out success);
+                        overlapCount += overlapIds.Count;
                     }
                     if (!TrackCancel.Continue())
                     {

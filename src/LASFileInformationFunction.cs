@@ -90,9 +90,8 @@ namespace DDDAnalystSampleTools
                     headerInfo.GetOffsets(out xOffset, out yOffset, out zOffset);
                     IEnvelope pEnv = inLasFile.Extent;
 
-                    // The points of each return, and of each class code, are counted from the
-                    // file's points; the class counts are taken from the file's statistics
-                    // instead when they are there and current.
+                    // The points of each return, and of each class code, are counted in one pass
+                    // over the file's points.
                     SortedDictionary<int, long> byReturn = new SortedDictionary<int, long>();
                     SortedDictionary<int, long> byClass = new SortedDictionary<int, long>();
                     fileIds.RemoveAll();
@@ -109,17 +108,6 @@ namespace DDDAnalystSampleTools
                             byClass[lpi.ClassCode] = (byClass.ContainsKey(lpi.ClassCode) ? byClass[lpi.ClassCode] : 0) + 1;
                         }
                         lps.NextLasInfo(ptInfos, out count);
-                    }
-                    if (inLasFile.HasStatistics && !inLasFile.NeedsUpdateStatistics)
-                    {
-                        byClass.Clear();
-                        ILasStatistics pLasFileStats = inLasFile.GetStatistics();
-                        ILongArray pClassCodes = pLasFileStats.GetUniqueClassCodes();
-                        for (int j = 0; j < pClassCodes.Count; j++)
-                        {
-                            byClass[pClassCodes.get_Element(j)] = pLasFileStats.GetClassCodeStatistics(pClassCodes.get_Element(j)).PointCount;
-                        }
-                        Marshal.ReleaseComObject(pLasFileStats);
                     }
 
                     // The coordinate system's name is the first quoted name of its text form.

@@ -91,10 +91,6 @@ namespace DDDAnalystSampleTools
                 {
                     outputPath = System.IO.Path.ChangeExtension(outputPath, ".xml");
                 }
-                if (File.Exists(outputPath))
-                {
-                    File.Delete(outputPath);
-                }
 
                 // The surface takes the TIN's name when no name is given.
                 String name = surfaceName.IsEmpty() ? "" : surfaceName.GetAsText();

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using ESRI.ArcGIS.DataSourcesRaster;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
@@ -56,8 +55,8 @@ namespace DDDAnalystSampleTools.Tests
             return (table, buildings);
         }
 
-        /// <summary>Each cell of the output holds 1 where the box shades it (its footprint and, away from the sun, up to H / tan(inclination) beyond it), else 0.</summary>
-        private static void AssertShadow(string path, int width, int height)
+        /// <summary>Each cell of the output holds 1 where the box shades it (its footprint and, away from the sun, up to H / tan(inclination) beyond it), else 0; returns the output.</summary>
+        private static RasterDataset AssertShadow(string path, int width, int height)
         {
             RasterDataset output = RasterDataset.Open(path);
             Assert.Equal((width, height), (output.Width, output.Height));
@@ -71,6 +70,7 @@ namespace DDDAnalystSampleTools.Tests
                     Assert.True(expected == output.Values[0][r * output.Width + c], $"cell ({x}, {y})");
                 }
             }
+            return output;
         }
 
         [Fact]
@@ -78,17 +78,7 @@ namespace DDDAnalystSampleTools.Tests
         {
             var (table, buildings) = WriteInput();
             // The DEM: 20 x 20 cells of 2 from (0, 0), all at G; the output has cells of 1 over it.
-            string dem = Path.Combine(dir, "dem.tif");
-            var ds = (IRasterDataset2)new RasterWorkspace(dir).CreateRasterDataset("dem.tif", "TIFF", new PointClass { X = 0, Y = 0 }, 20, 20, 2, 2, 1, rstPixelType.PT_FLOAT, null, true);
-            IRaster raster = ds.CreateFullRaster();
-            var block = (IPixelBlock3)raster.CreatePixelBlock(new PntClass { X = 20, Y = 20 });
-            var cells = (float[,])block.get_PixelData(0);
-            foreach (int i in Enumerable.Range(0, 400))
-            {
-                cells[i % 20, i / 20] = (float)G;
-            }
-            block.set_PixelData(0, cells);
-            ((IRasterEdit)raster).Write(new PntClass(), (IPixelBlock)block);
+            string dem = RasterToolsTests.WriteRaster(Path.Combine(dir, "dem.tif"), 0, 0, 2, 20, 20, 1, rstPixelType.PT_FLOAT, (b, c, r) => G, null);
             string output = Path.Combine(dir, "shadow.tif");
 
             var messages = ToolRunner.Run("CastShadowsOnRaster", table, "AZIMUTH", "INCLINATION", buildings, dem, output, "1");
@@ -106,8 +96,8 @@ namespace DDDAnalystSampleTools.Tests
             ToolRunner.Run("CastShadowsOnRaster", table, "AZIMUTH", "INCLINATION", buildings, G.ToString(), output, "1");
 
             // The box and, on every side, the reach of its shadow: 30 x 30 cells from (5, 0).
-            AssertShadow(output, 30, 30);
-            Assert.Equal((5.0, 0.0), (RasterDataset.Open(output).XMin, RasterDataset.Open(output).YMin));
+            RasterDataset written = AssertShadow(output, 30, 30);
+            Assert.Equal((5.0, 0.0), (written.XMin, written.YMin));
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ESRI.ArcGIS.DataSourcesRaster;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.GeoDatabaseExtensions;
 using ESRI.ArcGIS.Geodatabase;
@@ -183,23 +182,10 @@ namespace DDDAnalystSampleTools.Tests
         {
             string lasd = Scene(k => k == Kind.Ground ? 2 : 1);
             // The ground as a DEM of 1 m cells centred on the grid; NoData over the second high outlier.
-            var ws = (IRasterWorkspace2)new RasterWorkspaceFactoryClass().OpenFromFile(dir, 0);
-            IRaster dem = ((IRasterDataset2)ws.CreateRasterDataset("dem.tif", "TIFF", new PointClass { X = X0 - 0.5, Y = Y0 - 0.5 }, 60, 30, 1, 1, 1,
-                rstPixelType.PT_FLOAT, WktSpatialReference.FromWkt(LasTestData.Utm17), true)).CreateFullRaster();
-            ((IRasterProps)dem).NoDataValue = -9999f;
-            var block = (IPixelBlock3)dem.CreatePixelBlock(new PntClass { X = 60, Y = 30 });
-            var cells = (float[,])block.get_PixelData(0);
-            for (int c = 0; c < 60; c++)
-            {
-                for (int r = 0; r < 30; r++)
-                {
-                    cells[c, r] = c >= 45 && c <= 50 && 29 - r >= 20 && 29 - r <= 25 ? -9999f : (float)GroundZ(c, 29 - r);
-                }
-            }
-            block.set_PixelData(0, cells);
-            ((IRasterEdit)dem).Write(new PntClass(), (IPixelBlock)block);
+            string dem = RasterToolsTests.WriteRaster(Path.Combine(dir, "dem.tif"), X0 - 0.5, Y0 - 0.5, 1, 60, 30, 1, rstPixelType.PT_FLOAT,
+                (b, c, r) => c >= 45 && c <= 50 && 29 - r >= 20 && 29 - r <= 25 ? -9999f : (float)GroundZ(c, 29 - r), noData: -9999f);
 
-            ToolRunner.Run("ClassifyLASNoise", lasd, "RELATIVE_HEIGHT", "#", "#", "#", "-2", "20", Path.Combine(dir, "dem.tif"), "true", "true", "true", "false");
+            ToolRunner.Run("ClassifyLASNoise", lasd, "RELATIVE_HEIGHT", "#", "#", "#", "-2", "20", dem, "true", "true", "true", "false");
 
             foreach (var (p, k) in Classes(lasd))
             {

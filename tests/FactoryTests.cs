@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DDDAnalystSampleTools;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;
 using Xunit;

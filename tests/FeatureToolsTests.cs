@@ -217,7 +217,7 @@ namespace DDDAnalystSampleTools.Tests
             List<IFeature> found = FeatureTestData.Read(output);
             Func<double, double> r = v => Math.Round(v, 6);
             Assert.Equal(near.Select(p => (r(p.X), r(p.Y), r(p.Z))).OrderBy(t => t), found.Select(f => (IPoint)f.Shape).Select(q => (r(q.X), r(q.Y), r(q.Z))).OrderBy(t => t));
-            Assert.Equal(near.Select(dist).OrderBy(d => d).ToArray(), FeatureTestData.Column(output, "Dist_3D").Select(Convert.ToDouble).OrderBy(d => d).ToArray(), new DoubleTolerance(1e-6));
+            Assert.Equal(near.Select(dist).OrderBy(d => d).ToArray(), FeatureTestData.Column(output, "Dist_3D").Select(Convert.ToDouble).OrderBy(d => d).ToArray(), (a, b) => Math.Abs(a - b) <= 1e-6);
             var codes = LasTestData.Read(Path.Combine(dir, "a.las")).Select(p => (int)p.ClassCode).ToArray();
             Assert.Equal(grid.Select(p => dist(p) < 1.5 ? 9 : p.ClassCode).ToArray(), codes);
 
@@ -254,26 +254,6 @@ namespace DDDAnalystSampleTools.Tests
 
             Assert.Contains("The max search distance needs to be larger than the primary search distance.",
                 ToolRunner.Text(ToolRunner.Validate("SampleZFromLAS", input, lasd, output, "0.6", "0.5", "0.1", "#", "1", "#")));
-        }
-
-        private sealed class DoubleTolerance : IEqualityComparer<double>
-        {
-            private readonly double tolerance;
-
-            public DoubleTolerance(double tolerance)
-            {
-                this.tolerance = tolerance;
-            }
-
-            public bool Equals(double a, double b)
-            {
-                return Math.Abs(a - b) <= tolerance;
-            }
-
-            public int GetHashCode(double value)
-            {
-                return 0;
-            }
         }
     }
 }

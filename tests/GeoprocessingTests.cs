@@ -64,8 +64,8 @@ namespace DDDAnalystSampleTools.Tests
         [Fact]
         public void ValidateChecksAnInputFeatureClassAgainstItsDomain()
         {
-            CreateFeatureClass("lines", esriGeometryType.esriGeometryPolyline);
-            CreateFeatureClass("patches", esriGeometryType.esriGeometryMultiPatch);
+            FeatureTestData.Create(Path.Combine(dir, "lines.shp"), esriGeometryType.esriGeometryPolyline, false, null);
+            FeatureTestData.Create(Path.Combine(dir, "patches.shp"), esriGeometryType.esriGeometryMultiPatch, false, null);
             string output = Path.Combine(dir, "out.shp");
             Assert.Equal(new[] { 0 }, Errors(ToolRunner.Validate("ExplodeMultipatch", Path.Combine(dir, "lines.shp"), output)));
             Assert.Equal(new[] { 0 }, Errors(ToolRunner.Validate("ExplodeMultipatch", Path.Combine(dir, "none.shp"), output)));
@@ -95,19 +95,6 @@ namespace DDDAnalystSampleTools.Tests
         private static int[] Errors(IGPMessages messages)
         {
             return Enumerable.Range(0, messages.Count).Where(i => messages.get_Message(i).Type == esriGPMessageType.esriGPMessageTypeError).ToArray();
-        }
-
-        private void CreateFeatureClass(string name, esriGeometryType type)
-        {
-            IGeometryDefEdit geometryDef = new GeometryDefClass();
-            geometryDef.GeometryType_2 = type;
-            IFieldEdit shape = new FieldClass();
-            shape.Name_2 = "Shape";
-            shape.Type_2 = esriFieldType.esriFieldTypeGeometry;
-            shape.GeometryDef_2 = geometryDef;
-            IFieldsEdit fields = new FieldsClass();
-            fields.AddField(shape);
-            new Workspace(dir).CreateFeatureClass(name, fields, null, null, esriFeatureType.esriFTSimple, "Shape", "");
         }
 
         /// <summary>Runs the built example (beside this test assembly's configuration) and returns its exit code and output.</summary>

@@ -159,7 +159,7 @@ namespace DDDAnalystSampleTools.Tests
                 ((IGPParameterEdit3)parameter).Altered = true;
             }
             var envMgr = new GPEnvironmentManagerClass();
-            IGPMessages validation = tool.Validate(parameters, false, envMgr);
+            IGPMessages validation = tool.Validate(parameters, true, envMgr);
             Assert.True(validation.MaxSeverity != esriGPMessageType.esriGPMessageTypeError, ToolRunner.Text(validation));
             Assert.False(tool.IsLicensed());
             tool.Execute(parameters, new TrackCancel(), envMgr, new GPMessagesClass());

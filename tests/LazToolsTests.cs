@@ -12,7 +12,7 @@ namespace DDDAnalystSampleTools.Tests
     /// </summary>
     public class LazToolsTests : IDisposable
     {
-        private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "laz-" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string root = LasTestData.NewFolder();
         private readonly string laszip = Path.Combine(AppContext.BaseDirectory, "laszip.exe");
 
         public void Dispose()

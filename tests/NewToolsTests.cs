@@ -185,7 +185,7 @@ namespace DDDAnalystSampleTools.Tests
         /// Two flightlines on a unit grid: line 1 (x 0.5 to 9.5, y 0.5 to 3.5, nadir at x 3) and line 2
         /// (x 7.75 to 16.75, y 2.5 to 5.5, nadir at x 11.75); they share the cells of x 7.5 to 10.5, y 2.5 to 4.5.
         /// </summary>
-        private List<LasPoint>[] Flightlines()
+        private List<LasPoint>[] Flightlines(int format = 1)
         {
             var lines = new[] { new List<LasPoint>(), new List<LasPoint>() };
             for (int i = 0; i < 10; i++)
@@ -196,21 +196,32 @@ namespace DDDAnalystSampleTools.Tests
                     lines[1].Add(LasTestData.Point(7.75 + i, 2.5 + j, 1, 2, pointSourceId: 2) with { ScanAngle = Math.Round(2 * (7.75 + i - 11.75)) });
                 }
             }
-            LasTestData.WriteLas(P("l1.las"), lines[0]);
-            LasTestData.WriteLas(P("l2.las"), lines[1]);
+            LasTestData.WriteLas(P("l1.las"), lines[0], format < 6 ? 2 : 4, format);
+            LasTestData.WriteLas(P("l2.las"), lines[1], format < 6 ? 2 : 4, format);
             LasTestData.WriteLasd(P("lines.lasd"), P("l1.las"), P("l2.las"));
             return lines;
         }
 
-        [Fact]
-        public void ClassifyLasOverlapPointsGivesTheOuterFlightlineInSharedCellsClass12()
+        [Theory]
+        [InlineData("0", 1)]
+        [InlineData("1", 6)]
+        public void ClassifyLasOverlapPointsMarksTheOuterFlightlineInSharedCells(string method, int format)
         {
-            var lines = Flightlines();
-            ToolRunner.Run("ClassifyLASOverlapPoints", P("lines.lasd"), "1", "0");
+            var lines = Flightlines(format);
+            ToolRunner.Run("ClassifyLASOverlapPoints", P("lines.lasd"), "1", method);
 
-            // Line 2 looks more nearly straight down on the shared cells, so line 1's points there are overlap.
-            Assert.Equal(lines[0].Select(p => p.X >= 7.5 && p.Y >= 2.5 ? 12 : 2), LasTestData.Read(P("l1.las")).Select(p => (int)p.ClassCode));
+            // Line 2 looks more nearly straight down on the shared cells, so line 1's points there are
+            // overlap: class 12 (method 0), or their class 2 kept and the overlap flag set (method 1).
+            var overlap = lines[0].Select(p => p.X >= 7.5 && p.Y >= 2.5).ToList();
+            Assert.Equal(overlap.Select(o => o && method == "0" ? 12 : 2), LasTestData.Read(P("l1.las")).Select(p => (int)p.ClassCode));
             Assert.All(LasTestData.Read(P("l2.las")), p => Assert.Equal(2, p.ClassCode));
+
+            // The points a query for the overlap flag (16) finds.
+            IEnumLasPoint flagged = LasDataset.Open(P("lines.lasd")).GetLasPoints(null, new LasFilterClass { ClassFlags = 16 }, 1, 1);
+            var xyz = new WKSPointZ[80];
+            flagged.Next(xyz.Length, out int n, out xyz[0], null, null, null);
+            var expected = method == "1" ? lines[0].Where((p, i) => overlap[i]).Select(p => (p.X, p.Y)) : Enumerable.Empty<(double, double)>();
+            Assert.Equal(expected, xyz.Take(n).Select(p => (Math.Round(p.X, 2), Math.Round(p.Y, 2))));
         }
 
         [Fact]

@@ -34,12 +34,16 @@ namespace DDDAnalystSampleTools.Tests
         private static double CellX(int col) => X0 + (col + 0.5) * Cs;
         private static double CellY(int row) => Y0 + N * Cs - (row + 0.5) * Cs;
 
-        /// <summary>Writes a raster through the stand-in's raster workspace; value(band, column, row), row 0 at the top.</summary>
-        private static string WriteRaster(string path, double xMin, double yMin, double cs, int w, int h, int bands, rstPixelType type, Func<int, int, int, double> value, string wkt = LasTestData.Utm17)
+        /// <summary>Writes a raster through the stand-in's raster workspace; value(band, column, row), row 0 at the top; noData when given.</summary>
+        internal static string WriteRaster(string path, double xMin, double yMin, double cs, int w, int h, int bands, rstPixelType type, Func<int, int, int, double> value, string wkt = LasTestData.Utm17, object noData = null)
         {
             var ws = (IRasterWorkspace2)new RasterWorkspaceFactoryClass().OpenFromFile(Path.GetDirectoryName(path), 0);
             var ds = (IRasterDataset2)ws.CreateRasterDataset(Path.GetFileName(path), "TIFF", new PointClass { X = xMin, Y = yMin }, w, h, cs, cs, bands, type, WktSpatialReference.FromWkt(wkt), true);
             IRaster raster = ds.CreateFullRaster();
+            if (noData != null)
+            {
+                ((IRasterProps)raster).NoDataValue = noData;
+            }
             var block = (IPixelBlock3)raster.CreatePixelBlock(new PntClass { X = w, Y = h });
             for (int b = 0; b < bands; b++)
             {

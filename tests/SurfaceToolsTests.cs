@@ -154,8 +154,9 @@ namespace DDDAnalystSampleTools.Tests
                 FeatureTestData.Add(fc, FeatureTestData.Line(line));
             }
             const double interval = 25, length = 40;
+            string output = PathOf("xs.shp");
 
-            ToolRunner.Run("CrossSectionLines", input, interval.ToString(), length.ToString(), PathOf("xs.shp"));
+            ToolRunner.Run("CrossSectionLines", input, interval.ToString(), length.ToString(), output);
 
             int[] oids = FeatureTestData.Read(input).Select(f => f.OID).ToArray();
             var expected = new List<(int Fid, int Id, double Dist, double Z, double[] Ends)>();
@@ -175,7 +176,6 @@ namespace DDDAnalystSampleTools.Tests
                     expected.Add((oids[k], id++, d, s.Z, ends));
                 }
             }
-            string output = PathOf("xs.shp");
             List<IFeature> xs = FeatureTestData.Read(output);
             Assert.Equal(6, expected.Count);
             Assert.Equal(expected.Count, xs.Count);
@@ -272,15 +272,15 @@ namespace DDDAnalystSampleTools.Tests
             string input = PathOf("fence.shp");
             FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
                 FeatureTestData.Line(FeatureTestData.Point(5, 40), FeatureTestData.Point(95, 40), FeatureTestData.Point(95, 70)));
+            string output = PathOf("panels.shp");
 
-            ToolRunner.Run("CreateFenceDiagram", input, tins, PathOf("panels.shp"), step.ToString(), "0");
+            ToolRunner.Run("CreateFenceDiagram", input, tins, output, step.ToString(), "0");
 
             // A panel has, at each sample (every step along the line) and at the crossing, the
             // point on its top surface and the one on its bottom surface.
             Func<double, (double X, double Y)> at = d => d <= 90 ? (5 + d, 40.0) : (95, 40 + d - 90);
             double dCross = cross - 5;
             (int Top, int Bottom, double From, double To)[] panels = { (0, 2, 0, dCross), (0, 1, dCross, length), (1, 0, 0, dCross), (1, 2, dCross, length) };
-            string output = PathOf("panels.shp");
             List<IFeature> written = FeatureTestData.Read(output);
             Assert.Equal(panels.Select(p => (object)p.Top), FeatureTestData.Column(output, "Top"));
             Assert.Equal(panels.Select(p => (object)p.Bottom), FeatureTestData.Column(output, "Bottom"));
@@ -306,11 +306,11 @@ namespace DDDAnalystSampleTools.Tests
             string input = PathOf("fence.shp");
             FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
                 FeatureTestData.Line(FeatureTestData.Point(5, 50), FeatureTestData.Point(95, 50)));
+            string output = PathOf("panels.shp");
 
-            ToolRunner.Run("CreateFenceDiagram", input, tins, PathOf("panels.shp"), "10", "#");
+            ToolRunner.Run("CreateFenceDiagram", input, tins, output, "10", "#");
 
             // One panel from surface 0 to each floor, through the samples (every 10 from x = 5) over it.
-            string output = PathOf("panels.shp");
             List<IFeature> written = FeatureTestData.Read(output);
             Assert.Equal(new object[] { 0, 0 }, FeatureTestData.Column(output, "Top"));
             Assert.Equal(new object[] { 1, 2 }, FeatureTestData.Column(output, "Bottom"));

@@ -32,8 +32,8 @@ namespace DDDAnalystSampleTools.Tests
             return 1 + 0.5 * x + 0.2 * y;
         }
 
-        /// <summary>Saves the grid TIN; node k (0-24, row by row) gets the tag tag(k).</summary>
-        private string GridTin(string name, Func<int, int> tag)
+        /// <summary>Saves the grid TIN; node k (0-24, row by row) gets the tag tag(k) and the height z (Z when not given).</summary>
+        private string GridTin(string name, Func<int, int> tag, Func<double, double, double> z = null)
         {
             var tin = new TinClass();
             IEnvelope extent = new EnvelopeClass();
@@ -41,7 +41,7 @@ namespace DDDAnalystSampleTools.Tests
             tin.InitNew(extent);
             for (int k = 0; k < 25; k++)
             {
-                var w = new WKSPointZ { X = 10 * (k % 5), Y = 10 * (k / 5), Z = Z(10 * (k % 5), 10 * (k / 5)) };
+                var w = new WKSPointZ { X = 10 * (k % 5), Y = 10 * (k / 5), Z = (z ?? Z)(10 * (k % 5), 10 * (k / 5)) };
                 tin.AddWKSPointZ(ref w, tag(k));
             }
             tin.SaveAs(P(name), true);
@@ -257,19 +257,9 @@ namespace DDDAnalystSampleTools.Tests
         {
             // A bump of 1 at the centre node: a tolerance of 0.6 must keep it but can drop the
             // inner nodes on the plane.
-            var tin = new TinClass();
-            IEnvelope extent = new EnvelopeClass();
-            extent.PutCoords(0, 0, 40, 40);
-            tin.InitNew(extent);
-            var source = new List<double[]>();
-            for (int k = 0; k < 25; k++)
-            {
-                source.Add(new[] { 10.0 * (k % 5), 10.0 * (k / 5), Z(10 * (k % 5), 10 * (k / 5)) + (k == 12 ? 1 : 0) });
-                var w = new WKSPointZ { X = source[k][0], Y = source[k][1], Z = source[k][2] };
-                tin.AddWKSPointZ(ref w, 0);
-            }
-            tin.SaveAs(P("tin"), true);
-            ToolRunner.Run("TINToMultipatch", P("tin"), P("mp.shp"), "-2", "0.6");
+            Func<double, double, double> bumped = (x, y) => Z(x, y) + (x == 20 && y == 20 ? 1 : 0);
+            var source = Enumerable.Range(0, 25).Select(k => new[] { 10.0 * (k % 5), 10.0 * (k / 5), bumped(10 * (k % 5), 10 * (k / 5)) }).ToList();
+            ToolRunner.Run("TINToMultipatch", GridTin("tin", k => 0, bumped), P("mp.shp"), "-2", "0.6");
 
             var patch = (IGeometryCollection)FeatureTestData.Read(P("mp.shp"))[0].Shape;
             List<List<IPoint>> strips = Strips(patch);

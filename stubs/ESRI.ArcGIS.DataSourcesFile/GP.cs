@@ -17,7 +17,7 @@ namespace ESRI.ArcGIS.DataSourcesFile
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DEFileClass(), text);
+            return FromText(new DEFileClass(), text);
         }
     }
 
@@ -37,7 +37,7 @@ namespace ESRI.ArcGIS.DataSourcesFile
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DEFolderClass(), text);
+            return FromText(new DEFolderClass(), text);
         }
     }
 
@@ -56,7 +56,7 @@ namespace ESRI.ArcGIS.DataSourcesFile
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DELasDataset(), text);
+            return FromText(new DELasDataset(), text);
         }
     }
 

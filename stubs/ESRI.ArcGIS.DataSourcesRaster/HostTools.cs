@@ -228,9 +228,10 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             }
         }
 
-        private static double ParseNumber(string s)
+        // The other raster's cells, NoData where the condition raster's cell compares true with x.
+        private static object SetNullWhere(string output, RasterDataset cond, string op, double x, RasterDataset other)
         {
-            return double.Parse(s, CultureInfo.InvariantCulture);
+            return Combine(output, other.PixelType, new[] { cond, other }, v => v[0].HasValue && Compare(v[0].Value, op, x) ? null : v[1]);
         }
 
         // The two expressions: IsNull("r") and SetNull("a" <op> number, "b").
@@ -246,10 +247,7 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             m = Regex.Match(expression, @"^\s*SetNull\(\s*""([^""]+)""\s*" + Op + @"\s*" + Number + @"\s*,\s*""([^""]+)""\s*\)\s*$", RegexOptions.IgnoreCase);
             if (m.Success)
             {
-                RasterDataset cond = RasterDataset.Open(m.Groups[1].Value), other = RasterDataset.Open(m.Groups[4].Value);
-                string op = m.Groups[2].Value;
-                double x = ParseNumber(m.Groups[3].Value);
-                return Combine(output, other.PixelType, new[] { cond, other }, v => v[0].HasValue && Compare(v[0].Value, op, x) ? null : v[1]);
+                return SetNullWhere(output, RasterDataset.Open(m.Groups[1].Value), m.Groups[2].Value, Num(m.Groups[3].Value), RasterDataset.Open(m.Groups[4].Value));
             }
             throw new NotSupportedException("Map algebra expression not supported by the stand-in: " + expression);
         }
@@ -257,16 +255,13 @@ namespace ESRI.ArcGIS.DataSourcesRaster
         // SetNull_sa(conditional raster, false raster, output, "Value" <op> number).
         private static object SetNull(object[] a)
         {
-            RasterDataset cond = OpenRaster(Arg(a, 0)), other = OpenRaster(Arg(a, 1));
-            string output = Text(Arg(a, 2)), where = Text(Arg(a, 3));
+            string where = Text(Arg(a, 3));
             Match m = Regex.Match(where, @"^\s*""?Value""?\s*" + Op + @"\s*" + Number + @"\s*$", RegexOptions.IgnoreCase);
             if (!m.Success)
             {
                 throw new NotSupportedException("Where clause not supported by the stand-in: " + where);
             }
-            string op = m.Groups[1].Value;
-            double x = ParseNumber(m.Groups[2].Value);
-            return Combine(output, other.PixelType, new[] { cond, other }, v => v[0].HasValue && Compare(v[0].Value, op, x) ? null : v[1]);
+            return SetNullWhere(Text(Arg(a, 2)), OpenRaster(Arg(a, 0)), m.Groups[1].Value, Num(m.Groups[2].Value), OpenRaster(Arg(a, 1)));
         }
 
         // Times_3d(raster, constant, output): each cell times the constant, NoData kept.

@@ -378,9 +378,7 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
                 LasDataset.WriteNew(path, header, points, spatialReference, rearrange);
                 if (computeStatistics)
                 {
-                    var dataset = new LasDataset();
-                    dataset.AddFile(path);
-                    dataset.CalculateFileStatistics(null, 0);
+                    LasDataset.Open(path).CalculateFileStatistics(null, 0);
                 }
             }
             points.Clear();
@@ -418,7 +416,6 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
         public int MajorVersion { get; private set; } = 1;
         public int MinorVersion { get; private set; } = 4;
         public int PointDataFormat { get; private set; } = 6;
-        public string TempFilePath { get; private set; }
         public int CodeForWithheldPoints { get; set; }
         public bool DropVLRs { get; set; }
         public bool DropExtraBytes { get; set; }
@@ -435,9 +432,9 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
             PointDataFormat = pointDataFormat;
         }
 
+        /// <summary>Each output is written directly, so no temporary file needs the folder.</summary>
         public void SetTempFilePath(string path)
         {
-            TempFilePath = path;
         }
 
         public void Convert(ILasDataset dataset, ILongArray fileIndexes, ISpatialReference spatialReference, string outputFolder)
@@ -458,11 +455,11 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
                 List<LasPoint> points = LasIO.ReadPoints(file.Name, h).Select(r => Withheld(r.Value)).ToList();
                 if (DropVLRs)
                 {
-                    h.Vlrs.RemoveAll(v => !(v.UserId == "LASF_Spec" && v.RecordId == 4));
+                    h.Vlrs.RemoveAll(v => !v.IsExtraBytes);
                 }
                 if (DropExtraBytes || h.ExtraByteCount == 0)
                 {
-                    h.Vlrs.RemoveAll(v => v.UserId == "LASF_Spec" && v.RecordId == 4);
+                    h.Vlrs.RemoveAll(v => v.IsExtraBytes);
                 }
                 int extra = DropExtraBytes ? 0 : h.ExtraByteCount;
                 h.VersionMajor = MajorVersion;
@@ -474,16 +471,11 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
                     h.GlobalEncoding &= ~16;
                 }
                 ISpatialReference from = file.OwnSpatialReference;
-                if (spatialReference != null && from != null && !WktSpatialReference.SameWkt(from, spatialReference))
-                {
-                    points = LasDataset.Project(points, from, spatialReference, h);
-                }
+                points = LasDataset.Project(points, from, spatialReference, h);
                 LasDataset.WriteNew(output, h, points, spatialReference ?? from, Rearrange);
                 if (ComputeStatistics)
                 {
-                    var written = new LasDataset();
-                    written.AddFile(output);
-                    written.CalculateFileStatistics(null, 0);
+                    LasDataset.Open(output).CalculateFileStatistics(null, 0);
                 }
                 if (TrackCancel != null && !TrackCancel.Continue())
                 {

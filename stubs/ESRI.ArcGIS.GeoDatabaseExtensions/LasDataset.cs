@@ -136,19 +136,26 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
             LasHeader h = file.Header.Copy();
             if (dropVlrs)
             {
-                h.Vlrs.RemoveAll(v => !(v.UserId == "LASF_Spec" && v.RecordId == 4 && h.ExtraByteCount > 0));
+                h.Vlrs.RemoveAll(v => !(v.IsExtraBytes && h.ExtraByteCount > 0));
             }
             ISpatialReference from = file.OwnSpatialReference;
-            if (project && spatialReference != null && from != null && !WktSpatialReference.SameWkt(from, spatialReference))
+            if (project)
             {
                 points = Project(points, from, spatialReference, h);
             }
             WriteNew(outputPath, h, points, spatialReference ?? from, false);
         }
 
-        /// <summary>Projects the points' XY and moves the header's offsets (and scale, where needed) to the new range.</summary>
+        /// <summary>
+        /// Projects the points' XY and moves the header's offsets (and scale, where needed) to the new
+        /// range; the points as they are when either coordinate system is unknown or both are the same.
+        /// </summary>
         internal static List<LasPoint> Project(List<LasPoint> points, ISpatialReference from, ISpatialReference to, LasHeader h)
         {
+            if (to == null || from == null || WktSpatialReference.SameWkt(from, to))
+            {
+                return points;
+            }
             var result = new List<LasPoint>(points.Count);
             foreach (LasPoint p in points)
             {
@@ -288,12 +295,8 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
 
         public IEnumLasPoint GetLasPointsExt(ITrackCancel trackCancel, ILongArray fileIndexes, ILasPointFilter filter, double xyResolution, double zResolution)
         {
-            var ids = new List<int>();
-            for (int i = 0; fileIndexes != null && i < fileIndexes.Count; i++)
-            {
-                ids.Add(fileIndexes.get_Element(i));
-            }
-            return new LasPointEnum(this, fileIndexes == null ? null : ids, new LasQuery(filter));
+            List<int> ids = fileIndexes == null ? null : Enumerable.Range(0, fileIndexes.Count).Select(fileIndexes.get_Element).ToList();
+            return new LasPointEnum(this, ids, new LasQuery(filter));
         }
 
         /// <summary>The number of points inside the area (all points when it is null).</summary>

@@ -42,7 +42,13 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
 
         public bool IsProjection
         {
-            get { return UserId == "LASF_Projection"; }
+            get { return UserId == LasHeader.WktUserId; }
+        }
+
+        /// <summary>The record describing the extra bytes of each point.</summary>
+        public bool IsExtraBytes
+        {
+            get { return UserId == "LASF_Spec" && RecordId == 4; }
         }
     }
 
@@ -564,52 +570,31 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
         }
 
         /// <summary>
-        /// Changes points in place: for each record index given, edit gets the class byte (and the
-        /// flag byte of formats 6-10) and may change them; the bytes are written back.
+        /// Changes points in place: for each record index given, edit gets the decoded point and may
+        /// change it; the record is encoded and written back.
         /// </summary>
         public static void Edit(string path, LasHeader h, IEnumerable<long> records, ClassEdit edit)
         {
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
-                var two = new byte[2];
+                var record = new byte[h.RecordLength];
                 foreach (long index in records)
                 {
                     if (index < 0 || index >= h.PointCount)
                     {
                         continue;
                     }
-                    fs.Position = h.OffsetToPoints + index * h.RecordLength + 15;
-                    fs.ReadExactly(two, 0, 2);
-                    LasPoint p = FlagsOf(two, h.PointFormat);
+                    fs.Position = h.OffsetToPoints + index * h.RecordLength;
+                    fs.ReadExactly(record, 0, record.Length);
+                    LasPoint p = Decode(record, 0, h);
                     edit(index, ref p);
-                    PutFlags(p, two, h.PointFormat);
-                    fs.Position -= 2;
-                    fs.Write(two, 0, 2);
+                    Encode(p, record, h);
+                    fs.Position -= record.Length;
+                    fs.Write(record, 0, record.Length);
                 }
             }
         }
 
         public delegate void ClassEdit(long index, ref LasPoint point);
-
-        private static LasPoint FlagsOf(byte[] two, int format)
-        {
-            var h = new LasHeader { PointFormat = format, RecordLength = LasHeader.FormatSize(format) };
-            var b = new byte[h.RecordLength];
-            two.CopyTo(b, 15);
-            return Decode(b, 0, h);
-        }
-
-        private static void PutFlags(LasPoint p, byte[] two, int format)
-        {
-            if (format <= 5)
-            {
-                two[0] = (byte)((p.ClassCode & 31) | (p.Synthetic ? 32 : 0) | (p.KeyPoint ? 64 : 0) | (p.Withheld ? 128 : 0));
-            }
-            else
-            {
-                two[0] = (byte)((two[0] & 0xF0) | (p.Synthetic ? 1 : 0) | (p.KeyPoint ? 2 : 0) | (p.Withheld ? 4 : 0) | (p.Overlap ? 8 : 0));
-                two[1] = (byte)p.ClassCode;
-            }
-        }
     }
 }

@@ -127,12 +127,7 @@ namespace ESRI.ArcGIS.Geodatabase
         private static Field Copy(IField f)
         {
             Field c = NewField(f.Name, f.Type, f.GeometryDef);
-            c.AliasName_2 = f.AliasName;
             c.IsNullable_2 = f.IsNullable;
-            c.Required_2 = f.Required;
-            c.Length_2 = f.Length;
-            c.Precision_2 = f.Precision;
-            c.Scale_2 = f.Scale;
             return c;
         }
 
@@ -144,12 +139,12 @@ namespace ESRI.ArcGIS.Geodatabase
         /// <summary>The area field that a geodatabase keeps for polygons (Shape_Area); null elsewhere.</summary>
         public IField AreaField
         {
-            get { return ShapeType == esriGeometryType.esriGeometryPolygon && FindField(AreaFieldName) >= 0 ? fields.get_Field(FindField(AreaFieldName)) : null; }
+            get { return AreaIndex < 0 ? null : fields.get_Field(AreaIndex); }
         }
 
         public string OIDFieldName
         {
-            get { return IndexOf(esriFieldType.esriFieldTypeOID) < 0 ? "" : fields.get_Field(IndexOf(esriFieldType.esriFieldTypeOID)).Name; }
+            get { return OidIndex < 0 ? "" : fields.get_Field(OidIndex).Name; }
         }
 
         public string ShapeFieldName
@@ -194,6 +189,11 @@ namespace ESRI.ArcGIS.Geodatabase
         internal int OidIndex
         {
             get { return IndexOf(esriFieldType.esriFieldTypeOID); }
+        }
+
+        private int AreaIndex
+        {
+            get { return ShapeType == esriGeometryType.esriGeometryPolygon ? FindField(AreaFieldName) : -1; }
         }
 
         private int IndexOf(esriFieldType type)
@@ -263,20 +263,13 @@ namespace ESRI.ArcGIS.Geodatabase
         /// <summary>The stored rows that pass the filter's spatial relation.</summary>
         private IEnumerable<Feature> Matches(IQueryFilter filter)
         {
-            if (filter == null)
-            {
-                return rows;
-            }
             ISpatialFilter spatial = filter as ISpatialFilter;
             if (spatial == null || spatial.Geometry == null)
             {
                 return rows;
             }
             IGeometry g = (IGeometry)((IClone)spatial.Geometry).Clone();
-            if (g.SpatialReference != null && spatialReference != null)
-            {
-                g.Project(spatialReference);
-            }
+            g.Project(spatialReference);
             return rows.Where(r => r.Shape != null && Relates(g, r.Shape, spatial.SpatialRel));
         }
 
@@ -332,11 +325,7 @@ namespace ESRI.ArcGIS.Geodatabase
             row.Class = this;
             if (row.Shape != null)
             {
-                if (row.Shape.SpatialReference != null && spatialReference != null)
-                {
-                    row.Shape.Project(spatialReference);
-                }
-                row.Shape.SpatialReference = spatialReference;
+                row.Shape.Project(spatialReference);
                 ((IZAware)row.Shape).ZAware = hasZ;
                 if (!hasZ && !row.Shape.IsEmpty)
                 {
@@ -344,10 +333,9 @@ namespace ESRI.ArcGIS.Geodatabase
                     row.StoredShape = FeatureJson.FromDoc(FeatureJson.ToDoc(row.Shape), false, spatialReference);
                 }
             }
-            int area = AreaField == null ? -1 : FindField(AreaFieldName);
-            if (area >= 0)
+            if (AreaIndex >= 0)
             {
-                row.set_Value(area, row.Shape is IArea a ? a.Area : 0.0);
+                row.set_Value(AreaIndex, row.Shape is IArea a ? a.Area : 0.0);
             }
             return row;
         }
@@ -359,7 +347,7 @@ namespace ESRI.ArcGIS.Geodatabase
             hasZ = doc.HasZ;
             hasM = doc.HasM;
             spatialReference = WktSpatialReference.FromWkt(doc.SpatialReference);
-            var fresh = new FieldsClass();
+            fields.Clear();
             foreach (FieldDoc d in doc.Fields)
             {
                 esriFieldType type = (esriFieldType)Enum.Parse(typeof(esriFieldType), "esriFieldType" + d.Type);
@@ -369,18 +357,8 @@ namespace ESRI.ArcGIS.Geodatabase
                     def = new GeometryDefClass { GeometryType_2 = ShapeType, HasZ_2 = hasZ, HasM_2 = hasM, SpatialReference_2 = spatialReference };
                 }
                 Field f = NewField(d.Name, type, def);
-                f.AliasName_2 = d.AliasName;
-                f.Length_2 = d.Length;
-                f.Precision_2 = d.Precision;
-                f.Scale_2 = d.Scale;
                 f.IsNullable_2 = d.IsNullable;
-                f.Required_2 = d.Required;
-                fresh.AddField(f);
-            }
-            fields.Clear();
-            for (int i = 0; i < fresh.FieldCount; i++)
-            {
-                fields.AddField(fresh.get_Field(i));
+                fields.AddField(f);
             }
             rows.Clear();
             foreach (RowDoc r in doc.Rows)
@@ -428,11 +406,7 @@ namespace ESRI.ArcGIS.Geodatabase
             for (int i = 0; i < fields.FieldCount; i++)
             {
                 IField f = fields.get_Field(i);
-                doc.Fields.Add(new FieldDoc
-                {
-                    Name = f.Name, AliasName = f.AliasName, Type = f.Type.ToString().Substring("esriFieldType".Length),
-                    Length = f.Length, Precision = f.Precision, Scale = f.Scale, IsNullable = f.IsNullable, Required = f.Required
-                });
+                doc.Fields.Add(new FieldDoc { Name = f.Name, Type = f.Type.ToString().Substring("esriFieldType".Length), IsNullable = f.IsNullable });
             }
             string head = JsonSerializer.Serialize(doc, FeatureJson.Options);
             var sb = new StringBuilder(head, 0, head.Length - 2, head.Length + 64 * rows.Count);

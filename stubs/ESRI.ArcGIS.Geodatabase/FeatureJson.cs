@@ -26,13 +26,8 @@ namespace ESRI.ArcGIS.Geodatabase
     internal sealed class FieldDoc
     {
         public string Name { get; set; }
-        public string AliasName { get; set; }
         public string Type { get; set; }
-        public int Length { get; set; }
-        public int Precision { get; set; }
-        public int Scale { get; set; }
         public bool IsNullable { get; set; }
-        public bool Required { get; set; }
     }
 
     internal sealed class RowDoc
@@ -158,8 +153,6 @@ namespace ESRI.ArcGIS.Geodatabase
                 case esriGeometryType.esriGeometryMultiPatch: return new MultiPatchClass();
                 case esriGeometryType.esriGeometryPath: return new PathClass();
                 case esriGeometryType.esriGeometryRing: return new RingClass();
-                case esriGeometryType.esriGeometryTriangleStrip: return new TriangleStripClass();
-                case esriGeometryType.esriGeometryTriangles: return new TrianglesClass();
                 default: throw new NotSupportedException("A feature cannot hold a geometry of type " + type);
             }
         }

@@ -68,13 +68,8 @@ namespace ESRI.ArcGIS.Geodatabase
     public interface IField
     {
         string Name { get; }
-        string AliasName { get; }
         esriFieldType Type { get; }
         bool IsNullable { get; }
-        bool Required { get; }
-        int Length { get; }
-        int Precision { get; }
-        int Scale { get; }
         IGeometryDef GeometryDef { get; }
     }
 
@@ -108,7 +103,6 @@ namespace ESRI.ArcGIS.Geodatabase
     public class Field : GPValueBase, IFieldEdit
     {
         private string name;
-        private string aliasName;
 
         public string Name
         {
@@ -116,28 +110,21 @@ namespace ESRI.ArcGIS.Geodatabase
             set { name = value; }
         }
 
-        public string AliasName
-        {
-            get { return aliasName ?? name; }
-        }
-
         public esriFieldType Type { get; set; }
         public bool IsNullable { get; private set; } = true;
-        public bool Required { get; private set; }
-        public int Length { get; private set; }
-        public int Precision { get; private set; }
-        public int Scale { get; private set; }
         public IGeometryDef GeometryDef { get; private set; }
 
         public string Name_2 { set { name = value; } }
-        public string AliasName_2 { set { aliasName = value; } }
         public esriFieldType Type_2 { set { Type = value; } }
         public bool IsNullable_2 { set { IsNullable = value; } }
-        public bool Required_2 { set { Required = value; } }
-        public int Length_2 { set { Length = value; } }
-        public int Precision_2 { set { Precision = value; } }
-        public int Scale_2 { set { Scale = value; } }
         public IGeometryDef GeometryDef_2 { set { GeometryDef = value; } }
+
+        // Nothing reads a field's alias, length, precision, scale or required flag back: not kept.
+        public string AliasName_2 { set { } }
+        public bool Required_2 { set { } }
+        public int Length_2 { set { } }
+        public int Precision_2 { set { } }
+        public int Scale_2 { set { } }
 
         // As a tool parameter's value a field is its name.
         public override IGPDataType DataType
@@ -304,8 +291,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public class GeometryDefClass : IGeometryDefEdit
     {
-        private readonly Dictionary<int, double> gridSizes = new Dictionary<int, double>();
-
         public esriGeometryType GeometryType { get; private set; }
         public bool HasM { get; private set; }
         public bool HasZ { get; private set; }
@@ -316,9 +301,9 @@ namespace ESRI.ArcGIS.Geodatabase
         public bool HasZ_2 { set { HasZ = value; } }
         public ISpatialReference SpatialReference_2 { set { SpatialReference = value; } }
 
+        // The stand-in has no spatial index: nothing reads a grid size back.
         public void set_GridSize(int index, double size)
         {
-            gridSizes[index] = size;
         }
     }
 

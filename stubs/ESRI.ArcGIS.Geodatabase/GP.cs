@@ -179,7 +179,7 @@ namespace ESRI.ArcGIS.Geodatabase
         }
 
         /// <summary>A value of its own with the same content (a coded-value domain keeps copies).</summary>
-        public virtual IGPValue Copy()
+        public IGPValue Copy()
         {
             return (IGPValue)MemberwiseClone();
         }
@@ -271,10 +271,10 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        /// <summary>Makes a path value of the given kind holding the text as catalog path.</summary>
-        protected static IGPValue PathValue(GPPathValue value, string text)
+        /// <summary>The new value of the given kind after reading the text into it.</summary>
+        protected static IGPValue FromText(IGPValue value, string text)
         {
-            value.CatalogPath = text;
+            value.SetAsText(text);
             return value;
         }
     }
@@ -293,7 +293,7 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DEFeatureClassClass(), text);
+            return FromText(new DEFeatureClassClass(), text);
         }
     }
 
@@ -311,7 +311,7 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DERasterDataset(), text);
+            return FromText(new DERasterDataset(), text);
         }
 
         /// <summary>A raster is a file (TIFF), not a folder.</summary>
@@ -335,7 +335,7 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         public override IGPValue CreateValue(string text)
         {
-            return PathValue(new DETin(), text);
+            return FromText(new DETin(), text);
         }
 
         /// <summary>A TIN is saved as a folder.</summary>
@@ -364,9 +364,9 @@ namespace ESRI.ArcGIS.Geodatabase
             string path = (text ?? "").Trim().TrimEnd('/', '\\');
             if (path.EndsWith(".gdb", System.StringComparison.OrdinalIgnoreCase))
             {
-                return PathValue(new DEWorkspace(), path);
+                return FromText(new DEWorkspace(), path);
             }
-            return PathValue(new ESRI.ArcGIS.DataSourcesFile.DEFolderClass(), path);
+            return FromText(new ESRI.ArcGIS.DataSourcesFile.DEFolderClass(), path);
         }
     }
 

@@ -334,23 +334,7 @@ namespace ESRI.ArcGIS.Geodatabase
         public void AddShape(IGeometry shape, esriTinSurfaceType type, int tagValue, object zValue)
         {
             double z = zValue == null || zValue == Type.Missing ? double.NaN : Convert.ToDouble(zValue);
-            var parts = new List<List<IPoint>>();
-            if (shape is IPoint)
-            {
-                parts.Add(new List<IPoint> { (IPoint)shape });
-            }
-            else if (shape is IGeometryCollection)
-            {
-                var c = (IGeometryCollection)shape;
-                for (int i = 0; i < c.GeometryCount; i++)
-                {
-                    parts.Add(Points((IPointCollection)c.get_Geometry(i)));
-                }
-            }
-            else
-            {
-                parts.Add(Points((IPointCollection)shape));
-            }
+            List<List<IPoint>> parts = Parts(shape);
             foreach (List<IPoint> part in parts)
             {
                 var ids = part.Select(p => m.AddNode(p.X, p.Y, double.IsNaN(z) ? p.Z : z, type == esriTinSurfaceType.esriTinMassPoint ? tagValue : 0)).ToList();
@@ -386,14 +370,16 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        private static List<IPoint> Points(IPointCollection c)
+        /// <summary>The points of each part of the shape (a point is one part of one point).</summary>
+        private static List<List<IPoint>> Parts(IGeometry shape)
         {
-            var list = new List<IPoint>();
-            for (int i = 0; i < c.PointCount; i++)
+            if (shape is IPoint)
             {
-                list.Add(c.get_Point(i));
+                return new List<List<IPoint>> { new List<IPoint> { (IPoint)shape } };
             }
-            return list;
+            var c = shape as IGeometryCollection;
+            var collections = c == null ? new[] { (IPointCollection)shape } : Enumerable.Range(0, c.GeometryCount).Select(i => (IPointCollection)c.get_Geometry(i));
+            return collections.Select(p => Enumerable.Range(0, p.PointCount).Select(p.get_Point).ToList()).ToList();
         }
 
         public void SetNodeZ(int nodeIndex, double z)
@@ -465,14 +451,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
         public void SetSelection(IEnumTinElement elements, esriTinSelectionType selectionType)
         {
-            if (elements is TinTriangleEnum)
-            {
-                Selected(esriTinElementType.esriTinTriangle).UnionWith(((TinTriangleEnum)elements).Remaining());
-            }
-            else
-            {
-                Selected(esriTinElementType.esriTinNode).UnionWith(((TinNodeEnum)elements).Remaining());
-            }
+            Selected(elements is TinTriangleEnum ? esriTinElementType.esriTinTriangle : esriTinElementType.esriTinNode).UnionWith(((TinEnum)elements).Remaining());
         }
 
         public IEnumTinElement GetSelection(esriTinElementType type)

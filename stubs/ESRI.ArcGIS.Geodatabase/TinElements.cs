@@ -183,48 +183,43 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     /// <summary>
-    /// Data nodes in index order, inside an extent (copied when made) and passing a filter, or a
-    /// fixed list. Nodes are tested as they are reached, so nodes added meanwhile are included.
+    /// Data elements in index order, inside an extent (copied when made) and passing a filter, or
+    /// a fixed list. Elements are tested as they are reached, so elements added meanwhile are
+    /// included.
     /// </summary>
-    internal class TinNodeEnum : IEnumTinNode
+    internal abstract class TinEnum : IEnumTinElement
     {
-        private readonly TinClass tin;
-        private readonly double[] box;
-        private readonly ITinFilter filter;
+        protected readonly TinClass tin;
+        protected readonly double[] box;
+        protected readonly ITinFilter filter;
         private readonly List<int> list;
         private int next;
 
-        public TinNodeEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list)
+        protected TinEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list, int first)
         {
             this.tin = tin;
             this.filter = filter;
             this.list = list;
             box = extent == null ? null : new[] { extent.XMin, extent.YMin, extent.XMax, extent.YMax };
-            next = list == null ? TinMesh.FirstData : 0;
+            next = list == null ? first : 0;
         }
 
-        public void QueryNext(ITinNode node)
-        {
-            tin.FillNode(Next(), node);
-        }
+        /// <summary>The highest index the TIN has now.</summary>
+        protected abstract int Last { get; }
 
-        private int Next()
+        /// <summary>Whether element i lies in the extent and passes the filter.</summary>
+        protected abstract bool Passes(int i);
+
+        protected int Next()
         {
             if (list != null)
             {
                 return next < list.Count ? list[next++] : 0;
             }
-            var n = new TinNodeClass();
-            while (next <= tin.NodeCount)
+            while (next <= Last)
             {
                 int i = next++;
-                TinNodeRec r = tin.m.Nodes[i];
-                if (box != null && !(r.X >= box[0] && r.X <= box[2] && r.Y >= box[1] && r.Y <= box[3]))
-                {
-                    continue;
-                }
-                tin.FillNode(i, n);
-                if (filter == null || filter.CanPass(n))
+                if (Passes(i))
                 {
                     return i;
                 }
@@ -243,27 +238,51 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    /// <summary>
-    /// Data triangles in index order that meet an extent and pass a filter, or a fixed list.
-    /// NextTriangleStrip hands out the remaining triangles as strips, each triangle once.
-    /// </summary>
-    internal class TinTriangleEnum : IEnumTinTriangle
+    internal class TinNodeEnum : TinEnum, IEnumTinNode
     {
-        private readonly TinClass tin;
-        private readonly double[] box;
-        private readonly ITinFilter filter;
-        private readonly List<int> list;
-        private int next;
+        public TinNodeEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list)
+            : base(tin, extent, filter, list, TinMesh.FirstData)
+        {
+        }
+
+        protected override int Last
+        {
+            get { return tin.NodeCount; }
+        }
+
+        public void QueryNext(ITinNode node)
+        {
+            tin.FillNode(Next(), node);
+        }
+
+        protected override bool Passes(int i)
+        {
+            TinNodeRec r = tin.m.Nodes[i];
+            if (box != null && !(r.X >= box[0] && r.X <= box[2] && r.Y >= box[1] && r.Y <= box[3]))
+            {
+                return false;
+            }
+            var n = new TinNodeClass();
+            tin.FillNode(i, n);
+            return filter == null || filter.CanPass(n);
+        }
+    }
+
+    /// <summary>Data triangles that meet the extent; NextTriangleStrip hands out the remaining triangles as strips, each triangle once.</summary>
+    internal class TinTriangleEnum : TinEnum, IEnumTinTriangle
+    {
         private List<int> order;
         private HashSet<int> pending;
+        private int at;
 
         public TinTriangleEnum(TinClass tin, IEnvelope extent, ITinFilter filter, List<int> list)
+            : base(tin, extent, filter, list, 1)
         {
-            this.tin = tin;
-            this.filter = filter;
-            this.list = list;
-            box = extent == null ? null : new[] { extent.XMin, extent.YMin, extent.XMax, extent.YMax };
-            next = list == null ? 1 : 0;
+        }
+
+        protected override int Last
+        {
+            get { return tin.m.TriCount; }
         }
 
         public void QueryNext(ITinTriangle triangle)
@@ -271,41 +290,19 @@ namespace ESRI.ArcGIS.Geodatabase
             tin.FillTriangle(Next(), triangle);
         }
 
-        private int Next()
+        protected override bool Passes(int t)
         {
-            if (list != null)
-            {
-                return next < list.Count ? list[next++] : 0;
-            }
             TinMesh m = tin.m;
-            while (next <= m.TriCount)
+            if (!m.IsData(t) || (filter != null && !filter.CanPass(tin.Triangle(t))))
             {
-                int t = next++;
-                if (!m.IsData(t) || (filter != null && !filter.CanPass(tin.Triangle(t))))
-                {
-                    continue;
-                }
-                if (box != null)
-                {
-                    var n = Enumerable.Range(0, 3).Select(k => m.Nodes[m.Vtx(t, k)]).ToList();
-                    if (n.Max(p => p.X) < box[0] || n.Min(p => p.X) > box[2] || n.Max(p => p.Y) < box[1] || n.Min(p => p.Y) > box[3])
-                    {
-                        continue;
-                    }
-                }
-                return t;
+                return false;
             }
-            return 0;
-        }
-
-        internal List<int> Remaining()
-        {
-            var rest = new List<int>();
-            for (int t = Next(); t != 0; t = Next())
+            if (box == null)
             {
-                rest.Add(t);
+                return true;
             }
-            return rest;
+            var n = Enumerable.Range(0, 3).Select(k => m.Nodes[m.Vtx(t, k)]).ToList();
+            return !(n.Max(p => p.X) < box[0] || n.Min(p => p.X) > box[2] || n.Max(p => p.Y) < box[1] || n.Min(p => p.Y) > box[3]);
         }
 
         /// <summary>
@@ -319,18 +316,17 @@ namespace ESRI.ArcGIS.Geodatabase
             {
                 order = Remaining();
                 pending = new HashSet<int>(order);
-                next = 0;
             }
-            while (next < order.Count && !pending.Contains(order[next]))
+            while (at < order.Count && !pending.Contains(order[at]))
             {
-                next++;
+                at++;
             }
-            if (next >= order.Count)
+            if (at >= order.Count)
             {
                 return null;
             }
             TinMesh m = tin.m;
-            int t = order[next], r = 0;
+            int t = order[at], r = 0;
             for (int k = 0; k < 3; k++)
             {
                 if (pending.Contains(m.Nbr(t, k)))

@@ -287,45 +287,25 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             double step = stepSize == null || stepSize == Type.Missing ? 0 : Convert.ToDouble(stepSize);
             var result = new PolylineClass { ZAware = true, SpatialReference = shape.SpatialReference ?? SpatialReference };
-            var parts = new List<IPointCollection>();
-            if (shape is IGeometryCollection)
-            {
-                var c = (IGeometryCollection)shape;
-                for (int i = 0; i < c.GeometryCount; i++)
-                {
-                    parts.Add((IPointCollection)c.get_Geometry(i));
-                }
-            }
-            else
-            {
-                parts.Add((IPointCollection)shape);
-            }
             var edges = DataEdges();
-            foreach (IPointCollection part in parts)
+            foreach (List<IPoint> part in Parts(shape))
             {
                 var samples = new List<double[]>();
-                for (int i = 0; i + 1 < part.PointCount; i++)
+                for (int i = 0; i + 1 < part.Count; i++)
                 {
-                    IPoint p = part.get_Point(i), q = part.get_Point(i + 1);
+                    IPoint p = part[i], q = part[i + 1];
                     double dx = q.X - p.X, dy = q.Y - p.Y, len = Math.Sqrt(dx * dx + dy * dy);
                     var at = new List<double> { 0 };
                     for (double d = step; step > 0 && d < len; d += step)
                     {
                         at.Add(d / len);
                     }
-                    foreach (var e in edges)
-                    {
-                        double s;
-                        if (Crossing(p.X, p.Y, q.X, q.Y, e.Item1, e.Item2, out s))
-                        {
-                            at.Add(s);
-                        }
-                    }
+                    at.AddRange(Crossings(p.X, p.Y, q.X, q.Y, edges));
                     foreach (double s in at.OrderBy(s => s))
                     {
                         samples.Add(new[] { p.X + s * dx, p.Y + s * dy });
                     }
-                    if (i + 2 == part.PointCount)
+                    if (i + 2 == part.Count)
                     {
                         samples.Add(new[] { q.X, q.Y });
                     }
@@ -383,20 +363,26 @@ namespace ESRI.ArcGIS.Geodatabase
             return edges;
         }
 
-        /// <summary>Where segment p-q crosses the edge between nodes a and b, as a fraction of p-q.</summary>
-        private bool Crossing(double px, double py, double qx, double qy, int a, int b, out double s)
+        /// <summary>Where segment p-q crosses the edges (node pairs), as fractions of p-q, in the edges' order.</summary>
+        private IEnumerable<double> Crossings(double px, double py, double qx, double qy, List<Tuple<int, int>> edges)
         {
-            TinNodeRec c = m.Nodes[a], d = m.Nodes[b];
-            double rx = qx - px, ry = qy - py, ex = d.X - c.X, ey = d.Y - c.Y;
-            double den = rx * ey - ry * ex;
-            s = 0;
-            if (den == 0)
+            double rx = qx - px, ry = qy - py;
+            foreach (var e in edges)
             {
-                return false;
+                TinNodeRec c = m.Nodes[e.Item1], d = m.Nodes[e.Item2];
+                double ex = d.X - c.X, ey = d.Y - c.Y;
+                double den = rx * ey - ry * ex;
+                if (den == 0)
+                {
+                    continue;
+                }
+                double s = ((c.X - px) * ey - (c.Y - py) * ex) / den;
+                double u = ((c.X - px) * ry - (c.Y - py) * rx) / den;
+                if (s > 0 && s < 1 && u >= 0 && u <= 1)
+                {
+                    yield return s;
+                }
             }
-            s = ((c.X - px) * ey - (c.Y - py) * ex) / den;
-            double u = ((c.X - px) * ry - (c.Y - py) * rx) / den;
-            return s > 0 && s < 1 && u >= 0 && u <= 1;
         }
 
         // ITinSurface2, ITinSurface3
@@ -420,13 +406,15 @@ namespace ESRI.ArcGIS.Geodatabase
             d.m.Init(e.XMin, e.YMin, e.XMax, e.YMax);
             d.m.Clip = m.Clip.Select(r => (double[])r.Clone()).ToList();
             var keep = new SortedSet<int>();
-            foreach (var edge in DataEdges())
+            for (int t = 1; t <= m.TriCount; t++)
             {
-                int t, k;
-                if (!m.FindEdge(edge.Item2, edge.Item1, out t, out k) || !m.IsData(t))
+                for (int k = 0; k < 3; k++)
                 {
-                    keep.Add(edge.Item1);
-                    keep.Add(edge.Item2);
+                    if (m.IsData(t) && !m.IsData(m.Nbr(t, k + 2)))
+                    {
+                        keep.Add(m.Vtx(t, k));
+                        keep.Add(m.Vtx(t, k + 1));
+                    }
                 }
             }
             foreach (long key in m.Constraints.Keys)
@@ -439,14 +427,7 @@ namespace ESRI.ArcGIS.Geodatabase
             {
                 map[i] = d.m.AddNode(m.Nodes[i].X, m.Nodes[i].Y, m.Nodes[i].Z, m.Nodes[i].Tag);
             }
-            foreach (var c in m.Constraints)
-            {
-                int a = (int)(c.Key >> 32), b = (int)(c.Key & 0xffffffff);
-                if (map.ContainsKey(a) && map.ContainsKey(b))
-                {
-                    d.m.InsertSegment(map[a], map[b], c.Value);
-                }
-            }
+            CopyConstraints(d, map);
             var rest = Enumerable.Range(TinMesh.FirstData, DataNodeCount).Where(i => !keep.Contains(i)).ToList();
             while (rest.Count > 0)
             {
@@ -486,13 +467,8 @@ namespace ESRI.ArcGIS.Geodatabase
             var x = new TinClass { SpatialReference = SpatialReference };
             IEnvelope e = Extent;
             x.m.Init(e.XMin, e.YMin, e.XMax, e.YMax);
-            var area = (IGeometryCollection)((ITopologicalOperator)polygon).Intersect(Domain, esriGeometryDimension.esriGeometry2Dimension);
-            var rings = new List<double[]>();
-            for (int r = 0; r < area.GeometryCount; r++)
-            {
-                var ring = (IPointCollection)area.get_Geometry(r);
-                rings.Add(Enumerable.Range(0, ring.PointCount).SelectMany(i => new[] { ring.get_Point(i).X, ring.get_Point(i).Y }).ToArray());
-            }
+            IGeometry area = ((ITopologicalOperator)polygon).Intersect(Domain, esriGeometryDimension.esriGeometry2Dimension);
+            var rings = Parts(area).Select(p => p.SelectMany(q => new[] { q.X, q.Y }).ToArray()).ToList();
             if (rings.Count == 0)
             {
                 return x;
@@ -505,14 +481,7 @@ namespace ESRI.ArcGIS.Geodatabase
                     map[i] = x.m.AddNode(m.Nodes[i].X, m.Nodes[i].Y, m.Nodes[i].Z, m.Nodes[i].Tag);
                 }
             }
-            foreach (var c in m.Constraints)
-            {
-                int a = (int)(c.Key >> 32), b = (int)(c.Key & 0xffffffff);
-                if (map.ContainsKey(a) && map.ContainsKey(b))
-                {
-                    x.m.InsertSegment(map[a], map[b], c.Value);
-                }
-            }
+            CopyConstraints(x, map);
             var edges = DataEdges();
             foreach (double[] r in rings)
             {
@@ -521,16 +490,7 @@ namespace ESRI.ArcGIS.Geodatabase
                 for (int i = 0; i < n; i++)
                 {
                     double px = r[2 * i], py = r[2 * i + 1], qx = r[(2 * i + 2) % r.Length], qy = r[(2 * i + 3) % r.Length];
-                    var at = new List<double> { 0 };
-                    foreach (var ed in edges)
-                    {
-                        double s;
-                        if (Crossing(px, py, qx, qy, ed.Item1, ed.Item2, out s))
-                        {
-                            at.Add(s);
-                        }
-                    }
-                    foreach (double s in at.OrderBy(s => s))
+                    foreach (double s in new[] { 0.0 }.Concat(Crossings(px, py, qx, qy, edges)).OrderBy(s => s))
                     {
                         double sx = px + s * (qx - px), sy = py + s * (qy - py);
                         outline.Add(x.m.AddNode(sx, sy, SurfaceZ(sx, sy), tagValue));
@@ -543,6 +503,19 @@ namespace ESRI.ArcGIS.Geodatabase
             }
             x.m.Clip = rings;
             return x;
+        }
+
+        /// <summary>Adds to the other TIN the soft and hard edges whose two nodes it holds (map: node here to node there).</summary>
+        private void CopyConstraints(TinClass other, Dictionary<int, int> map)
+        {
+            foreach (var c in m.Constraints)
+            {
+                int a = (int)(c.Key >> 32), b = (int)(c.Key & 0xffffffff);
+                if (map.ContainsKey(a) && map.ContainsKey(b))
+                {
+                    other.m.InsertSegment(map[a], map[b], c.Value);
+                }
+            }
         }
 
         /// <summary>The surface Z at a point, or the nearest node's Z where the point misses the data area.</summary>

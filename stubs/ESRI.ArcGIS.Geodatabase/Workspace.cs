@@ -15,7 +15,7 @@ namespace ESRI.ArcGIS.Geodatabase
     /// </summary>
     internal static class CatalogPaths
     {
-        private static bool IsGdb(string path)
+        public static bool IsGeodatabase(string path)
         {
             return path != null && path.TrimEnd('/', '\\').EndsWith(".gdb", StringComparison.OrdinalIgnoreCase);
         }
@@ -25,27 +25,21 @@ namespace ESRI.ArcGIS.Geodatabase
             return System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path).TrimEnd('/', '\\'));
         }
 
-        public static bool InGeodatabase(string path)
+        /// <summary>The feature dataset folder holding the path; null when it lies directly in a workspace.</summary>
+        public static string FeatureDatasetOf(string path)
         {
             string parent = Parent(path);
-            return IsGdb(parent) || IsGdb(Parent(parent ?? ""));
+            return parent != null && !IsGeodatabase(parent) && IsGeodatabase(Parent(parent)) ? parent : null;
         }
 
         public static string WorkspaceOf(string path)
         {
-            string parent = Parent(path);
-            return !IsGdb(parent) && parent != null && IsGdb(Parent(parent)) ? Parent(parent) : parent;
+            return Parent(FeatureDatasetOf(path) ?? path);
         }
 
-        public static string FeatureDatasetOf(string path)
+        public static bool InGeodatabase(string path)
         {
-            string parent = Parent(path);
-            return !IsGdb(parent) && parent != null && IsGdb(Parent(parent)) ? parent : null;
-        }
-
-        public static bool IsGeodatabase(string path)
-        {
-            return IsGdb(path);
+            return IsGeodatabase(Parent(path)) || FeatureDatasetOf(path) != null;
         }
     }
 

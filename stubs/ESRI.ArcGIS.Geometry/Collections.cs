@@ -107,16 +107,6 @@ namespace ESRI.ArcGIS.Geometry
             Pts.RemoveRange(index, count);
         }
 
-        public void SetConstantZ(double z)
-        {
-            MapVertices(v => new Vtx(v.X, v.Y, z, v.M));
-        }
-
-        public void OffsetZs(double offset)
-        {
-            MapVertices(v => new Vtx(v.X, v.Y, v.Z + offset, v.M));
-        }
-
         internal override IEnumerable<Vtx> Vertices()
         {
             return Pts;
@@ -270,6 +260,18 @@ namespace ESRI.ArcGIS.Geometry
             return part;
         }
 
+        /// <summary>The part itself when it is a T, else a T through its points.</summary>
+        internal static T PartOf<T>(GeometryBase part) where T : PointCollectionBase, new()
+        {
+            if (part is T)
+            {
+                return (T)part;
+            }
+            var t = new T { SpatialReference = part.SpatialReference, ZAware = part.ZAware };
+            t.Pts.AddRange(part.Vertices());
+            return t;
+        }
+
         /// <summary>The part that AddPoint starts when the geometry has none.</summary>
         internal abstract PointCollectionBase NewPart();
 
@@ -352,16 +354,6 @@ namespace ESRI.ArcGIS.Geometry
                 PointCollectionBase part = Locate(ref i);
                 part.Pts.RemoveAt(i);
             }
-        }
-
-        public void SetConstantZ(double z)
-        {
-            MapVertices(v => new Vtx(v.X, v.Y, z, v.M));
-        }
-
-        public void OffsetZs(double offset)
-        {
-            MapVertices(v => new Vtx(v.X, v.Y, v.Z + offset, v.M));
         }
 
         internal override IEnumerable<Vtx> Vertices()
@@ -528,10 +520,6 @@ namespace ESRI.ArcGIS.Geometry
         IGeometry get_InteriorRingBag(IRing exteriorRing);
     }
 
-    public interface IPath : IGeometry
-    {
-    }
-
     public interface IRing : IGeometry
     {
         bool IsExterior { get; }
@@ -543,7 +531,7 @@ namespace ESRI.ArcGIS.Geometry
         IPoint ToPoint { get; set; }
     }
 
-    public class PathClass : PointCollectionBase, IPath
+    public class PathClass : PointCollectionBase
     {
         public override esriGeometryType GeometryType
         {
@@ -691,13 +679,7 @@ namespace ESRI.ArcGIS.Geometry
 
         internal override GeometryBase AdaptPart(GeometryBase part)
         {
-            if (part is PathClass)
-            {
-                return part;
-            }
-            var path = new PathClass { SpatialReference = part.SpatialReference, ZAware = part.ZAware };
-            path.Pts.AddRange(part.Vertices());
-            return path;
+            return PartOf<PathClass>(part);
         }
     }
 
@@ -779,13 +761,7 @@ namespace ESRI.ArcGIS.Geometry
 
         internal override GeometryBase AdaptPart(GeometryBase part)
         {
-            if (part is RingClass)
-            {
-                return part;
-            }
-            var ring = new RingClass { SpatialReference = part.SpatialReference, ZAware = part.ZAware };
-            ring.Pts.AddRange(part.Vertices());
-            return ring;
+            return PartOf<RingClass>(part);
         }
     }
 

@@ -18,7 +18,6 @@ namespace ESRI.ArcGIS.Geometry
         void QueryCoords(out double xMin, out double yMin, out double xMax, out double yMax);
         void CenterAt(IPoint p);
         void Union(IEnvelope other);
-        void Expand(double dx, double dy, bool asRatio);
     }
 
     public interface IEnvelopeGEN
@@ -107,40 +106,13 @@ namespace ESRI.ArcGIS.Geometry
 
         public void Union(IEnvelope other)
         {
-            var o = (Envelope)other;
-            if (o == null || o.IsEmpty)
+            if (other != null)
             {
-                return;
+                foreach (Vtx v in ((Envelope)other).Vertices())
+                {
+                    Include(v);
+                }
             }
-            if (IsEmpty)
-            {
-                XMin = o.XMin;
-                XMax = o.XMax;
-                YMin = o.YMin;
-                YMax = o.YMax;
-                ZMin = o.ZMin;
-                ZMax = o.ZMax;
-                return;
-            }
-            XMin = Math.Min(XMin, o.XMin);
-            XMax = Math.Max(XMax, o.XMax);
-            YMin = Math.Min(YMin, o.YMin);
-            YMax = Math.Max(YMax, o.YMax);
-            ZMin = MinIgnoringNaN(ZMin, o.ZMin);
-            ZMax = MaxIgnoringNaN(ZMax, o.ZMax);
-        }
-
-        public void Expand(double dx, double dy, bool asRatio)
-        {
-            if (asRatio)
-            {
-                dx = Width * (dx - 1) / 2;
-                dy = Height * (dy - 1) / 2;
-            }
-            XMin -= dx;
-            XMax += dx;
-            YMin -= dy;
-            YMax += dy;
         }
 
         public void QueryLabelPoint(IPoint labelPoint)

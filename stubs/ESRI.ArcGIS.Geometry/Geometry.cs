@@ -190,6 +190,18 @@ namespace ESRI.ArcGIS.Geometry
             return g;
         }
 
+        // IZ and IZCollection of the point and part collections.
+
+        public void SetConstantZ(double z)
+        {
+            MapVertices(v => new Vtx(v.X, v.Y, z, v.M));
+        }
+
+        public void OffsetZs(double offset)
+        {
+            MapVertices(v => new Vtx(v.X, v.Y, v.Z + offset, v.M));
+        }
+
         public virtual void Project(ISpatialReference spatialReference)
         {
             if (spatialReference != null && SpatialReference != null && !IsEmpty

@@ -40,7 +40,7 @@ namespace ESRI.ArcGIS.Geometry
             switch (g)
             {
                 case Point p:
-                    return p.IsEmpty ? (NG.Geometry)F.CreatePoint() : F.CreatePoint(C(new Vtx(p.X, p.Y, p.Z, p.M)));
+                    return p.IsEmpty ? (NG.Geometry)F.CreatePoint() : F.CreatePoint(C(Vtx.Of(p)));
                 case Envelope e:
                     return e.IsEmpty ? (NG.Geometry)F.CreatePolygon() : F.ToGeometry(new NG.Envelope(e.XMin, e.XMax, e.YMin, e.YMax));
                 case LineClass l:
@@ -367,11 +367,11 @@ namespace ESRI.ArcGIS.Geometry
         {
             if (a is Point pa && !pa.IsEmpty)
             {
-                return From(b, new Vtx(pa.X, pa.Y, pa.Z, pa.M));
+                return From(b, Vtx.Of(pa));
             }
             if (b is Point pb && !pb.IsEmpty)
             {
-                return From(a, new Vtx(pb.X, pb.Y, pb.Z, pb.M));
+                return From(a, Vtx.Of(pb));
             }
             throw new NotImplementedException("3-D distance is implemented between a point and a geometry.");
         }
@@ -450,8 +450,7 @@ namespace ESRI.ArcGIS.Geometry
             {
                 return outline;
             }
-            double z = ZOnPlane(rings, p.X, p.Y);
-            return double.IsNaN(z) ? Math.Min(outline, Math.Abs(Z(p.Z))) : Math.Min(outline, Math.Abs(Z(p.Z) - z));
+            return Math.Min(outline, Math.Abs(Z(p.Z) - Z(ZOnPlane(rings, p.X, p.Y))));
         }
 
         /// <summary>The Z of the plane through the first ring (Newell's normal) at x, y.</summary>
@@ -488,7 +487,7 @@ namespace ESRI.ArcGIS.Geometry
             switch (g)
             {
                 case Point q:
-                    return q.IsEmpty ? double.NaN : Dist(p, new Vtx(q.X, q.Y, q.Z, q.M));
+                    return q.IsEmpty ? double.NaN : Dist(p, Vtx.Of(q));
                 case Envelope e:
                     {
                         double dx = Math.Max(0, Math.Max(e.XMin - p.X, p.X - e.XMax));
@@ -560,8 +559,8 @@ namespace ESRI.ArcGIS.Geometry
             double walked = 0;
             z = double.NaN;
             along = 0;
-            IEnumerable<PointCollectionBase> parts = g is MultipartBase m ? m.PointParts : new PointCollectionBase[0];
-            IEnumerable<List<Vtx>> lines = g is MultipartBase ? parts.Select(Closed) : new[] { g is RingClass r ? Closed(r) : g.Vertices().ToList() };
+            IEnumerable<List<Vtx>> lines = g is MultipartBase m ? m.PointParts.Select(Closed)
+                : new[] { g is PointCollectionBase pc ? Closed(pc) : g.Vertices().ToList() };
             foreach (List<Vtx> pts in lines)
             {
                 for (int i = 0; i < pts.Count; i++)

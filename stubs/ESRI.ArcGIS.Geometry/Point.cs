@@ -87,7 +87,7 @@ namespace ESRI.ArcGIS.Geometry
         {
             if (!IsEmpty)
             {
-                yield return new Vtx(X, Y, Z, M);
+                yield return Vtx.Of(this);
             }
         }
 
@@ -95,14 +95,14 @@ namespace ESRI.ArcGIS.Geometry
         {
             if (!IsEmpty)
             {
-                Set(f(new Vtx(X, Y, Z, M)));
+                Set(f(Vtx.Of(this)));
             }
         }
 
         internal override GeometryBase CopyCore()
         {
             var p = new PointClass();
-            p.Set(new Vtx(X, Y, Z, M));
+            p.Set(Vtx.Of(this));
             return p;
         }
 

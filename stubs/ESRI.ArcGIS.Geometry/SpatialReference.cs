@@ -261,24 +261,21 @@ namespace ESRI.ArcGIS.Geometry
                         double m;
                         if (args.Count > 1 && double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out m))
                         {
-                            return new LinearUnit(args[0].Trim('"'), m);
+                            return new LinearUnit(m);
                         }
                     }
                 }
-                return new LinearUnit("Meter", 1.0);
+                return new LinearUnit(1.0);
             }
         }
     }
 
     internal class LinearUnit : ILinearUnit
     {
-        public LinearUnit(string name, double metersPerUnit)
+        public LinearUnit(double metersPerUnit)
         {
-            Name = name;
             MetersPerUnit = metersPerUnit;
         }
-
-        public string Name { get; }
 
         public double MetersPerUnit { get; }
     }

@@ -227,11 +227,10 @@ namespace ESRI.ArcGIS.esriSystem
         public int MaxRange { get; set; }
         public int StepValue { get; set; }
         public int Position { get; set; }
-        public bool Visible { get; private set; }
 
+        /// <summary>There is no window here.</summary>
         public void Show()
         {
-            Visible = true;
         }
 
         public void Step()

@@ -43,10 +43,9 @@ class Part(list):
 
 
 class Geometry(object):
-    """A stored shape: its type (lowercase, e.g. "multipatch") and its parts."""
+    """A stored shape: its parts."""
 
     def __init__(self, doc):
-        self.type = doc["Type"].lower()
         docs = doc.get("Parts") or [doc]
         self._parts = [Part(d["Type"], [Point(*[float(c) for c in p[:4]]) for p in d.get("Points") or []]) for d in docs]
         self.partCount = len(self._parts)
