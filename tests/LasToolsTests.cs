@@ -123,7 +123,7 @@ namespace DDDAnalystSampleTools.Tests
             string prj = Path.Combine(dir, "utm.prj");
             File.WriteAllText(prj, LasTestData.Utm17);
 
-            IArray parameters = Run("CreatePRJForLAS", prj, listed, root, "true");
+            ToolRunner.Run("CreatePRJForLAS", out IArray parameters, prj, listed, root, "true");
 
             string[] expected = { Path.Combine(root, "a.prj"), Path.Combine(root, "b.prj"), Path.Combine(root, "sub", "c.prj"), Path.Combine(dir, "other", "d.prj") };
             Assert.All(expected, p => Assert.Equal(LasTestData.Utm17, File.ReadAllText(p)));
@@ -145,25 +145,6 @@ namespace DDDAnalystSampleTools.Tests
             File.Delete(b);
             IGPMessages missingFile = ToolRunner.Validate("ConvertLASVersion", lasd, Path.Combine(dir, "converted"), "4", "6");
             Assert.Contains("esriGPMessageTypeError 152:", ToolRunner.Text(missingFile));
-        }
-
-        /// <summary>Runs a tool as ToolRunner does and returns its parameters, for the derived outputs.</summary>
-        private static IArray Run(string toolName, params string[] texts)
-        {
-            IGPFunction2 tool = (IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction(toolName);
-            IArray parameters = tool.ParameterInfo;
-            for (int i = 0; i < texts.Length; i++)
-            {
-                IGPParameter parameter = (IGPParameter)parameters.get_Element(i);
-                ((IGPParameterEdit3)parameter).Value = parameter.DataType.CreateValue(texts[i] == "#" ? "" : texts[i]);
-                ((IGPParameterEdit3)parameter).Altered = true;
-            }
-            var envMgr = new GPEnvironmentManagerClass();
-            IGPMessages validation = tool.Validate(parameters, true, envMgr);
-            Assert.True(validation.MaxSeverity != esriGPMessageType.esriGPMessageTypeError, ToolRunner.Text(validation));
-            Assert.False(tool.IsLicensed());
-            tool.Execute(parameters, new TrackCancel(), envMgr, new GPMessagesClass());
-            return parameters;
         }
     }
 }

@@ -30,8 +30,19 @@ namespace DDDAnalystSampleTools.Tests
         /// </summary>
         public static IGPMessages Run(string toolName, IGPEnvironmentManager envMgr, bool updateValues, params string[] texts)
         {
+            return Run(toolName, envMgr, updateValues, out IArray parameters, texts);
+        }
+
+        /// <summary>As Run; also hands back the parameters after Execute, for a tool's derived outputs.</summary>
+        public static IGPMessages Run(string toolName, out IArray parameters, params string[] texts)
+        {
+            return Run(toolName, new GPEnvironmentManagerClass(), true, out parameters, texts);
+        }
+
+        private static IGPMessages Run(string toolName, IGPEnvironmentManager envMgr, bool updateValues, out IArray parameters, string[] texts)
+        {
             IGPFunction2 tool = (IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction(toolName);
-            IArray parameters = Fill(tool, texts);
+            parameters = Fill(tool, texts);
             IGPMessages validation = tool.Validate(parameters, updateValues, envMgr);
             Assert.True(validation.MaxSeverity != esriGPMessageType.esriGPMessageTypeError, Text(validation));
             Assert.False(tool.IsLicensed());
