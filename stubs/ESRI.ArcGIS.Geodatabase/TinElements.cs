@@ -9,10 +9,8 @@ namespace ESRI.ArcGIS.Geodatabase
 {
     // Element objects are created empty by the caller and filled by the TIN (QueryNearestNode,
     // QueryTriangle, QueryEdge, enumerators). Index 0 means empty.
-    public class TinNodeClass : ITinNode
+    public abstract class TinElement
     {
-        private WKSPointZ point;
-
         public int Index { get; private set; }
         public bool IsInsideDataArea { get; private set; }
         public int TagValue { get; private set; }
@@ -23,6 +21,19 @@ namespace ESRI.ArcGIS.Geodatabase
             get { return Index <= 0; }
         }
 
+        protected void SetElement(ITin tin, int index, int tagValue, bool insideDataArea)
+        {
+            TheTin = tin;
+            Index = index;
+            TagValue = tagValue;
+            IsInsideDataArea = insideDataArea;
+        }
+    }
+
+    public class TinNodeClass : TinElement, ITinNode
+    {
+        private WKSPointZ point;
+
         public double Z
         {
             get { return point.Z; }
@@ -30,11 +41,8 @@ namespace ESRI.ArcGIS.Geodatabase
 
         internal void Set(ITin tin, int index, WKSPointZ p, int tagValue, bool insideDataArea)
         {
-            TheTin = tin;
-            Index = index;
+            SetElement(tin, index, tagValue, insideDataArea);
             point = p;
-            TagValue = tagValue;
-            IsInsideDataArea = insideDataArea;
         }
 
         internal void SetEmpty()
@@ -55,19 +63,9 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class TinEdgeClass : ITinEdge
+    public class TinEdgeClass : TinElement, ITinEdge
     {
         private WKSPointZ from, to;
-
-        public int Index { get; private set; }
-        public bool IsInsideDataArea { get; private set; }
-        public int TagValue { get; private set; }
-        public ITin TheTin { get; private set; }
-
-        public bool IsEmpty
-        {
-            get { return Index <= 0; }
-        }
 
         // Planar length of the edge.
         public double Length
@@ -81,12 +79,9 @@ namespace ESRI.ArcGIS.Geodatabase
 
         internal void Set(ITin tin, int index, WKSPointZ fromNode, WKSPointZ toNode, int tagValue, bool insideDataArea)
         {
-            TheTin = tin;
-            Index = index;
+            SetElement(tin, index, tagValue, insideDataArea);
             from = fromNode;
             to = toNode;
-            TagValue = tagValue;
-            IsInsideDataArea = insideDataArea;
         }
 
         internal void SetEmpty()
@@ -95,19 +90,9 @@ namespace ESRI.ArcGIS.Geodatabase
         }
     }
 
-    public class TinTriangleClass : ITinTriangle
+    public class TinTriangleClass : TinElement, ITinTriangle
     {
         private WKSPointZ a, b, c;
-
-        public int Index { get; private set; }
-        public bool IsInsideDataArea { get; private set; }
-        public int TagValue { get; private set; }
-        public ITin TheTin { get; private set; }
-
-        public bool IsEmpty
-        {
-            get { return Index <= 0; }
-        }
 
         // Planar area.
         public double Area
@@ -133,13 +118,10 @@ namespace ESRI.ArcGIS.Geodatabase
 
         internal void Set(ITin tin, int index, WKSPointZ p1, WKSPointZ p2, WKSPointZ p3, int tagValue, bool insideDataArea)
         {
-            TheTin = tin;
-            Index = index;
+            SetElement(tin, index, tagValue, insideDataArea);
             a = p1;
             b = p2;
             c = p3;
-            TagValue = tagValue;
-            IsInsideDataArea = insideDataArea;
         }
 
         internal void SetEmpty()
