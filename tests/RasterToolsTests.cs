@@ -66,12 +66,12 @@ namespace DDDAnalystSampleTools.Tests
             return WriteRaster(Path.Combine(dir, "chm.tif"), X0, Y0, Cs, N, N, 1, rstPixelType.PT_FLOAT, (b, c, r) => Canopy(CellX(c), CellY(r)));
         }
 
-        private string WritePeaks(string path)
+        private string WritePeaks(string path, double shift = 0)
         {
             IFeatureClass fc = FeatureTestData.Create(path, esriGeometryType.esriGeometryPoint, false, WktSpatialReference.FromWkt(LasTestData.Utm17));
             foreach (var t in Trees)
             {
-                FeatureTestData.Add(fc, FeatureTestData.Point(t.X, t.Y));
+                FeatureTestData.Add(fc, FeatureTestData.Point(t.X + shift, t.Y + shift));
             }
             return path;
         }
@@ -209,10 +209,14 @@ namespace DDDAnalystSampleTools.Tests
             Assert.Equal(Math.Sqrt(9 / 3.14159), Convert.ToDouble(radius[2]), 9);
         }
 
-        [Fact]
-        public void TreeCrownExtentOutlinesEachCrown()
+        // Shifted by -Cs / 2, each peak lies on a cell corner, the lowest on the peaks grid's bottom
+        // line: every step puts it in the cell right of and below the corner, next to the top.
+        [Theory]
+        [InlineData(0)]
+        [InlineData(-Cs / 2)]
+        public void TreeCrownExtentOutlinesEachCrown(double shift)
         {
-            string peaks = WritePeaks(Path.Combine(dir, "peaks.shp"));
+            string peaks = WritePeaks(Path.Combine(dir, "peaks.shp"), shift);
             string output = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "out.gdb")).FullName, "crowns");
             var env = new GPEnvironmentManagerClass();
             IGPEnvironment scratch = env.FindEnvironment("scratchWorkspace");

@@ -2,8 +2,10 @@
 // through IGeoProcessor2.Execute, each in its plainest working form on the stand-in's rasters and
 // feature classes. Arguments come as paths (text), GP values (their text is the path), numbers or
 // null. Choices the stand-in makes:
-// - A raster made from points covers the points' extent on a grid whose origin is snapped down to a
-//   multiple of the cell size; the first point in a cell gives its value.
+// - A raster made from points covers the points' extent on a grid whose lines lie on multiples of
+//   the cell size; the first point in a cell gives its value. As in every step, a point on a cell's
+//   edge lies in the cell right of or below that edge, so the grid's bottom line lies below the
+//   lowest point.
 // - Map algebra (RasterCalculator_sa, SetNull_sa) works on the union of its inputs' extents, on the
 //   first input's cells; a cell outside an input is NoData there. SetNull makes a cell NoData where
 //   its condition is true; where the condition is NoData it is not true.
@@ -156,13 +158,12 @@ namespace ESRI.ArcGIS.DataSourcesRaster
                 yMax = Math.Max(yMax, p.Y);
             }
             xMin = Math.Floor(xMin / cs) * cs;
-            yMin = Math.Floor(yMin / cs) * cs;
-            int width = (int)Math.Floor((xMax - xMin) / cs) + 1, height = (int)Math.Floor((yMax - yMin) / cs) + 1;
+            yMin = (Math.Ceiling(yMin / cs) - 1) * cs;
+            int width = (int)Math.Floor((xMax - xMin) / cs) + 1, height = (int)Math.Ceiling((yMax - yMin) / cs);
             RasterDataset ds = NewRaster(output, xMin, yMin, cs, cs, width, height, whole ? rstPixelType.PT_LONG : rstPixelType.PT_FLOAT, ((IGeoDataset)fc).SpatialReference);
             foreach (var p in points)
             {
                 ds.MapToPixel(p.X, p.Y, out int col, out int row);
-                row = Math.Min(row, height - 1);
                 if (ds.Cell(0, col, row) == null)
                 {
                     ds.SetCell(0, col, row, p.V);
