@@ -108,6 +108,14 @@ namespace DDDAnalystSampleTools.Tests
             IGPMessages messages = ToolRunner.Validate("ColorizeLAS", lasd, image, dir);
             Assert.Contains("spatial references are different", ToolRunner.Text(messages));
             Assert.Equal(esriGPMessageType.esriGPMessageTypeError, messages.MaxSeverity);
+
+            // LAS files without a coordinate system have an unknown one: it differs from the
+            // raster's, and matches a raster's that is unknown too, so the tool runs.
+            string noSr = LasTestData.WriteLasd(Path.Combine(dir, "none.lasd"), LasTestData.WriteLas(Path.Combine(dir, "b.las"), new[] { LasTestData.Point(1, 1, 1) }, wkt: null));
+            Assert.Equal(esriGPMessageType.esriGPMessageTypeError, ToolRunner.Validate("ColorizeLAS", noSr, image, dir).MaxSeverity);
+            string plain = WriteRaster(Path.Combine(dir, "plain.tif"), 0, 0, 1, 2, 2, 3, rstPixelType.PT_UCHAR, (b, c, r) => 7, null);
+            ToolRunner.Run("ColorizeLAS", noSr, plain, dir, "1", "2", "3", "#", "_rgb", "#", "false", "false", "false", "false");
+            Assert.Equal(7, LasTestData.Read(Path.Combine(dir, "b_rgb.las")).Single().Red);
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace ESRI.ArcGIS.DataSourcesRaster
             CellSizeX = cellSizeX;
             CellSizeY = cellSizeY;
             PixelType = pixelType;
-            SpatialReference = spatialReference;
+            SpatialReference = spatialReference ?? new UnknownCoordinateSystemClass();
             Values = new double[bandCount][];
             m_bands = new RasterBand[bandCount];
             for (int i = 0; i < bandCount; i++)

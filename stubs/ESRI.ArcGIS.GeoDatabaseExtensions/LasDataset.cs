@@ -100,7 +100,7 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
             env.ZMax = Math.Max(env.ZMax, z1);
         }
 
-        /// <summary>The first spatial reference found among the files (WKT record or .prj beside the file).</summary>
+        /// <summary>The first spatial reference found among the files (WKT record or .prj beside the file); else an unknown one.</summary>
         public ISpatialReference SpatialReference
         {
             get
@@ -113,7 +113,7 @@ namespace ESRI.ArcGIS.GeoDatabaseExtensions
                         return sr;
                     }
                 }
-                return null;
+                return new UnknownCoordinateSystemClass();
             }
         }
 

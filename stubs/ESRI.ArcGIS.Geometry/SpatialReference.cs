@@ -96,10 +96,11 @@ namespace ESRI.ArcGIS.Geometry
             return FromWkt(File.ReadAllText(path));
         }
 
-        /// <summary>The WKT of a spatial reference, or null when there is none.</summary>
+        /// <summary>The WKT of a spatial reference, or null when there is none (an unknown one has none).</summary>
         public static string ToWkt(ISpatialReference spatialReference)
         {
-            return (spatialReference as WktSpatialReference)?.Wkt;
+            string wkt = (spatialReference as WktSpatialReference)?.Wkt;
+            return string.IsNullOrEmpty(wkt) ? null : wkt;
         }
 
         public override string ToString()
@@ -112,11 +113,10 @@ namespace ESRI.ArcGIS.Geometry
             return (IClone)FromWkt(Wkt) ?? new WktSpatialReference(Wkt);
         }
 
-        /// <summary>Equal when the WKTs are equal apart from white space, case and the VERTCS part.</summary>
+        /// <summary>Equal when the WKTs are equal apart from white space, case and the VERTCS part (two unknown ones are equal).</summary>
         public bool IsEqualNoVCS(ISpatialReference other)
         {
-            string o = ToWkt(other);
-            return o != null && Normalize(WithoutVertcs(Wkt)) == Normalize(WithoutVertcs(o));
+            return other is WktSpatialReference o && Normalize(WithoutVertcs(Wkt)) == Normalize(WithoutVertcs(o.Wkt));
         }
 
         internal static bool SameWkt(ISpatialReference a, ISpatialReference b)
@@ -239,6 +239,19 @@ namespace ESRI.ArcGIS.Geometry
                 }
             }
             t.Transform(ref x, ref y);
+        }
+    }
+
+    /// <summary>The coordinate system of a dataset that has none: no WKT; as text, "Unknown".</summary>
+    public class UnknownCoordinateSystemClass : WktSpatialReference
+    {
+        public UnknownCoordinateSystemClass() : base("")
+        {
+        }
+
+        public override string ToString()
+        {
+            return "Unknown";
         }
     }
 
