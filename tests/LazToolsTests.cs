@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using ESRI.ArcGIS.GeoDatabaseExtensions;
+using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.Geoprocessing;
 
 namespace DDDAnalystSampleTools.Tests
@@ -35,6 +37,8 @@ namespace DDDAnalystSampleTools.Tests
             ToolRunner.Run("LAZToZLAS", texts);
 
             AssertConverted(output, ".zlas", points);
+            // With /P each .zlas holds the chosen coordinate system in place of the input's.
+            Assert.All(Directory.GetFiles(output, "*.zlas"), zlas => Assert.Equal(wgs84, WktSpatialReference.ToWkt(LasDataset.Open(zlas).SpatialReference)));
             Assert.Empty(Directory.GetFiles(input));
             string log = File.ReadAllText(Path.Combine(output, "ezlas_batch.log"));
             Assert.StartsWith("earlier run", log);
