@@ -65,9 +65,13 @@ namespace DDDAnalystSampleTools.Example
             IArray parameters = tool.ParameterInfo;
             for (int i = 0; i < parameters.Count && i + 1 < texts.Count; i++)
             {
-                string text = texts[i + 1] == "#" ? "" : texts[i + 1];
+                // "#" keeps the parameter as the tool made it: its default, not altered.
+                if (texts[i + 1] == "#")
+                {
+                    continue;
+                }
                 IGPParameter parameter = (IGPParameter)parameters.get_Element(i);
-                ((IGPParameterEdit3)parameter).Value = CreateValue(parameter.DataType, parameter.DisplayName, text);
+                ((IGPParameterEdit3)parameter).Value = CreateValue(parameter.DataType, parameter.DisplayName, texts[i + 1]);
                 ((IGPParameterEdit3)parameter).Altered = true;
             }
 

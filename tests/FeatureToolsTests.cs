@@ -221,7 +221,7 @@ namespace DDDAnalystSampleTools.Tests
             var codes = LasTestData.Read(Path.Combine(dir, "a.las")).Select(p => (int)p.ClassCode).ToArray();
             Assert.Equal(grid.Select(p => dist(p) < 1.5 ? 9 : p.ClassCode).ToArray(), codes);
 
-            AssertMessage("Neither class code or output feature class is set.", () => ToolRunner.Run("LocateLASPointsByProximity", lasd, features, "1.5", "#", "#", "1", "false"));
+            AssertMessage("Neither class code or output feature class is set.", () => ToolRunner.Run("LocateLASPointsByProximity", lasd, features, "1.5", "", "", "1", "false"));
         }
 
         [Fact]

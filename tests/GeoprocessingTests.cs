@@ -76,11 +76,13 @@ namespace DDDAnalystSampleTools.Tests
         public void ExampleStopsOnAnErrorOrAtTheLicenceCheck()
         {
             string lasd = Path.Combine(dir, "a.lasd");
-            (int code, string output) = RunExample("ThinLAS", lasd, "All Files As One", "#", "#", "0.5", "--env", "extent=0 0 10 10");
+            // "#" keeps the required Method's default; "" empties it.
+            (int code, string output) = RunExample("ThinLAS", lasd, "#", "#", "#", "0.5", "--env", "extent=0 0 10 10");
             Assert.Equal(1, code);
             Assert.Contains("not licensed", output);
-            (code, output) = RunExample("ThinLAS", lasd, "All Files As One", "#", "#", "-1");
+            (code, output) = RunExample("ThinLAS", lasd, "", "#", "#", "-1");
             Assert.Equal(1, code);
+            Assert.Contains("Method: Value is required", output);
             Assert.Contains("out of range", output);
             Assert.DoesNotContain("not licensed", output);
         }

@@ -125,9 +125,9 @@ namespace DDDAnalystSampleTools.Tests
         {
             string tin = GridTin("tin", k => 0);
             string pts = Points("pts.shp", (10, 10, new[] { ("NEWZ", (object)50.0), ("REL", (object)5) }));
-            var e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("SetTINNodeZ", tin, pts, "NEWZ", "PROXIMITY", "#", "#", "#"));
+            var e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("SetTINNodeZ", tin, pts, "NEWZ", "PROXIMITY", "", "#", "#"));
             Assert.Contains("Relate method set to 'Proximity' but distance not set.", e.Message);
-            e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("SetTINNodeZ", tin, pts, "NEWZ", "NODE", "#", "#", "#"));
+            e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("SetTINNodeZ", tin, pts, "NEWZ", "NODE", "#", "", "#"));
             Assert.Contains("Relate method set to use a field but field not set.", e.Message);
             Assert.Contains("TIN does not have node tag values.", ToolRunner.Text(ToolRunner.Validate("SetTINNodeZ", tin, pts, "NEWZ", "TAGALL", "#", "REL", "#")));
             e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("ClosestTINNode", tin, pts, "#", "#", "#", "#"));

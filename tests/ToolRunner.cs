@@ -9,7 +9,7 @@ namespace DDDAnalystSampleTools.Tests
 {
     /// <summary>
     /// Runs a tool as the host does: the factory creates it by name, each text fills one parameter
-    /// through its data type's CreateValue ("" or "#" leaves it empty) and is marked altered, as a user's edit is, Validate must give no error,
+    /// through its data type's CreateValue ("" empties it; "#" keeps the tool's default, not altered) and is marked altered, as a user's edit is, Validate must give no error,
     /// IsLicensed is checked (the stand-in licence manager refuses), and Execute runs behind it.
     /// </summary>
     internal static class ToolRunner
@@ -82,8 +82,12 @@ namespace DDDAnalystSampleTools.Tests
             IArray parameters = tool.ParameterInfo;
             for (int i = 0; i < texts.Length && i < parameters.Count; i++)
             {
+                if (texts[i] == "#")
+                {
+                    continue;
+                }
                 IGPParameter parameter = (IGPParameter)parameters.get_Element(i);
-                ((IGPParameterEdit3)parameter).Value = parameter.DataType.CreateValue(texts[i] == "#" ? "" : texts[i]);
+                ((IGPParameterEdit3)parameter).Value = parameter.DataType.CreateValue(texts[i]);
                 ((IGPParameterEdit3)parameter).Altered = true;
             }
             return parameters;
