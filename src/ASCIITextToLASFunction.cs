@@ -76,8 +76,8 @@ namespace DDDAnalystSampleTools
 			{
 				IGPMultiValue inputfiles = (IGPMultiValue)inputval;
 				String outdirname = outdirval.GetAsText();
-				// 0 reads X Y Z, 1 adds the intensity and 2 the class code after it.
-				int fieldorder = Convert.ToInt32(fieldorderval.GetAsText());
+				// 0 reads X Y Z, 1 adds the intensity and 2 the class code after it; empty is 0.
+				int fieldorder = fieldorderval.IsEmpty() ? 0 : Convert.ToInt32(fieldorderval.GetAsText());
 				int fieldcount = 3 + fieldorder;
 				int skiplines = skipval.IsEmpty() ? 0 : ((IGPLong)skipval).Value;
 				ISpatialReference sr = null;
@@ -155,7 +155,8 @@ namespace DDDAnalystSampleTools
 
 					// The writer is set up as ThinLAS's InitWriter does, for point format 0 of LAS
 					// 1.2 with centimetre scale factors.
-					String outfilename = Path.Combine(outdirname, Path.GetFileNameWithoutExtension(inputfile) + ".las");
+					// Inputs of the same name in other folders get names of their own, as in LAS To LAS.
+					String outfilename = LASToLASFunction.getOutFileName(Path.ChangeExtension(inputfile, ".las"), "", outdirname);
 					lasWriter = new LasWriterClass();
 					lasWriter.Init(null, sr, outfilename, true, false, false, false, 1, 2, 0, 0, xMin, yMin, zMin, 0.01, 0.01, 0.01);
 					UID uid = new UIDClass();

@@ -122,7 +122,8 @@ namespace DDDAnalystSampleTools
                     }
 
                     string lasfilename = Path.GetFileName(inLasFile.Name);
-                    using (StreamWriter writer = new StreamWriter(Path.Combine(outputFolder, lasfilename + ".txt")))
+                    // Files of the same name in other folders get reports of their own, as in LAS To LAS.
+                    using (StreamWriter writer = new StreamWriter(LASToLASFunction.getOutFileName(lasfilename + ".txt", "", outputFolder)))
                     {
                         writer.WriteLine("File: " + inLasFile.Name);
                         writer.WriteLine("LAS Version: " + major + "." + minor);

@@ -33,14 +33,16 @@ namespace DDDAnalystSampleTools.Tests
         public void AsciiTextToLasWritesEachFilesPointsWithIntensityAndClass()
         {
             File.WriteAllLines(P("a.txt"), new[] { "x,y,z,i,c", "10.25,20.5,3.75,100,2", "11.5,21,4,120,5" });
-            File.WriteAllLines(P("b.txt"), new[] { "X Y Z I C", "500.5\t600.25\t7 30 6", "501;601.5;8;40;2", "" });
+            // The second input has the first's name in another folder: its output gets a name of its own.
+            Directory.CreateDirectory(P("b"));
+            File.WriteAllLines(P("b/a.txt"), new[] { "X Y Z I C", "500.5\t600.25\t7 30 6", "501;601.5;8;40;2", "" });
             Directory.CreateDirectory(P("out"));
-            ToolRunner.Run("ASCIITextToLAS", P("a.txt") + ";" + P("b.txt"), P("out"), "2", "1", LasTestData.Utm17, P("out/all.lasd"));
+            ToolRunner.Run("ASCIITextToLAS", P("a.txt") + ";" + P("b/a.txt"), P("out"), "2", "1", LasTestData.Utm17, P("out/all.lasd"));
 
             var expected = new Dictionary<string, double[][]>
             {
                 ["a"] = new[] { new[] { 10.25, 20.5, 3.75, 100, 2 }, new[] { 11.5, 21, 4, 120, 5 } },
-                ["b"] = new[] { new[] { 500.5, 600.25, 7, 30, 6 }, new[] { 501, 601.5, 8, 40, 2 } },
+                ["a (2)"] = new[] { new[] { 500.5, 600.25, 7, 30, 6 }, new[] { 501, 601.5, 8, 40, 2 } },
             };
             foreach (var file in expected)
             {
@@ -52,7 +54,7 @@ namespace DDDAnalystSampleTools.Tests
                     Assert.Equal(file.Value[i], new[] { Math.Round(p.X, 2), Math.Round(p.Y, 2), Math.Round(p.Z, 2), points[i].Intensity, points[i].ClassCode });
                 }
             }
-            Assert.Equal(2, LasDataset.Open(P("out/all.lasd")).FileCount);
+            Assert.Equal(new[] { "a.las", "a (2).las" }, File.ReadAllLines(P("out/all.lasd")));
 
             // A missing input file is an error on the input parameter.
             IGPMessages messages = ToolRunner.Validate("ASCIITextToLAS", P("a.txt") + ";" + P("none.txt"), P("out"));
@@ -64,7 +66,8 @@ namespace DDDAnalystSampleTools.Tests
         public void AsciiTextToLasFailsOnALineThatDoesNotParse()
         {
             File.WriteAllLines(P("bad.txt"), new[] { "1 2 3", "4 5 6", "7 x 9" });
-            var e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("ASCIITextToLAS", P("bad.txt"), dir));
+            // An empty Field Order reads X Y Z, the default order.
+            var e = Assert.Throws<ToolFailedException>(() => ToolRunner.Run("ASCIITextToLAS", P("bad.txt"), dir, ""));
             Assert.Contains("bad.txt", e.Message);
             Assert.Contains("line 3", e.Message);
         }
@@ -103,12 +106,13 @@ namespace DDDAnalystSampleTools.Tests
             var a = LasTestData.Grid(1000, 2000, 4, 3, 1.5, (i, j) => 10 + i, (i, j) => 2 + i % 2);
             var b = new List<LasPoint> { LasTestData.Point(5, 6, 7, 6, 1, 2), LasTestData.Point(8, 9, 1, 6, 2, 2), LasTestData.Point(6, 7, 3, 9) };
             LasTestData.WriteLas(P("a.las"), a);
-            LasTestData.WriteLas(P("b.las"), b, 4, 6, Wgs84);
-            LasTestData.WriteLasd(P("d.lasd"), P("a.las"), P("b.las"));
+            // The second file has the first's name in another folder: its report gets a name of its own.
+            LasTestData.WriteLas(Path.Combine(Directory.CreateDirectory(P("b")).FullName, "a.las"), b, 4, 6, Wgs84);
+            LasTestData.WriteLasd(P("d.lasd"), P("a.las"), P("b/a.las"));
             Directory.CreateDirectory(P("info"));
             ToolRunner.Run("LASFileInformation", P("d.lasd"), P("info"));
 
-            foreach (var (name, points, version, format, cs) in new[] { ("a.las", a, "1.2", "1", "NAD_1983_UTM_Zone_17N"), ("b.las", b, "1.4", "6", "GCS_WGS_1984") })
+            foreach (var (name, points, version, format, cs) in new[] { ("a.las", a, "1.2", "1", "NAD_1983_UTM_Zone_17N"), ("a.las (2)", b, "1.4", "6", "GCS_WGS_1984") })
             {
                 var info = File.ReadAllLines(P("info/" + name + ".txt")).Select(l => l.Split(": ", 2)).ToDictionary(l => l[0], l => l[1]);
                 Assert.Equal(version, info["LAS Version"]);
