@@ -110,7 +110,7 @@ namespace ESRI.ArcGIS.Geometry
 
         public IClone Clone()
         {
-            return (IClone)FromWkt(Wkt) ?? new WktSpatialReference(Wkt);
+            return (IClone)FromWkt(Wkt) ?? (IClone)MemberwiseClone();
         }
 
         /// <summary>Equal when the WKTs are equal apart from white space, case and the VERTCS part (two unknown ones are equal).</summary>
