@@ -110,16 +110,12 @@ namespace DDDAnalystSampleTools
                         lps.NextLasInfo(ptInfos, out count);
                     }
 
-                    // The coordinate system's name is the first quoted name of its text form.
-                    string csName = "None";
-                    ISpatialReference sr = inLasFile.SpatialReference;
-                    if (sr != null)
-                    {
-                        IGPValue csValue = new GPCoordinateSystemClass();
-                        ((IGPCoordinateSystem)csValue).SpatialReference = sr;
-                        string[] parts = csValue.GetAsText().Split('"', '\'');
-                        csName = parts.Length > 2 ? parts[1] : csValue.GetAsText();
-                    }
+                    // The coordinate system's name is the first quoted name of its text form; a
+                    // file without one has the unknown coordinate system.
+                    IGPValue csValue = new GPCoordinateSystemClass();
+                    ((IGPCoordinateSystem)csValue).SpatialReference = inLasFile.SpatialReference;
+                    string[] parts = csValue.GetAsText().Split('"', '\'');
+                    string csName = parts.Length > 2 ? parts[1] : csValue.GetAsText();
 
                     string lasfilename = Path.GetFileName(inLasFile.Name);
                     // Files of the same name in other folders get reports of their own, as in LAS To LAS.
