@@ -784,7 +784,7 @@ namespace DDDAnalystSampleTools
                 derivedLasDS.DataType = new DEFolderType() as IGPDataType;
                 derivedLasDS.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
                 derivedLasDS.DisplayName = "Output LAS Folder";
-                derivedLasDS.Name = "output_las_folder";
+                derivedLasDS.Name = "derived_las_folder";
                 derivedLasDS.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
                 IGPSchema schema = new GPFeatureSchemaClass();
                 schema.CloneDependency = true;

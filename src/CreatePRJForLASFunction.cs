@@ -69,23 +69,22 @@ namespace DDDAnalystSampleTools
                 for (int j = 0; j < val2.Count; j++)
                 {
                     string path = val2.get_Value(j).GetAsText();
-                    // Directory.GetFiles with a three-letter extension pattern also matches longer
-                    // extensions such as ".lasx", so this exact, case-sensitive comparison keeps
-                    // only files ending in ".las"; a file named ".LAS" is skipped.
-                    foreach (string str2 in Directory.GetFiles(path, "*.las", allDirectories))
+                    // The pattern can also match longer extensions such as ".lasx", so this exact
+                    // comparison keeps only files ending in ".las", in any case (".LAS" too).
+                    foreach (string str2 in Directory.GetFiles(path, "*.las", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories }))
                     {
-                        if (Path.GetExtension(str2) == ".las")
+                        if (string.Equals(Path.GetExtension(str2), ".las", StringComparison.OrdinalIgnoreCase))
                         {
                             string str3 = Path.ChangeExtension(str2, "prj");
                             factory.ExportESRISpatialReferenceInfoToPRJFile(str3, (ISpatialReferenceInfo) spatialReference);
                             long2.Value++;
                         }
                     }
-                    foreach (string str4 in Directory.GetFiles(path, "*.zlas", allDirectories))
+                    foreach (string str4 in Directory.GetFiles(path, "*.zlas", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories }))
                     {
-                        // The same exact comparison keeps only ".zlas" files; the pattern alone
-                        // can return any extension that begins with ".zlas".
-                        if (Path.GetExtension(str4) == ".zlas")
+                        // The same exact comparison keeps only ".zlas" files, in any case; the pattern
+                        // alone can return any extension that begins with ".zlas".
+                        if (string.Equals(Path.GetExtension(str4), ".zlas", StringComparison.OrdinalIgnoreCase))
                         {
                             string str5 = Path.ChangeExtension(str4, "prj");
                             factory.ExportESRISpatialReferenceInfoToPRJFile(str5, (ISpatialReferenceInfo) spatialReference);

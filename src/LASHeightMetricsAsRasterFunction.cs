@@ -954,7 +954,7 @@ namespace DDDAnalystSampleTools
                 pScratchLayer.DataType = new DEFolderType();
                 pScratchLayer.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
                 pScratchLayer.DisplayName = "Output Folder";
-                pScratchLayer.Name = "output_folder";
+                pScratchLayer.Name = "derived_folder";
                 pScratchLayer.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
 
                 IGPSchema pSchemaWSOut = new GPFeatureSchemaClass();

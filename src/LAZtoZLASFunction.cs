@@ -476,7 +476,7 @@ namespace DDDAnalystSampleTools
                 outputWorkspace.DataType = new DEFolderTypeClass() as IGPDataType;
                 outputWorkspace.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
                 outputWorkspace.DisplayName = "Output zLAS Folder";
-                outputWorkspace.Name = "output_zlas_folder";
+                outputWorkspace.Name = "derived_zlas_folder";
                 outputWorkspace.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
                 IGPSchema gpFacSchema = new GPFeatureSchemaClass();
                 gpFacSchema.CloneDependency = true;

@@ -215,8 +215,7 @@ namespace DDDAnalystSampleTools
                         UniqueEnv.YMin = InEnvelope.YMin;
                         UniqueEnv.YMax = InEnvelope.YMax;
                         // The spatial reference is copied so the overlap test can project file
-                        // extents into it. The GPEnvelope branch below copies no spatial
-                        // reference.
+                        // extents into it.
                         UniqueEnv.SpatialReference = InEnvelope.SpatialReference;
                     }
                 }
@@ -235,6 +234,8 @@ namespace DDDAnalystSampleTools
                         UniqueEnv.XMax = testEnv.XMax;
                         UniqueEnv.YMin = testEnv.YMin;
                         UniqueEnv.YMax = testEnv.YMax;
+                        // An envelope without a spatial reference is taken in the dataset's.
+                        UniqueEnv.SpatialReference = testEnv.SpatialReference ?? inlasDS.SpatialReference;
                     }
                 }
 
@@ -287,6 +288,7 @@ namespace DDDAnalystSampleTools
 
                     Marshal.ReleaseComObject(envlope);
                     Marshal.ReleaseComObject(lasFile);
+                    ((IStepProgressor)progressor).Step();
 
                     // Cancellation is checked after the current file has been handled and
                     // released. Breaking out still reaches SaveAs, so a cancelled run saves a

@@ -809,7 +809,7 @@ namespace DDDAnalystSampleTools
 				outputFolder.DataType = new DEFolderType() as IGPDataType;
 				outputFolder.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
 				outputFolder.DisplayName = "Output LAS Folder";
-				outputFolder.Name = "output_las_folder";
+				outputFolder.Name = "derived_las_folder";
 				outputFolder.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
 				IGPSchema folderSchema = new GPFeatureSchemaClass();
 				folderSchema.CloneDependency = true;

@@ -344,14 +344,14 @@ namespace DDDAnalystSampleTools
                 paramOutHydro.DataType = new ESRI.ArcGIS.DataSourcesFile.DEFolderTypeClass() as IGPDataType;
                 paramOutHydro.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
                 paramOutHydro.DisplayName = "Output LAZ Folder";
-                paramOutHydro.Name = "output_laz_folder";
+                paramOutHydro.Name = "derived_laz_folder";
                 paramOutHydro.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
                 IGPSchema schema = new GPFeatureSchemaClass();
                 schema.CloneDependency = true;
                 paramOutHydro.Schema = schema;
                 // The name given here must match a parameter name in this list for the dependency
                 // to resolve.
-                paramOutHydro.AddDependency("output_zlas_folder");
+                paramOutHydro.AddDependency("output_laz_folder");
 
                 paramArray.Add(paramOutHydro);
 

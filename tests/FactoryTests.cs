@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geoprocessing;
 using Xunit;
@@ -77,6 +79,10 @@ namespace DDDAnalystSampleTools.Tests
                 IGPFunction tool = factory.GetFunction(listed[i].Name);
                 Assert.NotNull(tool);
                 Assert.Equal(listed[i].Name, tool.Name);
+                // The host finds a parameter, and a derived output its dependency, by name.
+                IArray parameters = tool.ParameterInfo;
+                var parameterNames = Enumerable.Range(0, parameters.Count).Select(k => ((IGPParameter)parameters.get_Element(k)).Name);
+                Assert.Equal(parameters.Count, parameterNames.Distinct().Count());
 
                 IGPName byName = factory.GetFunctionName(listed[i].Name);
                 Assert.Equal(Tools[i, 1], byName.DisplayName);

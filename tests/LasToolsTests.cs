@@ -101,6 +101,10 @@ namespace DDDAnalystSampleTools.Tests
         public void ReferenceLasSubsetListsOnlyTheFilesMeetingTheExtent()
         {
             string lasd = TwoFiles(out string a, out string b);
+            // c lies one zone east: its numbers meet the extent, given without a coordinate system, but its place does not.
+            string c = LasTestData.WriteLas(Path.Combine(dir, "in", "c.las"), LasTestData.Grid(500002, 4000002, 4, 4, 1.0, (i, j) => 100, (i, j) => 1),
+                wkt: LasTestData.Utm17.Replace("17N", "18N").Replace("-81.0", "-75.0"));
+            LasTestData.WriteLasd(lasd, a, b, c);
             string subset = Path.Combine(dir, "subset.lasd");
 
             ToolRunner.Run("ReferenceLASSubset", lasd, subset, "500002 4000002 500006 4000006");
@@ -117,6 +121,7 @@ namespace DDDAnalystSampleTools.Tests
             string root = Path.Combine(dir, "root");
             LasTestData.WriteLas(Path.Combine(root, "a.las"), points, wkt: null);
             File.Copy(Path.Combine(root, "a.las"), Path.Combine(root, "b.zlas"));
+            File.Copy(Path.Combine(root, "a.las"), Path.Combine(root, "e.LAS"));
             LasTestData.WriteLas(Path.Combine(root, "sub", "c.las"), points, wkt: null);
             File.WriteAllText(Path.Combine(root, "notes.txt"), "not a LAS file");
             string listed = LasTestData.WriteLas(Path.Combine(dir, "other", "d.las"), points, wkt: null);
@@ -125,7 +130,7 @@ namespace DDDAnalystSampleTools.Tests
 
             ToolRunner.Run("CreatePRJForLAS", out IArray parameters, prj, listed, root, "true");
 
-            string[] expected = { Path.Combine(root, "a.prj"), Path.Combine(root, "b.prj"), Path.Combine(root, "sub", "c.prj"), Path.Combine(dir, "other", "d.prj") };
+            string[] expected = { Path.Combine(root, "a.prj"), Path.Combine(root, "b.prj"), Path.Combine(root, "e.prj"), Path.Combine(root, "sub", "c.prj"), Path.Combine(dir, "other", "d.prj") };
             Assert.All(expected, p => Assert.Equal(LasTestData.Utm17, File.ReadAllText(p)));
             Assert.Equal(expected.Length, Directory.GetFiles(dir, "*.prj", SearchOption.AllDirectories).Length - 1);
             Assert.Equal(expected.Length, ((IGPLong)((IGPParameter)parameters.get_Element(4)).Value).Value);

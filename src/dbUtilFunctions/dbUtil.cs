@@ -51,9 +51,12 @@ namespace dbUtilFunctions
             geometryDefEdit_new.HasZ_2 = hasZ;
             geometryDefEdit_new.SpatialReference_2 = SR;
             // A gridSize of zero or less leaves the spatial index grid unset for the geodatabase
-            // to choose.
+            // to choose; a positive one makes a single grid level of that size.
             if (gridSize > 0)
+            {
+                geometryDefEdit_new.GridCount_2 = 1;
                 geometryDefEdit_new.set_GridSize(0, gridSize);
+            }
 
             IField field_new = new FieldClass();
             IFieldEdit fieldEdit_new = (IFieldEdit)field_new;
@@ -180,18 +183,19 @@ namespace dbUtilFunctions
 
         public void CopyFolderRecursively(string SourcePath, string DestinationPath)
         {
-            //Now Create all of the directories
+            //Now Create all of the directories, the destination itself first
+            System.IO.Directory.CreateDirectory(DestinationPath);
             foreach (string dirPath in System.IO.Directory.GetDirectories(SourcePath, "*", System.IO.SearchOption.AllDirectories))
             {
-                // Each subdirectory path is mapped by text replacement of SourcePath with
-                // DestinationPath, so the destination tree mirrors the source; CreateDirectory is
+                // Each subdirectory path is mapped by putting DestinationPath in place of its
+                // SourcePath prefix, so the destination tree mirrors the source; CreateDirectory is
                 // a no-op for folders that already exist.
-                System.IO.Directory.CreateDirectory(dirPath.Replace(SourcePath, DestinationPath));
+                System.IO.Directory.CreateDirectory(DestinationPath + dirPath.Substring(SourcePath.Length));
             }
 
             //Copy all the files
             foreach (string newPath in System.IO.Directory.GetFiles(SourcePath, "*.*", System.IO.SearchOption.AllDirectories))
-                System.IO.File.Copy(newPath, newPath.Replace(SourcePath, DestinationPath));
+                System.IO.File.Copy(newPath, DestinationPath + newPath.Substring(SourcePath.Length));
         }
     }
 

@@ -286,6 +286,7 @@ namespace ESRI.ArcGIS.Geodatabase
         bool HasM_2 { set; }
         bool HasZ_2 { set; }
         ISpatialReference SpatialReference_2 { set; }
+        int GridCount_2 { set; }
         void set_GridSize(int index, double size);
     }
 
@@ -301,9 +302,18 @@ namespace ESRI.ArcGIS.Geodatabase
         public bool HasZ_2 { set { HasZ = value; } }
         public ISpatialReference SpatialReference_2 { set { SpatialReference = value; } }
 
-        // The stand-in has no spatial index: nothing reads a grid size back.
+        private int gridCount;
+
+        public int GridCount_2 { set { gridCount = value; } }
+
+        // The stand-in has no spatial index: nothing reads a grid size back. As the host's, a
+        // grid level must be counted in GridCount before its size is set.
         public void set_GridSize(int index, double size)
         {
+            if (index < 0 || index >= gridCount)
+            {
+                throw new ArgumentOutOfRangeException(nameof(index), "Grid level " + index + " is not within GridCount " + gridCount + ".");
+            }
         }
     }
 
