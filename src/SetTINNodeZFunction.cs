@@ -85,6 +85,7 @@ namespace DDDAnalystSampleTools
             ITinEdit tinEdit = null;
             IFeatureClass pFClass = null;
             IQueryFilter pFilter = null;
+            IFeatureCursor inCursor = null;
             ISpatialReference pinSR = null;
             IGPEnvironment pGPEnvironment = null;
             IGPExtent pGPextent = null;
@@ -196,7 +197,7 @@ namespace DDDAnalystSampleTools
                 tinEdit.StartEditing();
                 // Non-recycling cursor, so each NextFeature returns its own feature object, and
                 // reading Shape from a returned feature is unaffected by the next call.
-                IFeatureCursor inCursor = pFClass.Search(pFilter, false);
+                inCursor = pFClass.Search(pFilter, false);
                 IFeature inFeat = inCursor.NextFeature();
 
                 switch (relateMethod)
@@ -275,8 +276,8 @@ namespace DDDAnalystSampleTools
                 // Edits are saved even when the loop stopped early because of a cancel, so any
                 // nodes changed before the cancel stay changed.
                 tinEdit.StopEditing(true);
-                Marshal.ReleaseComObject(inCursor);
                 Marshal.ReleaseComObject(pFClass);
+                pFClass = null;
                 return;
             }
 
@@ -296,12 +297,14 @@ namespace DDDAnalystSampleTools
             finally
             {
                 // Each COM object is released only if it was assigned, so this block holds up for
-                // failures at any stage. pFClass is also released after a successful return, so it
-                // is released twice on that path.
+                // failures at any stage. pFClass is set to null after its release on a successful
+                // return, so it is released once on every path.
                 if (tin != null)
                     Marshal.ReleaseComObject(tin);
                 if (pFClass != null)
                     Marshal.ReleaseComObject(pFClass);
+                if (inCursor != null)
+                    Marshal.ReleaseComObject(inCursor);
                 if (pinSR != null)
                     Marshal.ReleaseComObject(pinSR);
                 if (pFilter != null)
@@ -568,6 +571,7 @@ namespace DDDAnalystSampleTools
                 {
                     ((IGPMessageManager)m_GPUtilities).SetMessageText(esriGPMessageType.esriGPMessageTypeError, 152, "TIN does not have node tag values.", 3, Messages);
                 }
+                Marshal.ReleaseComObject(tin);
 
             }
         }
