@@ -73,6 +73,7 @@ namespace DDDAnalystSampleTools
             ITinEdit pTinEdit = null;
             IFeatureClass pPointFC = null;
             IQueryFilter pPointQF = null;
+            IFeatureCursor pCursor = null;
             ISpatialReference pSR = null;
             IGPEnvironment pGPPointsEnv = null;
             IGPExtent pGPExtent = null;
@@ -207,7 +208,7 @@ namespace DDDAnalystSampleTools
                 // The TIN is put in edit mode before the loop, and the catch block ends editing
                 // without saving if anything fails.
                 pTinEdit.StartEditing();
-                IFeatureCursor pCursor = pPointFC.Update(pPointQF, false);
+                pCursor = pPointFC.Update(pPointQF, false);
                 IFeature pFeature = pCursor.NextFeature();
 
                 IPoint pPoint;
@@ -276,13 +277,14 @@ namespace DDDAnalystSampleTools
                     // StopEditing(true).
                     if (!TrackCancel.Continue()) { break; }
                     pFeature = pCursor.NextFeature();
+                    ((IStepProgressor)pProgressor).Step();
                 }
 
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pTinNode);
                 // Saves the TIN edit session when the loop ends or is cancelled.
                 pTinEdit.StopEditing(true);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pCursor);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pPointFC);
+                pPointFC = null;
 
                 return;
             }
@@ -310,6 +312,10 @@ namespace DDDAnalystSampleTools
                 if (pPointFC != null)
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(pPointFC);
+                }
+                if (pCursor != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pCursor);
                 }
                 if (pSR != null)
                 {
