@@ -72,6 +72,7 @@ namespace DDDAnalystSampleTools
             ITinSurface3 tinSurf = null;
             IFeatureClass polygonClass = null;
             IQueryFilter qFilter = null;
+            IFeatureCursor featCursor = null;
             ITinEdit edit = null;
 
             IGPEnvironment envExtent = null;
@@ -161,7 +162,7 @@ namespace DDDAnalystSampleTools
 
 
                 // get the polygon
-                IFeatureCursor featCursor = polygonClass.Update(qFilter, true);
+                featCursor = polygonClass.Search(qFilter, true);
                 // Only the first feature the cursor returns is used as the clip shape. Any further
                 // polygons in the class or layer selection are ignored. If the class or filtered
                 // layer holds no features, NextFeature returns null and the Shape access throws.
@@ -192,10 +193,11 @@ namespace DDDAnalystSampleTools
             finally
             {
                 // COM objects created or fetched here are released explicitly so their references
-                // do not wait for garbage collection. The feature cursor and polygonClass are not
-                // among them.
+                // do not wait for garbage collection. polygonClass is not among them.
                 if (newTin != null)
                     Marshal.ReleaseComObject(newTin);
+                if (featCursor != null)
+                    Marshal.ReleaseComObject(featCursor);
                 if (edit != null)
                     Marshal.ReleaseComObject(edit);
                 if (progressor != null)
