@@ -166,8 +166,10 @@ namespace DDDAnalystSampleTools
                 }
 
                 //tin is potentially updated.  Convert the TIN to an enumeration of triangle strips
-                WKSPointZ[] vertices = new WKSPointZ[1000000];
-                int[] partIndex = new int[1000000];
+                // A strip of n triangles has n + 2 nodes, so the strips take at most three
+                // vertices and one part per triangle.
+                WKSPointZ[] vertices = new WKSPointZ[3 * tin.TriangleCount];
+                int[] partIndex = new int[tin.TriangleCount];
                 int ptCount = 0;
                 int partCount = 0;
                 TinAsPatchUsingStrips2(tin, vertices, partIndex, ref ptCount, ref partCount);
@@ -195,6 +197,10 @@ namespace DDDAnalystSampleTools
                     {
                         ((ITopologicalOperator)extentPoly2).Simplify();
                     }
+                    // Each ring point gives two wall vertices and one base vertex, and each ring
+                    // one wall part and one base part.
+                    Array.Resize(ref vertices, ptCount + 3 * ((IPointCollection)extentPoly2).PointCount);
+                    Array.Resize(ref partIndex, partCount + 2 * ((IGeometryCollection)extentPoly2).GeometryCount);
 
                     TinToVerticalWall2(((IPolygon)extentPoly2), dHeight, vertices, partIndex, ref ptCount, ref partCount);
                     if (!TrackCancel.Continue())
