@@ -121,11 +121,12 @@ namespace DDDAnalystSampleTools
 
                 if (!pStepZ.Value.IsEmpty()) { stepZ = (pStepZValue as IGPDouble).Value; }
 
-                // Set the lowZ and highZ to the buffer outside the las dataset if one isn't specified
+                // Set the lowZ and highZ to the buffer outside the las dataset if one isn't specified;
+                // with a ground DEM they are heights above it, so an empty one sets no limit
                 if (!pLowZValue.Value.IsEmpty()) { lowZ = (pLowZ as IGPDouble).Value; }
-                else { lowZ = lasDS.Extent.ZMin - 1; }
+                else { lowZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMin - 1 : double.NegativeInfinity; }
                 if (!pHighZValue.Value.IsEmpty()) { highZ = (pHighZ as IGPDouble).Value; }
-                else { highZ = lasDS.Extent.ZMax + 1; }
+                else { highZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMax + 1 : double.PositiveInfinity; }
 
                 ISurface groundSurf = null;
                 if (!pHeightSource.Value.IsEmpty())
@@ -576,6 +577,17 @@ namespace DDDAnalystSampleTools
         /// <param name="Messages"></param>
         public void UpdateMessages(IArray paramvalues, IGPEnvironmentManager pEnvMgr, IGPMessages Messages)
         {
+            // The isolation method steps its grid by both stepsizes, so each one must be given.
+            if (Convert.ToInt32(m_GPUtilities.UnpackGPValue(paramvalues.get_Element(1) as IGPParameter).GetAsText()) == 0)
+            {
+                for (int i = 3; i <= 4; i++)
+                {
+                    if ((paramvalues.get_Element(i) as IGPParameter).Value.IsEmpty())
+                    {
+                        (m_GPUtilities as IGPMessageManager).SetMessageText(esriGPMessageType.esriGPMessageTypeError, 100, "The ISOLATION method needs Stepsize XY and Stepsize Z.", i, Messages);
+                    }
+                }
+            }
             return;
         }
 
@@ -790,12 +802,13 @@ namespace DDDAnalystSampleTools
 
                                     if (groundSurf == null)
                                     {
-                                        // Absolute mode: every point below low_z or above high_z
-                                        // is class 7, including points that are too high.
+                                        // Absolute mode: points below low_z get class 7 and
+                                        // points above high_z class 18, as in relative mode.
                                         if (z_value < low_z || z_value > high_z)
                                         {
                                             pointIDArray.Add(zArray.get_Element(i));
-                                            newClassCodes.Add(7);
+                                            if (z_value > high_z) { classCodeValue = 18; }
+                                            newClassCodes.Add(classCodeValue);
                                             numNoiseFound++;
                                             noiseFound = true;
                                         }
@@ -1217,8 +1230,8 @@ namespace DDDAnalystSampleTools
                                 // minZ and maxZ come only from inner-cell points that were not
                                 // height-flagged. If no such point exists, minZ stays above maxZ
                                 // and the slice loop does not run. z_step must be positive, or
-                                // this loop never ends when minZ < maxZ.
-                                for (double zz = minZ; zz < maxZ; zz = zz + z_step)
+                                // this loop never ends when minZ <= maxZ.
+                                for (double zz = minZ; zz <= maxZ; zz = zz + z_step)
                                 {
                                     int hGridCount = 0;
                                     double maxHGridZ = zz + z_step;
