@@ -81,8 +81,8 @@ namespace DDDAnalystSampleTools
                     max = z;
             }
             // For example, nodes at 10.2, 10.5 and 11.4 give a spread of 1.2, which fails the
-            // default ZRange of 1.
-            if (max - min > zRange)
+            // default ZRange of 1 when UseZRange is set.
+            if (useZRange && max - min > zRange)
                 return false;
 
             double triLower, triUpper;
@@ -97,6 +97,9 @@ namespace DDDAnalystSampleTools
                 // Height of the node above the ground surface; a node at Z 112 over ground at 100
                 // gives 12.
                 double subtractElev = m_pt.Z - groundTin.GetElevation(m_pt);
+                // A node off the ground surface has no height above it, so the triangle fails.
+                if (double.IsNaN(subtractElev))
+                    return false;
                 if (subtractElev < triLower)
                     triLower = subtractElev;
                 if (subtractElev > triUpper)
