@@ -157,6 +157,21 @@ namespace DDDAnalystSampleTools.Tests
             Assert.All(Classes(lasd), p => Assert.Equal(p.K == Kind.Roof ? 6 : p.K == Kind.Ground ? 2 : 1, p.P.ClassCode));
         }
 
+        [Fact]
+        public void ClassifyRooftopPointsFindsAPitchedRoofWhoseTrianglesAreWithinTheSlope()
+        {
+            // Ground on a 1 m grid of 40 x 40 m with a gap at 11-29 m; a roof of 3 x 3 points 6 m
+            // apart at 14-26 m, rising 60 % in x, so each triangle spans 3.6 m of height.
+            List<LasPoint> points = LasTestData.Grid(X0, Y0, 40, 40, 1, (i, j) => 100, (i, j) => 2)
+                .Where(p => p.X < X0 + 11 || p.X > X0 + 29 || p.Y < Y0 + 11 || p.Y > Y0 + 29).ToList();
+            points.AddRange(LasTestData.Grid(X0 + 14, Y0 + 14, 3, 3, 6, (i, j) => 106 + 3.6 * i, (i, j) => 1));
+            string lasd = LasTestData.WriteLasd(Path.Combine(dir, "roof.lasd"), LasTestData.WriteLas(Path.Combine(dir, "roof.las"), points));
+
+            ToolRunner.Run("ClassifyLASRooftopPoints", lasd, "3", "15", "75", "30", "75000", "4.5", "true", "true");
+
+            Assert.Equal(points.Select(p => p.ClassCode == 1 ? 6 : 2), LasTestData.Read(lasd).Select(p => (int)p.ClassCode));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -175,21 +190,40 @@ namespace DDDAnalystSampleTools.Tests
             var written = FeatureTestData.Read(output).Select(f => (IPoint)f.Shape).Select(q => (q.X, q.Y, q.Z)).OrderBy(w => w);
             Assert.Equal(outliers, written);
             Assert.Contains("4 noise points", ToolRunner.Text(messages));
+            // The grid is stepped by both stepsizes: an empty one is an error before the run.
+            Assert.Contains("esriGPMessageTypeError 100: The ISOLATION method needs", ToolRunner.Text(ToolRunner.Validate("ClassifyLASNoise", lasd, "ISOLATION", "3", "", "1")));
         }
 
         [Fact]
-        public void ClassifyNoiseAgainstADemFlagsPointsByTheirHeightAboveItWhereItHasData()
+        public void ClassifyNoiseByIsolationFlagsAPointAloneInItsCell()
+        {
+            // Flat ground on a 1 m grid of 40 x 10 m, empty from 10 to 30 m, and one point in the
+            // middle of the gap, alone in its cell.
+            List<LasPoint> points = LasTestData.Grid(X0, Y0, 40, 10, 1, (i, j) => 100, (i, j) => 1).Where(p => p.X < X0 + 10 || p.X > X0 + 30).ToList();
+            points.Add(LasTestData.Point(X0 + 20, Y0 + 5, 100.5));
+            string lasd = LasTestData.WriteLasd(Path.Combine(dir, "lone.lasd"), LasTestData.WriteLas(Path.Combine(dir, "lone.las"), points));
+
+            ToolRunner.Run("ClassifyLASNoise", lasd, "ISOLATION", "3", "3", "1", "#", "#", "#", "true", "false", "true", "false");
+
+            Assert.Equal(points.Select(p => p.X == X0 + 20 ? 7 : 1), LasTestData.Read(lasd).Select(p => (int)p.ClassCode));
+        }
+
+        [Theory]
+        [InlineData("-2")]
+        [InlineData("#")]
+        public void ClassifyNoiseAgainstADemFlagsPointsByTheirHeightAboveItWhereItHasData(string lowZ)
         {
             string lasd = Scene(k => k == Kind.Ground ? 2 : 1);
             // The ground as a DEM of 1 m cells centred on the grid; NoData over the second high outlier.
             string dem = RasterToolsTests.WriteRaster(Path.Combine(dir, "dem.tif"), X0 - 0.5, Y0 - 0.5, 1, 60, 30, 1, rstPixelType.PT_FLOAT,
                 (b, c, r) => c >= 45 && c <= 50 && 29 - r >= 20 && 29 - r <= 25 ? -9999f : (float)GroundZ(c, 29 - r), noData: -9999f);
 
-            ToolRunner.Run("ClassifyLASNoise", lasd, "RELATIVE_HEIGHT", "#", "#", "#", "-2", "20", dem, "true", "true", "true", "false");
+            ToolRunner.Run("ClassifyLASNoise", lasd, "RELATIVE_HEIGHT", "#", "#", "#", lowZ, "20", dem, "true", "true", "true", "false");
 
+            // An empty low limit sets none under the ground.
             foreach (var (p, k) in Classes(lasd))
             {
-                bool noise = k == Kind.Low || k == Kind.High && p.WksLocation.X < X0 + 29.5;
+                bool noise = k == Kind.Low && lowZ != "#" || k == Kind.High && p.WksLocation.X < X0 + 29.5;
                 Assert.Equal((noise ? 7 : k == Kind.Ground ? 2 : 1, noise), (p.ClassCode, p.IsWithheld));
             }
         }
