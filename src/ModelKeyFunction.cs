@@ -565,10 +565,10 @@ namespace DDDAnalystSampleTools
 
                                 ITinAdvanced qTinA = (ITinAdvanced)qTin;
 
-                                // Iteration starts at node index 5. This skips the first five
-                                // nodes of the decimated TIN, so a TIN with five nodes or fewer
+                                // Iteration starts at node index 5. This skips the four super
+                                // nodes of the decimated TIN, so a TIN with four nodes or fewer
                                 // yields no key-points.
-                                if (qTinA != null && qTinA.NodeCount > 5)
+                                if (qTinA != null && qTinA.NodeCount > 4)
                                 {
                                     for (int i = 5; i <= qTinA.NodeCount; i++)
                                     {
@@ -655,11 +655,12 @@ namespace DDDAnalystSampleTools
                             ptInfoArray.RemoveAll();
                         }
                         // When classifying whole files, lasFileExt2 is the same object as
-                        // lasFileExt. That object is released here and then passed to
-                        // ReleaseComObject again just below.
+                        // lasFileExt. That object is released here, and lasFileExt is cleared so
+                        // that the release below does not pass it to ReleaseComObject again.
                         if (lasFileExt2 != null)
                         {
                             Marshal.ReleaseComObject(lasFileExt2);
+                            if (lasFileExt2 == lasFileExt) { lasFileExt = null; }
                         }
 
                         //Update the progressor
