@@ -203,6 +203,7 @@ namespace DDDAnalystSampleTools
                     }
                     if (zLAS)
                         (this.m_GPUtilities as IGPMessageManager).SetMessageText(esriGPMessageType.esriGPMessageTypeWarning, 152, "One or more zLAS files are referenced. Classification will fail if these are within the processing extent.", 0, Messages);
+                    Marshal.ReleaseComObject(lasDS);
                 }
             }
             catch (Exception)

@@ -507,6 +507,7 @@ namespace DDDAnalystSampleTools
                         // calculated.
                         if (calcStats) { ((ILasDatasetEdit)lasDS).CalculateFileStatistics(null, fileIdx); }
                         currentFile++;
+                        stepProgessor.Step();
                     }
                     // release reference objects
                     if (LasFileBounds != null) { System.Runtime.InteropServices.Marshal.ReleaseComObject(LasFileBounds); }

@@ -231,7 +231,10 @@ namespace DDDAnalystSampleTools
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(inLasDS);
                 }
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(outFC);
+                if (outFC != null)
+                {
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outFC);
+                }
             }
         }
 
@@ -526,6 +529,10 @@ namespace DDDAnalystSampleTools
                                     }
                                     System.Runtime.InteropServices.Marshal.ReleaseComObject(tin);
                                 }
+                                else if (processTin)
+                                {
+                                    System.Runtime.InteropServices.Marshal.ReleaseComObject(tin);
+                                }
                             }
                         }
 
@@ -536,11 +543,11 @@ namespace DDDAnalystSampleTools
                         step.Position = processedFileCount + 1;
                         processedFileCount += 1;
                     }
-                    // This check runs once per file, but errCount is never reset. The warning
-                    // therefore repeats with a running total after every file that follows a
-                    // failure.
+                    // This check runs once per file, and errCount is reset after the warning,
+                    // so each warning counts the failed chunks of one file.
                     if (errCount > 0) {
                         messages.AddWarning("Unable to process " + errCount + " chunk(s) of data.");
+                        errCount = 0;
                     }
                     if (pFileEnv != null) {
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(pFileEnv);
@@ -563,8 +570,8 @@ namespace DDDAnalystSampleTools
                 }
                 System.Runtime.InteropServices.Marshal.ReleaseComObject (filter);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject (env);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pFBuf);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
+                if (pFBuf != null) { System.Runtime.InteropServices.Marshal.ReleaseComObject(pFBuf); }
+                if (cursor != null) { System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor); }
             }
 
         }
@@ -781,6 +788,7 @@ namespace DDDAnalystSampleTools
                     }
                     double averagePointsPerSquareMeter, averageSpacing, medianSpacing; 
                     (inLasDS as ILasPointCloud).EstimatePointSpacing(null, out averagePointsPerSquareMeter, out averageSpacing, out medianSpacing);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(inLasDS);
                     IGPValue gpApparentPointSpacing = new GPDouble();
                     (gpApparentPointSpacing as IGPDouble).Value = Math.Round(medianSpacing *2, 3);
                     m_GPUtilities.PackGPValue(gpApparentPointSpacing, clusterDistanceParam);
