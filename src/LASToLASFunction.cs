@@ -494,6 +494,7 @@ namespace DDDAnalystSampleTools
                         }
                         feature = polyCursor.NextFeature();
                     }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(polyCursor);
                     // When both a boundary and a processing extent are given, the clip area is
                     // their 2D intersection. For example, a boundary covering 0..100 and an extent
                     // covering 50..150 in X leave 50..100.
@@ -637,6 +638,7 @@ namespace DDDAnalystSampleTools
 
                                              
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(curLasFile);
+                        pProgressor.Step();
 
                         // Cancellation is checked only after a file is finished, so a file that is
                         // in progress is always completed first.
@@ -678,6 +680,7 @@ namespace DDDAnalystSampleTools
                 if (lasFilter != null)
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(lasFilter);
+                    lasFilter = null;
                 }
 
                 if (pProgressor != null)
