@@ -374,6 +374,7 @@ namespace DDDAnalystSampleTools
                 // pass above has used up its own enumerator.
                 ESRI.ArcGIS.GeoDatabaseExtensions.IEnumLasPoint lasPts1 = pPntCloud.GetLasPoints(null, (ESRI.ArcGIS.GeoDatabaseExtensions.ILasPointFilter)pLasFilter, 1, 1);
                 int fetchCnt1 = 0;
+                bool cancelled = false;
                 lasPts1.NextLasInfo(pPts, out fetchCnt1);
                 while (fetchCnt1 > 0)
                 {
@@ -443,6 +444,7 @@ namespace DDDAnalystSampleTools
                         {
                             if (!TrackCancel.Continue())
                             {
+                                cancelled = true;
                                 break;
                             }
 
@@ -450,7 +452,11 @@ namespace DDDAnalystSampleTools
                             inc = 0;
                         }
                     }
-                    // The loop ends once a fetch returns zero points.
+                    if (cancelled)
+                    {
+                        break;
+                    }
+                    // Apart from a cancel, the loop ends once a fetch returns zero points.
                     lasPts1.NextLasInfo(pPts, out fetchCnt1);
                 }
 

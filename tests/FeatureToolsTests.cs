@@ -115,6 +115,29 @@ namespace DDDAnalystSampleTools.Tests
             AssertMessage("Estimated point count exceeds budget.", () => ToolRunner.Run("LASDatasetToPoint", lasd, output, "2", "true", "false"));
         }
 
+        /// <summary>A track-cancel whose user has pressed cancel.</summary>
+        private class CancelledTrackCancel : ESRI.ArcGIS.esriSystem.ITrackCancel
+        {
+            public bool Continue() => false;
+
+            public ESRI.ArcGIS.esriSystem.IProgressor Progressor { get; } = new ESRI.ArcGIS.esriSystem.StepProgressor();
+        }
+
+        [Fact]
+        public void LasDatasetToPointStopsWritingWhenCancelledAcrossFetchBatches()
+        {
+            // 5,100 points take two fetches of at most 5,000; cancel is checked after the first 100.
+            string lasd = Lasd(LasTestData.Grid(X0, Y0, 51, 100, 1, (i, j) => i, (i, j) => 2));
+            string output = Path.Combine(dir, "pts.shp");
+            ToolRunner.Run("LASDatasetToPoint", out ESRI.ArcGIS.esriSystem.IArray parameters, lasd, output, "6000", "true", "false");
+            Assert.Equal(5100, FeatureTestData.Read(output).Count);
+
+            var tool = (ESRI.ArcGIS.Geoprocessing.IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction("LASDatasetToPoint");
+            tool.Execute(parameters, new CancelledTrackCancel(), new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass(), new ESRI.ArcGIS.Geodatabase.GPMessagesClass());
+
+            Assert.Equal(100, FeatureTestData.Read(output).Count);
+        }
+
         [Fact]
         public void LasFileExtentAsPolygonWritesEachFilesExtentIntoTheFeatureDataset()
         {
