@@ -97,7 +97,7 @@ namespace DDDAnalystSampleTools
             IGPValue extentValue = null;
             IProgressor progressor = null;
             int arraySize = 5000;
-            int sampleMethodInt = 0;
+            int sampleMethodInt = 1;
             WKSPointZ[] points = new WKSPointZ[arraySize];
 
             double searchDist = -1.0;
@@ -286,6 +286,7 @@ namespace DDDAnalystSampleTools
                       featuresSkipped = true;
                   }
 
+                  progressor.Step();
                   // A cancel stops reading further features, but those already inserted stay in
                   // the output.
                   if (!TrackCancel.Continue()) {
@@ -769,7 +770,7 @@ namespace DDDAnalystSampleTools
                     ((IGPMessageManager)m_GPUtilities).SetMessageText(
                     ESRI.ArcGIS.Geodatabase.esriGPMessageType.esriGPMessageTypeError, 
                     152, "Input LAS Dataset is invalid. At least one LAS file is missing.",
-                    0, Messages);
+                    1, Messages);
            break;
           }
         }
@@ -814,7 +815,7 @@ namespace DDDAnalystSampleTools
                         "If a search distance increment is used then a max search distance is required.",
                         4, Messages);
             //
-                if ((maxSearchDist > 0) && (searchDistIncr > 1) && (searchDistIncr > maxSearchDist))
+                if ((maxSearchDist > 0) && (searchDistIncr > 0) && (searchDistIncr > maxSearchDist))
                     ((IGPMessageManager)m_GPUtilities).SetMessageText(ESRI.ArcGIS.Geodatabase.esriGPMessageType.esriGPMessageTypeError, 152, 
                         "The search distance increment needs to be smaller than the max search distance.",
                         5, Messages);

@@ -261,19 +261,23 @@ namespace DDDAnalystSampleTools.Tests
             }
             string output = Path.Combine(dir, "out.shp");
 
-            IGPMessages messages = ToolRunner.Run("SampleZFromLAS", input, lasd, output, "0.6", "#", "#", "#", "1", "#");
-
-            List<IFeature> features = FeatureTestData.Read(output);
-            Assert.Equal(2, features.Count);
-            for (int k = 0; k < 2; k++)
+            // Mean is chosen, or is the default when the optional method is cleared.
+            foreach (string method in new[] { "1", "" })
             {
-                var (x, y) = xy[k];
-                double mean = grid.Where(p => Math.Abs(p.X - X0 - x) <= 0.6 && Math.Abs(p.Y - Y0 - y) <= 0.6).Average(p => p.Z);
-                IPoint shape = (IPoint)features[k].Shape;
-                Assert.Equal((X0 + x, Y0 + y), (shape.X, shape.Y));
-                Assert.Equal(mean, shape.Z, 6);
+                IGPMessages messages = ToolRunner.Run("SampleZFromLAS", input, lasd, output, "0.6", "#", "#", "#", method, "#");
+
+                List<IFeature> features = FeatureTestData.Read(output);
+                Assert.Equal(2, features.Count);
+                for (int k = 0; k < 2; k++)
+                {
+                    var (x, y) = xy[k];
+                    double mean = grid.Where(p => Math.Abs(p.X - X0 - x) <= 0.6 && Math.Abs(p.Y - Y0 - y) <= 0.6).Average(p => p.Z);
+                    IPoint shape = (IPoint)features[k].Shape;
+                    Assert.Equal((X0 + x, Y0 + y), (shape.X, shape.Y));
+                    Assert.Equal(mean, shape.Z, 6);
+                }
+                Assert.Contains("One or more features skipped", ToolRunner.Text(messages));
             }
-            Assert.Contains("One or more features skipped", ToolRunner.Text(messages));
 
             Assert.Contains("The max search distance needs to be larger than the primary search distance.",
                 ToolRunner.Text(ToolRunner.Validate("SampleZFromLAS", input, lasd, output, "0.6", "0.5", "0.1", "#", "1", "#")));
