@@ -303,6 +303,7 @@ namespace DDDAnalystSampleTools
                             StSum = StSum / PtCount;
                             StDev = Math.Sqrt(StSum);
                         }
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(pLasPointEnum);
 
                         pOutFeature.set_Value(nPtCount, PtCount);
 
@@ -624,6 +625,7 @@ namespace DDDAnalystSampleTools
                         }
 
                     }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(inputLasDataset);
                 }
                 
                 // Index 1 is the input polygons. Their existing fields decide whether the

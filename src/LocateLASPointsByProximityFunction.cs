@@ -451,6 +451,7 @@ namespace DDDAnalystSampleTools
                         //'spatial join' of dataset extent and feature extent
                         if (clipEnv == null || !(clipEnvRelOp.Disjoint(lasFile.Extent)))
                         {
+                            if (featureCursor != null) Marshal.ReleaseComObject(featureCursor);
                             featureCursor = inputFC.Search(queryFilter, true);
                             while ((feature = featureCursor.NextFeature()) != null)
                             {
@@ -468,7 +469,8 @@ namespace DDDAnalystSampleTools
                     }
 
                     // There is one step per feature and file pair, plus one if statistics are
-                    // computed. Nothing in this method calls Step, so the position stays at 0.
+                    // computed. Only the pairs are stepped, so with statistics the position ends
+                    // one short of the range.
                     stepProgressor.MaxRange = totalStepCount + statsStepCount;
                     stepProgressor.Show();
 
@@ -496,6 +498,7 @@ namespace DDDAnalystSampleTools
                         //'spatial join' of dataset extent and feature extent
                         if (clipEnv == null || !(clipEnvRelOp.Disjoint(lasFile.Extent)))
                         {
+                            if (featureCursor != null) Marshal.ReleaseComObject(featureCursor);
                             featureCursor = inputFC.Search(queryFilter, true);
                             while ((feature = featureCursor.NextFeature()) != null)
                             {
@@ -605,6 +608,7 @@ namespace DDDAnalystSampleTools
                                         }
 
 
+                                        stepProgressor.Step();
                                         // exit if cancel
                                         if (!(TrackCancel.Continue()))
                                         {
