@@ -115,6 +115,29 @@ namespace DDDAnalystSampleTools.Tests
             AssertMessage("Estimated point count exceeds budget.", () => ToolRunner.Run("LASDatasetToPoint", lasd, output, "2", "true", "false"));
         }
 
+        /// <summary>A track-cancel whose user has pressed cancel.</summary>
+        private class CancelledTrackCancel : ESRI.ArcGIS.esriSystem.ITrackCancel
+        {
+            public bool Continue() => false;
+
+            public ESRI.ArcGIS.esriSystem.IProgressor Progressor { get; } = new ESRI.ArcGIS.esriSystem.StepProgressor();
+        }
+
+        [Fact]
+        public void LasDatasetToPointStopsWritingWhenCancelledAcrossFetchBatches()
+        {
+            // 5,100 points take two fetches of at most 5,000; cancel is checked after the first 100.
+            string lasd = Lasd(LasTestData.Grid(X0, Y0, 51, 100, 1, (i, j) => i, (i, j) => 2));
+            string output = Path.Combine(dir, "pts.shp");
+            ToolRunner.Run("LASDatasetToPoint", out ESRI.ArcGIS.esriSystem.IArray parameters, lasd, output, "6000", "true", "false");
+            Assert.Equal(5100, FeatureTestData.Read(output).Count);
+
+            var tool = (ESRI.ArcGIS.Geoprocessing.IGPFunction2)new DDDAnalystSampleToolsFunctionFactory().GetFunction("LASDatasetToPoint");
+            tool.Execute(parameters, new CancelledTrackCancel(), new ESRI.ArcGIS.Geoprocessing.GPEnvironmentManagerClass(), new ESRI.ArcGIS.Geodatabase.GPMessagesClass());
+
+            Assert.Equal(100, FeatureTestData.Read(output).Count);
+        }
+
         [Fact]
         public void LasFileExtentAsPolygonWritesEachFilesExtentIntoTheFeatureDataset()
         {
@@ -238,19 +261,23 @@ namespace DDDAnalystSampleTools.Tests
             }
             string output = Path.Combine(dir, "out.shp");
 
-            IGPMessages messages = ToolRunner.Run("SampleZFromLAS", input, lasd, output, "0.6", "#", "#", "#", "1", "#");
-
-            List<IFeature> features = FeatureTestData.Read(output);
-            Assert.Equal(2, features.Count);
-            for (int k = 0; k < 2; k++)
+            // Mean is chosen, or is the default when the optional method is cleared.
+            foreach (string method in new[] { "1", "" })
             {
-                var (x, y) = xy[k];
-                double mean = grid.Where(p => Math.Abs(p.X - X0 - x) <= 0.6 && Math.Abs(p.Y - Y0 - y) <= 0.6).Average(p => p.Z);
-                IPoint shape = (IPoint)features[k].Shape;
-                Assert.Equal((X0 + x, Y0 + y), (shape.X, shape.Y));
-                Assert.Equal(mean, shape.Z, 6);
+                IGPMessages messages = ToolRunner.Run("SampleZFromLAS", input, lasd, output, "0.6", "#", "#", "#", method, "#");
+
+                List<IFeature> features = FeatureTestData.Read(output);
+                Assert.Equal(2, features.Count);
+                for (int k = 0; k < 2; k++)
+                {
+                    var (x, y) = xy[k];
+                    double mean = grid.Where(p => Math.Abs(p.X - X0 - x) <= 0.6 && Math.Abs(p.Y - Y0 - y) <= 0.6).Average(p => p.Z);
+                    IPoint shape = (IPoint)features[k].Shape;
+                    Assert.Equal((X0 + x, Y0 + y), (shape.X, shape.Y));
+                    Assert.Equal(mean, shape.Z, 6);
+                }
+                Assert.Contains("One or more features skipped", ToolRunner.Text(messages));
             }
-            Assert.Contains("One or more features skipped", ToolRunner.Text(messages));
 
             Assert.Contains("The max search distance needs to be larger than the primary search distance.",
                 ToolRunner.Text(ToolRunner.Validate("SampleZFromLAS", input, lasd, output, "0.6", "0.5", "0.1", "#", "1", "#")));
