@@ -196,6 +196,7 @@ namespace DDDAnalystSampleTools
                         ((IGPMessageManager)m_GPUtilities).SetMessageText(esriGPMessageType.esriGPMessageTypeInformative,
                               152, "One or more zLAS files are referenced. Rearrangement will fail if these are within the processing extent.", 0, Messages);
                     }
+                    Marshal.ReleaseComObject(lasDataset);
                 }
 
                 // HasBeenValidated limits this check to a fresh change of the value, so the
