@@ -1391,7 +1391,7 @@ namespace DDDAnalystSampleTools
                                                     {
                                                         // Check for another surface between the top surface and the new lower surface
                                                         int nextSurface = FindNextLowerSurface(i, intersectPoint, tinsArray);
-                                                        if (nextSurface != currentSurface)
+                                                        if (nextSurface != -1 && nextSurface != currentSurface)
                                                         {
                                                             surface = (ISurface)tinsArray.get_Element(nextSurface);
                                                             lowerPoint.Z = surface.GetElevation(intersectPoint);
@@ -1552,6 +1552,8 @@ namespace DDDAnalystSampleTools
                     }
 
 
+                    progressor.Step();
+
                     // Cancellation is checked only once per profile line, after every surface has
                     // been profiled along it.
                     if (!TrackCancel.Continue())
@@ -1581,6 +1583,8 @@ namespace DDDAnalystSampleTools
                     Marshal.ReleaseComObject(insertCursor);
                 if (outputFC != null)
                     Marshal.ReleaseComObject(outputFC);
+                if (profileCursor != null)
+                    Marshal.ReleaseComObject(profileCursor);
             }
         }
 

@@ -322,6 +322,28 @@ namespace DDDAnalystSampleTools.Tests
             }
         }
 
+        [Fact]
+        public void CreateFenceDiagramGoesOnWhereTheTopSinksThroughItsFloorOverNoOtherSurface()
+        {
+            // Surface 0 sinks through surface 1 (flat at 60) at x = 50; surface 2 (flat at 0) lies
+            // only east of x = 52, so no surface lies below the point where the two cross.
+            Func<double, double, double> top = (x, y) => 60 - 0.5 * (x - 50);
+            string tins = Tin("top", top) + ";" + Tin("mid", (x, y) => 60) + ";" + Tin("low", (x, y) => 0, 52, 92);
+            string input = PathOf("fence.shp");
+            FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
+                FeatureTestData.Line(FeatureTestData.Point(5, 50), FeatureTestData.Point(95, 50)));
+            string output = PathOf("panels.shp");
+
+            ToolRunner.Run("CreateFenceDiagram", input, tins, output, "10", "#");
+
+            // Surface 0's panel down to surface 2 starts at the crossing and goes on through the
+            // samples over surface 2.
+            Assert.Equal(new object[] { 0, 0, 1 }, FeatureTestData.Column(output, "Top"));
+            Assert.Equal(new object[] { 1, 2, 0 }, FeatureTestData.Column(output, "Bottom"));
+            var expected = new[] { (50.0, 50.0, 60.0) }.Concat(new[] { 55.0, 65, 75, 85 }.SelectMany(x => new[] { (x, 50.0, top(x, 50)), (x, 50.0, 0.0) }));
+            Assert.Equal(expected, Points(FeatureTestData.Read(output)[1].Shape).Select(q => Round((q.X, q.Y, q.Z))));
+        }
+
         private static (double, double, double) Round((double X, double Y, double Z) p)
         {
             return (Math.Round(p.X, 6), Math.Round(p.Y, 6), Math.Round(p.Z, 6));
