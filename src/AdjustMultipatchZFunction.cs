@@ -66,6 +66,7 @@ namespace DDDAnalystSampleTools
             #region open input features or layer, decode tin or raster
 
             IFeatureClass inputFeatureClass = null;
+            IFeatureCursor featureCursor = null;
             ITinAdvanced2 tinAdvanced = null;
             IRasterDataset raster = null;
             ISurface surface = null;
@@ -202,7 +203,7 @@ namespace DDDAnalystSampleTools
                 // An update cursor so each moved shape is written back into the input feature
                 // class; the queryFilter limits the run to the layer's selection or definition
                 // when the input is a layer.
-                IFeatureCursor featureCursor = inputFeatureClass.Update(queryFilter, false);
+                featureCursor = inputFeatureClass.Update(queryFilter, false);
                 IFeature feature = featureCursor.NextFeature();
                 IGeometryCollection aLine = new PolylineClass();
                 IGeometry lineGeometry = aLine as IGeometry;
@@ -225,6 +226,9 @@ namespace DDDAnalystSampleTools
 
                     object missing1 = Type.Missing;
                     surface.GetProfile(lineGeometry, out IGeometry profile1, ref missing1);
+                    // The shared line is emptied before its next use, because
+                    // QueryPolygonAsPolyline adds paths to it rather than replacing them.
+                    lineGeometry.SetEmpty();
 
                     IVector3D vector3D = new Vector3DClass();
 
@@ -233,9 +237,6 @@ namespace DDDAnalystSampleTools
                     // neither moved nor written back.
                     if (profile1 != null)
                     {
-                        // The shared line is emptied before its next use, because
-                        // QueryPolygonAsPolyline adds paths to it rather than replacing them.
-                        lineGeometry.SetEmpty();
                         double minHeight = profile1.Envelope.ZMin;
                         double newZ;
                         IZCollection zCollection = multiPatch as IZCollection;
@@ -246,8 +247,8 @@ namespace DDDAnalystSampleTools
                         newZ = minHeight - mpEnv.ZMin;
                         newZ = newZ + offset;
                         // FindField returns -1 when the named field does not exist, and in that
-                        // case the per-feature offset is skipped.
-                        if (offsetIndex != -1)
+                        // case, or when the feature's value is empty, the per-feature offset is skipped.
+                        if (offsetIndex != -1 && !(feature.get_Value(offsetIndex) is DBNull))
                         {
                             double attOffset = Convert.ToDouble(feature.get_Value(offsetIndex));
                             newZ += attOffset;
@@ -325,16 +326,10 @@ namespace DDDAnalystSampleTools
                     {
                         break;
                     }
+                    ((IStepProgressor)progressor).Step();
                     //get next feature
                     feature = featureCursor.NextFeature();
                 }
-                #endregion
-
-                #region Release COMObjects
-                // The cursor and feature class are released here only on success; the finally
-                // block releases only the objects listed there.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(inputFeatureClass);
                 #endregion
             }
             catch (Exception ex)
@@ -354,6 +349,8 @@ namespace DDDAnalystSampleTools
                 if (extent != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(extent);
                 if (gpEnv != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(gpEnv);
                 if (envExtent != null) System.Runtime.InteropServices.Marshal.ReleaseComObject((envExtent));
+                if (featureCursor != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(featureCursor);
+                if (inputFeatureClass != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(inputFeatureClass);
                 #endregion
 
             }

@@ -220,7 +220,7 @@ namespace DDDAnalystSampleTools.Tests
         {
             Func<double, double, double> ground = (x, y) => 100 + 0.5 * x;
             string dem = Dem("dem.tif", 100, ground);
-            var boxes = new[] { (X0: 20.0, Z0: 0.0, Lift: 0.0), (X0: 60.0, Z0: 40.0, Lift: 3.0) };
+            var boxes = new[] { (X0: 20.0, Z0: 0.0, Lift: (double?)0.0), (X0: 60.0, Z0: 40.0, Lift: 3.0), (X0: 40.0, Z0: 10.0, Lift: null) };
             foreach (bool auto in new[] { false, true })
             {
                 string input = PathOf("boxes" + auto + ".shp");
@@ -237,8 +237,9 @@ namespace DDDAnalystSampleTools.Tests
                 for (int i = 0; i < boxes.Length; i++)
                 {
                     // The lowest ground under the outline is at its west side; auto offset then
-                    // sinks the box until no vertex floats above the ground beneath it.
-                    double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + boxes[i].Lift);
+                    // sinks the box until no vertex floats above the ground beneath it. A box with
+                    // no Lift value gets no field offset.
+                    double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + (boxes[i].Lift ?? 0));
                     AssertSamePoints(Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8), moved[i].Shape);
                 }
             }
