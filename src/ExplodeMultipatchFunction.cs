@@ -158,8 +158,8 @@ namespace DDDAnalystSampleTools
                 {
                     ESRI.ArcGIS.Geometry.IGeometryCollection mpGeometryCol = pIFeat.Shape as IGeometryCollection;
                     // One input feature with N parts writes N output features, or more when a part
-                    // is a Triangles part.
-                    for (int partCount = 0; partCount < mpGeometryCol.GeometryCount; partCount++)
+                    // is a Triangles part; a feature with no shape writes none.
+                    for (int partCount = 0; mpGeometryCol != null && partCount < mpGeometryCol.GeometryCount; partCount++)
                     {
                         // get a part
                         ESRI.ArcGIS.Geometry.IGeometryCollection newGeometryCol;
@@ -203,6 +203,7 @@ namespace DDDAnalystSampleTools
                             inputCursor.InsertFeature(pFeatureBuffer);
                         }
                     }
+                    ((IStepProgressor)pProgressor).Step();
                     // if TrackCancel.Continue returns false, terminate the operation
                     if (TrackCancel.Continue() == false)
                         break;
