@@ -268,12 +268,12 @@ namespace DDDAnalystSampleTools
                         inCrossLinesCur.InsertFeature(bufferIn); // insert the new feature
                         pGeom.SetEmpty();
                         count++;
-                        progressor.Step();
-                        // On cancel only the current feature stops; the outer loop goes on with
-                        // the next feature.
+                        // On cancel the current feature stops, and the outer loop ends below.
                         if (!TrackCancel.Continue()) break;
                         sampledlength = sampledlength + sampleInterval;
                     }
+                    progressor.Step();
+                    if (!TrackCancel.Continue()) break;
                     pFeature = pFeatureCursor.NextFeature();
                 }
 
