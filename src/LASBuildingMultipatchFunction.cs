@@ -307,12 +307,14 @@ namespace DDDAnalystSampleTools
                             (polyShape as IArea).QueryLabelPoint(labelPoint);
                             nLabel = pGroundSurface.get_Z(labelPoint.X, labelPoint.Y);
                             // A void DEM cell under the label point skips the footprint without
-                            // counting an error. Field mode never marks a value as void.
+                            // counting an error, as an empty value does in field mode.
                             nLabelVoid = pGroundSurface.IsVoidZ(nLabel);
                         }
                         else
                         { // or use field value
-                            nLabel = Convert.ToDouble(pFeature.get_Value(elevationFieldIndex));
+                            nLabelVoid = pFeature.get_Value(elevationFieldIndex) is DBNull;
+                            if (!nLabelVoid)
+                                nLabel = Convert.ToDouble(pFeature.get_Value(elevationFieldIndex));
                         }
 
                         if (!nLabelVoid) // proceed if value was found
@@ -418,7 +420,7 @@ namespace DDDAnalystSampleTools
                                     // point, the base is pushed to one unit under that point. For
                                     // example, ground 105 and lowest roof point 100 give a base of
                                     // 99.
-                                    if (nLabelFinal < nLabel)
+                                    if (nLabelFinal <= nLabel)
                                     {
                                         nLabel = nLabelFinal - 1.0;
                                     }
@@ -473,13 +475,14 @@ namespace DDDAnalystSampleTools
                     // Cancellation is checked once per footprint, whether or not it produced
                     // output.
                     if (!TrackCancel.Continue())
-                        return;
+                        break;
                 }
                 // turn off the API
                 if (pFClassLoad != null)
                 {
                     pFClassLoad.LoadOnlyMode = false;
                 }
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(pInFCursor);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFBuffer);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFCursor);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFeatureClass);
