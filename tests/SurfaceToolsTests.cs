@@ -220,7 +220,7 @@ namespace DDDAnalystSampleTools.Tests
         {
             Func<double, double, double> ground = (x, y) => 100 + 0.5 * x;
             string dem = Dem("dem.tif", 100, ground);
-            var boxes = new[] { (X0: 20.0, Z0: 0.0, Lift: 0.0), (X0: 60.0, Z0: 40.0, Lift: 3.0) };
+            var boxes = new[] { (X0: 20.0, Z0: 0.0, Lift: (double?)0.0), (X0: 60.0, Z0: 40.0, Lift: 3.0), (X0: 40.0, Z0: 10.0, Lift: null) };
             foreach (bool auto in new[] { false, true })
             {
                 string input = PathOf("boxes" + auto + ".shp");
@@ -237,8 +237,9 @@ namespace DDDAnalystSampleTools.Tests
                 for (int i = 0; i < boxes.Length; i++)
                 {
                     // The lowest ground under the outline is at its west side; auto offset then
-                    // sinks the box until no vertex floats above the ground beneath it.
-                    double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + boxes[i].Lift);
+                    // sinks the box until no vertex floats above the ground beneath it. A box with
+                    // no Lift value gets no field offset.
+                    double baseZ = ground(boxes[i].X0, 0) + (auto ? 0 : 2 + (boxes[i].Lift ?? 0));
                     AssertSamePoints(Box(boxes[i].X0, 20, boxes[i].X0 + 10, 30, baseZ, baseZ + 8), moved[i].Shape);
                 }
             }
@@ -320,6 +321,28 @@ namespace DDDAnalystSampleTools.Tests
                     .SelectMany(x => new[] { (x, 50.0, heights[0]), (x, 50.0, heights[i + 1]) });
                 Assert.Equal(expected.ToHashSet(), Points(written[i].Shape).Select(q => Round((q.X, q.Y, q.Z))).ToHashSet());
             }
+        }
+
+        [Fact]
+        public void CreateFenceDiagramGoesOnWhereTheTopSinksThroughItsFloorOverNoOtherSurface()
+        {
+            // Surface 0 sinks through surface 1 (flat at 60) at x = 50; surface 2 (flat at 0) lies
+            // only east of x = 52, so no surface lies below the point where the two cross.
+            Func<double, double, double> top = (x, y) => 60 - 0.5 * (x - 50);
+            string tins = Tin("top", top) + ";" + Tin("mid", (x, y) => 60) + ";" + Tin("low", (x, y) => 0, 52, 92);
+            string input = PathOf("fence.shp");
+            FeatureTestData.Add(FeatureTestData.Create(input, esriGeometryType.esriGeometryPolyline, false, Utm17),
+                FeatureTestData.Line(FeatureTestData.Point(5, 50), FeatureTestData.Point(95, 50)));
+            string output = PathOf("panels.shp");
+
+            ToolRunner.Run("CreateFenceDiagram", input, tins, output, "10", "#");
+
+            // Surface 0's panel down to surface 2 starts at the crossing and goes on through the
+            // samples over surface 2.
+            Assert.Equal(new object[] { 0, 0, 1 }, FeatureTestData.Column(output, "Top"));
+            Assert.Equal(new object[] { 1, 2, 0 }, FeatureTestData.Column(output, "Bottom"));
+            var expected = new[] { (50.0, 50.0, 60.0) }.Concat(new[] { 55.0, 65, 75, 85 }.SelectMany(x => new[] { (x, 50.0, top(x, 50)), (x, 50.0, 0.0) }));
+            Assert.Equal(expected, Points(FeatureTestData.Read(output)[1].Shape).Select(q => Round((q.X, q.Y, q.Z))));
         }
 
         private static (double, double, double) Round((double X, double Y, double Z) p)
