@@ -486,6 +486,7 @@ namespace DDDAnalystSampleTools
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFBuffer);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFCursor);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutFeatureClass);
+                pOutFeatureClass = null;
                 if (nErrorCount > 0)
                 {
                     Messages.AddWarning("Unable to create output for " + nErrorCount.ToString() + " feature(s).");
