@@ -218,10 +218,13 @@ namespace DDDAnalystSampleTools
                 pCellSize = ipSrcRasProp.MeanCellSize();
                 // Turns the max window size from map units into cells and forces it odd so the
                 // window has a centre cell. For example, 7.0 with 0.5 cells gives 14, which
-                // becomes 13 and a half radius of 6.
+                // becomes 13 and a half radius of 6. It is never below the 3x3 minimum window.
                 kernelSizeMax = (int)(maxKernelSize / pCellSize.X);
                 if (kernelSizeMax % 2 == 0){
                     kernelSizeMax -= 1;
+                }
+                if (kernelSizeMax < 3){
+                    kernelSizeMax = 3;
                 }
 
                 // This half radius is the margin left at each block edge. The block loops and the

@@ -170,11 +170,14 @@ namespace DDDAnalystSampleTools.Tests
             return i + 1 < sorted.Count ? sorted[i] + (pos - i) * (sorted[i + 1] - sorted[i]) : sorted[i];
         }
 
-        [Fact]
-        public void CanopyPeaksPutsAPointAtEachConesTop()
+        // A max window of 1 is under the 3 x 3 floor: the window is 3 x 3 all the same.
+        [Theory]
+        [InlineData("7")]
+        [InlineData("1")]
+        public void CanopyPeaksPutsAPointAtEachConesTop(string maxWindow)
         {
             string output = Path.Combine(dir, "peaks.shp");
-            ToolRunner.Run("CanopyPeaks", WriteCanopy(), output, "2", "3", "0", "0", "7");
+            ToolRunner.Run("CanopyPeaks", WriteCanopy(), output, "2", "3", "0", "0", maxWindow);
 
             var found = FeatureTestData.Read(output).Select(f => (IPoint)f.Shape).Select(p => (p.X, p.Y)).OrderBy(p => p).ToList();
             Assert.Equal(Trees.Select(t => (t.X, t.Y)).OrderBy(p => p), found);
