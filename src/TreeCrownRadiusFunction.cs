@@ -146,10 +146,13 @@ namespace DDDAnalystSampleTools
                     #region "find input crown polygon field for crown area"
                     IField areaField = crownPolygon.AreaField;
                     // The index is resolved by name from the polygon class's area field, which is
-                    // maintained by the geodatabase.
-                    areaIndex = crownPolygon.FindField(areaField.Name);
+                    // maintained by the geodatabase. A shapefile has none, so areaIndex stays -1.
+                    if (areaField != null)
+                    {
+                        areaIndex = crownPolygon.FindField(areaField.Name);
 
-                    Marshal.ReleaseComObject(areaField);
+                        Marshal.ReleaseComObject(areaField);
+                    }
                     #endregion
 
                     #endregion
@@ -229,7 +232,8 @@ namespace DDDAnalystSampleTools
                 inputFCursor = inputPointsFeatureClass.Update(qFilter, true);
                 while ((inputPointFeature = inputFCursor.NextFeature()) != null)
                 {
-                    inputPoint = (IPoint)inputPointFeature.Shape;
+                    // A copy, so that the changes below never reach the stored shape.
+                    inputPoint = (IPoint)((IClone)inputPointFeature.Shape).Clone();
                     {
                         // With no extent set, every point is processed. Otherwise, only points
                         // that touch or fall inside the extent envelope are processed.
@@ -239,8 +243,8 @@ namespace DDDAnalystSampleTools
                             {
                                 #region "Using input canopy height model raster"
                                 // Z is zeroed so the profile line is draped on the raster surface
-                                // rather than carrying the point's own height. This also sets the
-                                // Z of the shape obtained from the feature.
+                                // rather than carrying the point's own height. Only the copy of
+                                // the feature's shape is changed.
                                 inputPoint.Z = 0;
                                 tmpPoint.X = inputPoint.X;
                                 // The first profile runs due north from the peak for the maximum
@@ -322,18 +326,23 @@ namespace DDDAnalystSampleTools
                                 sFilter.Geometry = (IGeometry)inputPoint;
                                 // Takes only the first polygon that the peak point lies within. If
                                 // no polygon is found, the feature is left unchanged.
-                                IFeature searchedExtentPolygon = crownPolygon.Search(sFilter, true).NextFeature();
+                                IFeatureCursor searchCursor = crownPolygon.Search(sFilter, true);
+                                IFeature searchedExtentPolygon = searchCursor.NextFeature();
                                 if (searchedExtentPolygon != null)
                                 {
                                     // Treats the crown as a circle, with radius = sqrt(area / pi).
                                     // For example, an area of 50 gives about 3.99. The area comes
-                                    // from the polygon class's own area field.
+                                    // from the polygon class's own area field, or from the shape
+                                    // when the class has none.
+                                    double crownArea = areaIndex == -1 ? ((IArea)searchedExtentPolygon.Shape).Area
+                                        : (double)searchedExtentPolygon.get_Value(areaIndex);
                                     double crownRadius =
-                                        System.Math.Sqrt((double)searchedExtentPolygon.get_Value(areaIndex) / (double)3.14159);
+                                        System.Math.Sqrt(crownArea / (double)3.14159);
 
                                     inputPointFeature.set_Value(resultIndex, crownRadius);
                                     inputFCursor.UpdateFeature(inputPointFeature);
                                 }
+                                Marshal.ReleaseComObject(searchCursor);
                                 #endregion
                             }
 
@@ -341,6 +350,7 @@ namespace DDDAnalystSampleTools
 
                         }
 
+                        ((IStepProgressor)progressor).Step();
                         // Cancellation is checked after each point. Edits already made through the
                         // cursor stay in place.
                         if (TrackCancel.Continue() == false)
@@ -352,6 +362,7 @@ namespace DDDAnalystSampleTools
 
                 if (progressor != null)
                     Marshal.ReleaseComObject(progressor);
+                progressor = null;
                 if (envExtent != null)
                     Marshal.ReleaseComObject(envExtent);
                 if (pGPExtent != null)
@@ -360,8 +371,6 @@ namespace DDDAnalystSampleTools
                     Marshal.ReleaseComObject(inputEnv);
                 if (env != null)
                     Marshal.ReleaseComObject(env);
-                if (inputFCursor != null)
-                    Marshal.ReleaseComObject(inputFCursor);
 
                 #endregion
             }
@@ -383,6 +392,8 @@ namespace DDDAnalystSampleTools
                     Marshal.ReleaseComObject(spatialReference);
                 if (progressor != null)
                     Marshal.ReleaseComObject(progressor);
+                if (inputFCursor != null)
+                    Marshal.ReleaseComObject(inputFCursor);
             }
         }
 

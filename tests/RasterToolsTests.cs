@@ -66,12 +66,12 @@ namespace DDDAnalystSampleTools.Tests
             return WriteRaster(Path.Combine(dir, "chm.tif"), X0, Y0, Cs, N, N, 1, rstPixelType.PT_FLOAT, (b, c, r) => Canopy(CellX(c), CellY(r)));
         }
 
-        private string WritePeaks(string path, double shift = 0)
+        private string WritePeaks(string path, double shift = 0, bool hasZ = false)
         {
-            IFeatureClass fc = FeatureTestData.Create(path, esriGeometryType.esriGeometryPoint, false, WktSpatialReference.FromWkt(LasTestData.Utm17));
+            IFeatureClass fc = FeatureTestData.Create(path, esriGeometryType.esriGeometryPoint, hasZ, WktSpatialReference.FromWkt(LasTestData.Utm17));
             foreach (var t in Trees)
             {
-                FeatureTestData.Add(fc, FeatureTestData.Point(t.X + shift, t.Y + shift));
+                FeatureTestData.Add(fc, FeatureTestData.Point(t.X + shift, t.Y + shift, hasZ ? t.H : double.NaN));
             }
             return path;
         }
@@ -184,10 +184,12 @@ namespace DDDAnalystSampleTools.Tests
             Assert.Equal(Trees.Select(t => t.H).OrderBy(h => h), FeatureTestData.Column(output, "Height").Select(Convert.ToDouble).OrderBy(h => h));
         }
 
-        [Fact]
-        public void TreeCrownRadiusFromProfilesIsCloseToEachCone()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TreeCrownRadiusFromProfilesIsCloseToEachCone(bool hasZ)
         {
-            string peaks = WritePeaks(Path.Combine(dir, "peaks.shp"));
+            string peaks = WritePeaks(Path.Combine(dir, "peaks.shp"), 0, hasZ);
             ToolRunner.Run("TreeCrownRadius", peaks, "1", "#", WriteCanopy(), "8");
 
             double[] radius = FeatureTestData.Column(peaks, "CrownRadius").Select(Convert.ToDouble).ToArray();
@@ -195,12 +197,20 @@ namespace DDDAnalystSampleTools.Tests
             {
                 Assert.InRange(radius[i], Trees[i].R, Trees[i].R + 2 * Cs);
             }
+            // Z-aware peaks keep their heights.
+            if (hasZ)
+            {
+                Assert.Equal(Trees.Select(t => t.H), FeatureTestData.Read(peaks).Select(f => ((IPoint)f.Shape).Z));
+            }
         }
 
-        [Fact]
-        public void TreeCrownRadiusFromPolygonsIsThatOfACircleOfTheSameArea()
+        // A shapefile has no area field: the polygons' own areas are taken.
+        [Theory]
+        [InlineData("crowns.gdb/crowns")]
+        [InlineData("crowns.shp")]
+        public void TreeCrownRadiusFromPolygonsIsThatOfACircleOfTheSameArea(string crowns)
         {
-            string polygons = Path.Combine(dir, "crowns.gdb", "crowns");
+            string polygons = Path.Combine(dir, crowns);
             IFeatureClass fc = FeatureTestData.Create(polygons, esriGeometryType.esriGeometryPolygon, false, null);
             FeatureTestData.Add(fc, FeatureTestData.Box(0, 0, 4, 5));
             FeatureTestData.Add(fc, FeatureTestData.Box(10, 0, 13, 3));
