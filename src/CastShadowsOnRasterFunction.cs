@@ -345,15 +345,15 @@ namespace DDDAnalystSampleTools
             {
                 // parameters
                 IGPParameter inparam = (IGPParameter)paramvalues.get_Element(4);
-                // Index 4 is input_dem_or_value: its text decides which script runs.
+                // Index 4 is input_dem_or_value: its value decides which script runs.
                 string inparamstr = m_GPUtilities.UnpackGPValue(inparam).GetAsText();
                 // These are relative paths; ScriptRunner resolves them against the assembly folder,
                 // where the scripts are copied.
                 string pySrc = @"./sun_illumination/cast_shadows.py";
                 string inputDEM_Value;
-                // Text that names an existing file (a DEM) selects cast_shadows.py. Anything else (a
+                // A raster (a DEM, also one in a geodatabase) selects cast_shadows.py. A number (a
                 // constant height) selects cast_shadows2.py.
-                if (File.Exists(inparamstr))
+                if (!(m_GPUtilities.UnpackGPValue(inparam) is IGPDouble))
                 {
                     inputDEM_Value = inparamstr;
                     pySrc = @"./sun_illumination/cast_shadows.py";

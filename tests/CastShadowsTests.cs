@@ -73,12 +73,16 @@ namespace DDDAnalystSampleTools.Tests
             return output;
         }
 
-        [Fact]
-        public void CastShadowsOnADemCountsTheShadowedSunPositions()
+        // A DEM in a file geodatabase is named without an extension.
+        [Theory]
+        [InlineData("dem.tif")]
+        [InlineData("dem.gdb/dem")]
+        public void CastShadowsOnADemCountsTheShadowedSunPositions(string demName)
         {
             var (table, buildings) = WriteInput();
             // The DEM: 20 x 20 cells of 2 from (0, 0), all at G; the output has cells of 1 over it.
-            string dem = RasterToolsTests.WriteRaster(Path.Combine(dir, "dem.tif"), 0, 0, 2, 20, 20, 1, rstPixelType.PT_FLOAT, (b, c, r) => G, null);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, demName)));
+            string dem = RasterToolsTests.WriteRaster(Path.Combine(dir, demName), 0, 0, 2, 20, 20, 1, rstPixelType.PT_FLOAT, (b, c, r) => G, null);
             string output = Path.Combine(dir, "shadow.tif");
 
             var messages = ToolRunner.Run("CastShadowsOnRaster", table, "AZIMUTH", "INCLINATION", buildings, dem, output, "1");
