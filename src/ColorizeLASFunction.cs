@@ -409,6 +409,7 @@ namespace DDDAnalystSampleTools
 						// run only for LAS output.
 						if(calcStat && !zlasOut && outLasDS == null)
 							outLasDSEdit2.AddFile(rasFileName);
+						stepProg.Step();
 						// Cancel is checked only after a tile is finished, so a tile in progress
 						// is always completed.
 						if (!TrackCancel.Continue())
@@ -450,6 +451,8 @@ namespace DDDAnalystSampleTools
                 // COM objects are released explicitly so file handles on the LAS and output files
                 // close at once rather than at garbage collection.
                 if (lasDS != null) Marshal.ReleaseComObject(lasDS);
+                if (inRaster != null) Marshal.ReleaseComObject(inRaster);
+                if (outLasDS != null) Marshal.ReleaseComObject(outLasDS);
                 if (lasFilter != null) Marshal.ReleaseComObject(lasFilter);
                 if (outLasDS2 != null) Marshal.ReleaseComObject(outLasDS2);
                 if (lasWriter != null) Marshal.ReleaseComObject(lasWriter);
@@ -836,6 +839,8 @@ namespace DDDAnalystSampleTools
 			            esriGPMessageType.esriGPMessageTypeError, 152,
 			            "LAS and raster spatial references are different.", 1, Messages);
 				}
+				Marshal.ReleaseComObject(a2Raster);
+				Marshal.ReleaseComObject(lasDS);
             }
         }
 

@@ -653,7 +653,10 @@ namespace DDDAnalystSampleTools
                         }
                     }
                     
-                    Marshal.ReleaseComObject(pTIN);
+                    if (pTIN != null)
+                    {
+                        Marshal.ReleaseComObject(pTIN);
+                    }
 
                     pRasterCursor = (IRasterCursor)cursorObjArr.get_Element(0);
                 }while (pRasterCursor.Next());

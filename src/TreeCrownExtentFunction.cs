@@ -94,7 +94,9 @@ namespace DDDAnalystSampleTools
         }
 
         // Get the cell size.
-        pCellSize = ((IRasterProps)((pDSMRds as IRasterDataset2).CreateFullRaster() as IRaster2)).MeanCellSize();
+        IRaster2 pDSMFullRaster = (pDSMRds as IRasterDataset2).CreateFullRaster() as IRaster2;
+        pCellSize = ((IRasterProps)pDSMFullRaster).MeanCellSize();
+        System.Runtime.InteropServices.Marshal.ReleaseComObject(pDSMFullRaster);
 
         // The parameter domain keeps this value above 0, and the default is 2.
         minHeight = ((IGPDouble)minimumheightvar).Value;
@@ -306,6 +308,7 @@ namespace DDDAnalystSampleTools
 
         if (pProgressor != null)
           System.Runtime.InteropServices.Marshal.ReleaseComObject(pProgressor);
+        pProgressor = null;
 
         if (pGpEnv != null)
           System.Runtime.InteropServices.Marshal.ReleaseComObject(pGpEnv);
