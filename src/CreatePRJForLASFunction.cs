@@ -37,6 +37,8 @@ namespace DDDAnalystSampleTools
             // Folder searches recurse only when include_subfolders is true; a false or unset value
             // searches each folder's top level only.
             SearchOption allDirectories = ((IGPBoolean) this.m_GPUtilities.UnpackGPValue(parameter4)).Value ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            // Files are listed whatever the case of their extension (".LAS" too).
+            EnumerationOptions listing = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories };
             IGPParameter parameter5 = paramvalues.get_Element(4) as IGPParameter;
             IGPLong long2 = (IGPLong) this.m_GPUtilities.UnpackGPValue(parameter5);
             // The derived count starts at zero and is raised once per .prj written, so after a
@@ -71,7 +73,7 @@ namespace DDDAnalystSampleTools
                     string path = val2.get_Value(j).GetAsText();
                     // The pattern can also match longer extensions such as ".lasx", so this exact
                     // comparison keeps only files ending in ".las", in any case (".LAS" too).
-                    foreach (string str2 in Directory.GetFiles(path, "*.las", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories }))
+                    foreach (string str2 in Directory.GetFiles(path, "*.las", listing))
                     {
                         if (string.Equals(Path.GetExtension(str2), ".las", StringComparison.OrdinalIgnoreCase))
                         {
@@ -80,7 +82,7 @@ namespace DDDAnalystSampleTools
                             long2.Value++;
                         }
                     }
-                    foreach (string str4 in Directory.GetFiles(path, "*.zlas", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories }))
+                    foreach (string str4 in Directory.GetFiles(path, "*.zlas", listing))
                     {
                         // The same exact comparison keeps only ".zlas" files, in any case; the pattern
                         // alone can return any extension that begins with ".zlas".
