@@ -710,8 +710,8 @@ namespace DDDAnalystSampleTools
             IEnvelope envelope;
             IRelationalOperator relOp;
             IEnumLasPoint lasPoints;
-            ILongArray pointIndices = new LongArrayClass();
-            IDoubleArray zArray = new DoubleArrayClass();
+            ILongArray fileIndices = new LongArrayClass();
+            IDoubleArray pointIds = new DoubleArrayClass();
             IDoubleArray pointIDArray = new DoubleArrayClass();
             ILongArray newClassCodes = new LongArrayClass();
 
@@ -784,9 +784,9 @@ namespace DDDAnalystSampleTools
                         lasPoints = inputPointCloud.GetLasPoints(null, lasFilter as ILasPointFilter, 1, 1);
                         lasPoints.Attribute = esriLasAttributeType.esriLasAttributeTypeClassification;
                         int nPoints;
-                        // zArray receives point IDs, not Z values. These IDs are what
+                        // pointIds receives the point IDs. These IDs are what
                         // EditClassCode uses to identify points.
-                        lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                        lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                         while (nPoints > 0)
                         {
                             for (int i = 0; i < nPoints; i++)
@@ -794,7 +794,7 @@ namespace DDDAnalystSampleTools
                                 // A point is edited only under the file index being processed,
                                 // because edits are applied per file. The filter returns points
                                 // from all files overlapping the extent.
-                                if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                 {
                                     double z_value = wksPointZs[i].Z;
                                     bool noiseFound = false;
@@ -806,7 +806,7 @@ namespace DDDAnalystSampleTools
                                         // points above high_z class 18, as in relative mode.
                                         if (z_value < low_z || z_value > high_z)
                                         {
-                                            pointIDArray.Add(zArray.get_Element(i));
+                                            pointIDArray.Add(pointIds.get_Element(i));
                                             if (z_value > high_z) { classCodeValue = 18; }
                                             newClassCodes.Add(classCodeValue);
                                             numNoiseFound++;
@@ -824,7 +824,7 @@ namespace DDDAnalystSampleTools
                                             double heightAboveGround = point2.Z - groundZ;
                                             if (heightAboveGround < low_z || heightAboveGround > high_z)
                                             {
-                                                pointIDArray.Add(zArray.get_Element(i));
+                                                pointIDArray.Add(pointIds.get_Element(i));
                                                 // Relative mode sends points above the ground
                                                 // ceiling to class 18 and points below the floor to
                                                 // class 7. Points over DEM voids are left unchanged.
@@ -848,7 +848,7 @@ namespace DDDAnalystSampleTools
                                             outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                             outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                             outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                            outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                            outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                             outCursor.InsertFeature(outFeatBuffer);
                                         }
                                         // Edits are flushed once more than 10000 are pending, to
@@ -879,7 +879,7 @@ namespace DDDAnalystSampleTools
                                     }
                                 }
                             }
-                            lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                            lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                         }
                         Marshal.ReleaseComObject(lasPoints);
                         Marshal.ReleaseComObject(processingExt);
@@ -936,8 +936,8 @@ namespace DDDAnalystSampleTools
                 if (outFeatBuffer != null) { Marshal.ReleaseComObject(outFeatBuffer); }
                 if (outCursor != null) { Marshal.ReleaseComObject(outCursor); }
                 Marshal.ReleaseComObject(lasFilter);
-                Marshal.ReleaseComObject(pointIndices);
-                Marshal.ReleaseComObject(zArray);
+                Marshal.ReleaseComObject(fileIndices);
+                Marshal.ReleaseComObject(pointIds);
                 Marshal.ReleaseComObject(pointIDArray);
                 Marshal.ReleaseComObject(newClassCodes);
                 Marshal.ReleaseComObject(point2);
@@ -988,8 +988,8 @@ namespace DDDAnalystSampleTools
             
             // Loop through the actual points
             IEnumLasPoint lasPoints;
-            ILongArray pointIndices = new LongArrayClass();
-            IDoubleArray zArray = new DoubleArrayClass();
+            ILongArray fileIndices = new LongArrayClass();
+            IDoubleArray pointIds = new DoubleArrayClass();
             IDoubleArray pointIDArray = new DoubleArrayClass();
             ILongArray newClassCodes = new LongArrayClass();
 
@@ -1086,7 +1086,7 @@ namespace DDDAnalystSampleTools
                                 lasPoints = inputPointCloud.GetLasPoints(null, lasFilter as ILasPointFilter, 1, 1);
                                 lasPoints.Attribute = esriLasAttributeType.esriLasAttributeTypeClassification;
                                 int nPoints;
-                                lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                                lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                                 // Only the first batch of up to 10000 points per cell is read. The
                                 // enumerator is released immediately, and later points in the same
                                 // query are never examined.
@@ -1136,7 +1136,7 @@ namespace DDDAnalystSampleTools
 
                                             if (groundSurf == null)
                                             {
-                                                if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                                if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                                 {
                                                     // Only unclassified or "unassigned" points (classes
                                                     // 0 and 1) are reclassified, so points in other
@@ -1148,7 +1148,7 @@ namespace DDDAnalystSampleTools
                                                             // Points above the high limit get class 18. Points
                                                             // below the low limit get class 7.
                                                             if (z_value > high_z_lim) { classCodeValue = 18; }
-                                                            pointIDArray.Add(zArray.get_Element(i));
+                                                            pointIDArray.Add(pointIds.get_Element(i));
                                                             newClassCodes.Add(classCodeValue);
                                                             numNoiseFound++;
                                                             numPointsThreshHit++;
@@ -1163,7 +1163,7 @@ namespace DDDAnalystSampleTools
                                                                 outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                                 outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                                                 outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                                outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                                                outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                                                 outFeatBuffer.set_Value(pFieldInd, panCount);
                                                                 outCursor.InsertFeature(outFeatBuffer);
                                                             }
@@ -1180,7 +1180,7 @@ namespace DDDAnalystSampleTools
                                                 if (!groundSurf.IsVoidZ(groundZ))
                                                 {
                                                     double heightAboveGround = point2.Z - groundZ;
-                                                    if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                                    if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                                     {
                                                         if (psClassCodesOut[i] == 0 || psClassCodesOut[i] == 1)
                                                         {
@@ -1190,7 +1190,7 @@ namespace DDDAnalystSampleTools
                                                                 // above ground. A void ground value skips the height
                                                                 // test for that point.
                                                                 if (heightAboveGround > high_z_lim) { classCodeValue = 18; }
-                                                                pointIDArray.Add(zArray.get_Element(i));
+                                                                pointIDArray.Add(pointIds.get_Element(i));
                                                                 newClassCodes.Add(classCodeValue);
                                                                 numNoiseFound++;
                                                                 numPointsThreshHit++;
@@ -1205,7 +1205,7 @@ namespace DDDAnalystSampleTools
                                                                     outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                                     outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                                                     outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                                    outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                                                    outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                                                     outFeatBuffer.set_Value(pFieldInd, panCount);
                                                                     outCursor.InsertFeature(outFeatBuffer);
                                                                 }
@@ -1272,9 +1272,9 @@ namespace DDDAnalystSampleTools
                                                     // Points from overlapping files still count as
                                                     // neighbours, but they are classified when their own
                                                     // file is processed.
-                                                    if (Convert.ToInt32(pointIndices.get_Element(neighBorArray[i])) == lasInd)
+                                                    if (Convert.ToInt32(fileIndices.get_Element(neighBorArray[i])) == lasInd)
                                                     {
-                                                        pointIDArray.Add(zArray.get_Element(neighBorArray[i]));
+                                                        pointIDArray.Add(pointIds.get_Element(neighBorArray[i]));
                                                         newClassCodes.Add(7);
                                                         numNoiseFound++;
                                                         numPointsThreshHit++;
@@ -1288,7 +1288,7 @@ namespace DDDAnalystSampleTools
                                                             outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                             outFeatBuffer.set_Value(classCodeFieldInd, 7);
                                                             outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                            outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(neighBorArray[i]));
+                                                            outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(neighBorArray[i]));
                                                             outFeatBuffer.set_Value(pFieldInd, panCount);
                                                             outCursor.InsertFeature(outFeatBuffer);
                                                         }
