@@ -66,10 +66,10 @@ namespace DDDAnalystSampleTools
             IGPValue pStepXYValue = m_GPUtilities.UnpackGPValue(pStepXY);
             IGPParameter pStepZ = paramvalues.get_Element(4) as IGPParameter;
             IGPValue pStepZValue = m_GPUtilities.UnpackGPValue(pStepZ);
-            IGPParameter pLowZValue = paramvalues.get_Element(5) as IGPParameter;
-            IGPValue pLowZ = m_GPUtilities.UnpackGPValue(pLowZValue);  
-            IGPParameter pHighZValue = paramvalues.get_Element(6) as IGPParameter;
-            IGPValue pHighZ = m_GPUtilities.UnpackGPValue(pHighZValue);  
+            IGPParameter pLowZ = paramvalues.get_Element(5) as IGPParameter;
+            IGPValue pLowZValue = m_GPUtilities.UnpackGPValue(pLowZ);  
+            IGPParameter pHighZ = paramvalues.get_Element(6) as IGPParameter;
+            IGPValue pHighZValue = m_GPUtilities.UnpackGPValue(pHighZ);  
             IGPParameter pHeightSource = paramvalues.get_Element(7) as IGPParameter;
             IGPValue pHeightSourceValue = m_GPUtilities.UnpackGPValue(pHeightSource);
             IGPParameter pEditLAS = paramvalues.get_Element(8) as IGPParameter;
@@ -123,9 +123,9 @@ namespace DDDAnalystSampleTools
 
                 // Set the lowZ and highZ to the buffer outside the las dataset if one isn't specified;
                 // with a ground DEM they are heights above it, so an empty one sets no limit
-                if (!pLowZValue.Value.IsEmpty()) { lowZ = (pLowZ as IGPDouble).Value; }
+                if (!pLowZ.Value.IsEmpty()) { lowZ = (pLowZValue as IGPDouble).Value; }
                 else { lowZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMin - 1 : double.NegativeInfinity; }
-                if (!pHighZValue.Value.IsEmpty()) { highZ = (pHighZ as IGPDouble).Value; }
+                if (!pHighZ.Value.IsEmpty()) { highZ = (pHighZValue as IGPDouble).Value; }
                 else { highZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMax + 1 : double.PositiveInfinity; }
 
                 ISurface groundSurf = null;
