@@ -87,7 +87,7 @@ namespace DDDAnalystSampleTools
             // General
             ILasDataset lasDS = null;
             IFeatureClass ptFClass = null;
-            int classificationMethod = -1;
+            int maxNeighbors = -1;
             double stepXY = -1;
             double stepZ = -1;
             double lowZ = 0;
@@ -114,9 +114,7 @@ namespace DDDAnalystSampleTools
                 // 0 selects isolation, 1 absolute height, and 2 relative height. The height
                 // methods ignore the step and neighbour parameters.
                 int methodID = Convert.ToInt32(pClassifyMethodValue.GetAsText());
-                // The Maximum Neighbor Points value is stored in classificationMethod and passed
-                // to ClassifyNoise_Isolated as min_neighbors.
-                if (!pMaxNeighbor.Value.IsEmpty()) { classificationMethod = (pMaxNeighborValue as IGPLong).Value; }
+                if (!pMaxNeighbor.Value.IsEmpty()) { maxNeighbors = (pMaxNeighborValue as IGPLong).Value; }
                 if (!pStepXY.Value.IsEmpty()) { stepXY = (pStepXYValue as IGPDouble).Value; }
 
                 if (!pStepZ.Value.IsEmpty()) { stepZ = (pStepZValue as IGPDouble).Value; }
@@ -234,7 +232,7 @@ namespace DDDAnalystSampleTools
                 }
                 else
                 {
-                    returnMessage = ClassifyNoise_Isolated(lasDS, classificationMethod, stepXY, stepZ, lowZ, highZ, setWithheldFlag, outEnv, calcStats, processAllFiles, processingExtOnly, editLAS, ptFClass, groundSurf, Messages, TrackCancel);
+                    returnMessage = ClassifyNoise_Isolated(lasDS, maxNeighbors, stepXY, stepZ, lowZ, highZ, setWithheldFlag, outEnv, calcStats, processAllFiles, processingExtOnly, editLAS, ptFClass, groundSurf, Messages, TrackCancel);
                 }
 
                 // A helper reports failure by returning a message instead of throwing. The error
