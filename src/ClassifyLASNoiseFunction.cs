@@ -200,27 +200,27 @@ namespace DDDAnalystSampleTools
                     IFeatureWorkspace newFWS = ((pFCName as IDatasetName).WorkspaceName as IName).Open() as IFeatureWorkspace;
 
                     ISpatialReference pSR = (lasDS as IGeoDataset).SpatialReference;
-                    dbUtilFunctions.dbUtil dbTable = new dbUtilFunctions.dbUtil();
+                    dbUtilFunctions.dbUtil dbUtilFx = new dbUtilFunctions.dbUtil();
                     // Standalone classes get the LAS dataset's spatial reference. Classes inside a
                     // feature dataset inherit the dataset's.
                     if (pFCName.FeatureDatasetName == null)
                     {
-                        dbTable.CreateFeatureClassWS(newFWS, outFCName, esriGeometryType.esriGeometryPoint, false, true, pSR, -1);
+                        dbUtilFx.CreateFeatureClassWS(newFWS, outFCName, esriGeometryType.esriGeometryPoint, false, true, pSR, -1);
                     }
                     else
                     {
                         IFeatureDataset pFDS = (pFCName.FeatureDatasetName as IName).Open() as IFeatureDataset;
-                        dbTable.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, true, -1);
+                        dbUtilFx.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, true, -1);
                     }
 
                     ptFClass = newFWS.OpenFeatureClass(outFCName);
                     // The Z, Class, LAS_File, Point_ID and Window fields are looked up by name in
                     // the classify methods, so these names must not change.
-                    dbTable.AddField(ptFClass, "Z", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
-                    dbTable.AddField(ptFClass, "Class", true, esriFieldType.esriFieldTypeSmallInteger, 2, 0, 0);
-                    dbTable.AddField(ptFClass, "LAS_File", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
-                    dbTable.AddField(ptFClass, "Point_ID", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
-                    dbTable.AddField(ptFClass, "Window", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Z", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Class", true, esriFieldType.esriFieldTypeSmallInteger, 2, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "LAS_File", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Point_ID", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Window", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
                 }
 
                 // Without a processing extent the whole las dataset is processed
