@@ -862,8 +862,8 @@ namespace DDDAnalystSampleTools
             IGPParameter2 optParameter = (IGPParameter2)paramvalues.get_Element(3);
             IGPValue optValue = m_GPUtilities.UnpackGPValue(optParameter);
 
-            IGPParameter2 base3rdParameter = (IGPParameter2)paramvalues.get_Element(4);
-            IGPValue base3rdValue = m_GPUtilities.UnpackGPValue(base3rdParameter);
+            IGPParameter2 baseHeightParameter = (IGPParameter2)paramvalues.get_Element(4);
+            IGPValue baseHeightValue = m_GPUtilities.UnpackGPValue(baseHeightParameter);
 
 
             // Initalize fetaure set , profile line set  anad TIN array variables
@@ -941,9 +941,9 @@ namespace DDDAnalystSampleTools
 
                 // Values: Base Surface Height
                 // Add another TIN with a value to each surface location when the parameter is valid
-                if (!base3rdParameter.Value.IsEmpty())
+                if (!baseHeightParameter.Value.IsEmpty())
                 {
-                    zOffset = ((IGPDouble)base3rdValue).Value;
+                    zOffset = ((IGPDouble)baseHeightValue).Value;
 
                     // create a surface 
                     tin = (ITinAdvanced2)tinsArray.get_Element(0);
