@@ -384,11 +384,11 @@ namespace DDDAnalystSampleTools
 
                     if (TINValue is DETin)
                     {
-                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset((IGPValue)TINValue);
+                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(TINValue);
                     }
                     else
                     {
-                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer((IGPValue)TINValue) as ITinLayer).Dataset;
+                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer(TINValue) as ITinLayer).Dataset;
                     }
 
                     tinsArray.Add(tin);
@@ -923,11 +923,11 @@ namespace DDDAnalystSampleTools
 
                     if (TINValue is DETin)
                     {
-                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset((IGPValue)TINValue);
+                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(TINValue);
                     }
                     else
                     {
-                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer((IGPValue)TINValue) as ITinLayer).Dataset;
+                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer(TINValue) as ITinLayer).Dataset;
                     }
 
                     tinsArray.Add(tin);
