@@ -1329,8 +1329,8 @@ namespace DDDAnalystSampleTools
                                                     {
                                                         intersectPoint = domainIntersectPoints.get_Point(domainIntersectPoints.PointCount - 1);
                                                         // This keeps the boundary point's own Z before it
-                                                        // may be replaced at 1272. The new strip at 1395
-                                                        // needs the unreplaced value.
+                                                        // may be replaced just below. The new strip (the
+                                                        // passPointsCheck4 case) needs the unreplaced value.
                                                         otherZValue = intersectPoint.Z;
                                                         bottomPoint = (IPoint)((IClone)intersectPoint).Clone();
                                                         surface = (ISurface)tinsArray.get_Element(i);
@@ -1484,7 +1484,7 @@ namespace DDDAnalystSampleTools
                                                 }
                                             }
 
-                                            // The top point removed at 1151 is restored here,
+                                            // The top point removed above ("Remove last vertex") is restored here,
                                             // after the crossing points. Its floor partner at
                                             // lowSurf follows it.
                                             holdPointArray.AddPoint((IPoint)((IClone)sPoint1).Clone(), Type.Missing, Type.Missing);
