@@ -141,7 +141,6 @@ namespace DDDAnalystSampleTools
             if (bSkewness)
             {
                 double skewSum = 0;
-                skewSum = 0;
                 for (int i = 0; i < data.Count; i++)
                 {
                     skewSum += System.Math.Pow((data[i] - Result.Mean), 3);
