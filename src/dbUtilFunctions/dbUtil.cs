@@ -120,7 +120,7 @@ namespace dbUtilFunctions
                 if (rD != null)
                 { 
                     rD.Delete();
-                    rD = null; ;
+                    rD = null;
                 }
             }
 
@@ -134,9 +134,7 @@ namespace dbUtilFunctions
 
             // Surfaces are always created single-band.
             int nBands = 1;
-            IRasterDataset rDS = RWS.CreateRasterDataset(name, format, origin, nCol, nRow, cellsizeX, cellsizeY, nBands, pixelType, SR, permanent);
-
-            return rDS;
+            return RWS.CreateRasterDataset(name, format, origin, nCol, nRow, cellsizeX, cellsizeY, nBands, pixelType, SR, permanent);
         }
 
 
