@@ -66,10 +66,10 @@ namespace DDDAnalystSampleTools
             IGPValue pStepXYValue = m_GPUtilities.UnpackGPValue(pStepXY);
             IGPParameter pStepZ = paramvalues.get_Element(4) as IGPParameter;
             IGPValue pStepZValue = m_GPUtilities.UnpackGPValue(pStepZ);
-            IGPParameter pLowZValue = paramvalues.get_Element(5) as IGPParameter;
-            IGPValue pLowZ = m_GPUtilities.UnpackGPValue(pLowZValue);  
-            IGPParameter pHighZValue = paramvalues.get_Element(6) as IGPParameter;
-            IGPValue pHighZ = m_GPUtilities.UnpackGPValue(pHighZValue);  
+            IGPParameter pLowZ = paramvalues.get_Element(5) as IGPParameter;
+            IGPValue pLowZValue = m_GPUtilities.UnpackGPValue(pLowZ);  
+            IGPParameter pHighZ = paramvalues.get_Element(6) as IGPParameter;
+            IGPValue pHighZValue = m_GPUtilities.UnpackGPValue(pHighZ);  
             IGPParameter pHeightSource = paramvalues.get_Element(7) as IGPParameter;
             IGPValue pHeightSourceValue = m_GPUtilities.UnpackGPValue(pHeightSource);
             IGPParameter pEditLAS = paramvalues.get_Element(8) as IGPParameter;
@@ -87,7 +87,7 @@ namespace DDDAnalystSampleTools
             // General
             ILasDataset lasDS = null;
             IFeatureClass ptFClass = null;
-            int classificationMethod = -1;
+            int maxNeighbors = -1;
             double stepXY = -1;
             double stepZ = -1;
             double lowZ = 0;
@@ -114,18 +114,16 @@ namespace DDDAnalystSampleTools
                 // 0 selects isolation, 1 absolute height, and 2 relative height. The height
                 // methods ignore the step and neighbour parameters.
                 int methodID = Convert.ToInt32(pClassifyMethodValue.GetAsText());
-                // The Maximum Neighbor Points value is stored in classificationMethod and passed
-                // to ClassifyNoise_Isolated as min_neighbors.
-                if (!pMaxNeighbor.Value.IsEmpty()) { classificationMethod = (pMaxNeighborValue as IGPLong).Value; }
+                if (!pMaxNeighbor.Value.IsEmpty()) { maxNeighbors = (pMaxNeighborValue as IGPLong).Value; }
                 if (!pStepXY.Value.IsEmpty()) { stepXY = (pStepXYValue as IGPDouble).Value; }
 
                 if (!pStepZ.Value.IsEmpty()) { stepZ = (pStepZValue as IGPDouble).Value; }
 
                 // Set the lowZ and highZ to the buffer outside the las dataset if one isn't specified;
                 // with a ground DEM they are heights above it, so an empty one sets no limit
-                if (!pLowZValue.Value.IsEmpty()) { lowZ = (pLowZ as IGPDouble).Value; }
+                if (!pLowZ.Value.IsEmpty()) { lowZ = (pLowZValue as IGPDouble).Value; }
                 else { lowZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMin - 1 : double.NegativeInfinity; }
-                if (!pHighZValue.Value.IsEmpty()) { highZ = (pHighZ as IGPDouble).Value; }
+                if (!pHighZ.Value.IsEmpty()) { highZ = (pHighZValue as IGPDouble).Value; }
                 else { highZ = pHeightSource.Value.IsEmpty() ? lasDS.Extent.ZMax + 1 : double.PositiveInfinity; }
 
                 ISurface groundSurf = null;
@@ -202,27 +200,27 @@ namespace DDDAnalystSampleTools
                     IFeatureWorkspace newFWS = ((pFCName as IDatasetName).WorkspaceName as IName).Open() as IFeatureWorkspace;
 
                     ISpatialReference pSR = (lasDS as IGeoDataset).SpatialReference;
-                    dbUtilFunctions.dbUtil dbTable = new dbUtilFunctions.dbUtil();
+                    dbUtilFunctions.dbUtil dbUtilFx = new dbUtilFunctions.dbUtil();
                     // Standalone classes get the LAS dataset's spatial reference. Classes inside a
                     // feature dataset inherit the dataset's.
                     if (pFCName.FeatureDatasetName == null)
                     {
-                        dbTable.CreateFeatureClassWS(newFWS, outFCName, esriGeometryType.esriGeometryPoint, false, true, pSR, -1);
+                        dbUtilFx.CreateFeatureClassWS(newFWS, outFCName, esriGeometryType.esriGeometryPoint, false, true, pSR, -1);
                     }
                     else
                     {
                         IFeatureDataset pFDS = (pFCName.FeatureDatasetName as IName).Open() as IFeatureDataset;
-                        dbTable.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, true, -1);
+                        dbUtilFx.CreateFeatureClassDS(pFDS, outFCName, esriGeometryType.esriGeometryPoint, false, true, -1);
                     }
 
                     ptFClass = newFWS.OpenFeatureClass(outFCName);
                     // The Z, Class, LAS_File, Point_ID and Window fields are looked up by name in
                     // the classify methods, so these names must not change.
-                    dbTable.AddField(ptFClass, "Z", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
-                    dbTable.AddField(ptFClass, "Class", true, esriFieldType.esriFieldTypeSmallInteger, 2, 0, 0);
-                    dbTable.AddField(ptFClass, "LAS_File", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
-                    dbTable.AddField(ptFClass, "Point_ID", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
-                    dbTable.AddField(ptFClass, "Window", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Z", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Class", true, esriFieldType.esriFieldTypeSmallInteger, 2, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "LAS_File", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Point_ID", true, esriFieldType.esriFieldTypeDouble, 12, 0, 0);
+                    dbUtilFx.AddField(ptFClass, "Window", true, esriFieldType.esriFieldTypeInteger, 4, 0, 0);
                 }
 
                 // Without a processing extent the whole las dataset is processed
@@ -234,7 +232,7 @@ namespace DDDAnalystSampleTools
                 }
                 else
                 {
-                    returnMessage = ClassifyNoise_Isolated(lasDS, classificationMethod, stepXY, stepZ, lowZ, highZ, setWithheldFlag, outEnv, calcStats, processAllFiles, processingExtOnly, editLAS, ptFClass, groundSurf, Messages, TrackCancel);
+                    returnMessage = ClassifyNoise_Isolated(lasDS, maxNeighbors, stepXY, stepZ, lowZ, highZ, setWithheldFlag, outEnv, calcStats, processAllFiles, processingExtOnly, editLAS, ptFClass, groundSurf, Messages, TrackCancel);
                 }
 
                 // A helper reports failure by returning a message instead of throwing. The error
@@ -710,8 +708,8 @@ namespace DDDAnalystSampleTools
             IEnvelope envelope;
             IRelationalOperator relOp;
             IEnumLasPoint lasPoints;
-            ILongArray pointIndices = new LongArrayClass();
-            IDoubleArray zArray = new DoubleArrayClass();
+            ILongArray fileIndices = new LongArrayClass();
+            IDoubleArray pointIds = new DoubleArrayClass();
             IDoubleArray pointIDArray = new DoubleArrayClass();
             ILongArray newClassCodes = new LongArrayClass();
 
@@ -784,9 +782,9 @@ namespace DDDAnalystSampleTools
                         lasPoints = inputPointCloud.GetLasPoints(null, lasFilter as ILasPointFilter, 1, 1);
                         lasPoints.Attribute = esriLasAttributeType.esriLasAttributeTypeClassification;
                         int nPoints;
-                        // zArray receives point IDs, not Z values. These IDs are what
+                        // pointIds receives the point IDs. These IDs are what
                         // EditClassCode uses to identify points.
-                        lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                        lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                         while (nPoints > 0)
                         {
                             for (int i = 0; i < nPoints; i++)
@@ -794,7 +792,7 @@ namespace DDDAnalystSampleTools
                                 // A point is edited only under the file index being processed,
                                 // because edits are applied per file. The filter returns points
                                 // from all files overlapping the extent.
-                                if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                 {
                                     double z_value = wksPointZs[i].Z;
                                     bool noiseFound = false;
@@ -806,7 +804,7 @@ namespace DDDAnalystSampleTools
                                         // points above high_z class 18, as in relative mode.
                                         if (z_value < low_z || z_value > high_z)
                                         {
-                                            pointIDArray.Add(zArray.get_Element(i));
+                                            pointIDArray.Add(pointIds.get_Element(i));
                                             if (z_value > high_z) { classCodeValue = 18; }
                                             newClassCodes.Add(classCodeValue);
                                             numNoiseFound++;
@@ -824,7 +822,7 @@ namespace DDDAnalystSampleTools
                                             double heightAboveGround = point2.Z - groundZ;
                                             if (heightAboveGround < low_z || heightAboveGround > high_z)
                                             {
-                                                pointIDArray.Add(zArray.get_Element(i));
+                                                pointIDArray.Add(pointIds.get_Element(i));
                                                 // Relative mode sends points above the ground
                                                 // ceiling to class 18 and points below the floor to
                                                 // class 7. Points over DEM voids are left unchanged.
@@ -848,7 +846,7 @@ namespace DDDAnalystSampleTools
                                             outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                             outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                             outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                            outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                            outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                             outCursor.InsertFeature(outFeatBuffer);
                                         }
                                         // Edits are flushed once more than 10000 are pending, to
@@ -879,7 +877,7 @@ namespace DDDAnalystSampleTools
                                     }
                                 }
                             }
-                            lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                            lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                         }
                         Marshal.ReleaseComObject(lasPoints);
                         Marshal.ReleaseComObject(processingExt);
@@ -936,8 +934,8 @@ namespace DDDAnalystSampleTools
                 if (outFeatBuffer != null) { Marshal.ReleaseComObject(outFeatBuffer); }
                 if (outCursor != null) { Marshal.ReleaseComObject(outCursor); }
                 Marshal.ReleaseComObject(lasFilter);
-                Marshal.ReleaseComObject(pointIndices);
-                Marshal.ReleaseComObject(zArray);
+                Marshal.ReleaseComObject(fileIndices);
+                Marshal.ReleaseComObject(pointIds);
                 Marshal.ReleaseComObject(pointIDArray);
                 Marshal.ReleaseComObject(newClassCodes);
                 Marshal.ReleaseComObject(point2);
@@ -988,8 +986,8 @@ namespace DDDAnalystSampleTools
             
             // Loop through the actual points
             IEnumLasPoint lasPoints;
-            ILongArray pointIndices = new LongArrayClass();
-            IDoubleArray zArray = new DoubleArrayClass();
+            ILongArray fileIndices = new LongArrayClass();
+            IDoubleArray pointIds = new DoubleArrayClass();
             IDoubleArray pointIDArray = new DoubleArrayClass();
             ILongArray newClassCodes = new LongArrayClass();
 
@@ -1086,7 +1084,7 @@ namespace DDDAnalystSampleTools
                                 lasPoints = inputPointCloud.GetLasPoints(null, lasFilter as ILasPointFilter, 1, 1);
                                 lasPoints.Attribute = esriLasAttributeType.esriLasAttributeTypeClassification;
                                 int nPoints;
-                                lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, pointIndices, zArray);
+                                lasPoints.NextAttrLong(numLasPoints, out nPoints, out wksPointZs[0], out psClassCodesOut[0], null, fileIndices, pointIds);
                                 // Only the first batch of up to 10000 points per cell is read. The
                                 // enumerator is released immediately, and later points in the same
                                 // query are never examined.
@@ -1136,7 +1134,7 @@ namespace DDDAnalystSampleTools
 
                                             if (groundSurf == null)
                                             {
-                                                if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                                if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                                 {
                                                     // Only unclassified or "unassigned" points (classes
                                                     // 0 and 1) are reclassified, so points in other
@@ -1148,7 +1146,7 @@ namespace DDDAnalystSampleTools
                                                             // Points above the high limit get class 18. Points
                                                             // below the low limit get class 7.
                                                             if (z_value > high_z_lim) { classCodeValue = 18; }
-                                                            pointIDArray.Add(zArray.get_Element(i));
+                                                            pointIDArray.Add(pointIds.get_Element(i));
                                                             newClassCodes.Add(classCodeValue);
                                                             numNoiseFound++;
                                                             numPointsThreshHit++;
@@ -1163,7 +1161,7 @@ namespace DDDAnalystSampleTools
                                                                 outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                                 outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                                                 outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                                outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                                                outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                                                 outFeatBuffer.set_Value(pFieldInd, panCount);
                                                                 outCursor.InsertFeature(outFeatBuffer);
                                                             }
@@ -1180,7 +1178,7 @@ namespace DDDAnalystSampleTools
                                                 if (!groundSurf.IsVoidZ(groundZ))
                                                 {
                                                     double heightAboveGround = point2.Z - groundZ;
-                                                    if (Convert.ToInt32(pointIndices.get_Element(i)) == lasInd)
+                                                    if (Convert.ToInt32(fileIndices.get_Element(i)) == lasInd)
                                                     {
                                                         if (psClassCodesOut[i] == 0 || psClassCodesOut[i] == 1)
                                                         {
@@ -1190,7 +1188,7 @@ namespace DDDAnalystSampleTools
                                                                 // above ground. A void ground value skips the height
                                                                 // test for that point.
                                                                 if (heightAboveGround > high_z_lim) { classCodeValue = 18; }
-                                                                pointIDArray.Add(zArray.get_Element(i));
+                                                                pointIDArray.Add(pointIds.get_Element(i));
                                                                 newClassCodes.Add(classCodeValue);
                                                                 numNoiseFound++;
                                                                 numPointsThreshHit++;
@@ -1205,7 +1203,7 @@ namespace DDDAnalystSampleTools
                                                                     outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                                     outFeatBuffer.set_Value(classCodeFieldInd, classCodeValue);
                                                                     outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                                    outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(i));
+                                                                    outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(i));
                                                                     outFeatBuffer.set_Value(pFieldInd, panCount);
                                                                     outCursor.InsertFeature(outFeatBuffer);
                                                                 }
@@ -1272,9 +1270,9 @@ namespace DDDAnalystSampleTools
                                                     // Points from overlapping files still count as
                                                     // neighbours, but they are classified when their own
                                                     // file is processed.
-                                                    if (Convert.ToInt32(pointIndices.get_Element(neighBorArray[i])) == lasInd)
+                                                    if (Convert.ToInt32(fileIndices.get_Element(neighBorArray[i])) == lasInd)
                                                     {
-                                                        pointIDArray.Add(zArray.get_Element(neighBorArray[i]));
+                                                        pointIDArray.Add(pointIds.get_Element(neighBorArray[i]));
                                                         newClassCodes.Add(7);
                                                         numNoiseFound++;
                                                         numPointsThreshHit++;
@@ -1288,7 +1286,7 @@ namespace DDDAnalystSampleTools
                                                             outFeatBuffer.set_Value(zFieldInd, point2.Z);
                                                             outFeatBuffer.set_Value(classCodeFieldInd, 7);
                                                             outFeatBuffer.set_Value(lasFileFieldInd, lasInd);
-                                                            outFeatBuffer.set_Value(pointIDFieldInd, zArray.get_Element(neighBorArray[i]));
+                                                            outFeatBuffer.set_Value(pointIDFieldInd, pointIds.get_Element(neighBorArray[i]));
                                                             outFeatBuffer.set_Value(pFieldInd, panCount);
                                                             outCursor.InsertFeature(outFeatBuffer);
                                                         }

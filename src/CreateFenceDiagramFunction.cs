@@ -384,11 +384,11 @@ namespace DDDAnalystSampleTools
 
                     if (TINValue is DETin)
                     {
-                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset((IGPValue)TINValue);
+                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(TINValue);
                     }
                     else
                     {
-                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer((IGPValue)TINValue) as ITinLayer).Dataset;
+                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer(TINValue) as ITinLayer).Dataset;
                     }
 
                     tinsArray.Add(tin);
@@ -862,8 +862,8 @@ namespace DDDAnalystSampleTools
             IGPParameter2 optParameter = (IGPParameter2)paramvalues.get_Element(3);
             IGPValue optValue = m_GPUtilities.UnpackGPValue(optParameter);
 
-            IGPParameter2 base3rdParameter = (IGPParameter2)paramvalues.get_Element(4);
-            IGPValue base3rdValue = m_GPUtilities.UnpackGPValue(base3rdParameter);
+            IGPParameter2 baseHeightParameter = (IGPParameter2)paramvalues.get_Element(4);
+            IGPValue baseHeightValue = m_GPUtilities.UnpackGPValue(baseHeightParameter);
 
 
             // Initalize fetaure set , profile line set  anad TIN array variables
@@ -923,11 +923,11 @@ namespace DDDAnalystSampleTools
 
                     if (TINValue is DETin)
                     {
-                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset((IGPValue)TINValue);
+                        tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(TINValue);
                     }
                     else
                     {
-                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer((IGPValue)TINValue) as ITinLayer).Dataset;
+                        tin = (ITinAdvanced2)(m_GPUtilities.DecodeLayer(TINValue) as ITinLayer).Dataset;
                     }
 
                     tinsArray.Add(tin);
@@ -941,9 +941,9 @@ namespace DDDAnalystSampleTools
 
                 // Values: Base Surface Height
                 // Add another TIN with a value to each surface location when the parameter is valid
-                if (!base3rdParameter.Value.IsEmpty())
+                if (!baseHeightParameter.Value.IsEmpty())
                 {
-                    zOffset = ((IGPDouble)base3rdValue).Value;
+                    zOffset = ((IGPDouble)baseHeightValue).Value;
 
                     // create a surface 
                     tin = (ITinAdvanced2)tinsArray.get_Element(0);
@@ -1329,8 +1329,8 @@ namespace DDDAnalystSampleTools
                                                     {
                                                         intersectPoint = domainIntersectPoints.get_Point(domainIntersectPoints.PointCount - 1);
                                                         // This keeps the boundary point's own Z before it
-                                                        // may be replaced at 1272. The new strip at 1395
-                                                        // needs the unreplaced value.
+                                                        // may be replaced just below. The new strip (the
+                                                        // passPointsCheck4 case) needs the unreplaced value.
                                                         otherZValue = intersectPoint.Z;
                                                         bottomPoint = (IPoint)((IClone)intersectPoint).Clone();
                                                         surface = (ISurface)tinsArray.get_Element(i);
@@ -1484,7 +1484,7 @@ namespace DDDAnalystSampleTools
                                                 }
                                             }
 
-                                            // The top point removed at 1151 is restored here,
+                                            // The top point removed above ("Remove last vertex") is restored here,
                                             // after the crossing points. Its floor partner at
                                             // lowSurf follows it.
                                             holdPointArray.AddPoint((IPoint)((IClone)sPoint1).Clone(), Type.Missing, Type.Missing);
