@@ -359,14 +359,14 @@ namespace DDDAnalystSampleTools
 
             ILongArray m_returns = new LongArrayClass();
 
-            IEnvelope aoi234567 = new EnvelopeClass();
+            IEnvelope chunkAOI = new EnvelopeClass();
 
-            ILasFilter plasFilter_234567 = new LasFilterClass();
+            ILasFilter plasFilter = new LasFilterClass();
 
             ILasFilter groundFilter = new LasFilterClass();
 
-            ILongArray m_pointFileIds_234567 = new LongArrayClass();
-            IDoubleArray m_pointIds_234567 = new DoubleArrayClass();
+            ILongArray m_pointFileIds = new LongArrayClass();
+            IDoubleArray m_pointIds = new DoubleArrayClass();
             IDoubleArray proc_planeIDs = new DoubleArrayClass();
 
             ILongArray groundClasses = new LongArrayClass();
@@ -397,7 +397,7 @@ namespace DDDAnalystSampleTools
                 // The filter is set to return code 256. No class code filter is set, so every
                 // point in the tile window is read.
                 m_returns.Add(256);
-                plasFilter_234567.Returns = m_returns;
+                plasFilter.Returns = m_returns;
 
                 // Class 0 points left after ground classification are moved to class 1 once a file
                 // is done.
@@ -433,7 +433,7 @@ namespace DDDAnalystSampleTools
                 for (int j = 0; j < lasDS.FileCount; ++j)
                 {
                     Boolean bRet;
-                    int fileNumLASPointsRetrieved_234567;
+                    int fileNumLASPointsRetrieved;
                     IEnvelope fileAOI = null;
 
                     file = lasDS.get_File(j);
@@ -470,7 +470,7 @@ namespace DDDAnalystSampleTools
                         {
                             for (double y = fileAOI.YMin; y < fileAOI.YMax; y += tinWidth)
                             {
-                                ITinEdit tin234567Edit = new TinClass();
+                                ITinEdit tinEdit = new TinClass();
 
                                 double x2 = x + tinWidth;
                                 // The tile's far edge is cut back to the processing extent when
@@ -491,42 +491,42 @@ namespace DDDAnalystSampleTools
                                 // across the seam. Points from the buffer enter the TIN but are
                                 // not written back, because only the unbuffered window set below
                                 // is passed on for classification.
-                                aoi234567.PutCoords(x - bufferForTiling, y - bufferForTiling, x2 + bufferForTiling, y2 + bufferForTiling);
-                                plasFilter_234567.AreaOfInterest = aoi234567;
+                                chunkAOI.PutCoords(x - bufferForTiling, y - bufferForTiling, x2 + bufferForTiling, y2 + bufferForTiling);
+                                plasFilter.AreaOfInterest = chunkAOI;
 
-                                ITinAdvanced2 tinAdv234567 = tin234567Edit as ITinAdvanced2;
+                                ITinAdvanced2 tinAdv = tinEdit as ITinAdvanced2;
 
-                                tin234567Edit.InitNew(aoi234567);
+                                tinEdit.InitNew(chunkAOI);
 
-                                IEnumLasPoint lasPts_4567 = lasPointCloud.GetLasPoints(null, plasFilter_234567 as ILasPointFilter, 1.0, 1.0);
+                                IEnumLasPoint lasPts = lasPointCloud.GetLasPoints(null, plasFilter as ILasPointFilter, 1.0, 1.0);
 
-                                lasPts_4567.Next(chunkSize, out fileNumLASPointsRetrieved_234567, out workingBuffer[0], null, m_pointFileIds_234567, m_pointIds_234567);
+                                lasPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
 
-                                while (fileNumLASPointsRetrieved_234567 > 0)
+                                while (fileNumLASPointsRetrieved > 0)
                                 {
-                                    for (int i = 0; i < fileNumLASPointsRetrieved_234567; i++)
+                                    for (int i = 0; i < fileNumLASPointsRetrieved; i++)
                                     {
                                         WKSPointZ tempPoint = workingBuffer[i];
 
-                                        int pointID_234567 = (int)m_pointIds_234567.get_Element(i);
+                                        int pointID = (int)m_pointIds.get_Element(i);
 
                                         // Only points of the file being edited keep their point id
                                         // as the node tag. Points from other files get tag 0, and
                                         // every classification step adds a tag only when it is
                                         // above 0, so points of neighbouring files shape the
                                         // surface but are never written into this file.
-                                        if (m_pointFileIds_234567.get_Element(i) == j)
-                                            tin234567Edit.AddWKSPointZ(ref tempPoint, pointID_234567);
+                                        if (m_pointFileIds.get_Element(i) == j)
+                                            tinEdit.AddWKSPointZ(ref tempPoint, pointID);
                                         else
-                                            tin234567Edit.AddWKSPointZ(ref tempPoint, 0);
+                                            tinEdit.AddWKSPointZ(ref tempPoint, 0);
                                     }
-                                    lasPts_4567.Next(chunkSize, out fileNumLASPointsRetrieved_234567, out workingBuffer[0], null, m_pointFileIds_234567, m_pointIds_234567);
+                                    lasPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                                 }
                                 // The window is reset to the unbuffered tile before
                                 // classification. Node ids outside it are not collected, so buffer
                                 // points belonging to this file are left for the tile that owns
                                 // them.
-                                aoi234567.PutCoords(x, y, x2, y2);
+                                chunkAOI.PutCoords(x, y, x2, y2);
 
                                 // A failure inside one tile is swallowed so that the remaining
                                 // tiles and files still get processed. The ids gathered up to that
@@ -536,7 +536,7 @@ namespace DDDAnalystSampleTools
                                     // Tags -1, -2 and -3 mark seed, flooded and inserted nodes.
                                     // They must be negative so that accepted nodes drop out of the
                                     // 0 to 2000000000 range used by the insert passes.
-                                    ClassifyLidarTin(tinAdv234567, aoi234567, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, proc_planeIDs);
+                                    ClassifyLidarTin(tinAdv, chunkAOI, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, proc_planeIDs);
                                 }
                                 catch (Exception)
                                 {
@@ -552,10 +552,10 @@ namespace DDDAnalystSampleTools
                                     proc_planeIDs.RemoveAll();
                                 }
 
-                                if (lasPts_4567 != null)
-                                    Marshal.ReleaseComObject(lasPts_4567);
-                                if (tin234567Edit != null)
-                                    Marshal.ReleaseComObject(tin234567Edit);
+                                if (lasPts != null)
+                                    Marshal.ReleaseComObject(lasPts);
+                                if (tinEdit != null)
+                                    Marshal.ReleaseComObject(tinEdit);
                             }
                         }
                         // Writes the ids left over from this file's tiles as class 2 before moving
@@ -579,15 +579,15 @@ namespace DDDAnalystSampleTools
 
                             // The ids are collected in chunks and written as class 1 after each
                             // chunk, so proc_planeIDs is empty again when the next file starts.
-                            classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved_234567, out workingBuffer[0], null, m_pointFileIds_234567, m_pointIds_234567);
-                            while (fileNumLASPointsRetrieved_234567 > 0)
+                            classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
+                            while (fileNumLASPointsRetrieved > 0)
                             {
 
-                                for (int i = 0; i < fileNumLASPointsRetrieved_234567; ++i)
+                                for (int i = 0; i < fileNumLASPointsRetrieved; ++i)
                                 {
-                                    if (m_pointFileIds_234567.get_Element(i) == j)
+                                    if (m_pointFileIds.get_Element(i) == j)
                                     {
-                                        proc_planeIDs.Add(m_pointIds_234567.get_Element(i));
+                                        proc_planeIDs.Add(m_pointIds.get_Element(i));
                                     }
                                 }
                                 if (proc_planeIDs.Count > 0)
@@ -595,7 +595,7 @@ namespace DDDAnalystSampleTools
                                     lasFileEditor.EditClassCodeByClass(j, proc_planeIDs, 1, keepFlag, keepFlag, keepFlag, out bRet);
                                     proc_planeIDs.RemoveAll();
                                 }
-                                classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved_234567, out workingBuffer[0], null, m_pointFileIds_234567, m_pointIds_234567);
+                                classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                             }
                             Marshal.ReleaseComObject(classifiedGroundPts);
                         }
@@ -631,11 +631,11 @@ namespace DDDAnalystSampleTools
             {
                 #region Release all references
                 Marshal.ReleaseComObject(m_returns);
-                Marshal.ReleaseComObject(aoi234567);
-                Marshal.ReleaseComObject(plasFilter_234567);
+                Marshal.ReleaseComObject(chunkAOI);
+                Marshal.ReleaseComObject(plasFilter);
                 Marshal.ReleaseComObject(groundFilter);
-                Marshal.ReleaseComObject(m_pointFileIds_234567);
-                Marshal.ReleaseComObject(m_pointIds_234567);
+                Marshal.ReleaseComObject(m_pointFileIds);
+                Marshal.ReleaseComObject(m_pointIds);
                 Marshal.ReleaseComObject(proc_planeIDs);
                 Marshal.ReleaseComObject(groundClasses);
                 Marshal.ReleaseComObject(newGroundClasses);
