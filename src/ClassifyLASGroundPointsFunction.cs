@@ -222,15 +222,15 @@ namespace DDDAnalystSampleTools
             IGPParameter inThreshold = paramvalues.get_Element(2) as IGPParameter;
             IGPValue threValue = m_GPUtilities.UnpackGPValue(inThreshold);
 
-            IGPParameter classifyProcExtPlane = paramvalues.get_Element(3) as IGPParameter;
-            IGPValue classifyProcExtPlaneValue = m_GPUtilities.UnpackGPValue(classifyProcExtPlane);
+            IGPParameter classifyEntireFilesParam = paramvalues.get_Element(3) as IGPParameter;
+            IGPValue classifyEntireFilesValue = m_GPUtilities.UnpackGPValue(classifyEntireFilesParam);
 
             IGPParameter calcStats = paramvalues.get_Element(4) as IGPParameter;
             IGPValue calcStatsValue = m_GPUtilities.UnpackGPValue(calcStats);
 
             ILasDataset lasDS = null;
             double gsd, z_thre;
-            bool allPointRecsIncluded = true, isExtentUnspecified = true, calc_stats;
+            bool allPointRecsIncluded = true, classifyProcExtOnly = true, calc_stats;
 
             IGPEnvironment envExtent = null;
             IGPValue envVal = null;
@@ -256,11 +256,11 @@ namespace DDDAnalystSampleTools
                 gsd = (sampleDistValue as IGPDouble).Value;
                 z_thre = (threValue as IGPDouble).Value;
 
-                // If the flag is left empty, isExtentUnspecified stays true. That value reaches
-                // Ground as classifyProcExtOnly, so by default only the processing extent is
-                // classified.
-                if (!classifyProcExtPlaneValue.IsEmpty())
-                    isExtentUnspecified = !(classifyProcExtPlaneValue as IGPBoolean).Value;
+                // If the flag is left empty, classifyProcExtOnly stays true. That value reaches
+                // Ground's parameter of the same name, so by default only the processing extent
+                // is classified.
+                if (!classifyEntireFilesValue.IsEmpty())
+                    classifyProcExtOnly = !(classifyEntireFilesValue as IGPBoolean).Value;
 
                 calc_stats = (calcStatsValue as IGPBoolean).Value;
 
@@ -310,7 +310,7 @@ namespace DDDAnalystSampleTools
                 if (out_ext == null)
                     out_ext = lasDS.Extent;
 
-                string result = Ground(lasDS, out_ext, gsd, z_thre, isExtentUnspecified, allPointRecsIncluded, calc_stats, message, trackcancel);
+                string result = Ground(lasDS, out_ext, gsd, z_thre, classifyProcExtOnly, allPointRecsIncluded, calc_stats, message, trackcancel);
                 // Ground reports failure through its return string rather than by throwing. The
                 // message is added once here, and errorReported stops the catch block from adding
                 // a second message.
