@@ -95,9 +95,9 @@ namespace DDDAnalystSampleTools
 
                 pary = new GPParameterClass();
                 pary.DataType = new GPBooleanTypeClass() as IGPDataType;    // *this type is a boolean
-                IGPValue proc_plane = new GPBooleanClass() as IGPValue;              // *this is a boolean value
-                (proc_plane as IGPBoolean).Value = true;
-                pary.Value = proc_plane;
+                IGPValue calcStatsDefault = new GPBooleanClass() as IGPValue;              // *this is a boolean value
+                (calcStatsDefault as IGPBoolean).Value = true;
+                pary.Value = calcStatsDefault;
                 pary.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 pary.DisplayName = "Calculate statistics";
                 pary.Name = "calc_stats";
@@ -367,7 +367,7 @@ namespace DDDAnalystSampleTools
 
             ILongArray m_pointFileIds = new LongArrayClass();
             IDoubleArray m_pointIds = new DoubleArrayClass();
-            IDoubleArray proc_planeIDs = new DoubleArrayClass();
+            IDoubleArray groundPointIDs = new DoubleArrayClass();
 
             ILongArray groundClasses = new LongArrayClass();
             ILongArray newGroundClasses = new LongArrayClass();
@@ -536,7 +536,7 @@ namespace DDDAnalystSampleTools
                                     // Tags -1, -2 and -3 mark seed, flooded and inserted nodes.
                                     // They must be negative so that accepted nodes drop out of the
                                     // 0 to 2000000000 range used by the insert passes.
-                                    ClassifyLidarTin(tinAdv, chunkAOI, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, proc_planeIDs);
+                                    ClassifyLidarTin(tinAdv, chunkAOI, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, groundPointIDs);
                                 }
                                 catch (Exception)
                                 {
@@ -546,10 +546,10 @@ namespace DDDAnalystSampleTools
                                 // as class 2 and the list is cleared. This keeps the array bounded
                                 // on large files; whatever is left over is flushed after the tile
                                 // loops.
-                                if (proc_planeIDs.Count > 100000)
+                                if (groundPointIDs.Count > 100000)
                                 {
-                                    lasFileEditor.EditClassCodeByClass(j, proc_planeIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
-                                    proc_planeIDs.RemoveAll();
+                                    lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
+                                    groundPointIDs.RemoveAll();
                                 }
 
                                 if (lasPts != null)
@@ -560,10 +560,10 @@ namespace DDDAnalystSampleTools
                         }
                         // Writes the ids left over from this file's tiles as class 2 before moving
                         // on to the next file.
-                        if (proc_planeIDs.Count > 0)
+                        if (groundPointIDs.Count > 0)
                         {
-                            lasFileEditor.EditClassCodeByClass(j, proc_planeIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
-                            proc_planeIDs.RemoveAll();
+                            lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
+                            groundPointIDs.RemoveAll();
                         }
 
                         // Points still carrying class 0 are moved to class 1. With whole-file
@@ -578,7 +578,7 @@ namespace DDDAnalystSampleTools
                             IEnumLasPoint classifiedGroundPts = lasPointCloud.GetLasPoints(null, groundFilter as ILasPointFilter, 1.0, 1.0);
 
                             // The ids are collected in chunks and written as class 1 after each
-                            // chunk, so proc_planeIDs is empty again when the next file starts.
+                            // chunk, so groundPointIDs is empty again when the next file starts.
                             classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                             while (fileNumLASPointsRetrieved > 0)
                             {
@@ -587,13 +587,13 @@ namespace DDDAnalystSampleTools
                                 {
                                     if (m_pointFileIds.get_Element(i) == j)
                                     {
-                                        proc_planeIDs.Add(m_pointIds.get_Element(i));
+                                        groundPointIDs.Add(m_pointIds.get_Element(i));
                                     }
                                 }
-                                if (proc_planeIDs.Count > 0)
+                                if (groundPointIDs.Count > 0)
                                 {
-                                    lasFileEditor.EditClassCodeByClass(j, proc_planeIDs, 1, keepFlag, keepFlag, keepFlag, out bRet);
-                                    proc_planeIDs.RemoveAll();
+                                    lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 1, keepFlag, keepFlag, keepFlag, out bRet);
+                                    groundPointIDs.RemoveAll();
                                 }
                                 classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                             }
@@ -636,7 +636,7 @@ namespace DDDAnalystSampleTools
                 Marshal.ReleaseComObject(groundFilter);
                 Marshal.ReleaseComObject(m_pointFileIds);
                 Marshal.ReleaseComObject(m_pointIds);
-                Marshal.ReleaseComObject(proc_planeIDs);
+                Marshal.ReleaseComObject(groundPointIDs);
                 Marshal.ReleaseComObject(groundClasses);
                 Marshal.ReleaseComObject(newGroundClasses);
                 #endregion
