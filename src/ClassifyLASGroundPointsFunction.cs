@@ -682,7 +682,7 @@ namespace DDDAnalystSampleTools
             IPoint currentPoint = new PointClass();
             IEnvelope pointsEnvelope = inTinAdv.Extent;
 
-            IEnvelope tinTri = new EnvelopeClass();
+            IEnvelope cellEnv = new EnvelopeClass();
             ILongArray triNodeIndices = new LongArrayClass();
 
             chunkAOI.QueryCoords(out xMin, out yMin, out xMax, out yMax);
@@ -714,9 +714,9 @@ namespace DDDAnalystSampleTools
             {
                 for (double tx = tinXMin; tx < tinXMax; tx += groundSampleDist)
                 {
-                    tinTri.PutCoords(tx, ty, tx + groundSampleDist, ty + groundSampleDist);
+                    cellEnv.PutCoords(tx, ty, tx + groundSampleDist, ty + groundSampleDist);
 
-                    IEnumTinNode nodeEnum = inTinAdv.MakeNodeEnumerator(tinTri, 2, null);
+                    IEnumTinNode nodeEnum = inTinAdv.MakeNodeEnumerator(cellEnv, 2, null);
                     nodeEnum.QueryNext(tinNode);
 
                     int seedNodeIndex = 0;
@@ -786,9 +786,9 @@ namespace DDDAnalystSampleTools
                                 // triNodeIndices keeps its contents from earlier seeds, so if the
                                 // seed was not found among the triangle's nodes, the triangles of
                                 // a previous seed are tested.
-                                for (int kok = 0; kok < triNodeIndices.Count; kok++)
+                                for (int k = 0; k < triNodeIndices.Count; k++)
                                 {
-                                    inTinAdv.QueryTriangle(triNodeIndices.get_Element(kok), tri);
+                                    inTinAdv.QueryTriangle(triNodeIndices.get_Element(k), tri);
                                     bValid = tinFilter.CanPass(tri);
                                     if (bValid)
                                         break;
@@ -1008,7 +1008,7 @@ namespace DDDAnalystSampleTools
             #region Release all references
 
             Marshal.ReleaseComObject(pointsEnvelope);
-            Marshal.ReleaseComObject(tinTri);
+            Marshal.ReleaseComObject(cellEnv);
             Marshal.ReleaseComObject(seedTinEdit);
             Marshal.ReleaseComObject(tri);
             Marshal.ReleaseComObject(tinNode);
