@@ -931,9 +931,9 @@ namespace DDDAnalystSampleTools
             try
             {
                 IGPParameter inputlasParam = (IGPParameter)paramvalues.get_Element(0);
-                // Index 3 is the new class code parameter, despite the name. The zLAS warning
+                // Index 3 is the new class code parameter. The zLAS warning
                 // therefore fires when a class code is set.
-                IGPParameter outputFCParam = (IGPParameter)paramvalues.get_Element(3);
+                IGPParameter newClassCodeParam = (IGPParameter)paramvalues.get_Element(3);
 
                 if (inputlasParam.Altered)
                 {
@@ -962,7 +962,7 @@ namespace DDDAnalystSampleTools
                         bool fileIsMissing = lasFile.IsFileMissing;
 
                         // The extension check ignores case, so ".zlas" also matches.
-                        if (outputFCParam.Altered && !zlasFileFound && (string.Compare(System.IO.Path.GetExtension(lasFile.Name), ".ZLAS", true) == 0))
+                        if (newClassCodeParam.Altered && !zlasFileFound && (string.Compare(System.IO.Path.GetExtension(lasFile.Name), ".ZLAS", true) == 0))
                         {
                             zlasFileFound = true;
                         }
@@ -980,7 +980,7 @@ namespace DDDAnalystSampleTools
                         }
                     }
 
-                    if (outputFCParam.Altered && zlasFileFound)
+                    if (newClassCodeParam.Altered && zlasFileFound)
                     {
                         IGPMessageManager msgManager = m_GPUtilities as IGPMessageManager;
                         msgManager.SetMessageText(esriGPMessageType.esriGPMessageTypeWarning, 152, "One or more zLAS files are referenced. Classification will fail if any points from these files are within proximity.",
