@@ -888,25 +888,25 @@ namespace DDDAnalystSampleTools
                 // is entered.
                 pParamEdit.Enabled = false;
 
-                IGPBoolean boolTrue = new GPBooleanClass();
-                boolTrue.Value = false;
+                IGPBoolean statsDefault = new GPBooleanClass();
+                statsDefault.Value = false;
 
-                pParamEdit.Value = boolTrue as IGPValue;
+                pParamEdit.Value = statsDefault as IGPValue;
                 pParamEdit.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 pParamEdit.DisplayName = "Compute Statistics";
                 pParamEdit.Name = "compute_stats";
                 pParamEdit.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
 
-                IGPBoolean boolTrue1 = new GPBooleanClass();
-                boolTrue1.Value = true;
+                IGPBoolean boolTrue = new GPBooleanClass();
+                boolTrue.Value = true;
 
-                IGPBoolean boolTrue0 = new GPBooleanClass();
-                boolTrue0.Value = false;
+                IGPBoolean boolFalse = new GPBooleanClass();
+                boolFalse.Value = false;
 
                 // add domain
                 IGPCodedValueDomain pDomain = new GPCodedValueDomainClass();
-                pDomain.AddCode(boolTrue1 as IGPValue, "CALCULATE_STATISTICS");
-                pDomain.AddCode(boolTrue0 as IGPValue, "NO_CALCULATE_STATISTICS");
+                pDomain.AddCode(boolTrue as IGPValue, "CALCULATE_STATISTICS");
+                pDomain.AddCode(boolFalse as IGPValue, "NO_CALCULATE_STATISTICS");
                 pParamEdit.Domain = pDomain as IGPDomain;
 
                 pParams.Add(pParamEdit);
