@@ -75,7 +75,7 @@ namespace DDDAnalystSampleTools
 
             //get environment
 
-            esriGPExtentEnum serverEnvAvailable;
+            esriGPExtentEnum extentType;
 
             double distance = 1;
             // -1 means no code was given. -9999 selects the grid-cell branch below.
@@ -232,8 +232,8 @@ namespace DDDAnalystSampleTools
                 if (gpval is ESRI.ArcGIS.Geoprocessing.IGPExtent)
                 {
                     gpExtent = (IGPExtent)gpval;
-                    gpEnvelope = gpExtent.GetExtent(out serverEnvAvailable);
-                    if (serverEnvAvailable == esriGPExtentEnum.esriGPExtentValue && ((IGPValue)gpExtent).GetAsText().Equals("") == false)
+                    gpEnvelope = gpExtent.GetExtent(out extentType);
+                    if (extentType == esriGPExtentEnum.esriGPExtentValue && ((IGPValue)gpExtent).GetAsText().Equals("") == false)
                     {
                         clipEnv = new EnvelopeClass();
                         ((IEnvelopeGEN)clipEnv).XMin = gpEnvelope.XMin;
