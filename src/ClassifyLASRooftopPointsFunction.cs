@@ -69,7 +69,7 @@ namespace DDDAnalystSampleTools
 
             bool calcStats = false;
             bool classifyProcExtOnly = true;
-            bool editedFile = true;
+            bool editAllFiles = true;
             bool excludeBE = false;
             bool excludeHoles = true;
             bool useTriZRange = false;
@@ -107,7 +107,7 @@ namespace DDDAnalystSampleTools
 
                 gPEnvironment = envMgr.FindEnvironment("extent");
                 extentValue = gPEnvironment.Value;
-                // A set processing extent limits which files are edited and clears editedFile.
+                // A set processing extent limits which files are edited and clears editAllFiles.
                 // Without one, every file is edited and the whole dataset extent is used.
                 if ((extentValue is IGPExtent))
                 {
@@ -124,7 +124,7 @@ namespace DDDAnalystSampleTools
                         processEnv.XMax = extentEnv.XMax;
                         processEnv.YMin = extentEnv.YMin;
                         processEnv.YMax = extentEnv.YMax;
-                        editedFile = false;
+                        editAllFiles = false;
                     }
                 }
                 else if ((extentValue is ESRI.ArcGIS.Geoprocessing.GPEnvelope))
@@ -140,7 +140,7 @@ namespace DDDAnalystSampleTools
                         processEnv.XMax = gpextentenv.XMax;
                         processEnv.YMin = gpextentenv.YMin;
                         processEnv.YMax = gpextentenv.YMax;
-                        editedFile = false;
+                        editAllFiles = false;
                     }
                 }
                 // Without a usable environment extent, the whole dataset is the area of interest.
@@ -154,7 +154,7 @@ namespace DDDAnalystSampleTools
                 }
 
                 // Run the local routine to classify roof tops
-                result = Rooftop(lasDataset, minHeight, maxHeight, maxSlope, bufDist, sampleDist, minBldgArea, maxBldgArea, processEnv, calcStats, editedFile, classifyProcExtOnly, outputFClass, excludeBE, excludeHoles, useTriZRange, triZRange, Messages, TrackCancel);
+                result = Rooftop(lasDataset, minHeight, maxHeight, maxSlope, bufDist, sampleDist, minBldgArea, maxBldgArea, processEnv, calcStats, editAllFiles, classifyProcExtOnly, outputFClass, excludeBE, excludeHoles, useTriZRange, triZRange, Messages, TrackCancel);
 
                 if (fclassLoad != null) { fclassLoad.LoadOnlyMode = false; }
 
