@@ -116,7 +116,7 @@ namespace DDDAnalystSampleTools
             IEnvelope envExtent = null;
             esriGPExtentEnum envType;
             IGPValue pExtValue = null;
-            IArray pRasterDatasetArr = null;
+            IArray pRasterArr = null;
             IArray rasterObjArr = null;
             IArray cursorObjArr = null;
 
@@ -124,7 +124,7 @@ namespace DDDAnalystSampleTools
             // I think 5 (2x2 square, plus center point) is better, but 9 is usual, so I'm compromising.
             int minNumPts = 4; 
             
-            int numPctlOutputsRequested = 0;
+            int numOutputsRequested = 0;
 
             // Indexes into output arrays of non-percentile outputs.
             bool reqMean = false;
@@ -171,7 +171,7 @@ namespace DDDAnalystSampleTools
 
                 out_rastersMV = (IGPMultiValue)out_rasters;
 
-                numPctlOutputsRequested = pGpMultiPctl.Count;
+                numOutputsRequested = pGpMultiPctl.Count;
 
                 // Get the non-percentile boolean inputs.
                 reqMean = ((IGPBoolean)inMean).Value;
@@ -180,27 +180,27 @@ namespace DDDAnalystSampleTools
                 reqKurt = ((IGPBoolean)inKurt).Value;
                 reqMad = ((IGPBoolean)inMad).Value;
 
-                // Despite its name, numPctlOutputsRequested from this point counts every output
+                // From this point numOutputsRequested counts every output
                 // raster, percentiles plus one for each statistic flag that is set.
                 if (reqMean)
                 {
-                    numPctlOutputsRequested++;
+                    numOutputsRequested++;
                 }
                 if (reqStdev)
                 {
-                    numPctlOutputsRequested++;
+                    numOutputsRequested++;
                 }
                 if (reqSkew)
                 {
-                    numPctlOutputsRequested++;
+                    numOutputsRequested++;
                 }
                 if (reqKurt)
                 {
-                    numPctlOutputsRequested++;
+                    numOutputsRequested++;
                 }
                 if (reqMad)
                 {
-                    numPctlOutputsRequested++;
+                    numOutputsRequested++;
                 }
 
                 pExtValue = envMgr.FindEnvironment("extent").Value;
@@ -257,7 +257,7 @@ namespace DDDAnalystSampleTools
                     envExtent = pLasDataset.Extent;
                 }
 
-                pRasterDatasetArr = new ESRI.ArcGIS.esriSystem.ArrayClass();
+                pRasterArr = new ESRI.ArcGIS.esriSystem.ArrayClass();
                 rasterObjArr = new ESRI.ArcGIS.esriSystem.ArrayClass();
                 cursorObjArr = new ESRI.ArcGIS.esriSystem.ArrayClass();
 
@@ -267,7 +267,7 @@ namespace DDDAnalystSampleTools
                 // Percentile rasters take indexes 0 to Count-1, then the requested statistics
                 // follow in a fixed order: mean, stdev, skew, kurt, mad. The idx values recorded
                 // here are how the writing loop decides which statistic each raster holds.
-                for (int rasterIdx = 0; rasterIdx < numPctlOutputsRequested; rasterIdx++)
+                for (int rasterIdx = 0; rasterIdx < numOutputsRequested; rasterIdx++)
                 {
                     string outRasterAdditionalName = "";
                     string outRaster;
@@ -350,7 +350,7 @@ namespace DDDAnalystSampleTools
                 }
 
                 // For each raster, add a corresponding IRaster and IRasterCursor.
-                for (int rsCt = 0; rsCt < numPctlOutputsRequested; rsCt++)
+                for (int rsCt = 0; rsCt < numOutputsRequested; rsCt++)
                 {
                     pRasterDataset = (IRasterDataset2)rasterObjArr.get_Element(rsCt);
                     pRaster = pRasterDataset.CreateFullRaster() as IRaster2;
@@ -376,7 +376,7 @@ namespace DDDAnalystSampleTools
 
                     pRasterCursor = pRaster.CreateCursorEx(pBlkSz); // creates the cursor for each tile - this is used to write to each cell within each tile
 
-                    pRasterDatasetArr.Add(pRaster);
+                    pRasterArr.Add(pRaster);
                     cursorObjArr.Add(pRasterCursor);
                 }
 
@@ -416,7 +416,7 @@ namespace DDDAnalystSampleTools
 
                     IEnvelope cursorEnv = new EnvelopeClass();
 
-                    pRaster = (IRaster2)pRasterDatasetArr.get_Element(0);
+                    pRaster = (IRaster2)pRasterArr.get_Element(0);
                     pRasterCursor = (IRasterCursor)cursorObjArr.get_Element(0);
 
                     IRasterEdit pRasterEdit = pRaster as IRasterEdit;
@@ -541,7 +541,7 @@ namespace DDDAnalystSampleTools
 
                         }
 
-                        for (int rasterIdx = 0; rasterIdx < numPctlOutputsRequested; rasterIdx++)
+                        for (int rasterIdx = 0; rasterIdx < numOutputsRequested; rasterIdx++)
                         {
                             IRaster2 rasterTemp;
                             // Raster 0's dataset, cursor, block and edit objects were already
@@ -550,7 +550,7 @@ namespace DDDAnalystSampleTools
                             if (rasterIdx != 0)
                             {
                                 pRasterDataset = (IRasterDataset2)rasterObjArr.get_Element(rasterIdx);
-                                pRaster = (IRaster2)pRasterDatasetArr.get_Element(rasterIdx);
+                                pRaster = (IRaster2)pRasterArr.get_Element(rasterIdx);
                                 pRasterCursor = (IRasterCursor)cursorObjArr.get_Element(rasterIdx);
 
                                 pixelB3 = pRasterCursor.PixelBlock as IPixelBlock3;
@@ -662,7 +662,7 @@ namespace DDDAnalystSampleTools
                 }while (pRasterCursor.Next());
 
                 // Statistics are calculated on each output only after all tiles have been written.
-                for (int rstCt = 0; rstCt < (numPctlOutputsRequested); rstCt++)
+                for (int rstCt = 0; rstCt < (numOutputsRequested); rstCt++)
                 {
                     // Build statistics and pyramids
                     pRasterDataset = (IRasterDataset2)rasterObjArr.get_Element(rstCt);
