@@ -909,9 +909,7 @@ namespace DDDAnalystSampleTools
 
                 inFeatureSetParameter = new GPParameterClass();
                 inFeatureSetParameter.DataType = new GPBooleanType();
-                ((IGPBoolean)new GPBoolean()).Value = false;
-                // The Mean and Standard Deviation parameters share one default value object. The
-                // GPBoolean created on the line above is not used.
+                // The Mean and Standard Deviation parameters share one default value object.
                 inFeatureSetParameter.Value = gpBoolValue; // Same gpBoolValue as above (Mean) - both are false by default
                 inFeatureSetParameter.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 inFeatureSetParameter.DisplayName = "Standard Deviation";
