@@ -89,7 +89,7 @@ namespace DDDAnalystSampleTools
             gpParameter = (IGPParameter)paramvalues.get_Element(11);
             IGPValue inMad = m_GPUtilities.UnpackGPValue(gpParameter);
 
-            // Index 12 is the derived output_folder parameter and is not read. Index 13 is the
+            // Index 12 is the derived_folder parameter and is not read. Index 13 is the
             // output raster list, which this method fills.
             gpParameter = (IGPParameter)paramvalues.get_Element(13);
             IGPValue out_rasters = m_GPUtilities.UnpackGPValue(gpParameter);
