@@ -75,7 +75,7 @@ namespace DDDAnalystSampleTools
 
             //get environment
 
-            esriGPExtentEnum serverEnvAvailable;
+            esriGPExtentEnum extentType;
 
             double distance = 1;
             // -1 means no code was given. -9999 selects the grid-cell branch below.
@@ -232,8 +232,8 @@ namespace DDDAnalystSampleTools
                 if (gpval is ESRI.ArcGIS.Geoprocessing.IGPExtent)
                 {
                     gpExtent = (IGPExtent)gpval;
-                    gpEnvelope = gpExtent.GetExtent(out serverEnvAvailable);
-                    if (serverEnvAvailable == esriGPExtentEnum.esriGPExtentValue && ((IGPValue)gpExtent).GetAsText().Equals("") == false)
+                    gpEnvelope = gpExtent.GetExtent(out extentType);
+                    if (extentType == esriGPExtentEnum.esriGPExtentValue && ((IGPValue)gpExtent).GetAsText().Equals("") == false)
                     {
                         clipEnv = new EnvelopeClass();
                         ((IEnvelopeGEN)clipEnv).XMin = gpEnvelope.XMin;
@@ -888,25 +888,25 @@ namespace DDDAnalystSampleTools
                 // is entered.
                 pParamEdit.Enabled = false;
 
-                IGPBoolean boolTrue = new GPBooleanClass();
-                boolTrue.Value = false;
+                IGPBoolean statsDefault = new GPBooleanClass();
+                statsDefault.Value = false;
 
-                pParamEdit.Value = boolTrue as IGPValue;
+                pParamEdit.Value = statsDefault as IGPValue;
                 pParamEdit.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 pParamEdit.DisplayName = "Compute Statistics";
                 pParamEdit.Name = "compute_stats";
                 pParamEdit.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
 
-                IGPBoolean boolTrue1 = new GPBooleanClass();
-                boolTrue1.Value = true;
+                IGPBoolean boolTrue = new GPBooleanClass();
+                boolTrue.Value = true;
 
-                IGPBoolean boolTrue0 = new GPBooleanClass();
-                boolTrue0.Value = false;
+                IGPBoolean boolFalse = new GPBooleanClass();
+                boolFalse.Value = false;
 
                 // add domain
                 IGPCodedValueDomain pDomain = new GPCodedValueDomainClass();
-                pDomain.AddCode(boolTrue1 as IGPValue, "CALCULATE_STATISTICS");
-                pDomain.AddCode(boolTrue0 as IGPValue, "NO_CALCULATE_STATISTICS");
+                pDomain.AddCode(boolTrue as IGPValue, "CALCULATE_STATISTICS");
+                pDomain.AddCode(boolFalse as IGPValue, "NO_CALCULATE_STATISTICS");
                 pParamEdit.Domain = pDomain as IGPDomain;
 
                 pParams.Add(pParamEdit);
@@ -931,9 +931,9 @@ namespace DDDAnalystSampleTools
             try
             {
                 IGPParameter inputlasParam = (IGPParameter)paramvalues.get_Element(0);
-                // Index 3 is the new class code parameter, despite the name. The zLAS warning
+                // Index 3 is the new class code parameter. The zLAS warning
                 // therefore fires when a class code is set.
-                IGPParameter outputFCParam = (IGPParameter)paramvalues.get_Element(3);
+                IGPParameter newClassCodeParam = (IGPParameter)paramvalues.get_Element(3);
 
                 if (inputlasParam.Altered)
                 {
@@ -962,7 +962,7 @@ namespace DDDAnalystSampleTools
                         bool fileIsMissing = lasFile.IsFileMissing;
 
                         // The extension check ignores case, so ".zlas" also matches.
-                        if (outputFCParam.Altered && !zlasFileFound && (string.Compare(System.IO.Path.GetExtension(lasFile.Name), ".ZLAS", true) == 0))
+                        if (newClassCodeParam.Altered && !zlasFileFound && (string.Compare(System.IO.Path.GetExtension(lasFile.Name), ".ZLAS", true) == 0))
                         {
                             zlasFileFound = true;
                         }
@@ -980,7 +980,7 @@ namespace DDDAnalystSampleTools
                         }
                     }
 
-                    if (outputFCParam.Altered && zlasFileFound)
+                    if (newClassCodeParam.Altered && zlasFileFound)
                     {
                         IGPMessageManager msgManager = m_GPUtilities as IGPMessageManager;
                         msgManager.SetMessageText(esriGPMessageType.esriGPMessageTypeWarning, 152, "One or more zLAS files are referenced. Classification will fail if any points from these files are within proximity.",
