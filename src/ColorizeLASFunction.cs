@@ -93,31 +93,31 @@ namespace DDDAnalystSampleTools
             IEnvelope clientEnv = null ;
             IEnvelope dsExt = null ;
             IEnvelope procEnv = null ;
-            IEnvelope pnt = new EnvelopeClass() ;
+            IEnvelope aoiEnvelope = new EnvelopeClass() ;
             esriGPExtentEnum extentEnum ;
-            IGPValue lasExtent ;
+            IGPValue extentValue ;
             IArray lasPntInfos = new ArrayClass();
             IProgressor progressor = null;
             ILasFile lasFile = null;
-            ILongArray removedFiles = new LongArrayClass();
-            IXyzArray dummyArray = new XyzArrayClass();
-            ILongArray dummyArray1 = new LongArrayClass();
-            ILongArray dummyArray2 = new LongArrayClass();
+            ILongArray fileIds = new LongArrayClass();
+            IXyzArray pointLocations = new XyzArrayClass();
+            ILongArray codeArray = new LongArrayClass();
+            ILongArray intensityArray = new LongArrayClass();
             IRgbArray rgbArray = new RgbArrayClass();
-            ILongArray dummyArray3 = new LongArrayClass();
+            ILongArray nirArray = new LongArrayClass();
             byte[] dummyByteArr = new byte[0];
             int red = -1;
             int green = -1;
             int blue = -1;
             int nir = -1;
-            int numFilesProcessed = 0;
+            int numFilesToProcess = 0;
             // Number of point-info slots handed to NextLasInfo; each call fills at most this many
             // and reports the count used.
             int lasBlockSize = 5000;
-            string rasFileName = "" ;
-            string lasFileName = "" ;
+            string outLasFileName = "" ;
+            string appendString = "" ;
             string folderName = "" ;
-            string inputLasName = "" ;
+            string outLasdName = "" ;
             string outFolier = "" ;
             // These defaults are overwritten from the parameters before use.
             bool rearrange = true;
@@ -126,7 +126,7 @@ namespace DDDAnalystSampleTools
             bool exportAll = false;
             // True means clip each tile to the processing extent; false means write the whole
             // tile.
-            bool rgbOut = true;
+            bool clipToExtent = true;
             bool cancel = false;
             try
             {
@@ -160,25 +160,25 @@ namespace DDDAnalystSampleTools
                 // output off below.
                 if (!gpValue7.IsEmpty())
                     nir = ((IGPLong)gpValue7).Value - 1;
-                // An empty suffix leaves lasFileName as "", so output names keep the input tile
+                // An empty suffix leaves appendString as "", so output names keep the input tile
                 // name unchanged.
                 if(!String.IsNullOrEmpty(gpValue8.GetAsText()))
-					lasFileName = gpValue8.GetAsText();
+					appendString = gpValue8.GetAsText();
 
                 rearrange = ((IGPBoolean)gpValue10).Value;
                 zlasOut = ((IGPBoolean)gpValue11).Value;
                 calcStat = ((IGPBoolean)gpValue12).Value;
                 // Parameter 12 is "export entire files", so checking it turns clipping off.
-                rgbOut = !((IGPBoolean)gpValue13).Value;
+                clipToExtent = !((IGPBoolean)gpValue13).Value;
                 // An output .lasd is built only when parameter 8 has a value; its name gets
                 // ".lasd" if typed without an extension.
                 if(!gpParam9.Value.IsEmpty())
                 {
-                    IDataElement outputFolder = gpValue9 as IDataElement;
-                    inputLasName = outputFolder.Name;
-                    if(!System.IO.Path.HasExtension(inputLasName))
-                        inputLasName = System.IO.Path.ChangeExtension(inputLasName, ".lasd");
-                    outFolier = outputFolder.GetPath();
+                    IDataElement outLasdElement = gpValue9 as IDataElement;
+                    outLasdName = outLasdElement.Name;
+                    if(!System.IO.Path.HasExtension(outLasdName))
+                        outLasdName = System.IO.Path.ChangeExtension(outLasdName, ".lasd");
+                    outFolier = outLasdElement.GetPath();
                     outLasDS = new LasDataset();
                     outLasDSEdit = (ILasDatasetEdit)outLasDS;
                 }
@@ -192,10 +192,10 @@ namespace DDDAnalystSampleTools
                 // The extent environment may arrive as an IGPExtent or a GPEnvelope; only an
                 // explicit, non-empty value becomes the processing envelope, otherwise the whole
                 // LAS dataset extent is used.
-                lasExtent = envMgr.FindEnvironment("extent").Value;
-                if (lasExtent is IGPExtent)
+                extentValue = envMgr.FindEnvironment("extent").Value;
+                if (extentValue is IGPExtent)
                 {
-                    inGpExtent = (IGPExtent)lasExtent;
+                    inGpExtent = (IGPExtent)extentValue;
                     clientEnv = inGpExtent.GetExtent(out extentEnum);
                     if (extentEnum == esriGPExtentEnum.esriGPExtentValue
                         && !((IGPValue)inGpExtent).GetAsText().Equals(""))
@@ -209,11 +209,11 @@ namespace DDDAnalystSampleTools
                         procEnv.YMax = clientEnv.YMax;
                     }
                 }
-                else if (lasExtent is GPEnvelope)
+                else if (extentValue is GPEnvelope)
                 {
                     IEnvelope clientEnv2;
                     esriGPExtentEnum extentEnum2;
-                    clientEnv2 = ((IGPUtilities2)m_GPUtilities).GetExtent(lasExtent, out extentEnum2);
+                    clientEnv2 = ((IGPUtilities2)m_GPUtilities).GetExtent(extentValue, out extentEnum2);
                     if (clientEnv2 != null)
                     {
                         procEnv = new EnvelopeClass();
@@ -238,14 +238,14 @@ namespace DDDAnalystSampleTools
                     // extent, since points off the raster get no color.
                     if(exportAll || (!relOp.Disjoint(dsExt) && !relOp.Disjoint(rasExt)))
                     {
-                        numFilesProcessed++;
+                        numFilesToProcess++;
                     }
   
                 }
                 progressor = TrackCancel.Progressor;
                 IStepProgressor stepProg = (IStepProgressor)progressor;
                 stepProg.StepValue = 1;
-                stepProg.MaxRange = numFilesProcessed;
+                stepProg.MaxRange = numFilesToProcess;
                 progressor.Show();
                 // One writer is reused for every tile; InitWriter re-targets it to a new file each
                 // time.
@@ -269,29 +269,29 @@ namespace DDDAnalystSampleTools
                     if(exportAll || (!relOp.Disjoint(dsExt) && !relOp.Disjoint(rasExt)))
                     {
                         processedFiles++;
-                        progressor.Message = "Processing file " + processedFiles + " of " + numFilesProcessed + "...";
+                        progressor.Message = "Processing file " + processedFiles + " of " + numFilesToProcess + "...";
 	                    // Output name is the input tile name in the output folder, forced to
 	                    // ".las" because the writer is given a .las path even when zLAS output is
 	                    // chosen.
-	                    rasFileName =  System.IO.Path.GetFileName(lasFile.Name);
-                        rasFileName = System.IO.Path.Combine(folderName, rasFileName);
-                        if(System.IO.Path.GetExtension(rasFileName) == ".zlas")
-                            rasFileName = System.IO.Path.ChangeExtension(rasFileName,".las");
+	                    outLasFileName =  System.IO.Path.GetFileName(lasFile.Name);
+                        outLasFileName = System.IO.Path.Combine(folderName, outLasFileName);
+                        if(System.IO.Path.GetExtension(outLasFileName) == ".zlas")
+                            outLasFileName = System.IO.Path.ChangeExtension(outLasFileName,".las");
 	                    // The suffix goes between name and extension, e.g. "tile1.zlas" with
 	                    // "_colorized" becomes "tile1_colorized.las".
-	                    if (lasFileName != "")
+	                    if (appendString != "")
 	                    {
-		                    string inputLasName1 = System.IO.Path.GetFileNameWithoutExtension(rasFileName);
-		                    string inputLasName2 = System.IO.Path.GetExtension(rasFileName);
-		                    rasFileName = System.IO.Path.Combine(folderName, inputLasName1 + lasFileName + inputLasName2);
+		                    string outBaseName = System.IO.Path.GetFileNameWithoutExtension(outLasFileName);
+		                    string outExtension = System.IO.Path.GetExtension(outLasFileName);
+		                    outLasFileName = System.IO.Path.Combine(folderName, outBaseName + appendString + outExtension);
 	                    }
                         IEnvelope ptExt = null;
                         // NIR is written only when a NIR band was given; this decides point format
                         // and record layout in InitWriter.
                         bool hasNIR = nir == -1 ? false : true;
-                        InitWriter(lasWriter, lasDS, i, rasFileName, rearrange, zlasOut, hasNIR, false);
+                        InitWriter(lasWriter, lasDS, i, outLasFileName, rearrange, zlasOut, hasNIR, false);
                         // create area of interest only if we dont want the whole tile(s) exported
-                        if (!rgbOut)
+                        if (!clipToExtent)
                             ptExt = fileExt;
                         else
                         {
@@ -310,14 +310,14 @@ namespace DDDAnalystSampleTools
                         
                         // The same envelope object is reused as the filter's area of interest for
                         // every tile.
-                        pnt.PutCoords(ptExt.XMin, ptExt.YMin, 
+                        aoiEnvelope.PutCoords(ptExt.XMin, ptExt.YMin, 
                             ptExt.XMax, ptExt.YMax);
-						lasFilter.AreaOfInterest = pnt;
+						lasFilter.AreaOfInterest = aoiEnvelope;
 						//execute the GetLasPoints / and get the stuff out of it and pass it into the lasWriter
 
-						removedFiles.RemoveAll();
-                        removedFiles.Add(i);
-                        IEnumLasPoint ptEnum = ptCloud2.GetLasPointsExt(null, removedFiles, (ILasPointFilter)lasFilter, 1, 1);
+						fileIds.RemoveAll();
+                        fileIds.Add(i);
+                        IEnumLasPoint ptEnum = ptCloud2.GetLasPointsExt(null, fileIds, (ILasPointFilter)lasFilter, 1, 1);
 
 						int ptCount = 0;
 						ptEnum.NextLasInfo(lasPntInfos, out ptCount) ;
@@ -336,64 +336,64 @@ namespace DDDAnalystSampleTools
 								// Map coordinates become column and row; this relies on LAS and
 								// raster sharing a spatial reference, which UpdateMessages checks.
 								inRaster.MapToPixel(wksPnt.X, wksPnt.Y, out c, out r);
-								RGB32 dummyColor;
+								RGB32 color;
 								object pixVal = inRaster.GetPixelValue(red, c, r);
 								// Pixel values are converted to int as read, with no rescaling; a
 								// 16-bit raster gives 16-bit colors and an 8-bit raster stays
 								// 0-255.
-								dummyColor.Red = System.Convert.ToInt32(pixVal);
+								color.Red = System.Convert.ToInt32(pixVal);
 								pixVal = inRaster.GetPixelValue(green, c, r);
-								dummyColor.Green = System.Convert.ToInt32(pixVal);
+								color.Green = System.Convert.ToInt32(pixVal);
 								pixVal = inRaster.GetPixelValue(blue, c, r);
-								dummyColor.Blue = System.Convert.ToInt32(pixVal);
+								color.Blue = System.Convert.ToInt32(pixVal);
 								if (hasNIR)
 								{
 									pixVal = inRaster.GetPixelValue(nir, c, r);
 									int nirVal = System.Convert.ToInt32(pixVal);
                                     // NIR values are appended in step with the other arrays, so
                                     // all arrays stay index-aligned per point.
-                                    dummyArray3.Add(nirVal);
+                                    nirArray.Add(nirVal);
 								}
 								// Five parallel arrays build one batch; index k in each belongs to
 								// the same point.
-								dummyArray.Add(ref wksPnt);
-								dummyArray1.Add((int)(p.ClassCode));
-								dummyArray2.Add(p.Intensity);
-								rgbArray.Add(ref dummyColor);
+								pointLocations.Add(ref wksPnt);
+								codeArray.Add((int)(p.ClassCode));
+								intensityArray.Add(p.Intensity);
+								rgbArray.Add(ref color);
 
 								// Flush once a batch passes 10000, so each full batch written
 								// holds 10001 points; all arrays are cleared together to stay
 								// aligned.
-								if (dummyArray.Count > 10000)
+								if (pointLocations.Count > 10000)
 								{
                                     // The NIR array is passed only when NIR is on; otherwise null
                                     // keeps the writer to RGB records.
                                     if(!hasNIR)
-									    lasWriter.AddPoints (dummyArray, dummyArray2, dummyArray1, null, null, rgbArray, null, ref dummyByteArr);
+									    lasWriter.AddPoints (pointLocations, intensityArray, codeArray, null, null, rgbArray, null, ref dummyByteArr);
                                     else
-                                        lasWriter.AddPoints (dummyArray, dummyArray2, dummyArray1, null, null, rgbArray, dummyArray3, ref dummyByteArr);
-									dummyArray.RemoveAll();
-									dummyArray2.RemoveAll();
-									dummyArray1.RemoveAll();
+                                        lasWriter.AddPoints (pointLocations, intensityArray, codeArray, null, null, rgbArray, nirArray, ref dummyByteArr);
+									pointLocations.RemoveAll();
+									intensityArray.RemoveAll();
+									codeArray.RemoveAll();
 									rgbArray.RemoveAll();
-									dummyArray3.RemoveAll();
+									nirArray.RemoveAll();
 								}
 							}
 							ptEnum.NextLasInfo(lasPntInfos, out ptCount) ;
 						}
 
 						// Add in any left over partial bulk set.
-						if (dummyArray.Count > 0)
+						if (pointLocations.Count > 0)
 						{
                             if(!hasNIR)
-							    lasWriter.AddPoints(dummyArray, dummyArray2, dummyArray1, null, null, rgbArray, null, ref dummyByteArr);
+							    lasWriter.AddPoints(pointLocations, intensityArray, codeArray, null, null, rgbArray, null, ref dummyByteArr);
                             else
-                                lasWriter.AddPoints(dummyArray, dummyArray2, dummyArray1, null, null, rgbArray, dummyArray3, ref dummyByteArr);
-							dummyArray.RemoveAll();
-							dummyArray2.RemoveAll();
-							dummyArray1.RemoveAll();
+                                lasWriter.AddPoints(pointLocations, intensityArray, codeArray, null, null, rgbArray, nirArray, ref dummyByteArr);
+							pointLocations.RemoveAll();
+							intensityArray.RemoveAll();
+							codeArray.RemoveAll();
 							rgbArray.RemoveAll();
-                            dummyArray3.RemoveAll();
+                            nirArray.RemoveAll();
 						}
 
 						// Finish the LAS file.
@@ -402,13 +402,13 @@ namespace DDDAnalystSampleTools
                         // With zLAS output the file on disk carries ".zlas", so the dataset must
                         // be given that name.
                         if (zlasOut)
-                            rasFileName = System.IO.Path.ChangeExtension(rasFileName,".zlas");
+                            outLasFileName = System.IO.Path.ChangeExtension(outLasFileName,".zlas");
 						if(outLasDS != null)
-	                    	outLasDSEdit.AddFile(rasFileName);
+	                    	outLasDSEdit.AddFile(outLasFileName);
 						// zLAS files are not added to the statistics dataset, because statistics
 						// run only for LAS output.
 						if(calcStat && !zlasOut && outLasDS == null)
-							outLasDSEdit2.AddFile(rasFileName);
+							outLasDSEdit2.AddFile(outLasFileName);
 						stepProg.Step();
 						// Cancel is checked only after a tile is finished, so a tile in progress
 						// is always completed.
@@ -435,7 +435,7 @@ namespace DDDAnalystSampleTools
                 // The output dataset is written into the folder chosen for parameter 8 under the
                 // name resolved above.
                 if(outLasDS != null)
-                    outLasDS.SaveAs(System.IO.Path.Combine(outFolier, inputLasName), false);
+                    outLasDS.SaveAs(System.IO.Path.Combine(outFolier, outLasdName), false);
 
             }
             catch(Exception ex)
@@ -456,13 +456,13 @@ namespace DDDAnalystSampleTools
                 if (lasFilter != null) Marshal.ReleaseComObject(lasFilter);
                 if (outLasDS2 != null) Marshal.ReleaseComObject(outLasDS2);
                 if (lasWriter != null) Marshal.ReleaseComObject(lasWriter);
-                if (removedFiles != null) Marshal.ReleaseComObject(removedFiles);
+                if (fileIds != null) Marshal.ReleaseComObject(fileIds);
                 if (lasPntInfos != null) Marshal.ReleaseComObject(lasPntInfos);
-                if (dummyArray != null) Marshal.ReleaseComObject(dummyArray);
-                if (dummyArray1 != null) Marshal.ReleaseComObject(dummyArray1);
-                if (dummyArray2 != null) Marshal.ReleaseComObject(dummyArray2);
+                if (pointLocations != null) Marshal.ReleaseComObject(pointLocations);
+                if (codeArray != null) Marshal.ReleaseComObject(codeArray);
+                if (intensityArray != null) Marshal.ReleaseComObject(intensityArray);
                 if (rgbArray != null) Marshal.ReleaseComObject(rgbArray);
-                if (dummyArray3 != null) Marshal.ReleaseComObject(dummyArray3);
+                if (nirArray != null) Marshal.ReleaseComObject(nirArray);
             }
         }
 
@@ -783,17 +783,17 @@ namespace DDDAnalystSampleTools
 
                 // Derived output that repeats the output folder so later tools in a model can
                 // depend on it.
-                IGPParameterEdit3 derivedLasDS = new GPParameterClass() as IGPParameterEdit3;
-                derivedLasDS.DataType = new DEFolderType() as IGPDataType;
-                derivedLasDS.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
-                derivedLasDS.DisplayName = "Output LAS Folder";
-                derivedLasDS.Name = "derived_las_folder";
-                derivedLasDS.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
+                IGPParameterEdit3 derivedLasFolder = new GPParameterClass() as IGPParameterEdit3;
+                derivedLasFolder.DataType = new DEFolderType() as IGPDataType;
+                derivedLasFolder.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
+                derivedLasFolder.DisplayName = "Output LAS Folder";
+                derivedLasFolder.Name = "derived_las_folder";
+                derivedLasFolder.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
                 IGPSchema schema = new GPFeatureSchemaClass();
                 schema.CloneDependency = true;
-                derivedLasDS.Schema = schema;
-                derivedLasDS.AddDependency("output_las_folder");
-                parameters.Add(derivedLasDS);
+                derivedLasFolder.Schema = schema;
+                derivedLasFolder.AddDependency("output_las_folder");
+                parameters.Add(derivedLasFolder);
 
                 return parameters;
             }
@@ -813,7 +813,7 @@ namespace DDDAnalystSampleTools
             if(!gpValue.IsEmpty() && !gpValue2.IsEmpty())
             {
                 ILasDataset lasDS = null;
-                IRaster2 a2Raster = null;
+                IRaster2 inRaster = null;
 
 				if (gpValue is DELasDataset)
 					lasDS = (ILasDataset)m_GPUtilities.OpenDataset(gpValue);
@@ -825,21 +825,21 @@ namespace DDDAnalystSampleTools
 				}
 
 				if(gpValue2 is DERasterDataset)
-					a2Raster = (IRaster2)((IRasterDataset)m_GPUtilities.OpenDataset(gpValue2)).CreateDefaultRaster();
+					inRaster = (IRaster2)((IRasterDataset)m_GPUtilities.OpenDataset(gpValue2)).CreateDefaultRaster();
 				else
 				{
 					IRasterLayer rasterLayer = (IRasterLayer)m_GPUtilities.DecodeLayer(gpValue2);
-					a2Raster = (IRaster2)rasterLayer.Raster;
+					inRaster = (IRaster2)rasterLayer.Raster;
 					Marshal.ReleaseComObject(rasterLayer);
 				}
-                ISpatialReference rasterSpatRef = ((IRasterProps)a2Raster).SpatialReference;
+                ISpatialReference rasterSpatRef = ((IRasterProps)inRaster).SpatialReference;
                 if(!((ICompareCoordinateSystems)lasDS.SpatialReference).IsEqualNoVCS(rasterSpatRef))
 	            {
 		            ((IGPMessageManager)m_GPUtilities).SetMessageText(
 			            esriGPMessageType.esriGPMessageTypeError, 152,
 			            "LAS and raster spatial references are different.", 1, Messages);
 				}
-				Marshal.ReleaseComObject(a2Raster);
+				Marshal.ReleaseComObject(inRaster);
 				Marshal.ReleaseComObject(lasDS);
             }
         }
@@ -856,7 +856,7 @@ namespace DDDAnalystSampleTools
             IGPValue asZLas = m_GPUtilities.UnpackGPValue(asZLasParam);
             // Parameter 11 (statistics) is disabled while zLAS output is on, matching Execute,
             // which computes statistics only for LAS output.
-            IGPParameter folderParam = (IGPParameter)paramvalues.get_Element(11);
+            IGPParameter calcStatsParam = (IGPParameter)paramvalues.get_Element(11);
 
             string lasdName = gpValue.GetAsText();
             if(!System.IO.Path.HasExtension(lasdName))
@@ -866,8 +866,8 @@ namespace DDDAnalystSampleTools
                 m_GPUtilities.PackGPValue(gpValue, gpParam);
             }
 
-            IGPParameterEdit folderParamEdit = (IGPParameterEdit)folderParam;
-            folderParamEdit.Enabled = !((IGPBoolean)asZLas).Value;         
+            IGPParameterEdit calcStatsParamEdit = (IGPParameterEdit)calcStatsParam;
+            calcStatsParamEdit.Enabled = !((IGPBoolean)asZLas).Value;         
         }
 
         public IGPMessages Validate(IArray paramvalues, bool updateValues, IGPEnvironmentManager envMgr)
