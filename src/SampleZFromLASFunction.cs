@@ -65,12 +65,12 @@ namespace DDDAnalystSampleTools
             //------------------------------------------------
             //  Process the parameters
             //
-            IGPParameter inP3DGLyrParam = (IGPParameter)paramvalues.get_Element(0);
-            IGPValue inP3DGLyrValue = m_GPUtilities.UnpackGPValue(inP3DGLyrParam);
-            IGPParameter inP3DDriverParam = (IGPParameter)paramvalues.get_Element(1);
-            IGPValue inP3DDriverValue = m_GPUtilities.UnpackGPValue(inP3DDriverParam);
-            IGPParameter pcLASDatasetParam = (IGPParameter)paramvalues.get_Element(2);
-            IGPValue pcLASDatasetValue = m_GPUtilities.UnpackGPValue(pcLASDatasetParam);
+            IGPParameter inFeaturesParam = (IGPParameter)paramvalues.get_Element(0);
+            IGPValue inFeaturesValue = m_GPUtilities.UnpackGPValue(inFeaturesParam);
+            IGPParameter inLasParam = (IGPParameter)paramvalues.get_Element(1);
+            IGPValue inLasValue = m_GPUtilities.UnpackGPValue(inLasParam);
+            IGPParameter outFCParam = (IGPParameter)paramvalues.get_Element(2);
+            IGPValue outFCValue = m_GPUtilities.UnpackGPValue(outFCParam);
             IGPParameter searchDistParam = (IGPParameter)paramvalues.get_Element(3);
             IGPValue searchDistValue = m_GPUtilities.UnpackGPValue(searchDistParam);
             IGPParameter maxSearchDistParam = (IGPParameter)paramvalues.get_Element(4);
@@ -111,19 +111,19 @@ namespace DDDAnalystSampleTools
             try
             {
                 // Open the input features either as a feature class or as a layer.
-                if (inP3DGLyrValue is ESRI.ArcGIS.Geodatabase.DEFeatureClass) {
-                    inFC = (IFeatureClass)m_GPUtilities.OpenDataset(inP3DGLyrValue);
+                if (inFeaturesValue is ESRI.ArcGIS.Geodatabase.DEFeatureClass) {
+                    inFC = (IFeatureClass)m_GPUtilities.OpenDataset(inFeaturesValue);
                 } else {
-                    m_GPUtilities.DecodeFeatureLayer(inP3DGLyrValue, out inFC, out queryFilter);
+                    m_GPUtilities.DecodeFeatureLayer(inFeaturesValue, out inFC, out queryFilter);
                 }
 
                 // Open the LAS Dataset either directly or through its layer.
-                if (inP3DDriverValue is ESRI.ArcGIS.DataSourcesFile.DELasDataset) {
-                    pcLASDataset = (ILasDataset)m_GPUtilities.OpenDataset(inP3DDriverValue);
+                if (inLasValue is ESRI.ArcGIS.DataSourcesFile.DELasDataset) {
+                    pcLASDataset = (ILasDataset)m_GPUtilities.OpenDataset(inLasValue);
                     lasFilter =  new LasFilterClass();
                 } else {
                   ILasDatasetLayer mylasLayer;
-                  mylasLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(inP3DDriverValue);
+                  mylasLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(inLasValue);
                   pcLASDataset = mylasLayer.Dataset;
                   // The layer's filter is cloned so that changing its area of interest for each
                   // vertex does not change the layer itself.
@@ -183,11 +183,11 @@ namespace DDDAnalystSampleTools
               }
 
               // Replace the output feature class if it already exists.
-              if (m_GPUtilities.Exists(pcLASDatasetValue)) {
-                  m_GPUtilities.Delete(pcLASDatasetValue);
+              if (m_GPUtilities.Exists(outFCValue)) {
+                  m_GPUtilities.Delete(outFCValue);
               }
 
-              IDataElement outElement = pcLASDatasetValue as IDataElement;
+              IDataElement outElement = outFCValue as IDataElement;
               string outName = outElement.Name;
               IFeatureClassName outFCName = (IFeatureClassName)((IGPUtilities)new GPUtilitiesClass()).CreateFeatureClassName(outElement.CatalogPath);
               IFeatureWorkspace outWorkspace = (IFeatureWorkspace)((IName)((IDatasetName)outFCName).WorkspaceName).Open();
@@ -406,7 +406,7 @@ namespace DDDAnalystSampleTools
 					// not needed for the other methods.
 					if (zMethod == 4)
 					{
-						WKSPointZ thisPt = (WKSPointZ)points[i];
+						WKSPointZ thisPt = points[i];
 						// Squared distance is enough for picking the nearest point and avoids a
 						// square root per point.
 						double newDist = Math.Pow((pt.X - thisPt.X), 2) + Math.Pow((pt.Y - thisPt.Y), 2);
@@ -840,12 +840,12 @@ namespace DDDAnalystSampleTools
       IGPParameter inputParam = (IGPParameter)paramvalues.get_Element(0);
       IGPValue inputValue = m_GPUtilities.UnpackGPValue(inputParam);
 
-      IGPParameter lasInput_Dataset = (IGPParameter)paramvalues.get_Element(2);
-      IGPValue lasInput_Dataset_value = m_GPUtilities.UnpackGPValue(lasInput_Dataset);
+      IGPParameter outputParam = (IGPParameter)paramvalues.get_Element(2);
+      IGPValue outputValue = m_GPUtilities.UnpackGPValue(outputParam);
       //
       // Generate a default output value here to supply to the internal validation
       //
-      if ((!(lasInput_Dataset.Altered)) && (lasInput_Dataset_value.IsEmpty()))
+      if ((!(outputParam.Altered)) && (outputValue.IsEmpty()))
       {
          IDataElement elem = pEnvMgr.FindEnvironment("scratchWorkspace").Value as IDataElement;
          string extension = "";
@@ -872,9 +872,9 @@ namespace DDDAnalystSampleTools
             if (elem.Type == "DEFolder") extension = "shp";
             else extension = "";
           }
-      IGPValue newOutputValue = m_GPUtilities.GenerateDefaultOutputValue(pEnvMgr, Name, lasInput_Dataset, 
+      IGPValue newOutputValue = m_GPUtilities.GenerateDefaultOutputValue(pEnvMgr, Name, outputParam, 
          inputValue, extension, 27);
-      m_GPUtilities.PackGPValue(newOutputValue, lasInput_Dataset);
+      m_GPUtilities.PackGPValue(newOutputValue, outputParam);
       }
     }
 
