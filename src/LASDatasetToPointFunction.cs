@@ -74,12 +74,12 @@ namespace DDDAnalystSampleTools
             ESRI.ArcGIS.GeoDatabaseExtensions.ILasDataset pLasDs = null;
             ESRI.ArcGIS.GeoDatabaseExtensions.ILasFilter pLasFilter = null;
             ESRI.ArcGIS.Geometry.ISpatialReference pLasDsSR = null;
-            ESRI.ArcGIS.Geoprocessing.IGPEnvironment pOutCoordEnv = null;
+            ESRI.ArcGIS.Geoprocessing.IGPEnvironment pExtentEnv = null;
             ESRI.ArcGIS.Geoprocessing.IGPExtent pGpExtent = null;
             ESRI.ArcGIS.Geometry.IEnvelope pEnv = null;
-            ESRI.ArcGIS.Geometry.Envelope pOutCoord = null;
+            ESRI.ArcGIS.Geometry.Envelope pExtent = null;
             ESRI.ArcGIS.Geoprocessing.esriGPExtentEnum pGpExtentType;
-            ESRI.ArcGIS.Geodatabase.IGPValue pOutCoordVal = null;
+            ESRI.ArcGIS.Geodatabase.IGPValue pExtentVal = null;
 
             // TrackCancel Feedback
             ESRI.ArcGIS.esriSystem.IProgressor pProgressor = null;
@@ -125,48 +125,48 @@ namespace DDDAnalystSampleTools
                     outputAllAttributes = ((ESRI.ArcGIS.Geoprocessing.IGPBoolean)(pAllAttr)).Value;
                 }
 
-                pOutCoordEnv = envMgr.FindEnvironment("extent");
-                pOutCoordVal = pOutCoordEnv.Value;
+                pExtentEnv = envMgr.FindEnvironment("extent");
+                pExtentVal = pExtentEnv.Value;
 
-                if (pOutCoordVal is ESRI.ArcGIS.Geoprocessing.IGPExtent)
+                if (pExtentVal is ESRI.ArcGIS.Geoprocessing.IGPExtent)
                 {
                     // set to the env extent
-                    pGpExtent = (ESRI.ArcGIS.Geoprocessing.IGPExtent)pOutCoordVal;
+                    pGpExtent = (ESRI.ArcGIS.Geoprocessing.IGPExtent)pExtentVal;
 
                     pEnv = pGpExtent.GetExtent(out pGpExtentType);
 
                     // Only an explicit extent value with non-empty text limits the area. Any other
-                    // extent type leaves pOutCoord null and no area limit is applied.
+                    // extent type leaves pExtent null and no area limit is applied.
                     if (pGpExtentType == ESRI.ArcGIS.Geoprocessing.esriGPExtentEnum.esriGPExtentValue && !((ESRI.ArcGIS.Geodatabase.IGPValue)(pGpExtent)).GetAsText().Equals(""))
                     {
                         // feature extent
-                        pOutCoord = new ESRI.ArcGIS.Geometry.EnvelopeClass();
+                        pExtent = new ESRI.ArcGIS.Geometry.EnvelopeClass();
 
                         // setup the input envelope
-                        pOutCoord.XMin = pEnv.XMin;
+                        pExtent.XMin = pEnv.XMin;
                         // Only X and Y bounds are copied into the new envelope. Its other
                         // properties, including spatial reference, are not taken from the setting.
-                        pOutCoord.XMax = pEnv.XMax;
-                        pOutCoord.YMin = pEnv.YMin;
-                        pOutCoord.YMax = pEnv.YMax;
+                        pExtent.XMax = pEnv.XMax;
+                        pExtent.YMin = pEnv.YMin;
+                        pExtent.YMax = pEnv.YMax;
                     }
                 }
-                else if (pOutCoordVal is ESRI.ArcGIS.Geoprocessing.GPEnvelope)
+                else if (pExtentVal is ESRI.ArcGIS.Geoprocessing.GPEnvelope)
                 {
                     ESRI.ArcGIS.Geoprocessing.esriGPExtentEnum gpExtentType;
 
-                    // A null envelope leaves pOutCoord null, so no area limit is applied.
-                    ESRI.ArcGIS.Geometry.IEnvelope pOutEnvelope = ((ESRI.ArcGIS.Geoprocessing.IGPUtilities2)m_GPUtilities).GetExtent(pOutCoordVal, out gpExtentType);
+                    // A null envelope leaves pExtent null, so no area limit is applied.
+                    ESRI.ArcGIS.Geometry.IEnvelope pOutEnvelope = ((ESRI.ArcGIS.Geoprocessing.IGPUtilities2)m_GPUtilities).GetExtent(pExtentVal, out gpExtentType);
 
                     if (pOutEnvelope != null)
                     {
-                        pOutCoord = new ESRI.ArcGIS.Geometry.EnvelopeClass();
+                        pExtent = new ESRI.ArcGIS.Geometry.EnvelopeClass();
 
                         // setup the input envelope
-                        pOutCoord.XMin = pOutEnvelope.XMin;
-                        pOutCoord.XMax = pOutEnvelope.XMax;
-                        pOutCoord.YMin = pOutEnvelope.YMin;
-                        pOutCoord.YMax = pOutEnvelope.YMax;
+                        pExtent.XMin = pOutEnvelope.XMin;
+                        pExtent.XMax = pOutEnvelope.XMax;
+                        pExtent.YMin = pOutEnvelope.YMin;
+                        pExtent.YMax = pOutEnvelope.YMax;
                     }
                 }
 
@@ -179,11 +179,11 @@ namespace DDDAnalystSampleTools
 
                 // Use extent derived above to limit the extent that we're building
                 //
-                if (pOutCoord != null)
+                if (pExtent != null)
                 {
                     // Replaces the null area of interest from either branch above with the extent
                     // setting.
-                    pLasFilter.AreaOfInterest = pOutCoord;
+                    pLasFilter.AreaOfInterest = pExtent;
                 }
 
                 ESRI.ArcGIS.GeoDatabaseExtensions.ILasPointCloud pPntCloud = (ESRI.ArcGIS.GeoDatabaseExtensions.ILasPointCloud)pLasDs;
@@ -204,7 +204,7 @@ namespace DDDAnalystSampleTools
                 // Point count used for the budget check and the progress range. The high-accuracy
                 // path reads every point that passes the filter, so the data is read twice in
                 // total. The other path is only an estimate for the area of interest.
-                double jjj = 0;
+                double pointCount = 0;
                 if (budgetTestAccuracy)
                 {
                     ESRI.ArcGIS.GeoDatabaseExtensions.IEnumLasPoint lasPts = pPntCloud.GetLasPoints(null, (ESRI.ArcGIS.GeoDatabaseExtensions.ILasPointFilter)pLasFilter, 1, 1);
@@ -214,7 +214,7 @@ namespace DDDAnalystSampleTools
                     lasPts.NextLasInfo(pPts, out fetchCnt);
                     while (fetchCnt > 0)
                     {
-                        jjj = jjj + fetchCnt;
+                        pointCount = pointCount + fetchCnt;
                         lasPts.NextLasInfo(pPts, out fetchCnt);
                     }
                 }
@@ -222,12 +222,12 @@ namespace DDDAnalystSampleTools
                 {
                     // The area of interest may be null here, in which case the estimate covers the
                     // whole dataset.
-                    jjj = pPntCloud.EstimatePointCount(pLasFilter.AreaOfInterest);
+                    pointCount = pPntCloud.EstimatePointCount(pLasFilter.AreaOfInterest);
                 }
 
                 // The comparison is strict, so a count equal to the budget passes. With the
                 // default budget, 3,000,000 points are written and 3,000,001 are rejected.
-                if (jjj > pCntVal)
+                if (pointCount > pCntVal)
                 {
                     // Set before the throw so the catch block does not add a second, empty error
                     // after this message.
@@ -358,7 +358,7 @@ namespace DDDAnalystSampleTools
                 int progressCnt = 100;
 
                 ((ESRI.ArcGIS.esriSystem.IStepProgressor)pProgressor).StepValue = progressCnt;
-                ((ESRI.ArcGIS.esriSystem.IStepProgressor)pProgressor).MaxRange = (int)jjj;
+                ((ESRI.ArcGIS.esriSystem.IStepProgressor)pProgressor).MaxRange = (int)pointCount;
 
                 pProgressor.Show();
 
@@ -504,9 +504,9 @@ namespace DDDAnalystSampleTools
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(pProgressor);
                 }
 
-                if (pOutCoordEnv != null)
+                if (pExtentEnv != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutCoordEnv);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pExtentEnv);
                 }
 
                 if (pGpExtent != null)
@@ -519,9 +519,9 @@ namespace DDDAnalystSampleTools
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(pEnv);
                 }
 
-                if (pOutCoord != null)
+                if (pExtent != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pOutCoord);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pExtent);
                 }
 
                 if (pLasDs != null)
@@ -775,16 +775,16 @@ namespace DDDAnalystSampleTools
                 {
                     // Input value parameter can be a LAS Dataset or a LAS Layer, so both cases are handled
                     ESRI.ArcGIS.GeoDatabaseExtensions.ILasDataset inLasDs;
-                    ESRI.ArcGIS.Geodatabase.IGPValue pInputParam = m_GPUtilities.UnpackGPValue(pInputArg);
-                    if (pInputParam is ESRI.ArcGIS.DataSourcesFile.DELasDataset)
+                    ESRI.ArcGIS.Geodatabase.IGPValue pInputValue = m_GPUtilities.UnpackGPValue(pInputArg);
+                    if (pInputValue is ESRI.ArcGIS.DataSourcesFile.DELasDataset)
                     {
-                        string lasDatasetFile = ((ESRI.ArcGIS.Geodatabase.IDataElement)pInputParam).CatalogPath;
+                        string lasDatasetFile = ((ESRI.ArcGIS.Geodatabase.IDataElement)pInputValue).CatalogPath;
                         inLasDs = new ESRI.ArcGIS.GeoDatabaseExtensions.LasDatasetClass();
                         inLasDs.Init(lasDatasetFile);
                     }
                     else
                     {
-                        ESRI.ArcGIS.Carto.ILasDatasetLayer pLasLayer = (ESRI.ArcGIS.Carto.ILasDatasetLayer)m_GPUtilities.DecodeLayer(pInputParam);
+                        ESRI.ArcGIS.Carto.ILasDatasetLayer pLasLayer = (ESRI.ArcGIS.Carto.ILasDatasetLayer)m_GPUtilities.DecodeLayer(pInputValue);
                         inLasDs = pLasLayer.Dataset;
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(pLasLayer);
                     }
