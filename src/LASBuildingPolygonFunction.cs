@@ -63,7 +63,7 @@ namespace DDDAnalystSampleTools
             IEnvelope argsextent = null;
             IEnvelope aoi = null;
             esriGPExtentEnum type;
-            IGPValue extentFC=null;
+            IGPValue extentValue=null;
             IFeatureClass outFC = null;
             double clusterDistance = 0;
             double minHoleArea = 0;
@@ -140,14 +140,14 @@ namespace DDDAnalystSampleTools
                 }
 
                 // Get current analysis extent
-                extentFC = envMgr.FindEnvironment("extent").Value;
+                extentValue = envMgr.FindEnvironment("extent").Value;
 
                 // A real extent setting replaces the dataset extent, and only then is
                 // processAllFile cleared. In every other case all files are processed over the
                 // dataset's full extent.
-                if (extentFC is IGPExtent)
+                if (extentValue is IGPExtent)
                 {
-                    dataAoi = (IGPExtent)extentFC;
+                    dataAoi = (IGPExtent)extentValue;
                     argsextent = dataAoi.GetExtent(out type);
                     // Only an extent given as explicit coordinates is used. Other extent settings,
                     // or an empty text form, fall back to the dataset extent.
@@ -162,11 +162,11 @@ namespace DDDAnalystSampleTools
                         processAllFile = false;
                     }
                 }
-                else if (extentFC is GPEnvelope)
+                else if (extentValue is GPEnvelope)
                 {
                     IEnvelope gpEnvelope;
                     esriGPExtentEnum envelopeType;
-                    gpEnvelope = ((IGPUtilities2)m_GPUtilities).GetExtent (extentFC, out envelopeType);
+                    gpEnvelope = ((IGPUtilities2)m_GPUtilities).GetExtent (extentValue, out envelopeType);
                     if (gpEnvelope != null)
                     {
                         aoi = new EnvelopeClass();
@@ -243,13 +243,13 @@ namespace DDDAnalystSampleTools
         /// into outFC. It returns SUCCESS_MSG, or the message of the first exception; it does not
         /// throw. outFC must already hold the MinZ and MaxZ fields.
         /// </summary>
-        private String BldgPoinst2Poly (ILasDataset lasDS, IEnvelope aoi, bool processAllFiles, bool processingExtOnly, IFeatureClass outFC, double ptSpacing, double minHoleArea, double minFootprintArea, IGPMessages messages, ITrackCancel trackCancel)
+        private String BldgPoinst2Poly (ILasDataset lasDS, IEnvelope aoi, bool processAllFiles, bool processingExtOnly, IFeatureClass outFC, double clusterDistance, double minHoleArea, double minFootprintArea, IGPMessages messages, ITrackCancel trackCancel)
         {
             int fileCount = 0;
             int processedFileCount = 0;
-            int overlayCount;
+            int chunkCount;
             int errCount = 0;
-            double xPixSize, zFactor;
+            double chunkSize, chunkPadding;
 
             IFeatureCursor cursor = null;
             IFeatureBuffer pFBuf = null;
@@ -266,7 +266,7 @@ namespace DDDAnalystSampleTools
             tinValueFilter.ActiveBound = esriTinBoundType.esriTinHardClip;
 
             TriangleEdgeLengthFilter pTriangleFilter = new TriangleEdgeLengthFilter();
-            pTriangleFilter.EdgeLength = ptSpacing;
+            pTriangleFilter.EdgeLength = clusterDistance;
 
 
             IEnvelope chunkEnv = new EnvelopeClass();
@@ -275,7 +275,7 @@ namespace DDDAnalystSampleTools
             IEnvelope pFileEnv;
             IRelationalOperator pRelOp;
             IStepProgressor step = null;
-            int z = -1;
+            int chunkIndex = -1;
 
             int iMinZ = outFC.FindField("MinZ");
             int iMaxZ = outFC.FindField("MaxZ");
@@ -328,12 +328,12 @@ namespace DDDAnalystSampleTools
                         // is spread across it. Example: a file 1000 units wide with 10,000,000
                         // points gives 1000 / 2 = 500 units per chunk side. The same value is used
                         // as the chunk height.
-                        xPixSize = pFileEnv.Width / (lasFile.NumberOfPointRecords / 5000000.0);
+                        chunkSize = pFileEnv.Width / (lasFile.NumberOfPointRecords / 5000000.0);
                         // Each chunk's query window is widened by five times the file's point
                         // spacing on every side. This lets triangles that cross a chunk edge be
                         // built from points on both sides. The footprint is later clipped back to
                         // the unpadded chunk.
-                        zFactor = lasFile.EstimatePointSpacing(false) * 5;
+                        chunkPadding = lasFile.EstimatePointSpacing(false) * 5;
 
                         IEnvelope extent;
                         // The analysis extent is intersected with the file's extent so that only
@@ -364,19 +364,19 @@ namespace DDDAnalystSampleTools
 
                         // This is the estimated number of chunks in the grid, columns times rows.
                         // Example: a 1200 by 700 extent with 500-unit chunks gives 3 × 2 = 6.
-                        overlayCount = (int)Math.Ceiling(Math.Ceiling((extent.XMax - extent.XMin) / xPixSize) * Math.Ceiling((extent.YMax - extent.YMin) / xPixSize));
+                        chunkCount = (int)Math.Ceiling(Math.Ceiling((extent.XMax - extent.XMin) / chunkSize) * Math.Ceiling((extent.YMax - extent.YMin) / chunkSize));
 
-                        z = 0;
+                        chunkIndex = 0;
                         // The loop steps through the clipped extent in chunk-sized squares. The
                         // last column and the last row are trimmed to both the analysis extent and
                         // the file extent below.
-                        for (double col = extent.XMin; col < extent.XMax; col += xPixSize)
+                        for (double col = extent.XMin; col < extent.XMax; col += chunkSize)
                         {
-                            for (double row = extent.YMin; row < extent.YMax; row += xPixSize)
+                            for (double row = extent.YMin; row < extent.YMax; row += chunkSize)
                             {
                                 ITinAdvanced2 tin = null;
-                                z += 1;
-                                double chunkxmax = col + xPixSize;
+                                chunkIndex += 1;
+                                double chunkxmax = col + chunkSize;
                                 if (processingExtOnly && chunkxmax > aoi.XMax)
                                 {
                                     chunkxmax = aoi.XMax;
@@ -386,7 +386,7 @@ namespace DDDAnalystSampleTools
                                     chunkxmax = pFileEnv.XMax;
                                 }
 
-                                double chunkymax = row + xPixSize;
+                                double chunkymax = row + chunkSize;
                                 if (processingExtOnly && chunkymax > aoi.YMax)
                                 {
                                     chunkymax = aoi.YMax;
@@ -399,7 +399,7 @@ namespace DDDAnalystSampleTools
                                 // The padded window, not the chunk itself, is set as the filter's
                                 // area of interest. Without the padding, footprints near a chunk
                                 // edge would lose the triangles whose points lie just outside it.
-                                env.PutCoords(col - zFactor, row - zFactor, chunkxmax + zFactor, chunkymax + zFactor);
+                                env.PutCoords(col - chunkPadding, row - chunkPadding, chunkxmax + chunkPadding, chunkymax + chunkPadding);
                                 filter.AreaOfInterest = env;
                                 bool processTin = true;
                                 try
@@ -679,7 +679,7 @@ namespace DDDAnalystSampleTools
                 inputLasDataset.Name = "input_las_dataset";
                 inputLasDataset.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
 
-                // Define Output Points [DEFeatureClass]
+                // Define Output Polygons [DEFeatureClass]
                 IGPParameterEdit3 outputPolygons = new GPParameterClass();
                 outputPolygons.DataType = new DEFeatureClassType();
                 outputPolygons.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
@@ -749,13 +749,13 @@ namespace DDDAnalystSampleTools
             if (!outputParam.Altered)
             {
                 if (outputFCGPValue.IsEmpty()) { 
-                    IDataElement extentFolderDE = (IDataElement)pEnvMgr.FindEnvironment("scratchWorkspace").Value;
+                    IDataElement scratchWsDE = (IDataElement)pEnvMgr.FindEnvironment("scratchWorkspace").Value;
     
                     string extension;
-                    if (extentFolderDE.GetPath() == "")
+                    if (scratchWsDE.GetPath() == "")
                     {
                         extension = "shp";
-                    } else if (extentFolderDE.Type == "DEFolder") {
+                    } else if (scratchWsDE.Type == "DEFolder") {
                         extension = "shp";
                         } else {
                         extension = "";
