@@ -107,7 +107,7 @@ namespace DDDAnalystSampleTools
             IFeatureLayer pFeatureLayer;
             int elevationFieldIndex = -1;
             int polygonCount = 0;
-            double elevationValue = -1,tempHeight;
+            double simplifyTolerance = -1,tempHeight;
             int outTotalPoints = 0;
             int maxPoints = 5000;
             WKSPointZ[] vertices = new WKSPointZ[maxPoints];
@@ -184,15 +184,15 @@ namespace DDDAnalystSampleTools
                 }
                 else
                 { // if a field is to be used, get index
-                    String eeFieldName = pElevField.GetAsText();
-                    elevationFieldIndex = pInPolyFC.FindField(eeFieldName);
+                    String heightFieldName = pElevField.GetAsText();
+                    elevationFieldIndex = pInPolyFC.FindField(heightFieldName);
                 }
 
                 // The tolerance is read from the packed parameter value. It is left at -1 when the
                 // optional parameter was not given.
                 if (!pSimple_param.Value.IsEmpty()) // see what value, if any, for simplify
                 { // value for tolerance
-                    elevationValue = ((IGPDouble)pSimple).Value;
+                    simplifyTolerance = ((IGPDouble)pSimple).Value;
                 }
 
                 if (m_GPUtilities.Exists(pOutMpFC))
@@ -383,12 +383,12 @@ namespace DDDAnalystSampleTools
                                     pTinEdit.AddShape(polyShape, esriTinSurfaceType.esriTinSoftValueFill, 0, ref nLabelValue);
 
                                     // try and simplify the tin, if specified by the user
-                                    if (elevationValue > 0)
+                                    if (simplifyTolerance > 0)
                                     {
                                         ITin pDecimatedTin;
                                         object missingValue = System.Type.Missing;
                                         nLabelValue = null;
-                                        ((ITinSurface2)pTinEdit).DecimateNodes(null, elevationValue, true, ref nLabelValue, out pDecimatedTin, ref missingValue);
+                                        ((ITinSurface2)pTinEdit).DecimateNodes(null, simplifyTolerance, true, ref nLabelValue, out pDecimatedTin, ref missingValue);
                                         // The undecimated TIN is released and replaced. From here
                                         // on, pTinAdv refers to the decimated TIN that strips,
                                         // data area and walls are built from.
@@ -671,7 +671,7 @@ namespace DDDAnalystSampleTools
 
         public string HelpFile
         {
-            get { return null; ; }
+            get { return null; }
         }
 
         /// <summary>
@@ -856,13 +856,13 @@ namespace DDDAnalystSampleTools
            
             //Get the input_polygons
             IGPParameter inputPolygonsParameter = (IGPParameter)paramvalues.get_Element(1);
-            IGPValue ipPa = m_GPUtilities.UnpackGPValue(inputPolygonsParameter);
+            IGPValue inputPolygonsValue = m_GPUtilities.UnpackGPValue(inputPolygonsParameter);
             IGPParameter outputPolygonsParameter = (IGPParameter)paramvalues.get_Element(2);
-            IGPValue outP = m_GPUtilities.UnpackGPValue(outputPolygonsParameter);
+            IGPValue outputPolygonsValue = m_GPUtilities.UnpackGPValue(outputPolygonsParameter);
 
             // A default output name is generated only when the user has neither typed nor changed
             // the output. A folder scratch workspace, or none at all, gives a shapefile.
-            if (outputPolygonsParameter.Altered == false && outP.IsEmpty())
+            if (outputPolygonsParameter.Altered == false && outputPolygonsValue.IsEmpty())
             {
                     IDataElement scratchwsDataElement = (IDataElement) pEnvMgr.FindEnvironment("scratchWorkspace").Value;
                     string sOutputExt;
@@ -878,7 +878,7 @@ namespace DDDAnalystSampleTools
                             sOutputExt = "";
                     }
 
-                    IGPValue outVar = m_GPUtilities.GenerateDefaultOutputValue(pEnvMgr,Name, outputPolygonsParameter, ipPa, sOutputExt, 27);
+                    IGPValue outVar = m_GPUtilities.GenerateDefaultOutputValue(pEnvMgr,Name, outputPolygonsParameter, inputPolygonsValue, sOutputExt, 27);
                     m_GPUtilities.PackGPValue(outVar, outputPolygonsParameter);
             }
 
