@@ -278,7 +278,7 @@ namespace DDDAnalystSampleTools
 
                                         // get the cell value
 
-                                        fPixVal = Convert.ToSingle(((IPixelBlock)ipPixBlk).GetVal(0, j, i));
+                                        fPixVal = Convert.ToSingle(ipPixBlk.GetVal(0, j, i));
                                         
                                         // Cells below the minimum height are never treated as
                                         // peaks. They can still block a neighbour, because they
@@ -312,7 +312,7 @@ namespace DDDAnalystSampleTools
                                                 {
                                                     float fnewPixVal = -1.0f;
 
-                                                    fnewPixVal = Convert.ToSingle(((IPixelBlock)ipPixBlk).GetVal(0, l, k));
+                                                    fnewPixVal = Convert.ToSingle(ipPixBlk.GetVal(0, l, k));
                                                     
                                                     // Only a strictly higher neighbour rejects the cell.
                                                     // Equal values, including the cell itself, do not,
@@ -336,12 +336,11 @@ namespace DDDAnalystSampleTools
                                             if (bool_found == true)
                                             {
                                                 double dX, dY;
-                                                // PixelToMap returns the x coordinate first, so
-                                                // whatever the local names say, the first out value
-                                                // is assigned to X.
-                                                ipInputRaster.PixelToMap((int)ipUL.X + j, (int)ipUL.Y + i, out dY, out dX);
-                                                ipPnt.X = dY;
-                                                ipPnt.Y = dX;
+                                                // PixelToMap returns the x coordinate first, so the first out
+                                                // value is assigned to X.
+                                                ipInputRaster.PixelToMap((int)ipUL.X + j, (int)ipUL.Y + i, out dX, out dY);
+                                                ipPnt.X = dX;
+                                                ipPnt.Y = dY;
 
                                                 // The same point and buffer objects are reused for
                                                 // every insert. The insert cursor copies their
@@ -385,7 +384,7 @@ namespace DDDAnalystSampleTools
                 
             } catch(Exception ex) {
                  
-                    // This flag is never set in the shown code, so the error message is always
+                    // This flag is never set, so the error message is always
                     // added before the exception is rethrown.
                     if (blnNullInputs == false)
                     {
