@@ -202,20 +202,20 @@ namespace DDDAnalystSampleTools
 
         public void UpdateParameters(IArray paramvalues, IGPEnvironmentManager pEnvMgr)
         {
-            IGPParameter pByZmax = (IGPParameter)paramvalues.get_Element(2);
-            IGPValue ByZMin = m_GPUtilities.UnpackGPValue(pByZmax);
-            IGPParameter pCoolSystemParam = (IGPParameter)paramvalues.get_Element(3);
+            IGPParameter pActionParam = (IGPParameter)paramvalues.get_Element(2);
+            IGPValue actionValue = m_GPUtilities.UnpackGPValue(pActionParam);
+            IGPParameter pCoordSysParam = (IGPParameter)paramvalues.get_Element(3);
 
             // Action "0" clears and disables the coordinate system so that a stale value is never
             // passed on. Any other action enables it.
-            if (ByZMin.GetAsText().Equals("0") == true)
+            if (actionValue.GetAsText().Equals("0") == true)
             {
-                m_GPUtilities.PackGPValue(new GPCoordinateSystemClass(), pCoolSystemParam);
-                ((IGPParameterEdit)pCoolSystemParam).Enabled = false;
+                m_GPUtilities.PackGPValue(new GPCoordinateSystemClass(), pCoordSysParam);
+                ((IGPParameterEdit)pCoordSysParam).Enabled = false;
             }
             else
             {
-                ((IGPParameterEdit)pCoolSystemParam).Enabled = true;
+                ((IGPParameterEdit)pCoordSysParam).Enabled = true;
             }
         }
 
@@ -253,7 +253,7 @@ namespace DDDAnalystSampleTools
                         // The file's IsFileMissing state decides the error below. The loop stops
                         // at the first missing file, so the zLAS warning is based only on the
                         // files seen up to that point.
-                        bool bIsZLASFile = curLasFile.IsFileMissing;
+                        bool bIsFileMissing = curLasFile.IsFileMissing;
 
                         // The extension is compared case-insensitively, so ".zlas" and ".ZLAS"
                         // both trigger the warning.
@@ -265,7 +265,7 @@ namespace DDDAnalystSampleTools
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(curLasFile);
 
 
-                        if (bIsZLASFile)
+                        if (bIsFileMissing)
                         {
                             ((IGPMessageManager)m_GPUtilities).SetMessageText(
                               esriGPMessageType.esriGPMessageTypeError,
@@ -302,10 +302,10 @@ namespace DDDAnalystSampleTools
             IGPValue inDatasetParam = m_GPUtilities.UnpackGPValue(inputParam);
             IGPParameter folderParam = (IGPParameter)paramvalues.get_Element(1);  // folder
             IGPValue folderParamVal = m_GPUtilities.UnpackGPValue(folderParam);
-            IGPParameter pByZmax = (IGPParameter)paramvalues.get_Element(2);      // action 
-            IGPValue ByZMax = m_GPUtilities.UnpackGPValue(pByZmax);
-            IGPParameter pCoolSystemParam = (IGPParameter)paramvalues.get_Element(3);   // coord_sys
-            IGPValue CoolSystemParamVal = m_GPUtilities.UnpackGPValue(pCoolSystemParam);
+            IGPParameter pActionParam = (IGPParameter)paramvalues.get_Element(2);      // action 
+            IGPValue actionValue = m_GPUtilities.UnpackGPValue(pActionParam);
+            IGPParameter pCoordSysParam = (IGPParameter)paramvalues.get_Element(3);   // coord_sys
+            IGPValue CoordSysParamVal = m_GPUtilities.UnpackGPValue(pCoordSysParam);
             IGPParameter pAppendText = (IGPParameter)paramvalues.get_Element(4);  // append_string
             IGPValue AppendTextVal = m_GPUtilities.UnpackGPValue(pAppendText);
             IGPParameter pDropVLRaram = (IGPParameter)paramvalues.get_Element(5);      // drop_vlrs 
@@ -321,7 +321,7 @@ namespace DDDAnalystSampleTools
             string outputfolder;
             string prefix = "";
             string outfile;
-            bool processentire;
+            bool clipToGeometry;
             bool dropvlrs;
             bool calcstats;
 
@@ -341,7 +341,7 @@ namespace DDDAnalystSampleTools
             IGeometry geometry = null;
 
             // Checks
-            bool validcoordsystem = true; ;
+            bool noSpatialLimit = true;
             bool errorAlreadyReported = false;
 
             IProgressor pProgressor = null;
@@ -373,11 +373,11 @@ namespace DDDAnalystSampleTools
                 outputfolder = folderParamVal.GetAsText();
 
                 // get the conversion action
-                if (ByZMax.GetAsText().Equals("0"))
+                if (actionValue.GetAsText().Equals("0"))
                 {
                     convtype = 1;
                 }
-                else if (ByZMax.GetAsText().Equals("1"))
+                else if (actionValue.GetAsText().Equals("1"))
                 {
                     convtype = 2;
                 }
@@ -393,9 +393,9 @@ namespace DDDAnalystSampleTools
                 }
 
                 // get the new spatial reference if it exists
-                if (!string.IsNullOrEmpty(CoolSystemParamVal.GetAsText()))
+                if (!string.IsNullOrEmpty(CoordSysParamVal.GetAsText()))
                 {
-                    sr = ((IGPCoordinateSystem)CoolSystemParamVal).SpatialReference;
+                    sr = ((IGPCoordinateSystem)CoordSysParamVal).SpatialReference;
                 }
 
 
@@ -417,10 +417,10 @@ namespace DDDAnalystSampleTools
                 }
 
 
-                // The flag is inverted here: when "Export entire files" is checked, processentire
+                // When "Export entire files" is checked, clipToGeometry
                 // is false and the filter gets no area of interest, so each intersecting file is
                 // exported whole. When it is unchecked, points are clipped to the geometry.
-                processentire = !((IGPBoolean)ExportEntireFilesParamVal).Value;
+                clipToGeometry = !((IGPBoolean)ExportEntireFilesParamVal).Value;
 
                 calcstats = ((IGPBoolean)CalcStatsParamVal).Value;
 
@@ -446,10 +446,10 @@ namespace DDDAnalystSampleTools
                         theExtent.XMax = envExtent.XMax;
                         theExtent.YMin = envExtent.YMin;
                         theExtent.YMax = envExtent.YMax;
-                        // validcoordsystem turns false as soon as any spatial limit exists. From
+                        // noSpatialLimit turns false as soon as any spatial limit exists. From
                         // then on, the counting loop and the export loop test each file's extent
                         // against geometry instead of taking every file.
-                        validcoordsystem = false;
+                        noSpatialLimit = false;
                     }
                 }
                 else if (pGPExtentEnv is GPEnvelope)
@@ -466,7 +466,7 @@ namespace DDDAnalystSampleTools
                         theExtent.YMin = retEnvelope.YMin;
                         theExtent.YMax = retEnvelope.YMax;
 
-                        validcoordsystem = false;
+                        noSpatialLimit = false;
                     }
                 }
 
@@ -507,7 +507,7 @@ namespace DDDAnalystSampleTools
                     // A boundary was supplied, so files are filtered spatially even when no extent
                     // is set. If the boundary has no features, polyout stays null and geometry is
                     // null for the Disjoint tests.
-                    validcoordsystem = false;
+                    noSpatialLimit = false;
                 }
                 else
                 {
@@ -515,9 +515,9 @@ namespace DDDAnalystSampleTools
                 }
 
                 // An area of interest of null means no spatial clipping by the filter. File
-                // selection further down still uses the geometry whenever validcoordsystem is
+                // selection further down still uses the geometry whenever noSpatialLimit is
                 // false.
-                if (processentire == false)
+                if (clipToGeometry == false)
                 {
                     lasFilter.AreaOfInterest = null;
                 }
@@ -543,7 +543,7 @@ namespace DDDAnalystSampleTools
                 // get number of files to process loop goes through
                 // includes extra check to see if file extents completely outside processing extent
                 int NFilesToProcess = 0;
-                if (validcoordsystem == true)
+                if (noSpatialLimit == true)
                 {
                     NFilesToProcess = inLasDataset.FileCount;
                 }
@@ -585,7 +585,7 @@ namespace DDDAnalystSampleTools
                     IRelationalOperator curEnv = (IRelationalOperator)curLasFile.Extent;
 
                     // check if file intersects processing extent
-                    if (validcoordsystem == true || !(curEnv.Disjoint(geometry)))
+                    if (noSpatialLimit == true || !(curEnv.Disjoint(geometry)))
                     {
 
                         nprocessed = nprocessed + 1;
@@ -854,8 +854,7 @@ namespace DDDAnalystSampleTools
             {
                 //Set to directory where the dll is located
                 string pathToMetafile = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                string outputMetadataPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathToMetafile), m_metadatafile);
-                return outputMetadataPath;
+                return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(pathToMetafile), m_metadatafile);
             }
         }
 
