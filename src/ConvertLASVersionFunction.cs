@@ -324,11 +324,11 @@ namespace DDDAnalystSampleTools
 
             // Elements 8 and 9 are unpacked and cast to IGPBoolean below. If either is true,
             // element 10 is disabled.
-            IGPParameter withheld_code = (IGPParameter)paramvalues.get_Element(8);
-            IGPValue withheldViewValue = m_GPUtilities.UnpackGPValue(withheld_code);
+            IGPParameter rearrangeParam = (IGPParameter)paramvalues.get_Element(8);
+            IGPValue rearrangeValue = m_GPUtilities.UnpackGPValue(rearrangeParam);
 
-            IGPParameter drop_vlrsView = (IGPParameter)paramvalues.get_Element(9);
-            IGPValue drop_vlrsViewValue = m_GPUtilities.UnpackGPValue(drop_vlrsView);
+            IGPParameter asZlasParam = (IGPParameter)paramvalues.get_Element(9);
+            IGPValue asZlasValue = m_GPUtilities.UnpackGPValue(asZlasParam);
 
             if (gpLasD.Altered && (gpCoordSys.Altered == false))
             {
@@ -354,18 +354,18 @@ namespace DDDAnalystSampleTools
                 m_GPUtilities.PackGPValue(coordSysValue, gpCoordSys);
             }
 
-            bool withheldChecked = ((IGPBoolean)withheldViewValue).Value;
-            bool drop_vlrsViewVChecked = ((IGPBoolean)drop_vlrsViewValue).Value;
+            bool rearrangeChecked = ((IGPBoolean)rearrangeValue).Value;
+            bool asZlasChecked = ((IGPBoolean)asZlasValue).Value;
 
-            IGPParameter pointRecDef = (IGPParameter)paramvalues.get_Element(10);
+            IGPParameter calcStatsParam = (IGPParameter)paramvalues.get_Element(10);
 
-            if (withheldChecked || drop_vlrsViewVChecked)
+            if (rearrangeChecked || asZlasChecked)
             {
-                ((IGPParameterEdit)pointRecDef).Enabled = false;
+                ((IGPParameterEdit)calcStatsParam).Enabled = false;
             }
             else
             {
-                ((IGPParameterEdit)pointRecDef).Enabled = true;
+                ((IGPParameterEdit)calcStatsParam).Enabled = true;
             }
         }
 
@@ -477,7 +477,7 @@ namespace DDDAnalystSampleTools
             IGPExtent pGPExtent = null;
             IEnvelope pGpEnv = null;
             IGeometry pRectGeom = null;
-            esriGPExtentEnum optionalextent;
+            esriGPExtentEnum extentType;
             IGPValue extentValue = null;
             IProgressor pProgressor = null;
             bool bExceptionMarshaled = false;
@@ -535,11 +535,11 @@ namespace DDDAnalystSampleTools
                 if (extentValue is IGPExtent)
                 {
                     pGPExtent = (IGPExtent)extentValue;
-                    pGpEnv = pGPExtent.GetExtent(out optionalextent);
+                    pGpEnv = pGPExtent.GetExtent(out extentType);
 
                     // Only an explicitly set envelope is used. Extent options such as default or
                     // union leave pRectGeom null, and then every file is converted.
-                    if (optionalextent == esriGPExtentEnum.esriGPExtentEnv && !((IGPValue)pGPExtent).GetAsText().Equals(""))
+                    if (extentType == esriGPExtentEnum.esriGPExtentEnv && !((IGPValue)pGPExtent).GetAsText().Equals(""))
                     {
                         // Only X and Y are copied into a new envelope. The filter works on the 2D
                         // footprint, and no spatial reference is assigned to it.
@@ -606,19 +606,19 @@ namespace DDDAnalystSampleTools
                 bool OverwriteOutput = ((IGeoProcessorSettings)envMgr).OverwriteOutput;
 
                 // Get output file path
-                string outputfilename = "";
+                string tempFolderPath = "";
                 pGpEnvIP = envMgr.FindEnvironment("scratchWorkspace");
                 IDataElement workspace = (IDataElement)pGpEnvIP.Value;
                 string scratchWorkspacePath = workspace.CatalogPath;
-                // An empty scratch workspace path leaves outputfilename empty, and SetTempFilePath
+                // An empty scratch workspace path leaves tempFolderPath empty, and SetTempFilePath
                 // is then skipped. For a workspace that is not a folder, such as a geodatabase,
                 // its parent directory is used.
                 if (scratchWorkspacePath != "")
                 {
                     if (workspace.Type == "DEFolder")
-                        outputfilename = scratchWorkspacePath;
+                        tempFolderPath = scratchWorkspacePath;
                     else
-                        outputfilename = System.IO.Directory.GetParent(scratchWorkspacePath).ToString();
+                        tempFolderPath = System.IO.Directory.GetParent(scratchWorkspacePath).ToString();
                 }
 
 
@@ -632,8 +632,8 @@ namespace DDDAnalystSampleTools
                 pLasOrganizer.AsZlas = asZlas;
                 pLasOrganizer.ComputeStatistics = calculateStats;
                 pLasOrganizer.OverwriteOutput = OverwriteOutput;
-                if (outputfilename != "")
-                    pLasOrganizer.SetTempFilePath(outputfilename);
+                if (tempFolderPath != "")
+                    pLasOrganizer.SetTempFilePath(tempFolderPath);
                 // The cancel tracker is handed to the organizer, so cancelling is detected inside
                 // Convert and not in this method.
                 pLasOrganizer.TrackCancel = trackCancel;
