@@ -97,8 +97,8 @@ namespace DDDAnalystSampleTools
                 vt.AddRecord(rec3);
                 // The order of the columns is fixed: the class comes first and the height second.
                 // Execute reads element 0 as the class and element 1 as the height.
-                vtType.AddDataType((IGPDataType)v, "Class", 100, null);
-                vtType.AddDataType((IGPDataType)h, "Height", 100, null);
+                vtType.AddDataType(v, "Class", 100, null);
+                vtType.AddDataType(h, "Height", 100, null);
                 param0 = new GPParameter() as IGPParameterEdit3;
                 param0.DataType = (IGPDataType)vtType;
                 param0.Value = (IGPValue)vt;
@@ -213,9 +213,9 @@ namespace DDDAnalystSampleTools
                     IGPValue v0 = m_GPUtilities.UnpackGPValue(param0);
                     if (v0 is DELasDataset)
                     {
-                        string propName = ((IDataElement)v0).CatalogPath;
+                        string catalogPath = ((IDataElement)v0).CatalogPath;
                         ds = new LasDatasetClass();
-                        ds.Init(propName);
+                        ds.Init(catalogPath);
                     }
                     else
                     {
@@ -229,7 +229,7 @@ namespace DDDAnalystSampleTools
                     for (int i = 0; i < ds.FileCount; i++)
                     {
                         file = ds.get_File(i);
-                        bool b2 = file.IsFileMissing;
+                        bool isFileMissing = file.IsFileMissing;
                         if (!zLASrefd)
                         {
                             // The extension test ignores case, so both ".zlas" and ".ZLAS" set the
@@ -239,7 +239,7 @@ namespace DDDAnalystSampleTools
                         }
                         Marshal.ReleaseComObject(file);
                         // The loop stops at the first missing file, so only one error is reported.
-                        if (b2)
+                        if (isFileMissing)
                         {
                             ((IGPMessageManager)m_GPUtilities).SetMessageText(esriGPMessageType.esriGPMessageTypeError, 152, 
                                 "Input LAS Dataset is invalid. At least one LAS file is missing.", 
@@ -284,7 +284,7 @@ namespace DDDAnalystSampleTools
             IGPValue gpvCalcStats = m_GPUtilities.UnpackGPValue(param5);
 
             // Other
-            int maxHt = 255;
+            int maxClassCode = 255;
             int version1;
             int version2;
 
@@ -299,8 +299,8 @@ namespace DDDAnalystSampleTools
 
             ILasDataset lasDS = null;
             ILongArray classArr = new LongArrayClass();
-            IDoubleArray hgres_breaks = new DoubleArrayClass();
-            ILongArray hgres_codes = new LongArrayClass();
+            IDoubleArray hag_breaks = new DoubleArrayClass();
+            ILongArray hag_codes = new LongArrayClass();
 
             // Processing Extent
             IGPEnvironment gpEnv = null;
@@ -330,8 +330,8 @@ namespace DDDAnalystSampleTools
                 for (int i = 0; i < vt1.RecordCount; i++)
                 {
                     IArray tmp = vt1.GetRecord(i);
-                    hgres_codes.Add(((IGPLong)tmp.get_Element(0)).Value);
-                    hgres_breaks.Add(((IGPDouble)tmp.get_Element(1)).Value);
+                    hag_codes.Add(((IGPLong)tmp.get_Element(0)).Value);
+                    hag_breaks.Add(((IGPDouble)tmp.get_Element(1)).Value);
                 }
 
                 // ground source
@@ -397,16 +397,16 @@ namespace DDDAnalystSampleTools
                     // first such file decides this for the whole dataset.
                     if (version2 > 0)
                     {
-                        maxHt = 31;
+                        maxClassCode = 31;
                         break;
                     }
                 }
-                // Every code must lie within 0..maxHt. A code outside that range stops the run
+                // Every code must lie within 0..maxClassCode. A code outside that range stops the run
                 // before any point is edited.
-                for (int z2 = 0; z2 < hgres_codes.Count; z2++)
+                for (int z2 = 0; z2 < hag_codes.Count; z2++)
                 {
-                    if (hgres_codes.get_Element(z2) > maxHt ||
-                        hgres_codes.get_Element(z2) < 0)
+                    if (hag_codes.get_Element(z2) > maxClassCode ||
+                        hag_codes.get_Element(z2) < 0)
                     {
                         exception = true;
                         message.AddError(100, "At least one Height-Class pair has invalid value(s). Refer to parameter help for usage instructions.");
@@ -421,7 +421,7 @@ namespace DDDAnalystSampleTools
                     useExtent = lasDS.Extent;
 
                 // Classification
-                string resMsg = HAG(lasDS, useExtent, classArr, hgres_breaks, hgres_codes, useModelKeyOnly, codeBasedModelKeyType, noise0, noise1, calcStats, editAllFiles, classifyProcExtOnly, message, trackcancel);
+                string resMsg = HAG(lasDS, useExtent, classArr, hag_breaks, hag_codes, useModelKeyOnly, codeBasedModelKeyType, noise0, noise1, calcStats, editAllFiles, classifyProcExtOnly, message, trackcancel);
 
                 if (!resMsg.Equals(SUCCESS_MSG))
                 {
@@ -453,8 +453,8 @@ namespace DDDAnalystSampleTools
                 if (lasDS != null)
                     Marshal.ReleaseComObject(lasDS);
                 Marshal.ReleaseComObject(classArr);
-                Marshal.ReleaseComObject(hgres_breaks);
-                Marshal.ReleaseComObject(hgres_codes);
+                Marshal.ReleaseComObject(hag_breaks);
+                Marshal.ReleaseComObject(hag_codes);
             }
         }
 
