@@ -593,12 +593,12 @@ namespace DDDAnalystSampleTools
                 if (pInputLas.Altered)
                 {
                     ILasDataset inputLasDataset;
-                    IGPValue pLasDataset = m_GPUtilities.UnpackGPValue(pInputLas);
+                    IGPValue pLasValue = m_GPUtilities.UnpackGPValue(pInputLas);
 
-                    if (pLasDataset is DELasDataset)
+                    if (pLasValue is DELasDataset)
                     {
                         //We need to create a new LAS dataset if the user wants to validate a path
-                        string sLasPath = ((IDataElement)pLasDataset).CatalogPath;
+                        string sLasPath = ((IDataElement)pLasValue).CatalogPath;
                         // A path value has no opened dataset behind it, so one is initialized from
                         // the catalog path just to inspect its files.
                         inputLasDataset = new LasDatasetClass();
@@ -607,7 +607,7 @@ namespace DDDAnalystSampleTools
                     else
                     {
                         //Update with a preexisting LasDatasetLayer
-                        ILasDatasetLayer pLasDatasetLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(pLasDataset);
+                        ILasDatasetLayer pLasDatasetLayer = (ILasDatasetLayer)m_GPUtilities.DecodeLayer(pLasValue);
                         inputLasDataset = pLasDatasetLayer.Dataset;
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(pLasDatasetLayer);
                     }
