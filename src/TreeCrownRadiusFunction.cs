@@ -139,8 +139,8 @@ namespace DDDAnalystSampleTools
                         crownPolygon = (IFeatureClass)m_GPUtilities.OpenDataset(polyValue);
                     else
                     {
-                        IQueryFilter test;
-                        m_GPUtilities.DecodeFeatureLayer(polyValue, out crownPolygon, out test);
+                        IQueryFilter crownQueryFilter;
+                        m_GPUtilities.DecodeFeatureLayer(polyValue, out crownPolygon, out crownQueryFilter);
                     }
 
                     #region "find input crown polygon field for crown area"
@@ -710,11 +710,11 @@ namespace DDDAnalystSampleTools
                     // Field should not exist already.
                     if (m_GPUtilities.FindField(pGPValFirstParam3, fieldName) == null)
                     {
-                        IFieldEdit addedtii = new FieldClass();
-                        addedtii.Name_2 = fieldName;
-                        addedtii.Type_2 = esriFieldType.esriFieldTypeDouble;
+                        IFieldEdit crownRadiusField = new FieldClass();
+                        crownRadiusField.Name_2 = fieldName;
+                        crownRadiusField.Type_2 = esriFieldType.esriFieldTypeDouble;
                         IFieldsEdit outputFields = new FieldsClass();
-                        outputFields.AddField(addedtii);
+                        outputFields.AddField(crownRadiusField);
 
                         schema.AdditionalFields = outputFields;
                     }
