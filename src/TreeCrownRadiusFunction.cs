@@ -258,7 +258,7 @@ namespace DDDAnalystSampleTools
                                 surface.GetProfile(resultPolyline, out profile, missing);
                                 if (profile != null)
                                 {
-                                    double dist = (double)GetProfileLength(
+                                    double dist = GetProfileLength(
                                         (IPointCollection)profile, offset);
                                     if (dist > 0)
                                         tempRadius.Add(dist);
@@ -290,7 +290,7 @@ namespace DDDAnalystSampleTools
 
                                         if (profile != null)
                                         {
-                                            dist = (double)GetProfileLength(
+                                            dist = GetProfileLength(
                                               (IPointCollection)profile, offset);
                                             if (dist > 0)
                                                 tempRadius.Add(dist);
@@ -337,7 +337,7 @@ namespace DDDAnalystSampleTools
                                     double crownArea = areaIndex == -1 ? ((IArea)searchedExtentPolygon.Shape).Area
                                         : (double)searchedExtentPolygon.get_Value(areaIndex);
                                     double crownRadius =
-                                        System.Math.Sqrt(crownArea / (double)3.14159);
+                                        System.Math.Sqrt(crownArea / 3.14159);
 
                                     inputPointFeature.set_Value(resultIndex, crownRadius);
                                     inputFCursor.UpdateFeature(inputPointFeature);
@@ -410,7 +410,7 @@ namespace DDDAnalystSampleTools
             double prevZ = firstVertex.Z;
             // A vertex counts as "low" once it is below two thirds of the starting height. For
             // example, a peak at 24 gives a threshold of 15.84.
-            double minZ = (double)prevZ * 0.66;
+            double minZ = prevZ * 0.66;
             // Stays at -1 when no edge is found, so the caller's "dist > 0" test drops that
             // profile from the mean.
             double length = -1;
@@ -427,16 +427,16 @@ namespace DDDAnalystSampleTools
                 // The profile stops at the first local minimum (lower than both neighbours), or
                 // where three consecutive vertices all lie below the two-thirds threshold. This is
                 // taken as the crown edge.
-                if (((double)currZ < (double)prevZ && (double)currZ < (double)nextZ)
-                    || ((double)prevZ < (double)minZ && (double)currZ < (double)minZ
-                     && (double)nextZ < (double)minZ))
+                if ((currZ < prevZ && currZ < nextZ)
+                    || (prevZ < minZ && currZ < minZ
+                     && nextZ < minZ))
                 {
                     secondVertex = (IPoint)linePC.get_Point(i);
                     // The length is measured in the XY plane only, from the first profile vertex
                     // to the edge vertex.
-                    length = (double)(System.Math.Sqrt(
+                    length = System.Math.Sqrt(
                         Math.Pow(firstVertex.X - secondVertex.X, 2) +
-                        Math.Pow(firstVertex.Y - secondVertex.Y, 2)));
+                        Math.Pow(firstVertex.Y - secondVertex.Y, 2));
 
                     break;
                 }
@@ -451,9 +451,7 @@ namespace DDDAnalystSampleTools
                 IGPFunctionFactory lidarFactory = new
                    DDDAnalystSampleToolsFunctionFactory
                    () as IGPFunctionFactory;
-                IName lidarFunctionName = lidarFactory.GetFunctionName(m_ToolName);
-
-                return (IName)lidarFunctionName;
+                return (IName)lidarFactory.GetFunctionName(m_ToolName);
             }
         }
 
@@ -534,7 +532,7 @@ namespace DDDAnalystSampleTools
         {
             get
             {
-                return (string)this.m_ToolName;
+                return this.m_ToolName;
             }
         }
 
