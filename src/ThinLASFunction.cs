@@ -578,8 +578,8 @@ namespace DDDAnalystSampleTools
 			Boolean overWrite)
 		{
 			ILasFile lasFile = lasDS.get_File(fileInx);
-			int ver, relfAttrId;
-			lasFile.GetVersion(out ver, out relfAttrId);
+			int majorVersion, minorVersion;
+			lasFile.GetVersion(out majorVersion, out minorVersion);
 
 			int pointDataFormat = lasFile.PointDataFormat;
 			ILasHeaderInfo lasHeaderInfo = lasFile.GetHeaderInfo();
@@ -609,8 +609,8 @@ namespace DDDAnalystSampleTools
 				asZLas,
 				false,
 				gpsTimeType,
-				ver,
-				relfAttrId,
+				majorVersion,
+				minorVersion,
 				pointDataFormat,
 				numPointRecords,
 				xOffset,
@@ -698,8 +698,7 @@ namespace DDDAnalystSampleTools
 		{
 			get
 			{
-				string pMetadataPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),m_metadatafile);
-				return pMetadataPath;
+				return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),m_metadatafile);
 			}
 		}
 		public string Name
@@ -739,24 +738,24 @@ namespace DDDAnalystSampleTools
 
 
 				// Third parameter,
-				IGPParameterEdit3 outputSurface0 = new GPParameterClass();
-				outputSurface0.DataType = new DEFileType() as IGPDataType; ;
-				outputSurface0.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
-				outputSurface0.DisplayName = "Output LAS File";
-				outputSurface0.Name = "output_las_file";
-				outputSurface0.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
-				parameters.Add(outputSurface0);
+				IGPParameterEdit3 outputLasFile = new GPParameterClass();
+				outputLasFile.DataType = new DEFileType() as IGPDataType;
+				outputLasFile.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
+				outputLasFile.DisplayName = "Output LAS File";
+				outputLasFile.Name = "output_las_file";
+				outputLasFile.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+				parameters.Add(outputLasFile);
 
 
 				// Fourth parameter,
-				IGPParameterEdit3 outputFeatureClass0 = new GPParameterClass();
-				outputFeatureClass0.DataType = new DEFolderType() as IGPDataType;
-				outputFeatureClass0.Value = (IGPValue)(new DEFolderClass());
-				outputFeatureClass0.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
-				outputFeatureClass0.DisplayName = "Output LAS Folder";
-				outputFeatureClass0.Name = "output_las_folder";
-				outputFeatureClass0.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
-				parameters.Add(outputFeatureClass0);
+				IGPParameterEdit3 outputLasFolder = new GPParameterClass();
+				outputLasFolder.DataType = new DEFolderType() as IGPDataType;
+				outputLasFolder.Value = (IGPValue)(new DEFolderClass());
+				outputLasFolder.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
+				outputLasFolder.DisplayName = "Output LAS Folder";
+				outputLasFolder.Name = "output_las_folder";
+				outputLasFolder.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+				parameters.Add(outputLasFolder);
 
 				// Fifth parameter,
 				IGPParameterEdit3 sampleDistance = new GPParameterClass();
