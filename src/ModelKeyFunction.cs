@@ -390,10 +390,10 @@ namespace DDDAnalystSampleTools
 
             ILongArray classArray = new LongArrayClass();
 
-            ILongArray pointIndex = new LongArrayClass();
-            ILongArray ptInfoArray = new LongArrayClass();
-            IDoubleArray ZArray = new DoubleArrayClass();
-            IDoubleArray indexArray = new DoubleArrayClass();
+            ILongArray fileIndexes = new LongArrayClass();
+            ILongArray classCodes = new LongArrayClass();
+            IDoubleArray pointIds = new DoubleArrayClass();
+            IDoubleArray keyPointIds = new DoubleArrayClass();
 
             IEnvelope lasFileExt = null;
             IRelationalOperator aoiRelOp;
@@ -448,8 +448,8 @@ namespace DDDAnalystSampleTools
                     IEnvelope lasFileExt2 = null;
 
                     ILasFile lasFile = lasDS.get_File(j);
-                    int version, pointFormat;
-                    lasFile.GetVersion(out version, out pointFormat);
+                    int majorVersion, minorVersion;
+                    lasFile.GetVersion(out majorVersion, out minorVersion);
 
 
 
@@ -465,7 +465,7 @@ namespace DDDAnalystSampleTools
                         // wide with 20,000,000 points gives 10,000 / 4 = 2,500 units per tile.
                         // With zero point records the divisor is zero, the width becomes infinite,
                         // and the whole file is done as a single tile.
-                        double buffSize = lasFileExt.Width / (lasFile.NumberOfPointRecords / 5000000.0);
+                        double tileSize = lasFileExt.Width / (lasFile.NumberOfPointRecords / 5000000.0);
                         double lasPntSpacing = lasFile.EstimatePointSpacing(lasFile.HasStatistics);
 
                         if (!classifyProcExtOnly)
@@ -483,20 +483,20 @@ namespace DDDAnalystSampleTools
                             if (lasFileExt2.YMax > lasFileExt.YMax) { lasFileExt2.YMax = lasFileExt.YMax; }
                         }
 
-                        // Tiles walk from the lower-left corner in steps of buffSize. The last row
+                        // Tiles walk from the lower-left corner in steps of tileSize. The last row
                         // and column are clipped below so no tile reaches past the file or, when
                         // classifying the processing extent only, past the AOI.
-                        for (double x = lasFileExt2.XMin; x < lasFileExt2.XMax; x += buffSize)
+                        for (double x = lasFileExt2.XMin; x < lasFileExt2.XMax; x += tileSize)
                         {
-                            for (double y = lasFileExt2.YMin; y < lasFileExt2.YMax; y += buffSize)
+                            for (double y = lasFileExt2.YMin; y < lasFileExt2.YMax; y += tileSize)
                             {
-                                double x2 = x + buffSize;
+                                double x2 = x + tileSize;
                                 // Clipping to the AOI is needed only when classifyProcExtOnly is
                                 // set. Otherwise lasFileExt2 is the whole file extent, and only
                                 // the file bounds apply.
                                 if (classifyProcExtOnly && x2 > aoi.XMax) { x2 = aoi.XMax; }
                                 if (x2 > lasFileExt.XMax) { x2 = lasFileExt.XMax; }
-                                double y2 = y + buffSize;
+                                double y2 = y + tileSize;
                                 if (classifyProcExtOnly && y2 > aoi.YMax) { y2 = aoi.YMax; }
                                 if (y2 > lasFileExt.YMax) { y2 = lasFileExt.YMax; }
                                 
@@ -516,10 +516,10 @@ namespace DDDAnalystSampleTools
                                 // from other files that overlap the tile can come back too.
                                 IEnumLasPoint lasEnum = lasPnts.GetLasPoints(null, (ILasPointFilter)lasFilter, 1.0, 1.0);
                                 int noPtsRetrieved;
-                                // ZArray is passed where the per-point info comes back. Each value
-                                // is stored as the TIN node tag, so a surviving node can later be
+                                // pointIds receives the id of each point. Each id is stored as the
+                                // TIN node tag, so a surviving node can later be
                                 // traced to its point record.
-                                lasEnum.Next(BUFF_SIZE, out noPtsRetrieved, out wksPoints[0], null, pointIndex, ZArray);
+                                lasEnum.Next(BUFF_SIZE, out noPtsRetrieved, out wksPoints[0], null, fileIndexes, pointIds);
 
                                 while (noPtsRetrieved > 0)
                                 {
@@ -530,11 +530,11 @@ namespace DDDAnalystSampleTools
                                         // Only points belonging to the current file j go into the
                                         // TIN, because the class-code edits below are made against
                                         // file j alone. Points from other files are only counted.
-                                        if (pointIndex.get_Element(k) == j)
+                                        if (fileIndexes.get_Element(k) == j)
                                         {
                                             WKSPointZ aPoint = wksPoints[k];
                                             int testval = tinA.NodeCount;
-                                            int ptInfo = (int)ZArray.get_Element(k);
+                                            int ptInfo = (int)pointIds.get_Element(k);
                                             // The point info is truncated to int when stored as
                                             // the tag. It comes back as a double from
                                             // GetNodeTagValue and is passed as the point index for
@@ -546,7 +546,7 @@ namespace DDDAnalystSampleTools
                                             totalPtsEdits += 1;
                                         }
                                     }
-                                    lasEnum.Next(BUFF_SIZE, out noPtsRetrieved, out wksPoints[0], null, pointIndex, ZArray);
+                                    lasEnum.Next(BUFF_SIZE, out noPtsRetrieved, out wksPoints[0], null, fileIndexes, pointIds);
                                 }
 
 
@@ -577,9 +577,9 @@ namespace DDDAnalystSampleTools
                                         // A tag of zero or below is never queued for editing.
                                         if (ptInfo > 0.0)
                                         {
-                                            indexArray.Add(ptInfo);
+                                            keyPointIds.Add(ptInfo);
                                             //Model key-point class code
-                                            ptInfoArray.Add(8);
+                                            classCodes.Add(8);
                                         }
                                     }
                                 }
@@ -587,14 +587,14 @@ namespace DDDAnalystSampleTools
                                 // Edits are flushed during the tile loop once more than 1,000,000
                                 // key-points are queued, to keep the index arrays bounded.
                                 // Anything left over is written after the file's last tile.
-                                if (ptInfoArray.Count > 1000000)
+                                if (classCodes.Count > 1000000)
                                 {
-                                    // LAS 1.0 point format 0 has no classification flag bit to
-                                    // set, so the class code is always rewritten to 8 there,
+                                    // LAS 1.0 files have no classification flag bit to set,
+                                    // so the class code is always rewritten to 8 there,
                                     // whatever setBitFlag says.
-                                    if (version == 1 && pointFormat == 0)
+                                    if (majorVersion == 1 && minorVersion == 0)
                                     {
-                                        lasPtEd.EditClassCode(j, indexArray, ptInfoArray, out editedPts);
+                                        lasPtEd.EditClassCode(j, keyPointIds, classCodes, out editedPts);
                                     }
                                     else
                                     {
@@ -603,19 +603,19 @@ namespace DDDAnalystSampleTools
                                             // Only the key-point flag is set here. The -1 class
                                             // and the two Ignore arguments leave the existing
                                             // class code and the other flags unchanged.
-                                            lasPtEd.EditClassCodeByClass(j, indexArray, -1, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore,
+                                            lasPtEd.EditClassCodeByClass(j, keyPointIds, -1, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore,
                                                 esriLasClassFlagEditType.esriLasClassFlagEditTypeSet, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore, out editedPts);
                                         }
                                         else
                                         {
-                                            lasPtEd.EditClassCode(j, indexArray, ptInfoArray, out editedPts);
+                                            lasPtEd.EditClassCode(j, keyPointIds, classCodes, out editedPts);
                                         }
                                     }
-                                    // Both arrays are cleared together so that indexArray and
-                                    // ptInfoArray stay the same length and aligned entry for
+                                    // Both arrays are cleared together so that keyPointIds and
+                                    // classCodes stay the same length and aligned entry for
                                     // entry.
-                                    indexArray.RemoveAll();
-                                    ptInfoArray.RemoveAll();
+                                    keyPointIds.RemoveAll();
+                                    classCodes.RemoveAll();
                                 }
                                 if (localTin != null)
                                 {
@@ -633,26 +633,26 @@ namespace DDDAnalystSampleTools
                         }
 
                         //Edit the dataset...
-                        if (ptInfoArray.Count > 0)
+                        if (classCodes.Count > 0)
                         {
-                            if (version == 1 && pointFormat == 0)
+                            if (majorVersion == 1 && minorVersion == 0)
                             {
-                                lasPtEd.EditClassCode(j, indexArray, ptInfoArray, out editedPts);
+                                lasPtEd.EditClassCode(j, keyPointIds, classCodes, out editedPts);
                             }
                             else
                             {
                                 if (setBitFlag)
                                 {
-                                    lasPtEd.EditClassCodeByClass(j, indexArray, -1, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore,
+                                    lasPtEd.EditClassCodeByClass(j, keyPointIds, -1, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore,
                                         esriLasClassFlagEditType.esriLasClassFlagEditTypeSet, esriLasClassFlagEditType.esriLasClassFlagEditTypeIgnore, out editedPts);
                                 }
                                 else
                                 {
-                                    lasPtEd.EditClassCode(j, indexArray, ptInfoArray, out editedPts);
+                                    lasPtEd.EditClassCode(j, keyPointIds, classCodes, out editedPts);
                                 }
                             }
-                            indexArray.RemoveAll();
-                            ptInfoArray.RemoveAll();
+                            keyPointIds.RemoveAll();
+                            classCodes.RemoveAll();
                         }
                         // When classifying whole files, lasFileExt2 is the same object as
                         // lasFileExt. That object is released here, and lasFileExt is cleared so
@@ -706,10 +706,10 @@ namespace DDDAnalystSampleTools
                 Marshal.ReleaseComObject(lasFilter);
                 Marshal.ReleaseComObject(aoi2);
                 Marshal.ReleaseComObject(classArray);
-                Marshal.ReleaseComObject(pointIndex);
-                Marshal.ReleaseComObject(ptInfoArray);
-                Marshal.ReleaseComObject(ZArray);
-                Marshal.ReleaseComObject(indexArray);
+                Marshal.ReleaseComObject(fileIndexes);
+                Marshal.ReleaseComObject(classCodes);
+                Marshal.ReleaseComObject(pointIds);
+                Marshal.ReleaseComObject(keyPointIds);
             }
 
 
