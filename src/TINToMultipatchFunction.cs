@@ -189,20 +189,20 @@ namespace DDDAnalystSampleTools
                 {
                     // The data area is built with Z so each wall strip pairs a surface height with
                     // the base height at the same XY.
-                    IGeometry extentPoly2 = GetTinDataArea(tin, true);
+                    IGeometry dataAreaPoly = GetTinDataArea(tin, true);
                     // Simplify is only called when there is more than one ring, so that ring
                     // orientation and the exterior/interior flags are consistent before walls and
                     // base rings are read from them.
-                    if (((IGeometryCollection)extentPoly2).GeometryCount > 1)
+                    if (((IGeometryCollection)dataAreaPoly).GeometryCount > 1)
                     {
-                        ((ITopologicalOperator)extentPoly2).Simplify();
+                        ((ITopologicalOperator)dataAreaPoly).Simplify();
                     }
                     // Each ring point gives two wall vertices and one base vertex, and each ring
                     // one wall part and one base part.
-                    Array.Resize(ref vertices, ptCount + 3 * ((IPointCollection)extentPoly2).PointCount);
-                    Array.Resize(ref partIndex, partCount + 2 * ((IGeometryCollection)extentPoly2).GeometryCount);
+                    Array.Resize(ref vertices, ptCount + 3 * ((IPointCollection)dataAreaPoly).PointCount);
+                    Array.Resize(ref partIndex, partCount + 2 * ((IGeometryCollection)dataAreaPoly).GeometryCount);
 
-                    TinToVerticalWall2(((IPolygon)extentPoly2), dHeight, vertices, partIndex, ref ptCount, ref partCount);
+                    TinToVerticalWall2(((IPolygon)dataAreaPoly), dHeight, vertices, partIndex, ref ptCount, ref partCount);
                     if (!TrackCancel.Continue())
                         return;
 
@@ -212,7 +212,7 @@ namespace DDDAnalystSampleTools
                     wallTypes = new LongArrayClass();
                     // This must run after the walls: SetConstantZ flattens the polygon in place,
                     // so walls built afterwards would take the base height at both top and bottom.
-                    TinDomainAsBase2((IPolygon)extentPoly2, dHeight, vertices, partIndex, ref ptCount, ref partCount, wallTypes);
+                    TinDomainAsBase2((IPolygon)dataAreaPoly, dHeight, vertices, partIndex, ref ptCount, ref partCount, wallTypes);
                     if (!TrackCancel.Continue())
                         return;
                 }
@@ -711,10 +711,10 @@ namespace DDDAnalystSampleTools
 
 
             // Internal validation
-            IGPMessages validateMessages = m_GPUtilities.InternalValidate(m_Parameters as IArray, paramvalues as IArray, updateValues, true, envMgr);
+            IGPMessages validateMessages = m_GPUtilities.InternalValidate(m_Parameters, paramvalues, updateValues, true, envMgr);
 
             // Cross-parameter validation
-            UpdateMessages(paramvalues as IArray, envMgr, validateMessages);
+            UpdateMessages(paramvalues, envMgr, validateMessages);
 
 
             // Return any validation error messages
