@@ -517,19 +517,19 @@ namespace DDDAnalystSampleTools
                 parameters.Add(outputPolygonFC);
 
                 //input whether to summarize by class code
-                IGPParameterEdit3 outputSum = new GPParameterClass() as IGPParameterEdit3;
-                outputSum.DataType = new GPBooleanTypeClass(); ;
-                outputSum.Enabled = true;
+                IGPParameterEdit3 summarizeByClassCode = new GPParameterClass() as IGPParameterEdit3;
+                summarizeByClassCode.DataType = new GPBooleanTypeClass();
+                summarizeByClassCode.Enabled = true;
 
                 IGPBoolean defaultBollean = new GPBooleanClass() as IGPBoolean;
                 defaultBollean.Value = false;
-                outputSum.Value = (IGPValue)defaultBollean;
+                summarizeByClassCode.Value = (IGPValue)defaultBollean;
                 // The summarize flag defaults to false, and its coded values give the keywords
                 // used in scripts.
-                outputSum.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
-                outputSum.DisplayName = "Summarize By Class Code";
-                outputSum.Name = "summarize_by_class_code";
-                outputSum.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                summarizeByClassCode.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
+                summarizeByClassCode.DisplayName = "Summarize By Class Code";
+                summarizeByClassCode.Name = "summarize_by_class_code";
+                summarizeByClassCode.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
 
                 //specify the coded value domain
                 IGPBoolean byPass = new GPBooleanClass();
@@ -539,8 +539,8 @@ namespace DDDAnalystSampleTools
                 IGPCodedValueDomain boolean_codedValues = new GPCodedValueDomainClass();
                 boolean_codedValues.AddCode((IGPValue)byPass, "SUMMARIZE_BY_CLASS_CODE");
                 boolean_codedValues.AddCode((IGPValue)noPass, "NO_SUMMARIZE_BY_CLASS_CODE");
-                outputSum.Domain = (IGPDomain)boolean_codedValues;
-                parameters.Add(outputSum);
+                summarizeByClassCode.Domain = (IGPDomain)boolean_codedValues;
+                parameters.Add(summarizeByClassCode);
 
                 return parameters;
             }
