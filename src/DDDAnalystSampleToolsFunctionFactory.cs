@@ -96,8 +96,6 @@ namespace DDDAnalystSampleTools
                   processHeightAboveGround.Factory = this;
                break;   
             case 4:
-                // This case differs from its neighbours only in indentation. It follows the same
-                // rules as the others.
                 IGPName classifyLASGroundPoints = gpFunctionName as IGPName;
                 classifyLASGroundPoints.Category = "Lidar Classification";
                 classifyLASGroundPoints.Description = "Classifies points into ground and non-ground points.";
@@ -259,8 +257,6 @@ namespace DDDAnalystSampleTools
                   IntegrateTINs.Name = "IntegrateTINs";
                   IntegrateTINs.Factory = this;
                  break;
-             // Tools from here on were added after the original set, and each still needs its own
-             // entries in GetFunction and GetFunctionName as well as the loop bound.
              case 24:
                   IGPName LazTozLAS = gpFunctionName as IGPName;
                   LazTozLAS.Category = "Conversion";
