@@ -263,7 +263,7 @@ namespace DDDAnalystSampleTools
                             // Starts far below any real gap, so after the loop it stays at this
                             // value when no profile point lines up with a shape vertex; the result
                             // is then negative and no extra lowering happens.
-                            double smallestDis = -999999999.0;
+                            double largestGap = -999999999.0;
                             IPointCollection pointCollection = profile1 as IPointCollection;
                             for (int i = 0; i < pointCollection.PointCount; i++)
                             {
@@ -302,18 +302,18 @@ namespace DDDAnalystSampleTools
                                     // ground at 11.5 give a gap of 0.5; the largest gap over all
                                     // points is kept.
                                     double distance = minZ - newZ2;
-                                    if (distance > smallestDis)
+                                    if (distance > largestGap)
                                     {
-                                        smallestDis = distance;
+                                        largestGap = distance;
                                     }
                                 }
                             }
                             // Only a positive gap lowers the shape. If the largest gap is zero or
                             // negative, a vertex already touches or sits below the terrain at that
                             // spot, so the shape stays where the first shift put it.
-                            if (smallestDis > 0)
+                            if (largestGap > 0)
                             {
-                                zCollection.OffsetZs(-smallestDis);
+                                zCollection.OffsetZs(-largestGap);
                             }
                         }
 
@@ -334,7 +334,7 @@ namespace DDDAnalystSampleTools
             }
             catch (Exception ex)
             {
-                // createdFlag is never set in the shown code, so the error message is always
+                // createdFlag is never set, so the error message is always
                 // added; the new exception then tells the framework the tool failed.
                 if (!createdFlag) Messages.AddError(100, ex.Message);
                 throw new Exception();
@@ -513,10 +513,10 @@ namespace DDDAnalystSampleTools
 
                 // parameter1 input tin layer or raster layer
                 IGPCompositeDataType compositeType = new GPCompositeDataTypeClass();
-                IGPDataType rasterLayer = new GPTinLayerTypeClass();
-                IGPDataType tinLayer = new GPRasterLayerTypeClass();
-                compositeType.AddDataType(rasterLayer);
+                IGPDataType tinLayer = new GPTinLayerTypeClass();
+                IGPDataType rasterLayer = new GPRasterLayerTypeClass();
                 compositeType.AddDataType(tinLayer);
+                compositeType.AddDataType(rasterLayer);
                 inputMPFeature = new GPParameterClass();
                 inputMPFeature.DataType = compositeType as IGPDataType;
                 inputMPFeature.Value = new GPTinLayerClass();
