@@ -80,14 +80,14 @@ namespace DDDAnalystSampleTools
             IGPValue value_coordinate_system = m_GPUtilities.UnpackGPValue(parameter_coordinate_system);
             IGPParameter parameter_laszip_exe = (IGPParameter)paramvalues.get_Element(6);
             IGPValue value_laszip_exe = m_GPUtilities.UnpackGPValue(parameter_laszip_exe);
-            IGPParameter parameter_deletelaz_exe = (IGPParameter)paramvalues.get_Element(7);
-            IGPValue value_deletelaz_exe = m_GPUtilities.UnpackGPValue(parameter_deletelaz_exe);
+            IGPParameter parameter_deletelaz = (IGPParameter)paramvalues.get_Element(7);
+            IGPValue value_deletelaz = m_GPUtilities.UnpackGPValue(parameter_deletelaz);
 
             ISpatialReference pSpatialReference = null;
             ISpatialReferenceFactory3 spatialReferenceFactory = null;
             string inFileName, inFolderName, outFolderName, cpuPower;
             string outFile = "";
-            string PrjName = "";
+            string laszipPath = "";
             bool bRearrange = true;
             bool bDeleteLaz = false;
             bool bNoFileOrFolder = false;
@@ -124,8 +124,8 @@ namespace DDDAnalystSampleTools
                     spatialReferenceFactory.ExportESRISpatialReferenceInfoToPRJFile(outFile, (ISpatialReferenceInfo)pSpatialReference);
                 }
                 if (!value_laszip_exe.IsEmpty())
-                    PrjName = value_laszip_exe.GetAsText();
-                bDeleteLaz = ((IGPBoolean)value_deletelaz_exe).Value;
+                    laszipPath = value_laszip_exe.GetAsText();
+                bDeleteLaz = ((IGPBoolean)value_deletelaz).Value;
 
                 string CallingPath, ezlasPath;
 
@@ -138,7 +138,7 @@ namespace DDDAnalystSampleTools
                 startLAZInfo.UseShellExecute = false;
                 // This is the LASzip executable from parameter 6. If it is empty, Process.Start
                 // throws and the catch block reports the message.
-                startLAZInfo.FileName = PrjName;
+                startLAZInfo.FileName = laszipPath;
                 startLAZInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startLAZInfo.RedirectStandardOutput = true;
                 ProcessStartInfo startzLASInfo = new ProcessStartInfo();
@@ -414,16 +414,16 @@ namespace DDDAnalystSampleTools
 
                 // The codes are passed directly as ezlas arguments. Only the labels are shown to
                 // the user. The first code, /C=100, is the default.
-                IGPCodedValueDomain rearrangePointsDomain = new GPCodedValueDomainClass();
-                rearrangePointsDomain.AddStringCode("/C=100", "100%");
-                rearrangePointsDomain.AddStringCode("/C=75", "75%");
-                rearrangePointsDomain.AddStringCode("/C=50", "50%");
-                rearrangePointsDomain.AddStringCode("/C=25", "25%");
+                IGPCodedValueDomain cpuPowerDomain = new GPCodedValueDomainClass();
+                cpuPowerDomain.AddStringCode("/C=100", "100%");
+                cpuPowerDomain.AddStringCode("/C=75", "75%");
+                cpuPowerDomain.AddStringCode("/C=50", "50%");
+                cpuPowerDomain.AddStringCode("/C=25", "25%");
 
                 inputRearrangeParam = new GPParameterClass();
                 inputRearrangeParam.DataType = new GPVariantTypeClass() as IGPDataType;
-                inputRearrangeParam.Domain = rearrangePointsDomain as IGPDomain; ;
-                inputRearrangeParam.Value = rearrangePointsDomain.get_Value(0);
+                inputRearrangeParam.Domain = cpuPowerDomain as IGPDomain;
+                inputRearrangeParam.Value = cpuPowerDomain.get_Value(0);
                 inputRearrangeParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 inputRearrangeParam.DisplayName = "CPU power";
                 inputRearrangeParam.Name = "cpu_power";
@@ -450,15 +450,15 @@ namespace DDDAnalystSampleTools
                 parameter_laszip_exe.Value = new DEFileClass() as IGPValue;
                 parameterArray.Add(parameter_laszip_exe);
 
-                IGPParameterEdit3 parameter_deletelaz_exe = new GPParameterClass();
-                parameter_deletelaz_exe.DataType = new GPBooleanTypeClass() as IGPDataType;
-                IGPValue parameter_deletelaz_exe_val = new GPBooleanClass() as IGPValue;
-                ((IGPBoolean)parameter_deletelaz_exe_val).Value = false;
-                parameter_deletelaz_exe.Value = parameter_deletelaz_exe_val;
-                parameter_deletelaz_exe.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
-                parameter_deletelaz_exe.DisplayName = "Delete LAZ Files";
-                parameter_deletelaz_exe.Name = "delete_laz";
-                parameter_deletelaz_exe.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                IGPParameterEdit3 parameter_deletelaz = new GPParameterClass();
+                parameter_deletelaz.DataType = new GPBooleanTypeClass() as IGPDataType;
+                IGPValue parameter_deletelaz_val = new GPBooleanClass() as IGPValue;
+                ((IGPBoolean)parameter_deletelaz_val).Value = false;
+                parameter_deletelaz.Value = parameter_deletelaz_val;
+                parameter_deletelaz.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
+                parameter_deletelaz.DisplayName = "Delete LAZ Files";
+                parameter_deletelaz.Name = "delete_laz";
+                parameter_deletelaz.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
                 // Gives the boolean the keywords DELETE_LAZ and NO_DELETE_LAZ for scripted calls.
                 IGPCodedValueDomain booleanDomain = new GPCodedValueDomainClass();
                 IGPValue cvBool = new GPBooleanClass();
@@ -467,8 +467,8 @@ namespace DDDAnalystSampleTools
                 cvBool = new GPBooleanClass();
                 cvBool.SetAsText("false");
                 booleanDomain.AddCode(cvBool, "NO_DELETE_LAZ");
-                parameter_deletelaz_exe.Domain = booleanDomain as IGPDomain;
-                parameterArray.Add(parameter_deletelaz_exe);
+                parameter_deletelaz.Domain = booleanDomain as IGPDomain;
+                parameterArray.Add(parameter_deletelaz);
 
                 // A derived output that depends on output_zlas_folder, so the output folder can be
                 // chained to later tools in a model.
@@ -517,12 +517,12 @@ namespace DDDAnalystSampleTools
             IGPValue laszipValue = m_GPUtilities.UnpackGPValue(laszipParam);
             // A laszip.exe shipped beside this assembly takes precedence over any user choice, and
             // the parameter is locked.
-            string sToolName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "laszip.exe");
-            if (File.Exists(sToolName))
+            string laszipPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "laszip.exe");
+            if (File.Exists(laszipPath))
             {
-                IGPValue tempFile = new DEFileClass();
-                tempFile.SetAsText(sToolName);
-                laszipParam.Value = tempFile;
+                IGPValue laszipFile = new DEFileClass();
+                laszipFile.SetAsText(laszipPath);
+                laszipParam.Value = laszipFile;
                 laszipParam.Enabled = false;
             }
         }
