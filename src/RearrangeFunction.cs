@@ -55,15 +55,15 @@ namespace DDDAnalystSampleTools
 
                 IArray parameters = new ArrayClass();
 
-                IGPParameterEdit3 lasFilterParam = new GPParameterClass();
-                lasFilterParam.DataType = new GPLasDatasetLayerType();
-                lasFilterParam.Value = new GPLasDatasetLayer();
-                lasFilterParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
-                lasFilterParam.DisplayName = "Input LAS Dataset";
-                lasFilterParam.Name = "input_las_dataset";
-                lasFilterParam.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
+                IGPParameterEdit3 lasDatasetParam = new GPParameterClass();
+                lasDatasetParam.DataType = new GPLasDatasetLayerType();
+                lasDatasetParam.Value = new GPLasDatasetLayer();
+                lasDatasetParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
+                lasDatasetParam.DisplayName = "Input LAS Dataset";
+                lasDatasetParam.Name = "input_las_dataset";
+                lasDatasetParam.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
 
-                parameters.Add(lasFilterParam);
+                parameters.Add(lasDatasetParam);
 
                 /////////////////////////////////////
                 //Define output parameter: Target Folder
@@ -80,15 +80,15 @@ namespace DDDAnalystSampleTools
                 /////////////////////////////////////
                 //Define input parameter: Input Filter String
 
-                IGPParameterEdit3 inputFilterStringParam = new GPParameterClass();
-                inputFilterStringParam.DataType = new GPStringTypeClass();
-                inputFilterStringParam.Value = new GPString();
-                inputFilterStringParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
-                inputFilterStringParam.DisplayName = "Text to append to filename prefix";
-                inputFilterStringParam.Name = "append_string";
-                inputFilterStringParam.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
+                IGPParameterEdit3 appendStringParam = new GPParameterClass();
+                appendStringParam.DataType = new GPStringTypeClass();
+                appendStringParam.Value = new GPString();
+                appendStringParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
+                appendStringParam.DisplayName = "Text to append to filename prefix";
+                appendStringParam.Name = "append_string";
+                appendStringParam.ParameterType = esriGPParameterType.esriGPParameterTypeOptional;
 
-                parameters.Add(inputFilterStringParam);
+                parameters.Add(appendStringParam);
 
                 /////////////////////////////////////
                 //Define input parameter: Input Boolean
@@ -96,7 +96,7 @@ namespace DDDAnalystSampleTools
                 IGPParameterEdit3 calculateStatsParam = new GPParameterClass();
                 calculateStatsParam.DataType = new GPBooleanTypeClass();
                 IGPValue calculateStatsValue = new GPBooleanClass();
-                ((IGPBoolean)(object)calculateStatsValue).Value = true;
+                ((IGPBoolean)calculateStatsValue).Value = true;
                 calculateStatsParam.Value = calculateStatsValue;
                 calculateStatsParam.Direction = esriGPParameterDirection.esriGPParameterDirectionInput;
                 calculateStatsParam.DisplayName = "Calculate statistics";
@@ -242,7 +242,7 @@ namespace DDDAnalystSampleTools
             IGPValue calcStatsValue = m_GPUtilities.UnpackGPValue(calcStatsParam);
 
             int count;
-            int uniqueFolders = 0;
+            int rearrangedFileCount = 0;
             int[] keyFolders;
             string target;
             string appendString;
@@ -253,7 +253,7 @@ namespace DDDAnalystSampleTools
 
             // True means no usable extent environment was found, so every file is processed. It is
             // only cleared when env is filled in.
-            bool extent = true;
+            bool noExtent = true;
 
             bool calculateStatistics;
 
@@ -295,7 +295,7 @@ namespace DDDAnalystSampleTools
 
                 target = targetFolderValue.GetAsText();
                 appendString = appendStringValue.GetAsText();
-                calculateStatistics = ((IGPBoolean)(object)calcStatsValue).Value;
+                calculateStatistics = ((IGPBoolean)calcStatsValue).Value;
 
                 envGP = envMgr.FindEnvironment("extent");
                 extValue = envGP.Value;
@@ -319,7 +319,7 @@ namespace DDDAnalystSampleTools
                         env.YMin = gpEnv.YMin;
                         env.YMax = gpEnv.YMax;
 
-                        extent = false;
+                        noExtent = false;
                     }
                 }
                 else if (extValue is GPEnvelope)
@@ -335,7 +335,7 @@ namespace DDDAnalystSampleTools
                         env.YMin = gpEnvelope.YMin;
                         env.YMax = gpEnvelope.YMax;
 
-                        extent = false;
+                        noExtent = false;
                     }
                 }
 
@@ -460,7 +460,7 @@ namespace DDDAnalystSampleTools
 
                     // A file is kept unless its extent lies fully outside env. Files that touch or
                     // overlap the extent are included.
-                    if (extent == true || ((IRelationalOperator)lasFileExtent).Disjoint((IGeometry)env) == false)
+                    if (noExtent == true || ((IRelationalOperator)lasFileExtent).Disjoint((IGeometry)env) == false)
                     {
                         // The file is referenced by its index in the dataset, and its output path
                         // is the matching entry in newPaths.
@@ -475,8 +475,8 @@ namespace DDDAnalystSampleTools
 
                             lasDatasetTemp.RemoveFile(0);
                         }
-                        // Counts the files actually written, not folders.
-                        ++uniqueFolders;
+                        // Counts the files actually written.
+                        ++rearrangedFileCount;
                     }
 
                     Marshal.ReleaseComObject(lasFileExtent);
