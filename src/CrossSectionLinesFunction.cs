@@ -216,11 +216,11 @@ namespace DDDAnalystSampleTools
                 // length 25 and interval 10 give distances 0, 10 and 20.
                 while (pFeature != null)
                 {
-                    IPolycurve outLines = pFeature.Shape as IPolycurve;
+                    IPolycurve inLine = pFeature.Shape as IPolycurve;
                     int fOID = pFeature.OID;
 
                     int count = 1;
-                    double totLength = outLines.Length;
+                    double totLength = inLine.Length;
                     double sampledlength = 0.0;
                     // This loop never ends if the interval is 0 or negative; UpdateMessages
                     // reports such values as errors.
@@ -228,10 +228,10 @@ namespace DDDAnalystSampleTools
                     {
                         // QueryNormal builds a line of the given length that starts on the curve
                         // and points to one side only.
-                        outLines.QueryNormal(esriSegmentExtension.esriNoExtension, sampledlength, false, sampleLength, pLine);
+                        inLine.QueryNormal(esriSegmentExtension.esriNoExtension, sampledlength, false, sampleLength, pLine);
                         if (zenabled)
                         {
-                            outLines.QueryPoint(esriSegmentExtension.esriNoExtension, sampledlength, false, pPt3);
+                            inLine.QueryPoint(esriSegmentExtension.esriNoExtension, sampledlength, false, pPt3);
                             pPtZ = pPt3.Z;
                         }
                         IPoint fromPoint1 = pLine.FromPoint;
