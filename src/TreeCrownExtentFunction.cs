@@ -88,13 +88,13 @@ namespace DDDAnalystSampleTools
         {
           IRasterLayer pInLayer = (IRasterLayer)m_GPUtilities.DecodeLayer(dsmvar);
           IRaster2 pDSMRaster = (IRaster2)pInLayer.Raster;
-          pDSMRds = (IRasterDataset2)(pDSMRaster as IRaster2).RasterDataset;
+          pDSMRds = (IRasterDataset2)pDSMRaster.RasterDataset;
           System.Runtime.InteropServices.Marshal.ReleaseComObject(pDSMRaster);
           System.Runtime.InteropServices.Marshal.ReleaseComObject(pInLayer);
         }
 
         // Get the cell size.
-        IRaster2 pDSMFullRaster = (pDSMRds as IRasterDataset2).CreateFullRaster() as IRaster2;
+        IRaster2 pDSMFullRaster = pDSMRds.CreateFullRaster() as IRaster2;
         pCellSize = ((IRasterProps)pDSMFullRaster).MeanCellSize();
         System.Runtime.InteropServices.Marshal.ReleaseComObject(pDSMFullRaster);
 
@@ -267,7 +267,7 @@ namespace DDDAnalystSampleTools
         pGP.AddOutputsToMap = true;
         pArray.Add(pWatershedRaster);
         // CatalogPath gives the full output location to write the crown polygons to.
-        string pOutPolygonFile = ((IDataElement)outputvar as IDataElement).CatalogPath;
+        string pOutPolygonFile = ((IDataElement)outputvar).CatalogPath;
         pArray.Add(pOutPolygonFile);
 
         // Execute the tool
@@ -361,9 +361,9 @@ namespace DDDAnalystSampleTools
     {
       string fullName = System.IO.Path.Combine(outRasPath, shortName);
       var i = 1;
-      var sr = fullName;
+      var candidatePath = fullName;
 
-      while (System.IO.File.Exists(sr))
+      while (System.IO.File.Exists(candidatePath))
       {
         // The stem is always taken from the first fullName, so the suffixes replace each other
         // rather than pile up: peaks_1, peaks_2, not peaks_1_2.
@@ -371,10 +371,10 @@ namespace DDDAnalystSampleTools
           System.IO.Path.GetFileNameWithoutExtension(fullName) +
           "_" + i +
           System.IO.Path.GetExtension(shortName);
-        sr = System.IO.Path.Combine(outRasPath, shortName);
+        candidatePath = System.IO.Path.Combine(outRasPath, shortName);
         i++;
       }
-      return sr;
+      return candidatePath;
     }
 
 
