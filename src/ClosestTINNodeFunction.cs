@@ -426,12 +426,10 @@ namespace DDDAnalystSampleTools
         public string MetadataFile
         {
             get {
-                    string shortFilename = m_metadatafile;
-
                     // The metadata file is expected beside the assembly.
-                    string pos = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                    string assemblyFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-                    return Path.Combine(pos, shortFilename);
+                    return Path.Combine(assemblyFolder, m_metadatafile);
             }
         }
 
@@ -655,7 +653,7 @@ namespace DDDAnalystSampleTools
                 UpdateParameters(paramvalues, envMgr);
             }
 
-            IGPMessages validateMsgs = m_GPUtilities.InternalValidate(m_Parameters, paramvalues, updateValues, true, envMgr as IGPEnvironmentManager); 
+            IGPMessages validateMsgs = m_GPUtilities.InternalValidate(m_Parameters, paramvalues, updateValues, true, envMgr); 
             
             // Check if input field names already exist.
             UpdateMessages(paramvalues, envMgr, validateMsgs);
