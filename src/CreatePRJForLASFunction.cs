@@ -24,80 +24,80 @@ namespace DDDAnalystSampleTools
 
         public void Execute(IArray paramvalues, ITrackCancel trackcancel, IGPEnvironmentManager envMgr, IGPMessages message)
         {
-            bool flag = false;
+            bool errorReported = false;
             // Parameter indexes 0 to 4 must match the order in which ParameterInfo adds its
             // parameters; reordering one without the other breaks these casts.
             IGPParameter parameter = paramvalues.get_Element(0) as IGPParameter;
             ISpatialReference spatialReference = ((IGPSpatialReference) this.m_GPUtilities.UnpackGPValue(parameter)).SpatialReference;
             IGPParameter parameter2 = paramvalues.get_Element(1) as IGPParameter;
-            IGPMultiValue val = (IGPMultiValue) this.m_GPUtilities.UnpackGPValue(parameter2);
+            IGPMultiValue files = (IGPMultiValue) this.m_GPUtilities.UnpackGPValue(parameter2);
             IGPParameter parameter3 = paramvalues.get_Element(2) as IGPParameter;
-            IGPMultiValue val2 = (IGPMultiValue) this.m_GPUtilities.UnpackGPValue(parameter3);
+            IGPMultiValue folders = (IGPMultiValue) this.m_GPUtilities.UnpackGPValue(parameter3);
             IGPParameter parameter4 = paramvalues.get_Element(3) as IGPParameter;
             // Folder searches recurse only when include_subfolders is true; a false or unset value
             // searches each folder's top level only.
-            SearchOption allDirectories = ((IGPBoolean) this.m_GPUtilities.UnpackGPValue(parameter4)).Value ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            SearchOption searchOption = ((IGPBoolean) this.m_GPUtilities.UnpackGPValue(parameter4)).Value ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             // Files are listed whatever the case of their extension (".LAS" too).
-            EnumerationOptions listing = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = allDirectories == SearchOption.AllDirectories };
+            EnumerationOptions listing = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = searchOption == SearchOption.AllDirectories };
             IGPParameter parameter5 = paramvalues.get_Element(4) as IGPParameter;
-            IGPLong long2 = (IGPLong) this.m_GPUtilities.UnpackGPValue(parameter5);
+            IGPLong prjFileCount = (IGPLong) this.m_GPUtilities.UnpackGPValue(parameter5);
             // The derived count starts at zero and is raised once per .prj written, so after a
             // failure it holds the number already written.
-            long2.Value = 0;
+            prjFileCount.Value = 0;
             ISpatialReferenceFactory3 factory = new SpatialReferenceEnvironmentClass();
             try
             {
                 // At least one file or folder is required, because both lists are optional in
                 // ParameterInfo and so the framework's own validation accepts them both empty.
-                if ((val.Count == 0) && (val2.Count == 0))
+                if ((files.Count == 0) && (folders.Count == 0))
                 {
                     // Set before throwing so that the catch block does not add a second, empty
                     // error for this case.
-                    flag = true;
+                    errorReported = true;
                     message.AddError(100, "You need to provide at least one file or folder.");
                     // Throwing is how failure reaches the geoprocessing framework; the message
                     // added just before is the one the user sees.
                     throw new Exception();
                 }
-                for (int i = 0; i < val.Count; i++)
+                for (int i = 0; i < files.Count; i++)
                 {
                     // Listed files get a .prj with the same base name whatever their extension;
                     // "C:\data\tile1.las" gives "C:\data\tile1.prj". An existing .prj of that name
                     // is overwritten or fails according to the export call.
-                    string path = Path.ChangeExtension(val.get_Value(i).GetAsText(), "prj");
+                    string path = Path.ChangeExtension(files.get_Value(i).GetAsText(), "prj");
                     factory.ExportESRISpatialReferenceInfoToPRJFile(path, (ISpatialReferenceInfo) spatialReference);
-                    long2.Value++;
+                    prjFileCount.Value++;
                 }
-                for (int j = 0; j < val2.Count; j++)
+                for (int j = 0; j < folders.Count; j++)
                 {
-                    string path = val2.get_Value(j).GetAsText();
+                    string path = folders.get_Value(j).GetAsText();
                     // The pattern can also match longer extensions such as ".lasx", so this exact
                     // comparison keeps only files ending in ".las", in any case (".LAS" too).
-                    foreach (string str2 in Directory.GetFiles(path, "*.las", listing))
+                    foreach (string lasFile in Directory.GetFiles(path, "*.las", listing))
                     {
-                        if (string.Equals(Path.GetExtension(str2), ".las", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(Path.GetExtension(lasFile), ".las", StringComparison.OrdinalIgnoreCase))
                         {
-                            string str3 = Path.ChangeExtension(str2, "prj");
-                            factory.ExportESRISpatialReferenceInfoToPRJFile(str3, (ISpatialReferenceInfo) spatialReference);
-                            long2.Value++;
+                            string prjPath = Path.ChangeExtension(lasFile, "prj");
+                            factory.ExportESRISpatialReferenceInfoToPRJFile(prjPath, (ISpatialReferenceInfo) spatialReference);
+                            prjFileCount.Value++;
                         }
                     }
-                    foreach (string str4 in Directory.GetFiles(path, "*.zlas", listing))
+                    foreach (string zlasFile in Directory.GetFiles(path, "*.zlas", listing))
                     {
                         // The same exact comparison keeps only ".zlas" files, in any case; the pattern
                         // alone can return any extension that begins with ".zlas".
-                        if (string.Equals(Path.GetExtension(str4), ".zlas", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(Path.GetExtension(zlasFile), ".zlas", StringComparison.OrdinalIgnoreCase))
                         {
-                            string str5 = Path.ChangeExtension(str4, "prj");
-                            factory.ExportESRISpatialReferenceInfoToPRJFile(str5, (ISpatialReferenceInfo) spatialReference);
-                            long2.Value++;
+                            string prjPath = Path.ChangeExtension(zlasFile, "prj");
+                            factory.ExportESRISpatialReferenceInfoToPRJFile(prjPath, (ISpatialReferenceInfo) spatialReference);
+                            prjFileCount.Value++;
                         }
                     }
                 }
             }
             catch (Exception exception)
             {
-                if (!flag)
+                if (!errorReported)
                 {
                     message.AddError(100, exception.Message);
                 }
