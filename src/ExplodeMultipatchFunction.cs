@@ -129,9 +129,9 @@ namespace DDDAnalystSampleTools
                     du.CreateFeatureClassDS(pFD, sFCName, esriGeometryType.esriGeometryMultiPatch, false, true, -1);
                 }
                 IFeatureClass pNewFC = pFWS.OpenFeatureClass(sFCName);
-                // This is an insert cursor on the output, opened with buffering on, so rows may
+                // The insert cursor is opened with buffering on, so rows may
                 // only be written when the cursor is flushed or released.
-                IFeatureCursor inputCursor = pNewFC.Insert(true);
+                IFeatureCursor outputCursor = pNewFC.Insert(true);
                 IFeatureBuffer pFeatureBuffer = pNewFC.CreateFeatureBuffer();
 
                 //load data in bulk
@@ -159,11 +159,11 @@ namespace DDDAnalystSampleTools
                     ESRI.ArcGIS.Geometry.IGeometryCollection mpGeometryCol = pIFeat.Shape as IGeometryCollection;
                     // One input feature with N parts writes N output features, or more when a part
                     // is a Triangles part; a feature with no shape writes none.
-                    for (int partCount = 0; mpGeometryCol != null && partCount < mpGeometryCol.GeometryCount; partCount++)
+                    for (int partIndex = 0; mpGeometryCol != null && partIndex < mpGeometryCol.GeometryCount; partIndex++)
                     {
                         // get a part
                         ESRI.ArcGIS.Geometry.IGeometryCollection newGeometryCol;
-                        IGeometry pGeom = mpGeometryCol.get_Geometry(partCount);
+                        IGeometry pGeom = mpGeometryCol.get_Geometry(partIndex);
                         // If the geometry is a Triangles part, it needs to be exploded into individual triangles
                         if (pGeom.GeometryType == esriGeometryType.esriGeometryTriangles)
                         {
@@ -191,7 +191,7 @@ namespace DDDAnalystSampleTools
                                 // One feature buffer is reused for every insert. Only Shape is
                                 // set, so the output rows carry geometry and no attribute values.
                                 pFeatureBuffer.Shape = newGeometryCol as IGeometry;
-                                inputCursor.InsertFeature(pFeatureBuffer);
+                                outputCursor.InsertFeature(pFeatureBuffer);
                             }
                         }
                         else
@@ -200,7 +200,7 @@ namespace DDDAnalystSampleTools
                             newGeometryCol = new MultiPatchClass();
                             newGeometryCol.AddGeometry(pGeom);
                             pFeatureBuffer.Shape = newGeometryCol as IGeometry;
-                            inputCursor.InsertFeature(pFeatureBuffer);
+                            outputCursor.InsertFeature(pFeatureBuffer);
                         }
                     }
                     ((IStepProgressor)pProgressor).Step();
@@ -220,7 +220,7 @@ namespace DDDAnalystSampleTools
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pFC);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pFeatureBuffer);
                 // The insert cursor has to be released before the output can be edited again.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(inputCursor); // must release or can't edit the newly created shapefile
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(outputCursor); // must release or can't edit the newly created shapefile
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pNewFC);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(pFWS);
                 return;
