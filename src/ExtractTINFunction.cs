@@ -68,7 +68,7 @@ namespace DDDAnalystSampleTools
             IGPParameter outputTinParam = (IGPParameter)paramvalues.get_Element(2);
             IGPValue outputTin = m_GPUtilities.UnpackGPValue(outputTinParam);
 
-            ITinAdvanced2 newTin = null;
+            ITinAdvanced2 tin = null;
             ITinSurface3 tinSurf = null;
             IFeatureClass polygonClass = null;
             IQueryFilter qFilter = null;
@@ -90,13 +90,13 @@ namespace DDDAnalystSampleTools
                 // open the input TIN from value or layer
                 if (inputTin is DETin)
                 {
-                    newTin = (ITinAdvanced2)m_GPUtilities.OpenDataset(inputTin);
+                    tin = (ITinAdvanced2)m_GPUtilities.OpenDataset(inputTin);
                 }
                 else
                 {
                     // A layer input is decoded and its underlying dataset used. Edits never touch
                     // the layer itself.
-                    newTin = (ITinAdvanced2)((ITinLayer)m_GPUtilities.DecodeLayer(inputTin)).Dataset;
+                    tin = (ITinAdvanced2)((ITinLayer)m_GPUtilities.DecodeLayer(inputTin)).Dataset;
                 }
 
                 // open the clip feature class
@@ -122,7 +122,7 @@ namespace DDDAnalystSampleTools
                 IDataElement pDataElement = (IDataElement)outputTin;
                 String sName = pDataElement.Name;
                 String sPath = pDataElement.GetPath();
-                String sWorkspace = pDataElement.CatalogPath;
+                String sCatalogPath = pDataElement.CatalogPath;
 
                 // Get the current environment settings for extent
                 envExtent = envMgr.FindEnvironment("extent");
@@ -169,13 +169,13 @@ namespace DDDAnalystSampleTools
                 IPolygon poly = (IPolygon)featCursor.NextFeature().Shape;
 
                 // get the tinSurface
-                tinSurf = (ITinSurface3)newTin;
+                tinSurf = (ITinSurface3)tin;
                 // check if a TIN is delaunay
-                bool bClip = (!newTin.IsDelaunay);
+                bool bClip = (!tin.IsDelaunay);
                 // Extract
                 edit = (ITinEdit)tinSurf.Extract(poly, esriTinEdgeType.esriTinSoftEdge, 0, bClip, true);
                 // SaveAs
-                edit.SaveAs(sWorkspace, true);
+                edit.SaveAs(sCatalogPath, true);
                 // Finalize
                 edit.StopEditing(false);
             }
@@ -194,8 +194,8 @@ namespace DDDAnalystSampleTools
             {
                 // COM objects created or fetched here are released explicitly so their references
                 // do not wait for garbage collection. polygonClass is not among them.
-                if (newTin != null)
-                    Marshal.ReleaseComObject(newTin);
+                if (tin != null)
+                    Marshal.ReleaseComObject(tin);
                 if (featCursor != null)
                     Marshal.ReleaseComObject(featCursor);
                 if (edit != null)
