@@ -65,13 +65,13 @@ namespace DDDAnalystSampleTools
                 inputDataset.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
                 parameters.Add(inputDataset);
                 
-                IGPParameterEdit3 outputRaster = new GPParameterClass();
-                outputRaster.DataType = new DELasDatasetTypeClass();
-                outputRaster.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
-                outputRaster.DisplayName = "Output LAS Dataset";
-                outputRaster.Name = "output_las_dataset";
-                outputRaster.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
-                parameters.Add(outputRaster);
+                IGPParameterEdit3 outputDataset = new GPParameterClass();
+                outputDataset.DataType = new DELasDatasetTypeClass();
+                outputDataset.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
+                outputDataset.DisplayName = "Output LAS Dataset";
+                outputDataset.Name = "output_las_dataset";
+                outputDataset.ParameterType = esriGPParameterType.esriGPParameterTypeRequired;
+                parameters.Add(outputDataset);
 
                 IGPParameterEdit3 inputExtent = new GPParameterClass();
                 inputExtent.DataType = new GPExtentTypeClass();
@@ -124,11 +124,11 @@ namespace DDDAnalystSampleTools
             // If the Output LAS dataset is set and doesn't have an extension, make it ".lasd"
             IGPParameter outputParameter = (IGPParameter)paramvalues.get_Element(1);
             IGPValue outputValue = m_GPUtilities.UnpackGPValue(outputParameter);
-            string ext = outputValue.GetAsText();
-            if (Path.HasExtension(ext) == false)
+            string outputPath = outputValue.GetAsText();
+            if (Path.HasExtension(outputPath) == false)
             {
-                ext = Path.ChangeExtension(ext, ".lasd");
-                outputValue.SetAsText(ext);
+                outputPath = Path.ChangeExtension(outputPath, ".lasd");
+                outputValue.SetAsText(outputPath);
                 m_GPUtilities.PackGPValue(outputValue, outputParameter);
             }
         }
