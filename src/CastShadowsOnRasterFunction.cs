@@ -139,12 +139,10 @@ namespace DDDAnalystSampleTools
             get
             {
 
-                string strMetadataFile = m_metadatafile;
                 // The metadata XML is expected beside the executing assembly, not in the working
                 // directory.
                 string directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string metadatafile = System.IO.Path.Combine(directory, strMetadataFile);
-                return metadatafile;
+                return System.IO.Path.Combine(directory, m_metadatafile);
 
             }
         }
@@ -289,7 +287,7 @@ namespace DDDAnalystSampleTools
         {
             // get parameters
             IGPParameter inparam = (IGPParameter)paramvalues.get_Element(3);
-            // Index 3 is the fifth-declared... no, the fourth: input_multipatches, since
+            // Index 3 is the fourth, input_multipatches, since
             // ParameterInfo adds input_table, the two field parameters, input_multipatches,
             // input_dem_or_value, output_raster, cellsize in that order. Reordering ParameterInfo
             // shifts every index used here and in Execute.
@@ -305,22 +303,22 @@ namespace DDDAnalystSampleTools
             if (!outparam.Altered && outparamGPValue.IsEmpty())
             { 
                 IDataElement workspacedataele = (IDataElement)pEnvMgr.FindEnvironment("scratchWorkspace").Value; 
-                string outputworkspace;
+                string outputExtension;
                 // An empty scratch workspace path or a plain folder gets the "tif" extension so
                 // the raster is written as a file. Any other workspace type gets no extension,
                 // which leaves the name valid inside a geodatabase.
                 if (workspacedataele.GetPath() == "")
-                    outputworkspace = "tif";
+                    outputExtension = "tif";
                 else
                     if (workspacedataele.Type == "DEFolder")
-                        outputworkspace = "tif";
+                        outputExtension = "tif";
                     else
-                        outputworkspace = "";
+                        outputExtension = "";
                                 
                 // The default name is built from the tool name and the value of the parameter at
                 // index 3.
                 IGPValue gpvalue = m_GPUtilities.GenerateDefaultOutputValue(pEnvMgr, Name, outparam,
-                        inparamGPValue, outputworkspace, 27);
+                        inparamGPValue, outputExtension, 27);
 
                 m_GPUtilities.PackGPValue(gpvalue, outparam);
             }
@@ -398,9 +396,9 @@ namespace DDDAnalystSampleTools
 
             // InternalValidate checks the values against the domains and dependencies declared in
             // ParameterInfo, such as the numeric field types and the cell size limit.
-            IGPMessages emptyMessage = m_GPUtilities.InternalValidate(m_Parameters, paramvalues, updateValues, true, envMgr);
-            UpdateMessages(paramvalues, envMgr, emptyMessage);
-            return emptyMessage;
+            IGPMessages messages = m_GPUtilities.InternalValidate(m_Parameters, paramvalues, updateValues, true, envMgr);
+            UpdateMessages(paramvalues, envMgr, messages);
+            return messages;
         }
 
         #endregion
