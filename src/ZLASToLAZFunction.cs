@@ -277,9 +277,8 @@ namespace DDDAnalystSampleTools
             {
                 // Metadata is looked up beside the assembly, the same place as the converters.
                 string appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string metadataFile = System.IO.Path.Combine(appPath, m_metadatafile);
 
-                return metadataFile;
+                return System.IO.Path.Combine(appPath, m_metadatafile);
             }
         }
 
@@ -340,20 +339,20 @@ namespace DDDAnalystSampleTools
                 paramArray.Add(paramInTemplate);
 
                 // Output LAZ *derived output* used for model builder dependency link
-                IGPParameterEdit3 paramOutHydro = new GPParameterClass();
-                paramOutHydro.DataType = new ESRI.ArcGIS.DataSourcesFile.DEFolderTypeClass() as IGPDataType;
-                paramOutHydro.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
-                paramOutHydro.DisplayName = "Output LAZ Folder";
-                paramOutHydro.Name = "derived_laz_folder";
-                paramOutHydro.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
+                IGPParameterEdit3 paramOutDerived = new GPParameterClass();
+                paramOutDerived.DataType = new ESRI.ArcGIS.DataSourcesFile.DEFolderTypeClass() as IGPDataType;
+                paramOutDerived.Direction = esriGPParameterDirection.esriGPParameterDirectionOutput;
+                paramOutDerived.DisplayName = "Output LAZ Folder";
+                paramOutDerived.Name = "derived_laz_folder";
+                paramOutDerived.ParameterType = esriGPParameterType.esriGPParameterTypeDerived;
                 IGPSchema schema = new GPFeatureSchemaClass();
                 schema.CloneDependency = true;
-                paramOutHydro.Schema = schema;
+                paramOutDerived.Schema = schema;
                 // The name given here must match a parameter name in this list for the dependency
                 // to resolve.
-                paramOutHydro.AddDependency("output_laz_folder");
+                paramOutDerived.AddDependency("output_laz_folder");
 
-                paramArray.Add(paramOutHydro);
+                paramArray.Add(paramOutDerived);
 
                 return paramArray;
             }
