@@ -289,8 +289,7 @@ namespace DDDAnalystSampleTools
 		{
 			get
 			{
-				string pMetadataPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),m_metadatafile);
-				return pMetadataPath;
+				return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),m_metadatafile);
 			}
 		}
 		public string Name
