@@ -12,7 +12,7 @@ using Xunit;
 namespace DDDAnalystSampleTools.Tests
 {
     /// <summary>
-    /// The LAS classification tools of issue 5 (ground, by height, model key points, rooftops,
+    /// The LAS classification tools (ground, by height, model key points, rooftops,
     /// noise, building polygons), each run as the host runs it on one small scene.
     /// </summary>
     public class ClassificationToolsTests : IDisposable

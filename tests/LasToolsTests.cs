@@ -10,7 +10,10 @@ using Xunit;
 
 namespace DDDAnalystSampleTools.Tests
 {
-    /// <summary>The LAS management tools of issue 3, each run as the host runs it on LAS files written here.</summary>
+    /// <summary>
+    /// The LAS management tools: Thin LAS, Rearrange LAS Points, Convert LAS Version, Reference LAS
+    /// Subset and Create PRJ For LAS, each run as the host runs it on LAS files written here.
+    /// </summary>
     public class LasToolsTests : IDisposable
     {
         private readonly string dir = LasTestData.NewFolder();
