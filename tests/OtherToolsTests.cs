@@ -13,11 +13,15 @@ using Xunit;
 
 namespace DDDAnalystSampleTools.Tests
 {
-    /// <summary>The nine tools the factory named before any file held them, each run as the host runs it.</summary>
-    public class NewToolsTests : IDisposable
+    /// <summary>
+    /// Tools of several kinds: ASCII Text To LAS, Simplify 3D Line, LAS File Information, TIN To
+    /// LandXML, Integrate TINs, Classify LAS Overlap Points, LAS Overlap Areas, Contour Multipatch and
+    /// Set LAS Class Codes, each run as the host runs it.
+    /// </summary>
+    public class OtherToolsTests : IDisposable
     {
         private const string Wgs84 = "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]]";
-        private readonly string dir = Directory.CreateTempSubdirectory("newtools").FullName;
+        private readonly string dir = Directory.CreateTempSubdirectory("othertools").FullName;
 
         public void Dispose()
         {
