@@ -464,24 +464,24 @@ namespace ESRI.ArcGIS.Geodatabase
         /// </summary>
         public ITin Extract(IPolygon polygon, esriTinEdgeType edgeType, int tagValue, bool clip, bool dataOnly)
         {
-            var x = new TinClass { SpatialReference = SpatialReference };
+            var extracted = new TinClass { SpatialReference = SpatialReference };
             IEnvelope e = Extent;
-            x.m.Init(e.XMin, e.YMin, e.XMax, e.YMax);
+            extracted.m.Init(e.XMin, e.YMin, e.XMax, e.YMax);
             IGeometry area = ((ITopologicalOperator)polygon).Intersect(Domain, esriGeometryDimension.esriGeometry2Dimension);
             var rings = Parts(area).Select(p => p.SelectMany(q => new[] { q.X, q.Y }).ToArray()).ToList();
             if (rings.Count == 0)
             {
-                return x;
+                return extracted;
             }
             var map = new Dictionary<int, int>();
             for (int i = TinMesh.FirstData; i <= m.NodeCount; i++)
             {
                 if (TinMesh.InRings(rings, m.Nodes[i].X, m.Nodes[i].Y))
                 {
-                    map[i] = x.m.AddNode(m.Nodes[i].X, m.Nodes[i].Y, m.Nodes[i].Z, m.Nodes[i].Tag);
+                    map[i] = extracted.m.AddNode(m.Nodes[i].X, m.Nodes[i].Y, m.Nodes[i].Z, m.Nodes[i].Tag);
                 }
             }
-            CopyConstraints(x, map);
+            CopyConstraints(extracted, map);
             var edges = DataEdges();
             foreach (double[] r in rings)
             {
@@ -493,16 +493,16 @@ namespace ESRI.ArcGIS.Geodatabase
                     foreach (double s in new[] { 0.0 }.Concat(Crossings(px, py, qx, qy, edges)).OrderBy(s => s))
                     {
                         double sx = px + s * (qx - px), sy = py + s * (qy - py);
-                        outline.Add(x.m.AddNode(sx, sy, SurfaceZ(sx, sy), tagValue));
+                        outline.Add(extracted.m.AddNode(sx, sy, SurfaceZ(sx, sy), tagValue));
                     }
                 }
                 for (int i = 0; i < outline.Count; i++)
                 {
-                    x.m.InsertSegment(outline[i], outline[(i + 1) % outline.Count], TinMesh.SoftEdge);
+                    extracted.m.InsertSegment(outline[i], outline[(i + 1) % outline.Count], TinMesh.SoftEdge);
                 }
             }
-            x.m.Clip = rings;
-            return x;
+            extracted.m.Clip = rings;
+            return extracted;
         }
 
         /// <summary>Adds to the other TIN the soft and hard edges whose two nodes it holds (map: node here to node there).</summary>
