@@ -148,10 +148,10 @@ class Raster(object):
         tags = {}
         (offset,) = struct.unpack(order + "I", data[4:8])
         (count,) = struct.unpack(order + "H", data[offset:offset + 2])
-        sizes = {1: "B", 2: "s", 3: "H", 4: "I", 11: "f", 12: "d", 16: "Q"}
+        formats = {1: "B", 2: "s", 3: "H", 4: "I", 11: "f", 12: "d", 16: "Q"}
         for i in range(count):
             tag, kind, n, value = struct.unpack(order + "HHI4s", data[offset + 2 + 12 * i:offset + 14 + 12 * i])
-            code = sizes.get(kind, "B")
+            code = formats.get(kind, "B")
             size = struct.calcsize(code) * n
             raw = value if size <= 4 else data[struct.unpack(order + "I", value)[0]:][:size]
             tags[tag] = raw[:n].decode("ascii").strip("\0 ") if kind == 2 else struct.unpack(order + code * n, raw[:size])
