@@ -367,7 +367,7 @@ namespace DDDAnalystSampleTools
 
             ILongArray m_pointFileIds = new LongArrayClass();
             IDoubleArray m_pointIds = new DoubleArrayClass();
-            IDoubleArray groundPointIDs = new DoubleArrayClass();
+            IDoubleArray editPointIDs = new DoubleArrayClass();
 
             ILongArray groundClasses = new LongArrayClass();
             ILongArray newGroundClasses = new LongArrayClass();
@@ -536,7 +536,7 @@ namespace DDDAnalystSampleTools
                                     // Tags -1, -2 and -3 mark seed, flooded and inserted nodes.
                                     // They must be negative so that accepted nodes drop out of the
                                     // 0 to 2000000000 range used by the insert passes.
-                                    ClassifyLidarTin(tinAdv, chunkAOI, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, groundPointIDs);
+                                    ClassifyLidarTin(tinAdv, chunkAOI, -1, -2, -3, groundSampleDist, zThreshold, dSlopeThreshold, addSeedNodes, connectAdjacentNodes, nnCheck, dZThreshold, dZThreAdd, editPointIDs);
                                 }
                                 catch (Exception)
                                 {
@@ -546,10 +546,10 @@ namespace DDDAnalystSampleTools
                                 // as class 2 and the list is cleared. This keeps the array bounded
                                 // on large files; whatever is left over is flushed after the tile
                                 // loops.
-                                if (groundPointIDs.Count > 100000)
+                                if (editPointIDs.Count > 100000)
                                 {
-                                    lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
-                                    groundPointIDs.RemoveAll();
+                                    lasFileEditor.EditClassCodeByClass(j, editPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
+                                    editPointIDs.RemoveAll();
                                 }
 
                                 if (lasPts != null)
@@ -560,10 +560,10 @@ namespace DDDAnalystSampleTools
                         }
                         // Writes the ids left over from this file's tiles as class 2 before moving
                         // on to the next file.
-                        if (groundPointIDs.Count > 0)
+                        if (editPointIDs.Count > 0)
                         {
-                            lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
-                            groundPointIDs.RemoveAll();
+                            lasFileEditor.EditClassCodeByClass(j, editPointIDs, 2, keepFlag, keepFlag, keepFlag, out bRet);
+                            editPointIDs.RemoveAll();
                         }
 
                         // Points still carrying class 0 are moved to class 1. With whole-file
@@ -578,7 +578,7 @@ namespace DDDAnalystSampleTools
                             IEnumLasPoint classifiedGroundPts = lasPointCloud.GetLasPoints(null, groundFilter as ILasPointFilter, 1.0, 1.0);
 
                             // The ids are collected in chunks and written as class 1 after each
-                            // chunk, so groundPointIDs is empty again when the next file starts.
+                            // chunk, so editPointIDs is empty again when the next file starts.
                             classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                             while (fileNumLASPointsRetrieved > 0)
                             {
@@ -587,13 +587,13 @@ namespace DDDAnalystSampleTools
                                 {
                                     if (m_pointFileIds.get_Element(i) == j)
                                     {
-                                        groundPointIDs.Add(m_pointIds.get_Element(i));
+                                        editPointIDs.Add(m_pointIds.get_Element(i));
                                     }
                                 }
-                                if (groundPointIDs.Count > 0)
+                                if (editPointIDs.Count > 0)
                                 {
-                                    lasFileEditor.EditClassCodeByClass(j, groundPointIDs, 1, keepFlag, keepFlag, keepFlag, out bRet);
-                                    groundPointIDs.RemoveAll();
+                                    lasFileEditor.EditClassCodeByClass(j, editPointIDs, 1, keepFlag, keepFlag, keepFlag, out bRet);
+                                    editPointIDs.RemoveAll();
                                 }
                                 classifiedGroundPts.Next(chunkSize, out fileNumLASPointsRetrieved, out workingBuffer[0], null, m_pointFileIds, m_pointIds);
                             }
@@ -636,7 +636,7 @@ namespace DDDAnalystSampleTools
                 Marshal.ReleaseComObject(groundFilter);
                 Marshal.ReleaseComObject(m_pointFileIds);
                 Marshal.ReleaseComObject(m_pointIds);
-                Marshal.ReleaseComObject(groundPointIDs);
+                Marshal.ReleaseComObject(editPointIDs);
                 Marshal.ReleaseComObject(groundClasses);
                 Marshal.ReleaseComObject(newGroundClasses);
                 #endregion

@@ -138,27 +138,27 @@ namespace DDDAnalystSampleTools
             {
                 // Indices 0 and 1 follow the order in ParameterInfo. Reordering the parameters
                 // there would break every get_Element call here and in Execute.
-                IGPParameter lasFilterParam = paramvalues.get_Element(0) as IGPParameter;
+                IGPParameter lasDatasetParam = paramvalues.get_Element(0) as IGPParameter;
                 IGPParameter targetFolderParam = paramvalues.get_Element(1) as IGPParameter;
 
-                if (lasFilterParam.Altered)
+                if (lasDatasetParam.Altered)
                 {
                     //Lets get the input for the parameter
-                    IGPValue lasFilterValue = m_GPUtilities.UnpackGPValue(lasFilterParam);
+                    IGPValue lasDatasetValue = m_GPUtilities.UnpackGPValue(lasDatasetParam);
 
                     ILasDataset lasDataset;
                     ILasFile lasFile;
                     // The input can be a dataset element from a catalog path or a layer that wraps
                     // a dataset. Both paths end with an ILasDataset.
-                    if (lasFilterValue is DELasDataset) //Provided the value as a Folder Connection, etc.
+                    if (lasDatasetValue is DELasDataset) //Provided the value as a Folder Connection, etc.
                     {
-                        string catalogPath = ((IDataElement)lasFilterValue).CatalogPath;
+                        string catalogPath = ((IDataElement)lasDatasetValue).CatalogPath;
                         lasDataset = new LasDatasetClass();
                         lasDataset.Init(catalogPath);
                     }
                     else //Provided the value as a Layer which references a LasDataset
                     {
-                        ILasDatasetLayer pLasLayer = m_GPUtilities.DecodeLayer(lasFilterValue) as ILasDatasetLayer;
+                        ILasDatasetLayer pLasLayer = m_GPUtilities.DecodeLayer(lasDatasetValue) as ILasDatasetLayer;
                         lasDataset = pLasLayer.Dataset;
 
                         Marshal.ReleaseComObject(pLasLayer);
